@@ -1,0 +1,9 @@
+namespace PortalBiz.Test
+{
+    /// <summary>
+    /// Empty class with no members.
+    /// </summary>
+    class TestClass
+    {
+    }
+}

@@ -1,0 +1,13 @@
+using MyEnt;
+using MyOql;
+using Newtonsoft.Json.Linq;
+using MyCmn;
+using MyEnt.dbr;
+
+namespace SQL.DBConnection
+{
+    /// <summary>
+    /// 数据库类型
+    /// </summary>
+    public enum dbType { Oracle, SQLServer };
+}
