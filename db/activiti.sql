@@ -1,0 +1,1 @@
+-- Schema of the BPM engine database Activiti (PostgreSQL): the ACT_* tables the stand-in keeps.

@@ -1,0 +1,1 @@
+-- Schema of the portal database RuntimeC (PostgreSQL).
