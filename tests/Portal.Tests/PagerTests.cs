@@ -1,0 +1,37 @@
+using System.Collections.Generic;
+using System.Linq;
+using MyCmn;
+using PortalBiz;
+using Xunit;
+
+namespace Portal.Tests
+{
+    public class PagerTests
+    {
+        static List<XmlDictionary<string, object>> Items(int n) =>
+            Enumerable.Range(0, n).Select(i => new XmlDictionary<string, object> { { "Iid", i } }).ToList();
+
+        [Fact]
+        public void Last_page_holds_the_remainder_and_the_bar_marks_it_current()
+        {
+            var page = new Pager(Items(25), 10).GetCurrentIndexItems(2);
+            var rows = (List<XmlDictionary<string, object>>)page.data;
+            Assert.Equal(new object[] { 20, 21, 22, 23, 24 }, rows.Select(r => r["Iid"]).ToArray());
+            Assert.StartsWith("共查询到 25 条记录,当前3/<span id='PageCount'>3</span>页", page.msg);
+            Assert.Contains("<a ref='2' class='current'>3</a>", page.msg);
+            Assert.Contains("<a ref='0'>1</a>", page.msg);
+        }
+
+        [Fact]
+        public void Empty_source_and_out_of_range_index_give_empty_pages()
+        {
+            var empty = new Pager(Items(0)).GetCurrentIndexItems(0);
+            Assert.Empty((List<XmlDictionary<string, object>>)empty.data);
+            Assert.Equal("", empty.msg);
+
+            var beyond = new Pager(Items(10)).GetCurrentIndexItems(5);
+            Assert.Empty((List<XmlDictionary<string, object>>)beyond.data);
+            Assert.Contains("当前6/<span id='PageCount'>1</span>", beyond.msg);
+        }
+    }
+}
