@@ -20,7 +20,8 @@ for db in RuntimeC Activiti; do
   if [ "$(psql_su "-c \"select 1 from pg_database where datname='$db'\"")" != "1" ]; then
     su postgres -c "createdb -O portal $db"
     file="$ROOT/db/$(echo $db | tr A-Z a-z).sql"
-    PGPASSWORD=portal psql -v ON_ERROR_STOP=1 -q -h 127.0.0.1 -U portal -d "$db" -f "$file" >/dev/null
+    PGPASSWORD=portal psql -v ON_ERROR_STOP=1 -q -h 127.0.0.1 -U portal -d "$db" -f "$file" >/dev/null \
+      || { su postgres -c "dropdb $db"; exit 1; }
   fi
 done
 

@@ -4,7 +4,7 @@ using System.Transactions;
 using MyCmn;
 using MyEnt;
 using MyOql;
-using MyEnt.dbr;
+using static MyEnt.dbr;
 using System.Web.Mvc;
 using MyEnt.ViewGroup;
 using Discuz.Common;

@@ -16,7 +16,7 @@ using System.Web.Script.Serialization;
 
 namespace PortalBiz
 {
-    public class ProcessBiz
+    public partial class ProcessBiz
     {
 
         #region 测试

@@ -13,7 +13,7 @@ using MyEnt.SysGroup;
 
 namespace PortalBiz
 {
-    public class ProcessBiz
+    public partial class ProcessBiz
     {
         /// <summary>
         /// Returns the form address for a process instance, or "" when the instance is not found.

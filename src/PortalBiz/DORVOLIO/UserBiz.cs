@@ -2,7 +2,7 @@ using System.Linq;
 using MyEnt;
 using MyEnt.DorvolioGroup;
 using MyOql;
-using MyEnt.dbr;
+using static MyEnt.dbr;
 using MyCmn;
 using System.Web.Mvc;
 using System.Web;

@@ -2,7 +2,7 @@ using MyEnt;
 using MyOql;
 using Newtonsoft.Json.Linq;
 using MyCmn;
-using MyEnt.dbr;
+using static MyEnt.dbr;
 
 namespace SQL.DBConnection
 {

@@ -140,7 +140,7 @@ namespace MyOql
         public override bool Equals(object obj) => ReferenceEquals(this, obj);
         public override int GetHashCode() => base.GetHashCode();
 
-        public WhereClip Like(string pattern) => new WhereClip(c => "CAST(" + ToSql(c) + " AS text) LIKE " + c.Param(pattern));
+        public WhereClip Like(object pattern) => new WhereClip(c => "CAST(" + ToSql(c) + " AS text) LIKE " + Operand(c, pattern, DbType.String));
         public WhereClip Contains(string text) => Like("%" + text + "%");
         public WhereClip Between(object low, object high) =>
             new WhereClip(c => ToSql(c) + " BETWEEN " + Operand(c, low, DbType) + " AND " + Operand(c, high, DbType));

@@ -100,6 +100,7 @@ namespace MyOql
         // INSERT
         public static InsertClip Insert(RuleBase t, object entity) => new InsertClip(t, Mapper.Values(t, entity, false), entity);
         public static InsertClip InsertEx(RuleBase t, object entity) => Insert(t, entity);
+        public static InsertClip Insert<R>(R t, object entity) where R : RuleBase => Insert((RuleBase)t, entity);
         public static InsertClip Insert(RuleBase t, SetItem[] items) => new InsertClip(t, items.ToList());
         public static InsertClip Insert<R>(R t, Func<R, WhereClip> values) where R : RuleBase => new InsertClip(t, values(Fresh(t)).SetItems());
         public static InsertClip Insert<R>(R t, Func<R, R> values) where R : RuleBase => new InsertClip(t, values(Fresh(t)).PendingSets);
@@ -113,6 +114,7 @@ namespace MyOql
             return new UpdateClip(t, all.Where(i => !keys.Contains(i.Column)).ToList(),
                 all.Where(i => keys.Contains(i.Column)).Select(i => i.Column == i.Value).Aggregate(new WhereClip(), (a, b) => a & b));
         }
+        public static UpdateClip Update<R>(R t, object entity) where R : RuleBase => Update((RuleBase)t, entity);
         public static UpdateClip Update<R>(R t, object entity, Func<R, WhereClip> where) where R : RuleBase =>
             new UpdateClip(t, Mapper.Values(t, entity, false), where(t));
         public static UpdateClip Update<R>(R t, Func<R, R> set, Func<R, WhereClip> where) where R : RuleBase => new UpdateClip(t, set(Fresh(t)).PendingSets, where(t));
@@ -122,6 +124,7 @@ namespace MyOql
 
         // DELETE
         public static DeleteClip Delete(RuleBase t, WhereClip where) => new DeleteClip(t, where);
+        public static DeleteClip Delete<R>(R t, WhereClip where) where R : RuleBase => new DeleteClip(t, where);
         public static DeleteClip Delete<R>(R t, Func<R, WhereClip> where) where R : RuleBase => new DeleteClip(t, where(t));
         public static DeleteClip Delete<R>(R t, Func<R, R> where) where R : RuleBase => new DeleteClip(t, where(Fresh(t)).PendingWhere);
 

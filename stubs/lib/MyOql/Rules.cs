@@ -167,13 +167,16 @@ namespace MyOql
             return items;
         }
     }
+}
 
+namespace MyCmn
+{
     public static class EntityExtension
     {
         public static void SetPropertyValue(this object entity, string name, object value)
         {
             var p = entity.GetType().GetProperty(name);
-            p.SetValue(entity, Db.ToProperty(value, p.PropertyType));
+            p.SetValue(entity, MyOql.Db.ToProperty(value, p.PropertyType));
         }
     }
 }

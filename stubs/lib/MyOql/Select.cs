@@ -150,6 +150,8 @@ namespace MyOql
         public SelectClip<R> Union(SelectClip other) { unions.Add(other); return this; }
 
         public List<T> ToList<T>(Func<R, EntityMaker<T>> maker) => ToEntityList<T>();
+        /// <summary>The first row as the rule's own entity, or null.</summary>
+        public dynamic ToEntity() => Mapper.Map(ToDictionary(), typeof(R).GetNestedType("Entity"));
         public T ToEntity<T>(Func<R, EntityMaker<T>> maker) => ToEntity<T>();
         public List<T> ToEntityList<T>(Func<R, EntityMaker<T>> maker) => ToEntityList<T>();
     }

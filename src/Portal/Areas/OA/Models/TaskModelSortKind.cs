@@ -1,6 +1,6 @@
 using MyCmn;
 using MyEnt;
-using MyEnt.dbr;
+using static MyEnt.dbr;
 using MyOql;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

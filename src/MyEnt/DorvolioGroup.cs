@@ -1,0 +1,29 @@
+using System;
+using MyCmn;
+using MyOql;
+
+namespace MyEnt.DorvolioGroup
+{
+    public class TameGroupDetailRule : TableRule<TameGroupDetailRule, TameGroupDetailRule.Entity>
+    {
+        public ColumnClip GroupId;
+        public TameGroupDetailRule() : base("TameGroupDetail") { }
+        protected override string[] Keys => new string[] {  };
+
+        public class Entity
+        {
+            public long GroupId { get; set; }
+        }
+    }
+}
+
+namespace MyEnt
+{
+    public static partial class dbr
+    {
+        public static partial class Dorvolio
+        {
+            public static readonly DorvolioGroup.TameGroupDetailRule TameGroupDetail = new DorvolioGroup.TameGroupDetailRule();
+        }
+    }
+}
