@@ -31,6 +31,15 @@ for f in "$RUN"/*.pid; do
 done
 sleep 1
 
+# The BPM engine's stand-in on the address of ActivitiUrl; wait until it answers.
+nohup mono "$ROOT/stubs/ActivitiServer/bin/ActivitiServer.exe" "$ROOT/src/Portal/Web.config" > "$RUN/activiti.out" 2>&1 &
+echo $! > "$RUN/activiti.pid"
+bpm=$(sed -n 's/.*key="ActivitiUrl" value="\([^"]*\)".*/\1/p' "$ROOT/src/Portal/Web.config")
+for i in $(seq 1 30); do
+  curl -s -o /dev/null "$bpm" && break
+  sleep 1
+done
+
 # The web application under Mono's FastCGI host.
 nohup fastcgi-mono-server4 --applications=/:"$ROOT/src/Portal" --socket=tcp:127.0.0.1:9000 \
   --loglevels=Standard --logfile="$RUN/fastcgi.log" > "$RUN/fastcgi.out" 2>&1 &

@@ -2,7 +2,6 @@ using MyEnt;
 using MyOql;
 using Newtonsoft.Json.Linq;
 using MyCmn;
-using MyEnt.dbr;
 
 namespace SQL.DBConnection
 {
