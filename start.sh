@@ -31,6 +31,17 @@ for f in "$RUN"/*.pid; do
 done
 sleep 1
 
+# The enterprise WeChat and WeChat Pay stand-in on 127.0.0.1:8082 (seed stubs/WeiXinServer/weixin.json);
+# it records each message sent as a JSON line in $RUN/weixin-messages.jsonl.
+wx="$ROOT/stubs/WeiXinServer"
+[ -e "$wx/bin/WeiXinServer.exe" ] || dotnet build "$wx" -nologo -v q >/dev/null
+nohup mono "$wx/bin/WeiXinServer.exe" "$wx/weixin.json" "$RUN/weixin-messages.jsonl" > "$RUN/weixin.out" 2>&1 &
+echo $! > "$RUN/weixin.pid"
+for i in $(seq 1 30); do
+  curl -s -o /dev/null http://127.0.0.1:8082/ && break
+  sleep 1
+done
+
 # The web application under Mono's FastCGI host.
 nohup fastcgi-mono-server4 --applications=/:"$ROOT/src/Portal" --socket=tcp:127.0.0.1:9000 \
   --loglevels=Standard --logfile="$RUN/fastcgi.log" > "$RUN/fastcgi.out" 2>&1 &
