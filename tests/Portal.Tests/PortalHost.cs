@@ -1,7 +1,10 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Collections.Generic;
+using System.Configuration;
 using System.Net.Http;
+using Npgsql;
 using Xunit;
 
 namespace Portal.Tests
@@ -33,12 +36,35 @@ namespace Portal.Tests
 
         public HttpResponseMessage Get(string path) => Client.GetAsync(path).Result;
 
-        public string GetText(string path)
+        public string GetText(string path) => Text(path, Get(path));
+
+        /// <summary>Posts form fields, as the portal's pages post a form.</summary>
+        public string PostText(string path, IDictionary<string, string> form) => Text(path, Client.PostAsync(path, new FormUrlEncodedContent(form)).Result);
+
+        /// <summary>Posts a JSON body.</summary>
+        public string PostJson(string path, string json) =>
+            Text(path, Client.PostAsync(path, new StringContent(json, System.Text.Encoding.UTF8, "application/json")).Result);
+
+        static string Text(string path, HttpResponseMessage response)
         {
-            var response = Get(path);
             string text = response.Content.ReadAsStringAsync().Result;
             Assert.True(response.IsSuccessStatusCode, path + ": " + (int)response.StatusCode + " " + text);
             return text;
+        }
+
+        /// <summary>Signs in through the sign-in stand-in; later calls carry its session cookie.</summary>
+        public void Login(string userCode = "admin") => Assert.Contains("\"success\":true", GetText("Account/Login?userCode=" + userCode));
+
+        /// <summary>Runs SQL on the portal database (RuntimeC) to put in test data; returns the first value.</summary>
+        public static object Sql(string sql, params object[] args)
+        {
+            using (var conn = new NpgsqlConnection(ConfigurationManager.ConnectionStrings["rt"].ConnectionString))
+            using (var cmd = new NpgsqlCommand(sql, conn))
+            {
+                conn.Open();
+                for (int i = 0; i < args.Length; i++) cmd.Parameters.AddWithValue("p" + i, args[i] ?? DBNull.Value);
+                return cmd.ExecuteScalar();
+            }
         }
     }
 
