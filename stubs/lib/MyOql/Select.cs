@@ -172,7 +172,7 @@ namespace MyOql
         public static implicit operator decimal(ScalarValue v) => Convert.ToDecimal(v.Value);
         public static implicit operator double(ScalarValue v) => Convert.ToDouble(v.Value);
         public static implicit operator DateTime(ScalarValue v) => Convert.ToDateTime(v.Value);
-        public static implicit operator string(ScalarValue v) => v == null || v.Value is DBNull ? null : (string)v.Value;
+        public static implicit operator string(ScalarValue v) => v == null || v.Value is DBNull ? null : ValueProc.AsString(v.Value);
         public static implicit operator int?(ScalarValue v) => v == null || v.Value is DBNull ? (int?)null : Convert.ToInt32(v.Value);
         public static implicit operator long?(ScalarValue v) => v == null || v.Value is DBNull ? (long?)null : Convert.ToInt64(v.Value);
 
