@@ -2088,3 +2088,44 @@ VALUES (1, 'admin', '管理员', 1, 1, 0, 1, '13800000000', 1),
        (2, 'retired', '停用用户', 1, 0, 1, 0, '13800000001', 1);
 SELECT setval(pg_get_serial_sequence('"TsBusinessUnit"', 'Iid'), 100);
 SELECT setval(pg_get_serial_sequence('"TsUser"', 'Iid'), 100);
+
+-- == Master data, templates and materials ==
+-- Units of measure: the two _VL views read the class and unit tables (one language, so the views
+-- are the tables as they are).
+CREATE TABLE "UomClasses" (
+  "UomClass" text PRIMARY KEY,
+  "Description" text
+);
+
+CREATE TABLE "UomUnitsOfMeasure" (
+  "UomCode" text PRIMARY KEY,
+  "UnitOfMeasure" text,
+  "UomClass" text,
+  "Description" text
+);
+
+CREATE VIEW "UomClassesVl" AS SELECT "UomClass", "Description" FROM "UomClasses";
+
+CREATE VIEW "UomUnitsOfMeasureVl" AS SELECT "UomCode", "UnitOfMeasure", "UomClass", "Description" FROM "UomUnitsOfMeasure";
+
+-- What is left at each step of a plan detail: the manufacturing orders that moved work to the step
+-- less those that moved it on (resource orders move nothing). The start (-1) and end (-2) pseudo steps
+-- have no row of their own.
+CREATE FUNCTION "SpAmeStepSurplus"(p_plan_detail_id bigint)
+RETURNS TABLE ("StepId" bigint, "OperationSeqNum" bigint, "OperationDescription" text, "InCount" integer, "OutCount" integer, "Surplus" integer)
+LANGUAGE sql AS $$
+  SELECT s."Iid", s."OperationSeqNum", s."OperationDescription", t.i, t.o, t.i - t.o
+  FROM "TameOperationSequence" s
+  CROSS JOIN LATERAL (SELECT
+      CAST(COUNT(*) FILTER (WHERE m."ToStepId" = s."Iid") AS integer) AS i,
+      CAST(COUNT(*) FILTER (WHERE m."StepId" = s."Iid") AS integer) AS o
+    FROM "TameManufacture" m
+    WHERE m."PlanDetailId" = p_plan_detail_id AND m."ManuType" IS DISTINCT FROM '资源') t
+  WHERE s."PlanDetailId" = p_plan_detail_id
+  ORDER BY s."OperationSeqNum"
+$$;
+
+INSERT INTO "UomClasses" ("UomClass", "Description") VALUES ('数量', '数量'), ('重量', '重量'), ('长度', '长度');
+INSERT INTO "UomUnitsOfMeasure" ("UomCode", "UnitOfMeasure", "UomClass", "Description")
+VALUES ('PCS', '个', '数量', '个'), ('SET', '套', '数量', '套'), ('KG', '千克', '重量', '千克'), ('G', '克', '重量', '克'),
+       ('M', '米', '长度', '米'), ('MM', '毫米', '长度', '毫米');

@@ -217,7 +217,8 @@ namespace MyEnt.ClsGroup
     {
         public ColumnClip Clsid, Content, IsDefault, ViewName;
         public TaViewRule() : base("TaView") { }
-        protected override string[] Keys => new string[] {  };
+        protected override string[] Keys => new string[] { "Clsid", "ViewName" };
+        protected override bool Identity => false;
 
         public class Entity
         {

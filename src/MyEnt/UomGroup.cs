@@ -6,6 +6,7 @@ namespace MyEnt.UomGroup
 {
     public class UomClassesVlRule : TableRule<UomClassesVlRule, UomClassesVlRule.Entity>
     {
+        public ColumnClip UomClass, Description;
         public UomClassesVlRule() : base("UomClassesVl") { }
         protected override string[] Keys => new string[] {  };
 
@@ -16,7 +17,7 @@ namespace MyEnt.UomGroup
 
     public class UomUnitsOfMeasureVlRule : TableRule<UomUnitsOfMeasureVlRule, UomUnitsOfMeasureVlRule.Entity>
     {
-        public ColumnClip UomClass;
+        public ColumnClip UomCode, UnitOfMeasure, UomClass, Description;
         public UomUnitsOfMeasureVlRule() : base("UomUnitsOfMeasureVl") { }
         protected override string[] Keys => new string[] {  };
 

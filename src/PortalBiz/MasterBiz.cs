@@ -429,7 +429,7 @@ namespace PortalBiz
 
             List<XmlDictionary<string, object>> rs = dbo.SkipPower(dbo.Select<TaOperationSequencesRule>(dbr.Cls.TaOperationSequences)
             .LeftJoin<TaOperationalRoutingsRule>(dbr.Cls.TaOperationalRoutings, (a, b) => a.RoutingSequenceId == b.Iid)
-            .LeftJoin<TsBusinessUnitRule>(dbr.Sys.TsBusinessUnit, (a, b) => a.DepartmentId == b.Iid, o => new ColumnClip[] { o.BUName }).Where(CW).OrderBy(dbr.Ame.TameOperationSequence.OperationSeqNum.Asc).Skip((page - 1) * rows).Take(rows)).ToDictList();
+            .LeftJoin<TsBusinessUnitRule>(dbr.Sys.TsBusinessUnit, (a, b) => a.DepartmentId == b.Iid, o => new ColumnClip[] { o.BUName }).Where(CW).OrderBy(dbr.Cls.TaOperationSequences.OperationSeqNum.Asc).Skip((page - 1) * rows).Take(rows)).ToDictList();
 
             JArray result = JArray.FromObject(rs);
 

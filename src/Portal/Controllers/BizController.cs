@@ -14,6 +14,7 @@ namespace Portal.Controllers
     /// </summary>
     public class BizController : Controller
     {
+        [ValidateInput(false)] // the class views and templates post HTML markup
         public ActionResult Call(string biz, string method)
         {
             Type type = typeof(BizController).Assembly.GetType("PortalBiz." + biz)
