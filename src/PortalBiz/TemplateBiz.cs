@@ -135,8 +135,8 @@ namespace PortalBiz
         /// <returns></returns>
         public static int deleteTaObject(int businessId, String businessType)
         {
-            // Always returns 0 without touching the database.
-            return 0;
+            // Removes the record's objects and returns how many rows went.
+            return dbo.Delete<TaObjectRule>(dbr.Cls.TaObject, o => o.BusinessID == businessId & o.BusinessType == businessType).Execute();
         }
 
         /// <summary>

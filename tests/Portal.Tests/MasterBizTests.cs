@@ -47,6 +47,7 @@ namespace Portal.Tests
             Assert.Equal("{\"a\":1,\"b\":\"y\"}", (string)Get("MasterBiz/GetClsObject?id=913011&ty=" + name)["data"]);
             Assert.Equal("no found", (string)Get("MasterBiz/GetClsObject?id=913011&ty=nosuch")["msg"]);
             Assert.Equal("no class defination", (string)Get("MasterBiz/SaveClsObject?classname=nosuch")["msg"]);
+            Assert.Equal("no found", (string)Get("MasterBiz/SaveClsObject?clsid=913099")["msg"]);
         }
 
         [Fact]

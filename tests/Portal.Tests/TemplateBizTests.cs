@@ -52,6 +52,8 @@ namespace Portal.Tests
             var page = JObject.Parse(host.GetText("TemplateBiz/findTaObjectLst?objectName=" + type + "&page=2&rows=1"));
             Assert.Equal("2|four", page["total"] + "|" + page["rows"][0]["Content"]);
             Assert.Equal("[]", host.GetText("TemplateBiz/findTaObjectLst?objectName=" + type + "&page=3&rows=1"));
+            Assert.Equal("1", host.GetText("TemplateBiz/deleteTaObject?businessId=913112&businessType=" + type));
+            Assert.Equal("", host.GetText("TemplateBiz/findObjectContent?businessId=913112&businessType=" + type));
             Assert.Equal("0", host.GetText("TemplateBiz/deleteTaObject?businessId=913112&businessType=" + type));
         }
 
