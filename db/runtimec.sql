@@ -2088,3 +2088,185 @@ VALUES (1, 'admin', '管理员', 1, 1, 0, 1, '13800000000', 1),
        (2, 'retired', '停用用户', 1, 0, 1, 0, '13800000001', 1);
 SELECT setval(pg_get_serial_sequence('"TsBusinessUnit"', 'Iid'), 100);
 SELECT setval(pg_get_serial_sequence('"TsUser"', 'Iid'), 100);
+
+-- == Reports and fixed assets / production plans ==
+-- Report procedures (ReportBiz). A project id comes as text; the CRM rows of a project are found
+-- through its rooms (TrRoom.ProjID). Payments are the valid ("激活") TrGetin rows, by ItemType:
+-- "房款" house payments, "贷款类房款" loan payments, anything else collected fees. A "合计" row
+-- closes the reports that have a totals line.
+
+-- 项目回款: one row per project with its collections in the range, by kind.
+CREATE FUNCTION "SpTjbgXmhkReportData"(p_proj text, p_bgn timestamp, p_end timestamp)
+RETURNS TABLE ("ProjID" integer, "ProjName" text, "Fk" numeric, "Dk" numeric, "Dsk" numeric, "Total" numeric) LANGUAGE sql AS $$
+  SELECT r."ProjID", MAX(p."ProjName"),
+         COALESCE(SUM(g."RmbAmount") FILTER (WHERE g."ItemType" = '房款'), 0),
+         COALESCE(SUM(g."RmbAmount") FILTER (WHERE g."ItemType" = '贷款类房款'), 0),
+         COALESCE(SUM(g."RmbAmount") FILTER (WHERE g."ItemType" NOT IN ('房款', '贷款类房款')), 0),
+         COALESCE(SUM(g."RmbAmount"), 0)
+  FROM "TrGetin" g JOIN "TrRoom" r ON r."Iid" = g."RoomID" LEFT JOIN "TkProject" p ON p."Iid" = r."ProjID"
+  WHERE r."ProjID"::text = p_proj AND g."Status" = '激活' AND g."GetDate" BETWEEN p_bgn AND p_end
+  GROUP BY r."ProjID";
+$$;
+
+-- 项目回款明细: one row per payment of the chosen projects (a comma list; or all projects of a
+-- business unit code / under a project code prefix, each empty meaning "any"). Type 1 keeps house
+-- and loan payments, 2 the collected fees, anything else all; IsHj 1 adds the "合计" row.
+CREATE FUNCTION "SpTjbgXmhkReportDataDetail"(p_projs text, p_bu text, p_code text, p_bgn timestamp, p_end timestamp, p_hj integer, p_type integer)
+RETURNS TABLE ("ProjName" text, "RoomCode" text, "CstName" text, "ItemType" text, "ItemName" text, "GetDate" timestamp, "Amount" numeric) LANGUAGE sql AS $$
+  WITH d AS (
+    SELECT p."ProjName", r."RoomCode", t."CstAllName", g."ItemType", g."ItemName", g."GetDate", g."RmbAmount"
+    FROM "TrGetin" g JOIN "TrRoom" r ON r."Iid" = g."RoomID" JOIN "TkProject" p ON p."Iid" = r."ProjID"
+      LEFT JOIN "TsBusinessUnit" b ON b."Iid" = p."BuID" LEFT JOIN "TrTrade" t ON t."Iid" = g."SaleID"
+    WHERE g."Status" = '激活' AND g."GetDate" BETWEEN p_bgn AND p_end
+      AND (COALESCE(p_projs, '') = '' OR p."Iid"::text = ANY (string_to_array(p_projs, ',')))
+      AND (COALESCE(p_bu, '') = '' OR b."BUCode" = p_bu)
+      AND (COALESCE(p_code, '') = '' OR p."ProjCode" LIKE p_code || '%')
+      AND (p_type NOT IN (1, 2) OR (g."ItemType" IN ('房款', '贷款类房款')) = (p_type = 1)))
+  SELECT * FROM (SELECT * FROM d ORDER BY 1, 6) x
+  UNION ALL SELECT '合计', NULL, NULL, NULL, NULL, NULL, COALESCE(SUM("RmbAmount"), 0) FROM d HAVING p_hj = 1;
+$$;
+
+-- Payments of a project by day of the invoice (TrVoucher.KpDate): house, loan, other, and xj their
+-- sum; KpDate as text so that the "合计" row can carry its label.
+CREATE FUNCTION "SpTjbgCrmSzrbReportData"(p_proj text, p_bgn timestamp, p_end timestamp)
+RETURNS TABLE ("KpDate" text, "Fk" numeric, "Dk" numeric, "Dsk" numeric, "xj" numeric) LANGUAGE sql AS $$
+  WITH d AS (
+    SELECT date_trunc('day', v."KpDate") AS day, g."ItemType", g."RmbAmount"
+    FROM "TrVoucher" v JOIN "TrGetin" g ON g."VouchID" = v."Iid"
+    WHERE v."ProjID"::text = p_proj AND g."Status" = '激活' AND v."KpDate" BETWEEN p_bgn AND p_end),
+  s AS (
+    SELECT to_char(day, 'YYYY-MM-DD HH24:MI:SS') AS k, day,
+           COALESCE(SUM("RmbAmount") FILTER (WHERE "ItemType" = '房款'), 0) AS fk,
+           COALESCE(SUM("RmbAmount") FILTER (WHERE "ItemType" = '贷款类房款'), 0) AS dk,
+           COALESCE(SUM("RmbAmount") FILTER (WHERE "ItemType" NOT IN ('房款', '贷款类房款')), 0) AS dsk,
+           COALESCE(SUM("RmbAmount"), 0) AS xj
+    FROM d GROUP BY day)
+  SELECT k, fk, dk, dsk, xj FROM (SELECT * FROM s ORDER BY day) x
+  UNION ALL SELECT '合计', SUM(fk), SUM(dk), SUM(dsk), SUM(xj) FROM s HAVING COUNT(*) > 0;
+$$;
+
+-- 销售日报: subscriptions (TrOrder, by QSDate) and signed contracts (TrContract, by QSDate) per day.
+CREATE FUNCTION "SpTjbgSzrbReportData"(p_proj text, p_bgn timestamp, p_end timestamp)
+RETURNS TABLE ("Rq" text, "Rgts" integer, "Rgje" numeric, "Qyts" integer, "Qyje" numeric) LANGUAGE sql AS $$
+  WITH d AS (
+    SELECT o."QSDate"::date AS day, 1 AS rg, o."CjTotal" AS rgje, 0 AS qy, 0::numeric AS qyje
+    FROM "TrOrder" o JOIN "TrRoom" r ON r."Iid" = o."RoomID"
+    WHERE r."ProjID"::text = p_proj AND o."QSDate" BETWEEN p_bgn AND p_end
+    UNION ALL
+    SELECT c."QSDate"::date, 0, 0, 1, c."HtTotal" FROM "TrContract" c
+    WHERE c."ProjID"::text = p_proj AND c."Status" = '激活' AND c."QSDate" BETWEEN p_bgn AND p_end),
+  s AS (SELECT day, SUM(rg)::integer AS rg, COALESCE(SUM(rgje), 0) AS rgje, SUM(qy)::integer AS qy, COALESCE(SUM(qyje), 0) AS qyje FROM d GROUP BY day)
+  SELECT to_char(day, 'YYYY-MM-DD'), rg, rgje, qy, qyje FROM (SELECT * FROM s ORDER BY day) x
+  UNION ALL SELECT '合计', SUM(rg)::integer, SUM(rgje), SUM(qy)::integer, SUM(qyje) FROM s HAVING COUNT(*) > 0;
+$$;
+
+-- Payments of one kind per room in the range, with the room's contract (QsDate as text, empty on
+-- the "合计" row, which the callers leave as it is). Used by 房款 and 贷款 income reports.
+CREATE FUNCTION "SpTjbgItemSzrb"(p_proj text, p_bgn timestamp, p_end timestamp, p_item text)
+RETURNS TABLE ("RoomCode" text, "CstName" text, "QsDate" text, "HtTotal" numeric, "xj" numeric) LANGUAGE sql AS $$
+  WITH s AS (
+    SELECT r."RoomCode", MAX(c."CstName") AS cst, MAX(c."QSDate") AS qs, MAX(c."HtTotal") AS ht, SUM(g."RmbAmount") AS xj
+    FROM "TrGetin" g JOIN "TrRoom" r ON r."Iid" = g."RoomID"
+      LEFT JOIN (SELECT k."RoomID", k."QSDate", k."HtTotal", t."CstAllName" AS "CstName" FROM "TrContract" k
+                 LEFT JOIN "TrTrade" t ON t."Iid" = k."TradeID" WHERE k."Status" = '激活') c ON c."RoomID" = r."Iid"
+    WHERE r."ProjID"::text = p_proj AND g."Status" = '激活' AND g."ItemType" = p_item AND g."GetDate" BETWEEN p_bgn AND p_end
+    GROUP BY r."RoomCode")
+  SELECT "RoomCode", cst, COALESCE(to_char(qs, 'YYYY-MM-DD HH24:MI:SS'), ''), ht, xj FROM (SELECT * FROM s ORDER BY 1) x
+  UNION ALL SELECT '合计', NULL, '', SUM(ht), SUM(xj) FROM s HAVING COUNT(*) > 0;
+$$;
+-- 房款收入日报
+CREATE FUNCTION "SpTjbgFkSzrbReportData"(p_proj text, p_bgn timestamp, p_end timestamp)
+RETURNS TABLE ("RoomCode" text, "CstName" text, "QsDate" text, "HtTotal" numeric, "xj" numeric) LANGUAGE sql AS $$
+  SELECT * FROM "SpTjbgItemSzrb"(p_proj, p_bgn, p_end, '房款');
+$$;
+-- 贷款收入日报
+CREATE FUNCTION "SpTjbgDsSzrbReportData"(p_proj text, p_bgn timestamp, p_end timestamp)
+RETURNS TABLE ("RoomCode" text, "CstName" text, "QsDate" text, "HtTotal" numeric, "xj" numeric) LANGUAGE sql AS $$
+  SELECT * FROM "SpTjbgItemSzrb"(p_proj, p_bgn, p_end, '贷款类房款');
+$$;
+
+-- CRM 房款收入日报: house and loan payments per day of payment.
+CREATE FUNCTION "SpCrmTjbgFkSzrbReportData"(p_proj text, p_bgn timestamp, p_end timestamp)
+RETURNS TABLE ("GetDate" text, "Fk" numeric, "Dk" numeric, "xj" numeric) LANGUAGE sql AS $$
+  SELECT to_char(g."GetDate"::date, 'YYYY-MM-DD'),
+         COALESCE(SUM(g."RmbAmount") FILTER (WHERE g."ItemType" = '房款'), 0),
+         COALESCE(SUM(g."RmbAmount") FILTER (WHERE g."ItemType" = '贷款类房款'), 0),
+         SUM(g."RmbAmount")
+  FROM "TrGetin" g JOIN "TrRoom" r ON r."Iid" = g."RoomID"
+  WHERE r."ProjID"::text = p_proj AND g."Status" = '激活' AND g."ItemType" IN ('房款', '贷款类房款') AND g."GetDate" BETWEEN p_bgn AND p_end
+  GROUP BY g."GetDate"::date ORDER BY 1;
+$$;
+
+-- Subscriptions (TrOrder "认购") of a project in the range, with their first customer.
+CREATE FUNCTION "SpRgOrders"(p_proj text, p_bgn timestamp, p_end timestamp)
+RETURNS TABLE (day date, room text, cst text, csttype text, area numeric, total numeric) LANGUAGE sql AS $$
+  SELECT o."QSDate"::date, r."RoomCode", c."CstName", c."CstType", o."BldArea", o."CjTotal"
+  FROM "TrOrder" o JOIN "TrRoom" r ON r."Iid" = o."RoomID" LEFT JOIN "TrCustomer" c ON c."Iid" = o."ScFirstCstID"
+  WHERE r."ProjID"::text = p_proj AND COALESCE(o."OrderType", '认购') = '认购' AND o."QSDate" BETWEEN p_bgn AND p_end;
+$$;
+-- 认购统计表: each subscription, then the "合计" row.
+CREATE FUNCTION "SpTjbgRgTjReportData"(p_proj text, p_bgn timestamp, p_end timestamp)
+RETURNS TABLE ("RgDate" text, "RoomCode" text, "CstName" text, "BldArea" numeric, "CjTotal" numeric) LANGUAGE sql AS $$
+  SELECT to_char(day, 'YYYY-MM-DD'), room, cst, area, total FROM (SELECT * FROM "SpRgOrders"(p_proj, p_bgn, p_end) ORDER BY day, room) x
+  UNION ALL SELECT '合计', NULL, NULL, SUM(area), SUM(total) FROM "SpRgOrders"(p_proj, p_bgn, p_end) HAVING COUNT(*) > 0;
+$$;
+-- 企业统计表: each subscription of an enterprise customer (TrCustomer.CstType "企业").
+CREATE FUNCTION "SpTjbgQyTjReportData"(p_proj text, p_bgn timestamp, p_end timestamp)
+RETURNS TABLE ("RgDate" text, "RoomCode" text, "CstName" text, "BldArea" numeric, "CjTotal" numeric) LANGUAGE sql AS $$
+  SELECT to_char(day, 'YYYY-MM-DD'), room, cst, area, total FROM "SpRgOrders"(p_proj, p_bgn, p_end)
+  WHERE csttype = '企业' ORDER BY day, room;
+$$;
+-- CRM 认购统计: subscriptions per day.
+CREATE FUNCTION "SpCrmTjbgRgTjReportData"(p_proj text, p_bgn timestamp, p_end timestamp)
+RETURNS TABLE ("RgDate" text, "Ts" integer, "BldArea" numeric, "CjTotal" numeric) LANGUAGE sql AS $$
+  SELECT to_char(day, 'YYYY-MM-DD'), COUNT(*)::integer, SUM(area), SUM(total) FROM "SpRgOrders"(p_proj, p_bgn, p_end) GROUP BY day ORDER BY day;
+$$;
+-- CRM 企业认购统计: subscriptions per enterprise customer.
+CREATE FUNCTION "SpCrmTjbgQyTjReportData"(p_proj text, p_bgn timestamp, p_end timestamp)
+RETURNS TABLE ("CstName" text, "Ts" integer, "BldArea" numeric, "CjTotal" numeric) LANGUAGE sql AS $$
+  SELECT cst, COUNT(*)::integer, SUM(area), SUM(total) FROM "SpRgOrders"(p_proj, p_bgn, p_end) WHERE csttype = '企业' GROUP BY cst ORDER BY cst;
+$$;
+
+-- 销控表: the rooms of a project (one building, or all when bldId is 0) by status, then "合计":
+-- ts rooms, ysjm/ystm built and inner area, Total list value (area × price); Ht* the signed
+-- contracts' areas and totals, Cj*/CtTotal the subscriptions' areas and deal totals.
+CREATE FUNCTION "SpTjbgSCTReportData"(p_proj bigint, p_bld bigint)
+RETURNS TABLE ("status" text, "ts" integer, "ysjm" numeric, "ystm" numeric, "Total" numeric, "HtBldArea" numeric, "HtTnArea" numeric, "HtTotal" numeric,
+               "CjBldArea" numeric, "CjTnArea" numeric, "CtTotal" numeric) LANGUAGE sql AS $$
+  WITH d AS (
+    SELECT COALESCE(r."Status", '待售') AS st, r."BldArea", r."TnArea", r."BldArea" * r."Price" AS val,
+           c."BldArea" AS hb, c."TnArea" AS ht, c."HtTotal" AS htt, o."BldArea" AS cb, o."TnArea" AS ct, o."CjTotal" AS cjt
+    FROM "TrRoom" r
+      LEFT JOIN "TrContract" c ON c."RoomID" = r."Iid" AND c."Status" = '激活'
+      LEFT JOIN (SELECT DISTINCT ON ("RoomID") * FROM "TrOrder" ORDER BY "RoomID", "QSDate" DESC) o ON o."RoomID" = r."Iid"
+    WHERE r."ProjID" = p_proj AND (p_bld = 0 OR r."BldID" = p_bld)),
+  s AS (
+    SELECT st, COUNT(*)::integer AS ts, COALESCE(SUM("BldArea"), 0) AS ysjm, COALESCE(SUM("TnArea"), 0) AS ystm, COALESCE(SUM(val), 0) AS tot,
+           COALESCE(SUM(hb), 0) AS hb, COALESCE(SUM(ht), 0) AS ht, COALESCE(SUM(htt), 0) AS htt,
+           COALESCE(SUM(cb), 0) AS cb, COALESCE(SUM(ct), 0) AS ct, COALESCE(SUM(cjt), 0) AS cjt
+    FROM d GROUP BY st)
+  SELECT * FROM (SELECT * FROM s ORDER BY st) x
+  UNION ALL SELECT '合计', SUM(ts)::integer, SUM(ysjm), SUM(ystm), SUM(tot), SUM(hb), SUM(ht), SUM(htt), SUM(cb), SUM(ct), SUM(cjt) FROM s HAVING COUNT(*) > 0;
+$$;
+
+-- 安居销售服务过程统计表: per service and process step of a project, the services that have the
+-- step, and how many of them completed it.
+CREATE FUNCTION "SpTjbgSaleServiceProcReportData"(p_proj text)
+RETURNS TABLE ("ServiceName" text, "ServiceProc" text, "Ts" integer, "Wcs" integer, "Wwcs" integer) LANGUAGE sql AS $$
+  SELECT s."ServiceName", p."ServiceProc", COUNT(*)::integer, COUNT(p."CompleteDate")::integer, (COUNT(*) - COUNT(p."CompleteDate"))::integer
+  FROM "TrSaleService" s JOIN "TrSaleServiceProc" p ON p."SaleServiceID" = s."Iid"
+  WHERE s."ProjID"::text = p_proj
+  GROUP BY s."ServiceName", p."ServiceProc" ORDER BY 1, 2;
+$$;
+
+-- 资金周报: a project's collections by kind: this week (from Monday), this year, and in all.
+CREATE FUNCTION "SpTjbgZtzjReportData"(p_proj text)
+RETURNS TABLE ("ItemType" text, "Bz" numeric, "Bn" numeric, "Lj" numeric) LANGUAGE sql AS $$
+  SELECT g."ItemType",
+         COALESCE(SUM(g."RmbAmount") FILTER (WHERE g."GetDate" >= date_trunc('week', now())), 0),
+         COALESCE(SUM(g."RmbAmount") FILTER (WHERE g."GetDate" >= date_trunc('year', now())), 0),
+         COALESCE(SUM(g."RmbAmount"), 0)
+  FROM "TrGetin" g JOIN "TrRoom" r ON r."Iid" = g."RoomID"
+  WHERE r."ProjID"::text = p_proj AND g."Status" = '激活'
+  GROUP BY g."ItemType" ORDER BY 1;
+$$;
