@@ -42,6 +42,9 @@ namespace Portal.Controllers
                     if (parameters[i].ParameterType.IsByRef) all[parameters[i].Name] = args[i];
                 result = all;
             }
+            // A workbook or a stream (the Excel exports) is answered as its bytes.
+            if (result is NPOI.SS.UserModel.IWorkbook) { var ms = new System.IO.MemoryStream(); ((NPOI.SS.UserModel.IWorkbook)result).Write(ms); result = ms; }
+            if (result is System.IO.MemoryStream) return File(((System.IO.MemoryStream)result).ToArray(), "application/octet-stream");
             if (result is ActionResult) return (ActionResult)result;
             if (result is string) return Content((string)result, "application/json");
             return Content(JsonConvert.SerializeObject(result), "application/json");
@@ -50,6 +53,9 @@ namespace Portal.Controllers
         private object Bind(ParameterInfo p)
         {
             Type t = p.ParameterType.IsByRef ? p.ParameterType.GetElementType() : p.ParameterType;
+            // A field holding JSON text (a DataTable as an array of rows, a list, a dictionary) is read as JSON.
+            string raw = t == typeof(string) ? null : ValueProvider.GetValue(p.Name)?.AttemptedValue;
+            if (raw != null && (raw.StartsWith("[") || raw.StartsWith("{"))) return JsonConvert.DeserializeObject(raw, t);
             var context = new ModelBindingContext
             {
                 ModelName = p.Name,
