@@ -62,7 +62,7 @@ CREATE TABLE "TarPunchDetail" (
 );
 
 CREATE TABLE "TameAirConditioningType" (
-  "CardId" text,
+  "CardId" bigint,
   "Model" text
 );
 
@@ -2270,3 +2270,105 @@ RETURNS TABLE ("ItemType" text, "Bz" numeric, "Bn" numeric, "Lj" numeric) LANGUA
   WHERE r."ProjID"::text = p_proj AND g."Status" = '激活'
   GROUP BY g."ItemType" ORDER BY 1;
 $$;
+
+-- Production procedures (DORVOLIO). A plan (TamePlan) has detail lines (TamePlanDetail); a line
+-- gets its own copy of an item's routing (TameOperationSequence: OperSeqId the template step
+-- TaOperationSequences.Iid) and of the equipment of each step (TameFixAsset: AmeOperSeqId the
+-- copied step, FixAssertId the TaFixAsset). Manufacturing orders (TameManufacture) of a line
+-- stand at StepId (-1 start, -2 end) and go on to ToStepId.
+
+-- Copies the item's main routing (no alternate designator) and the equipment linked to its steps'
+-- resources onto the plan line, replacing an earlier copy; answers the number of steps copied.
+CREATE FUNCTION "SpAmeCopyRouting"(p_item bigint, p_detail bigint) RETURNS integer LANGUAGE plpgsql AS $$
+DECLARE n integer;
+BEGIN
+  DELETE FROM "TameFixAsset" WHERE "AmeOperSeqId" IN (SELECT "Iid" FROM "TameOperationSequence" WHERE "PlanDetailId" = p_detail);
+  DELETE FROM "TameOperationSequence" WHERE "PlanDetailId" = p_detail;
+  INSERT INTO "TameOperationSequence" ("OperSeqId", "OperationDescription", "OperationSeqNum", "PlanDetailId")
+  SELECT s."Iid", s."OperationDescription", s."OperationSeqNum", p_detail
+  FROM "TaOperationalRoutings" r JOIN "TaOperationSequences" s ON s."RoutingSequenceId" = r."Iid"
+  WHERE r."AssemblyItemId" = p_item AND COALESCE(r."AlternateRoutingDesignator", '') = ''
+  ORDER BY s."OperationSeqNum";
+  GET DIAGNOSTICS n = ROW_COUNT;
+  INSERT INTO "TameFixAsset" ("AmeOperSeqId", "FixAssertId", "Name", "ResourceType")
+  SELECT DISTINCT q."Iid", f."Iid"::integer, f."Name", CASE WHEN r."ResourceType" ~ '^[0-9]+$' THEN r."ResourceType"::integer END
+  FROM "TameOperationSequence" q JOIN "TaOperationResources" o ON o."OperationSequenceId" = q."OperSeqId"
+    JOIN "TaResources" r ON r."Iid" = o."ResourceId" JOIN "TaFixAssetResources" fr ON fr."ResourceId" = r."Iid"
+    JOIN "TaFixAsset" f ON f."Iid" = fr."FaId"
+  WHERE q."PlanDetailId" = p_detail;
+  RETURN n;
+END $$;
+
+-- Equipment of a plan line: each copied asset with its step and the manufacturing orders using it.
+CREATE FUNCTION "SpAmeStatisticsFixAsset"(p_detail bigint)
+RETURNS TABLE ("FixAssetId" bigint, "Name" text, "OperationDescription" text, "ManuCount" integer) LANGUAGE sql AS $$
+  SELECT f."Iid", f."Name", q."OperationDescription", COUNT(m."ManuId")::integer
+  FROM "TameFixAsset" f JOIN "TameOperationSequence" q ON q."Iid" = f."AmeOperSeqId"
+    LEFT JOIN "TameManuFixAsset" m ON m."FixAssetId" = f."Iid"
+  WHERE q."PlanDetailId" = p_detail
+  GROUP BY f."Iid", f."Name", q."OperationDescription", q."OperationSeqNum" ORDER BY q."OperationSeqNum", f."Name";
+$$;
+
+-- How far each line of a plan is: its orders, those at the end step (-2), the share done.
+CREATE FUNCTION "SpAmeStatisticsPlanComplete"(p_plan bigint)
+RETURNS TABLE ("PlanDetailId" bigint, "LineNumber" text, "ProductionTime" timestamp, "ManuCount" integer, "FinishCount" integer, "CompleteRate" numeric) LANGUAGE sql AS $$
+  SELECT d."Iid", d."LineNumber", d."ProductionTime", COUNT(m."Iid")::integer, COUNT(m."Iid") FILTER (WHERE m."StepId" = -2)::integer,
+         CASE WHEN COUNT(m."Iid") = 0 THEN 0 ELSE round(COUNT(m."Iid") FILTER (WHERE m."StepId" = -2) * 100.0 / COUNT(m."Iid"), 2) END
+  FROM "TamePlanDetail" d LEFT JOIN "TameManufacture" m ON m."PlanDetailId" = d."Iid"
+  WHERE d."PlanId" = p_plan
+  GROUP BY d."Iid" ORDER BY d."ProductionTime", d."LineNumber";
+$$;
+
+-- A plan's lines as a grid: one row per line number, the days of production and the plan lines.
+CREATE FUNCTION "SpAmeJxWeekPlan"(p_plan integer)
+RETURNS TABLE ("LineNumber" text, "FirstDate" timestamp, "LastDate" timestamp, "DetailCount" integer) LANGUAGE sql AS $$
+  SELECT "LineNumber", MIN("ProductionTime"), MAX("ProductionTime"), COUNT(*)::integer
+  FROM "TamePlanDetail" WHERE "PlanId" = p_plan GROUP BY "LineNumber" ORDER BY 1;
+$$;
+
+-- The plan lines of a MES plan (through TamePlanRelation: SourceId the line, Target the MES plan),
+-- filtered by line number when key is "LineNumber" (condition contained in it) and by production
+-- day ('yyyy-MM-dd'); one page of them. "SpAmePlanDetailListCount" gives their number, the second
+-- table the caller reads (the wrapper in dbr.cs adds it).
+CREATE FUNCTION "SpAmePlanDetailRows"(p_mes bigint, p_key text, p_cond text, p_day text)
+RETURNS SETOF "TamePlanDetail" LANGUAGE sql AS $$
+  SELECT d.* FROM "TamePlanDetail" d JOIN "TamePlanRelation" r ON r."SourceId" = d."Iid"
+  WHERE r."Target" = p_mes
+    AND (COALESCE(p_key, '') <> 'LineNumber' OR COALESCE(p_cond, '') = '' OR d."LineNumber" LIKE '%' || p_cond || '%')
+    AND (COALESCE(p_day, '') = '' OR d."ProductionTime"::date = p_day::date);
+$$;
+CREATE FUNCTION "SpAmePlanDetailList"(p_mes bigint, p_key text, p_cond text, p_day text, p_page integer, p_rows integer)
+RETURNS SETOF "TamePlanDetail" LANGUAGE sql AS $$
+  SELECT * FROM "SpAmePlanDetailRows"(p_mes, p_key, p_cond, p_day) ORDER BY "ProductionTime", "Iid"
+  LIMIT p_rows OFFSET (p_page - 1) * p_rows;
+$$;
+CREATE FUNCTION "SpAmePlanDetailListCount"(p_mes bigint, p_key text, p_cond text, p_day text)
+RETURNS TABLE ("total" integer) LANGUAGE sql AS $$
+  SELECT COUNT(*)::integer FROM "SpAmePlanDetailRows"(p_mes, p_key, p_cond, p_day);
+$$;
+
+-- The production report of a plan line: the line, its plan, its steps and its orders.
+CREATE FUNCTION "SpAmePlanDetailReport"(p_detail bigint)
+RETURNS TABLE ("Iid" bigint, "LineNumber" text, "ProductionTime" timestamp, "PlanId" integer, "PlanName" text,
+               "StepCount" integer, "ManuCount" integer, "FinishCount" integer) LANGUAGE sql AS $$
+  SELECT d."Iid", d."LineNumber", d."ProductionTime", d."PlanId", p."Name",
+         (SELECT COUNT(*)::integer FROM "TameOperationSequence" q WHERE q."PlanDetailId" = d."Iid"),
+         (SELECT COUNT(*)::integer FROM "TameManufacture" m WHERE m."PlanDetailId" = d."Iid"),
+         (SELECT COUNT(*)::integer FROM "TameManufacture" m WHERE m."PlanDetailId" = d."Iid" AND m."StepId" = -2)
+  FROM "TamePlanDetail" d LEFT JOIN "TamePlan" p ON p."Iid" = d."PlanId" WHERE d."Iid" = p_detail;
+$$;
+
+-- Puts the orders of a plan that stand at the start (-1) on the first step of their line's
+-- routing, going on to the second (or to the end, -2); answers the number of orders moved.
+CREATE FUNCTION "SpAmeMoveToFirstStep"(p_plan bigint) RETURNS integer LANGUAGE plpgsql AS $$
+DECLARE n integer;
+BEGIN
+  UPDATE "TameManufacture" m SET "StepId" = s.first, "ToStepId" = COALESCE(s.second, -2)
+  FROM (SELECT "PlanDetailId", (array_agg("Iid" ORDER BY "OperationSeqNum", "Iid"))[1] AS first,
+               (array_agg("Iid" ORDER BY "OperationSeqNum", "Iid"))[2] AS second
+        FROM "TameOperationSequence" GROUP BY "PlanDetailId") s
+  WHERE s."PlanDetailId" = m."PlanDetailId" AND m."StepId" = -1
+    AND m."PlanDetailId" IN (SELECT "Iid" FROM "TamePlanDetail" WHERE "PlanId" = p_plan);
+  GET DIAGNOSTICS n = ROW_COUNT;
+  RETURN n;
+END $$;

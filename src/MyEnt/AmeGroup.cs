@@ -12,7 +12,7 @@ namespace MyEnt.AmeGroup
 
         public class Entity
         {
-            public string CardId { get; set; }
+            public long CardId { get; set; }
             public string Model { get; set; }
         }
     }

@@ -85,7 +85,16 @@ namespace MyEnt
         public static DataSet SpAmeStatisticsFixAsset(long planDetailId) => DbProc.Query("SpAmeStatisticsFixAsset", planDetailId);
         public static DataSet SpAmeStatisticsPlanComplete(long planId) => DbProc.Query("SpAmeStatisticsPlanComplete", planId);
         public static DataSet SpAmeJxWeekPlan(int planId) => DbProc.Query("SpAmeJxWeekPlan", planId);
-        public static DataSet SpAmePlanDetailList(long mesPlanId, string key, string condition, string productionDate, int page, int rows) => DbProc.Query("SpAmePlanDetailList", mesPlanId, key, condition, productionDate, page, rows);
+        /// <summary>Table 0 the page of plan lines, table 1 their number ("total"), from a second function.</summary>
+        public static DataSet SpAmePlanDetailList(long mesPlanId, string key, string condition, string productionDate, int page, int rows)
+        {
+            DataSet ds = DbProc.Query("SpAmePlanDetailList", mesPlanId, key, condition, productionDate, page, rows);
+            DataTable count = DbProc.Query("SpAmePlanDetailListCount", mesPlanId, key, condition, productionDate).Tables[0];
+            count.DataSet.Tables.Remove(count);
+            count.TableName = "Count";
+            ds.Tables.Add(count);
+            return ds;
+        }
         public static DataSet SpAmePlanDetailReport(long planDetailId) => DbProc.Query("SpAmePlanDetailReport", planDetailId);
         public static DataSet SpAmeCopyRouting(long itemId, long planDetailId) => DbProc.Query("SpAmeCopyRouting", itemId, planDetailId);
         public static DataSet SpAmeMoveToFirstStep(long planId) => DbProc.Query("SpAmeMoveToFirstStep", planId);

@@ -125,7 +125,16 @@ namespace PortalBiz.DORVOLIO
         /// <param name="planId"></param>
         public static string findWeekPlan(int planId)
         {
-            return "";
+            // The plan with its lines under "Details" (as findWeekPlanDetail lists them); "" when
+            // there is no such plan, as findProcessCard answers a missing card.
+            var plan = dbo.SkipPower(dbo.Select<TamePlanRule>(dbr.Ame.TamePlan).Where(dbr.Ame.TamePlan.Iid == planId).Take(1)).ToDictionary();
+            if (null == plan)
+            {
+                return "";
+            }
+            JObject joRe = JObject.FromObject(plan);
+            joRe.Add(new JProperty("Details", JArray.Parse(findWeekPlanDetail(planId))));
+            return JsonHelper.ToJson(joRe);
         }
 
         /// <summary>

@@ -23,10 +23,10 @@ namespace PortalBiz.DORVOLIO
     {
         public static string findGroupDateTime(long groupId)
         {
-            // Take(1) keeps only the first matching detail row; with no match the dictionary is
-            // empty and the result is an empty JSON object.
+            // Take(1) keeps only the first matching detail row; with no match there is no row and
+            // the result is an empty JSON object.
             XmlDictionary<string, object> dictionary = dbo.Select<TameGroupDetailRule>(dbr.Dorvolio.TameGroupDetail).Where(dbr.Dorvolio.TameGroupDetail.GroupId == groupId).Take(1).ToDictionary();
-            JObject obj = JObject.FromObject(dictionary);
+            JObject obj = JObject.FromObject(dictionary ?? new XmlDictionary<string, object>());
             return JsonHelper.ToJson(obj);
         }
     }
