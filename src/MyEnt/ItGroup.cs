@@ -13,7 +13,7 @@ namespace MyEnt.ItGroup
         public class Entity
         {
             public string Code { get; set; }
-            public int CorpId { get; set; }
+            public string CorpId { get; set; }
         }
     }
 
