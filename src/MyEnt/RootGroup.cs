@@ -57,11 +57,15 @@ namespace MyEnt
 
     public class TarPunchAnchorRule : TableRule<TarPunchAnchorRule, TarPunchAnchorRule.Entity>
     {
+        public ColumnClip Name, LatLng, Distance;
         public TarPunchAnchorRule() : base("TarPunchAnchor") { }
         protected override string[] Keys => new string[] {  };
 
         public class Entity
         {
+            public string Name { get; set; }
+            public string LatLng { get; set; }
+            public int Distance { get; set; }
         }
     }
 
@@ -94,7 +98,7 @@ namespace MyEnt
             public string PunchStatus { get; set; }
             public DateTime PunchTime { get; set; }
             public string PunchType { get; set; }
-            public DateTime RecordDate { get; set; }
+            public DateTime? RecordDate { get; set; }
             public string Remark { get; set; }
             public string Tenant { get; set; }
             public string UserCode { get; set; }

@@ -338,7 +338,7 @@ namespace PortalBiz
             MyEnt.TarPunchDetailRule.Entity entPunchDetail = new MyEnt.TarPunchDetailRule.Entity();
             entPunchDetail.Id = System.Guid.NewGuid().ToString();
             entPunchDetail.HeaderId = Guid.Empty.ToString();
-            entPunchDetail.PunchType = type==0? "COMPANY" : "OUTSIDE";
+            entPunchDetail.PunchType = type==0? "Company" : "Outside";
             entPunchDetail.UserId = userId.ToString();
             entPunchDetail.UserCode = userCode;
             entPunchDetail.PunchTime = punchTime;

@@ -98,7 +98,7 @@ namespace MyOql
         static string Unit(DatePart part) => part.ToString().ToLowerInvariant();
 
         public ColumnClip DateAdd(DatePart part, object n) =>
-            Wrap((c, s) => "(" + s + " + " + Operand(c, n, DbType.Int32) + " * INTERVAL '1 " + Unit(part) + "')", DbType.DateTime);
+            Wrap((c, s) => "(" + (Db.IsText(DbType) ? "CAST(" + s + " AS timestamp)" : s) + " + " + Operand(c, n, DbType.Int32) + " * INTERVAL '1 " + Unit(part) + "')", DbType.DateTime);
 
         /// <summary>Boundaries of the unit crossed from this date to the other, as SQL Server counts them.</summary>
         public ColumnClip DateDiff(DatePart part, ColumnClip other) => Wrap((c, s) => part == DatePart.Day
