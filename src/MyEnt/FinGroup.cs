@@ -71,7 +71,7 @@ namespace MyEnt.FinGroup
 
     public class TkProjectRule : TableRule<TkProjectRule, TkProjectRule.Entity>
     {
-        public ColumnClip Bank, BankAccount, BuID, Buid, CompName, ContactPhone, IfEnd, Iid, Level, OuName, ParentCode, ProjAddress, ProjCode, ProjName, ProjShortName, ProjStatus, RegAddress, RegTel, TaxpayerNo;
+        public ColumnClip Bank, BankAccount, Buid, CompName, ContactPhone, IfEnd, Iid, Level, OuName, ParentCode, ProjAddress, ProjCode, ProjName, ProjShortName, ProjStatus, RegAddress, RegTel, TaxpayerNo;
         public TkProjectRule() : base("TkProject") { }
         public Entity FindByIid(long Iid) => FindBy(this.Iid, Iid);
 
@@ -79,7 +79,8 @@ namespace MyEnt.FinGroup
         {
             public string Bank { get; set; }
             public string BankAccount { get; set; }
-            public int BuID { get; set; }
+            /// <summary>Buid under the spelling one caller uses (one column where names ignore case); a field, so that the model binder sees one property.</summary>
+            public int BuID;
             public int Buid { get; set; }
             public string CompName { get; set; }
             public string ContactPhone { get; set; }
