@@ -134,6 +134,7 @@ namespace Portal.Tests
             Assert.Equal(Hex(MD5.Create(), signed).ToUpperInvariant(), (string)pay["paySign"]);
             // Unpaid: the same order again gets the same prepay id.
             Assert.Equal((string)pay["package"], (string)JObject.Parse(host.GetText(order))["package"]);
+            Assert.Matches("^[0-9A-F]{32}$", host.GetText("WeiXinBiz/GetSignKey?account=Main&nonce_str=" + id));
             // Unknown pay account: the code throws.
             Assert.Equal(500, (int)host.Get(order.Replace("account=Main", "account=None")).StatusCode);
 
@@ -141,6 +142,7 @@ namespace Portal.Tests
             var data = JObject.Parse(host.PostJson("WeiXinBiz/GetNotifyData", new JObject { ["s"] = notify, ["account"] = "Main" }.ToString()));
             Assert.Equal("T" + id, (string)data["out_trade_no"]);
             Assert.Equal("SUCCESS", (string)data["result_code"]);
+            Assert.Equal(500, (int)host.Get(order).StatusCode);   // paid now: the pay API answers ORDERPAID
             Assert.Equal(500, (int)host.Client.PostAsync("WeiXinBiz/GetNotifyData", new StringContent(new JObject { ["s"] = notify.Replace("100", "1"), ["account"] = "Main" }.ToString(), Encoding.UTF8, "application/json")).Result.StatusCode);
             Assert.Equal("<xml><return_code><![CDATA[SUCCESS]]></return_code><return_msg><![CDATA[OK]]></return_msg></xml>",
                 host.GetText("WeiXinBiz/CreateWxPayData?code=SUCCESS&msg=OK&wxApp=1000002"));
