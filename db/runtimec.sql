@@ -2088,3 +2088,42 @@ VALUES (1, 'admin', '管理员', 1, 1, 0, 1, '13800000000', 1),
        (2, 'retired', '停用用户', 1, 0, 1, 0, '13800000001', 1);
 SELECT setval(pg_get_serial_sequence('"TsBusinessUnit"', 'Iid'), 100);
 SELECT setval(pg_get_serial_sequence('"TsUser"', 'Iid'), 100);
+
+-- == Knowledge base, cloud drive and work contacts ==
+-- Knowledge properties: three trees (ClassCode "Type", "BU", "Function") of TknProperty rows, each
+-- node under its PId (NULL at a root). VknProperty adds the path of ids ("1->5->7"), the path of
+-- order codes and IsEnd (1 for a leaf).
+ALTER TABLE "TknProperty" ADD COLUMN "PId" bigint, ADD COLUMN "ClassCode" text, ADD COLUMN "OrderCode" text;
+CREATE VIEW "VknProperty" AS
+WITH RECURSIVE t AS (
+  SELECT p."Iid", p."PId", p."ClassCode", p."Name", CAST(p."Iid" AS text) AS "Hierarchy",
+         COALESCE(p."OrderCode", '') AS "HierarchyOrderCode"
+  FROM "TknProperty" p WHERE p."PId" IS NULL
+  UNION ALL
+  SELECT c."Iid", c."PId", c."ClassCode", c."Name", t."Hierarchy" || '->' || c."Iid",
+         t."HierarchyOrderCode" || '->' || COALESCE(c."OrderCode", '')
+  FROM "TknProperty" c JOIN t ON c."PId" = t."Iid")
+SELECT t."Iid", t."PId", t."ClassCode", t."Name", t."Hierarchy", t."HierarchyOrderCode",
+       CASE WHEN EXISTS (SELECT 1 FROM "TknProperty" x WHERE x."PId" = t."Iid") THEN 0 ELSE 1 END AS "IsEnd"
+FROM t;
+-- The tag group the knowledge items' tags belong to, and whether ratings show their authors.
+INSERT INTO "TtgTagGroup" ("BusinessType", "Code") VALUES ('Knowledge', 'General');
+INSERT INTO "TsConfig" ("Category", "Key", "Value") VALUES ('KN', 'ShowRatingAnonymous', '0');
+
+-- Cloud drive: the roles of a shared group's members (CreateGroup makes its creator "admin",
+-- AddGroupMember adds "member"), and the paths of a directory kept from its father's:
+-- FullPath is the path of ids, FullPathName the path of names, both "->"-separated.
+INSERT INTO "TcdGroupRole" ("Code", "GroupPower", "MemberPower", "DirPower", "FilePower", "IconClass")
+VALUES ('admin', 'CRUD', 'CRUD', 'CRUD', 'CRUD', 'icon-admin'),
+       ('member', 'R', 'R', 'CR', 'CR', 'icon-member');
+CREATE FUNCTION "TcdDirPaths"() RETURNS trigger LANGUAGE plpgsql AS $$
+BEGIN
+  NEW."FullPath" := CASE WHEN COALESCE(NEW."FullFatherPath", '') = '' THEN '' ELSE NEW."FullFatherPath" || '->' END || NEW."Iid";
+  NEW."FullPathName" := CASE WHEN COALESCE(NEW."FullFatherPathName", '') = '' THEN '' ELSE NEW."FullFatherPathName" || '->' END || COALESCE(NEW."Name", '');
+  RETURN NEW;
+END $$;
+CREATE TRIGGER "TcdDirPaths" BEFORE INSERT OR UPDATE ON "TcdDir" FOR EACH ROW EXECUTE FUNCTION "TcdDirPaths"();
+
+-- Work contact sheets: the statuses (a new sheet is 0, "草稿").
+INSERT INTO "TwrContactStatus" ("Code", "Name")
+VALUES (0, '草稿'), (1, '审批中'), (2, '审批通过'), (3, '要求重新审批');

@@ -505,7 +505,7 @@ namespace PortalBiz
             {
                 affectedRowCount = dbo.Update(dbr.Wr.TwrContact, o => o.IsEnabled == 0
                                                                     & o.Modifier == ValueProc.AsLong(MySession.Get(MySessionKey.UserId, true))
-                                                                    & o.ModifiedDate == DateTime.Now, o => o.Iid == id & (o.Status == "草稿" | o.Status == "要求重新审批")).Execute();
+                                                                    & o.ModifiedDate == DateTime.Now, o => o.Iid == id & o.Status.In(dbo.Select(dbr.Wr.TwrContactStatus, s => s.Code).Where(s => s.Name == "草稿" | s.Name == "要求重新审批"))).Execute();
             }
             return affectedRowCount;
         }

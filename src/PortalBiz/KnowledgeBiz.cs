@@ -173,7 +173,7 @@ namespace PortalBiz
             JObject oJson = JObject.FromObject(list[0]);
 
             var type = (Dictionary<string, object>)dbo
-                .Select(dbr.Kn.TknKnowledge2Property)
+                .Select(dbr.Kn.TknKnowledge2Property, o => new ColumnClip[] { })
                 .LeftJoin(dbr.View.VknProperty, (a, b) => a.PropertyId == b.Iid & b.ClassCode == "Type", o => new[] { 
                                 o.Iid.JoinStr().As("Type"), 
                                 o.Name.JoinStr().As("TypeName")})
@@ -185,7 +185,7 @@ namespace PortalBiz
             oJson.Add(new JProperty("TypeName", type["TypeName"]));
 
             var bu = (Dictionary<string, object>)dbo
-                .Select(dbr.Kn.TknKnowledge2Property)
+                .Select(dbr.Kn.TknKnowledge2Property, o => new ColumnClip[] { })
                 .LeftJoin(dbr.View.VknProperty, (a, b) => a.PropertyId == b.Iid & b.ClassCode == "BU", o => new[] { 
                                 o.Iid.JoinStr().As("Bu"), 
                                 o.Name.JoinStr().As("BuName")})
@@ -197,7 +197,7 @@ namespace PortalBiz
             oJson.Add(new JProperty("BuName", bu["BuName"]));
 
             var function = (Dictionary<string, object>)dbo
-                .Select(dbr.Kn.TknKnowledge2Property)
+                .Select(dbr.Kn.TknKnowledge2Property, o => new ColumnClip[] { })
                 .LeftJoin(dbr.View.VknProperty, (a, b) => a.PropertyId == b.Iid & b.ClassCode == "Function", o => new[] { 
                                 o.Iid.JoinStr().As("Function"), 
                                 o.Name.JoinStr().As("FunctionName")})
@@ -206,9 +206,9 @@ namespace PortalBiz
                 .SkipPower()
                 .ToDictionary();
 
-            var funArr = ((string)function["Function"]).Split(',');
+            var funArr = function["Function"].AsString().Split(',');
             oJson.Add(new JProperty("Function", funArr));
-            oJson.Add(new JProperty("FunctionIds", (string)function["Function"]));
+            oJson.Add(new JProperty("FunctionIds", function["Function"].AsString()));
             oJson.Add(new JProperty("FunctionName", function["FunctionName"]));
 
             var annexes = dbo

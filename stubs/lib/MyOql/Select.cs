@@ -156,12 +156,17 @@ namespace MyOql
         public List<T> ToEntityList<T>(Func<R, EntityMaker<T>> maker) => ToEntityList<T>();
     }
 
-    /// <summary>A scalar result: converts to the types its callers take it as.</summary>
+    /// <summary>A scalar result: converts to the types its callers take it as, and is a JSON value (new JProperty("total", x)).</summary>
     [Newtonsoft.Json.JsonConverter(typeof(ScalarValueJsonConverter))]
-    public class ScalarValue : IConvertible
+    public class ScalarValue : Newtonsoft.Json.Linq.JValue, IConvertible
     {
-        public readonly object Value;
-        public ScalarValue(object value) { Value = value; }
+        public new readonly object Value;
+        public ScalarValue(object value) : base(JsonValue(value)) { Value = value; }
+
+        static object JsonValue(object v)
+        {
+            try { return new Newtonsoft.Json.Linq.JValue(v).Value; } catch (ArgumentException) { return v?.ToString(); }
+        }
 
         public override string ToString() => ValueProc.AsString(Value);
         public override bool Equals(object obj) => Equals(Value, obj is ScalarValue ? ((ScalarValue)obj).Value : obj);
