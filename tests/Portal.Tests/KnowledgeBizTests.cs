@@ -118,8 +118,8 @@ namespace Portal.Tests
             Assert.Equal("opened", (string)root["state"]);
             Assert.Equal("树叶", (string)root["children"][0]["children"][0]["text"]);
             Assert.Equal("U", (string)root["children"][0]["children"][0]["NoteType"]);
-            Assert.Equal("\"树枝\"", host.GetText("KnowledgeBiz/GetKNPropertyName?id=7132"));
-            Assert.Equal("\"\"", host.GetText("KnowledgeBiz/GetKNPropertyName?id=99999999"));
+            Assert.Equal("树枝", host.GetText("KnowledgeBiz/GetKNPropertyName?id=7132"));
+            Assert.Equal("", host.GetText("KnowledgeBiz/GetKNPropertyName?id=99999999"));
             Assert.Equal("[]", host.GetText("KnowledgeBiz/GetKNPropertyTree?classCode=NoSuchClass"));
         }
 
