@@ -68,7 +68,7 @@ namespace Portal.Tests
             string t = Guid.NewGuid().ToString("N");
             var form = new Dictionary<string, string> {
                 { "frm.Title", t }, { "frm.Desc", "说明" }, { "frm.Creator", "1" }, { "frm.Owner", "7101" }, { "frm.ApproveState", "草稿" },
-                { "frm.Type", "7102" }, { "frm.Bu", "7112" }, { "frm.FunctionIds", "7122,7123" }, { "frm.Score", "4" }, { "frm.Tags", "A" + t } };
+                { "frm.Type", "7102" }, { "frm.Bu", "7112" }, { "frm.FunctionIds", "7122,7123" }, { "frm.Score", "4" }, { "frm.Tags", "A" + t }, { "frm.Annexes", "7191,7192" } };
             long id = (long)JObject.Parse(host.PostText("KnowledgeBiz/Save", form))["data"]["Iid"];
             var kn = JObject.Parse(host.GetText("KnowledgeBiz/GetKnowledgeDetailForEdit?id=" + id));
             Assert.Equal(t, (string)kn["Title"]);
@@ -77,6 +77,7 @@ namespace Portal.Tests
             Assert.Equal("总部", (string)kn["BuName"]);
             Assert.Equal(new[] { "7122", "7123" }, kn["Function"].Select(f => (string)f).OrderBy(f => f));
             Assert.Equal(4m, (decimal)kn["Score"]);
+            Assert.Equal(new[] { "7191", "7192" }, ((string)kn["Annexes"]).Split(',').OrderBy(a => a));
             Assert.Contains("A" + t, (string)kn["HottestTags"]);
 
             // Saving again with its id updates the item and replaces its properties.
@@ -85,6 +86,7 @@ namespace Portal.Tests
             kn = JObject.Parse(host.GetText("KnowledgeBiz/GetKnowledgeDetailForEdit?id=" + id));
             Assert.Equal(t + "2", (string)kn["Title"]);
             Assert.Equal("流程", (string)kn["TypeName"]);
+            Assert.Equal(2, ((string)kn["Annexes"]).Split(',').Length);
 
             var fresh = JObject.Parse(host.GetText("KnowledgeBiz/GetKnowledgeDetailForEdit?id=0"));
             Assert.Equal(0L, (long)fresh["Iid"]);
