@@ -2088,3 +2088,104 @@ VALUES (1, 'admin', '管理员', 1, 1, 0, 1, '13800000000', 1),
        (2, 'retired', '停用用户', 1, 0, 1, 0, '13800000001', 1);
 SELECT setval(pg_get_serial_sequence('"TsBusinessUnit"', 'Iid'), 100);
 SELECT setval(pg_get_serial_sequence('"TsUser"', 'Iid'), 100);
+
+-- == Admin, permissions and organisation lookups ==
+
+-- Admin of a unit ("Y"/"N"): an enabled system administrator (TsUser.IsAdmin = 1), or a user holding an
+-- enabled post on an administrator station (StationType < 0, the types the station picker hides) in
+-- the unit or in a unit above it.
+CREATE FUNCTION "SpIsAdmin"(p_user bigint, p_bu bigint, OUT "IsAdmin" text) AS $$
+  SELECT CASE WHEN EXISTS (SELECT 1 FROM "TsUser" u WHERE u."Iid" = p_user AND u."IsAdmin" = 1 AND COALESCE(u."IsDisabeld", 0) = 0)
+    OR EXISTS (SELECT 1 FROM "TsStationUser" su
+      JOIN "TsStation" s ON s."Iid" = su."StationID" AND COALESCE(s."IsDisabled", 0) = 0 AND s."StationType" < 0
+      JOIN "TsBusinessUnit" a ON a."Iid" = su."Buid"
+      JOIN "TsBusinessUnit" b ON b."Iid" = p_bu AND (b."HierarchyCode" = a."HierarchyCode" OR b."HierarchyCode" LIKE a."HierarchyCode" || '->%')
+      WHERE su."UserID" = p_user AND COALESCE(su."IsDisabled", 0) = 0)
+  THEN 'Y' ELSE 'N' END
+$$ LANGUAGE sql STABLE;
+
+-- Each action (optionally only those of the named application/function/action) and whether the user
+-- holds it in the unit: admin of the unit, or the action's bit (bit position = TsAction.Iid) is set in
+-- the Power {"Action":"<decimal bits>"} of an enabled station the user holds in the unit or below it.
+CREATE FUNCTION "SpGetPowerLst"(p_user bigint, p_bu bigint, p_app text, p_fun text, p_act text)
+RETURNS TABLE ("ApplicationName" text, "FunctionName" text, "ActionName" text, "ActionId" bigint, "HasPower" text) AS $$
+  SELECT ap."ApplicationName", f."FunctionName", ac."ActionName", ac."Iid",
+    CASE WHEN (SELECT "IsAdmin" FROM "SpIsAdmin"(p_user, p_bu)) = 'Y' OR EXISTS (
+      SELECT 1 FROM "TsStationUser" su
+      JOIN "TsStation" s ON s."Iid" = su."StationID" AND COALESCE(s."Power", '') <> ''
+      JOIN "TsBusinessUnit" a ON a."Iid" = su."Buid"
+      JOIN "TsBusinessUnit" b ON b."Iid" = p_bu AND (a."HierarchyCode" = b."HierarchyCode" OR a."HierarchyCode" LIKE b."HierarchyCode" || '->%')
+      WHERE su."UserID" = p_user AND COALESCE(su."IsDisabled", 0) = 0
+        AND mod(trunc(COALESCE(s."Power"::json->>'Action', '0')::numeric / power(2::numeric, ac."Iid")), 2) = 1)
+    THEN 'Y' ELSE 'N' END
+  FROM "TsAction" ac
+  JOIN "TsFunction" f ON f."Iid" = ac."FunctionID"
+  JOIN "TsApplication" ap ON ap."Iid" = f."Applicationid"
+  WHERE (COALESCE(p_app, '') = '' OR ap."ApplicationName" = p_app)
+    AND (COALESCE(p_fun, '') = '' OR f."FunctionName" = p_fun)
+    AND (COALESCE(p_act, '') = '' OR ac."ActionName" = p_act)
+  ORDER BY ap."ApplicationName", f."FunctionName", ac."Iid"
+$$ LANGUAGE sql STABLE;
+
+-- Profile values: a user's own value (TsUserConfig); failing that the default, which for orgid 1 is
+-- the user's organisation's (TsConfig, Category = the company's BUCode) and else the system's
+-- (TsConfig, Category 'Profile'). msg is '' when a value was found.
+CREATE FUNCTION "SpProfileGetUser"(p_name text, p_user integer, OUT "Value" text, OUT "Msg" text) AS $$
+BEGIN
+  SELECT c."Value" INTO "Value" FROM "TsUserConfig" c WHERE c."UserId" = p_user AND c."Key" = p_name LIMIT 1;
+  "Msg" := CASE WHEN FOUND THEN '' ELSE '未找到用户配置：' || p_name END;
+  "Value" := COALESCE("Value", '');
+END $$ LANGUAGE plpgsql STABLE;
+
+CREATE FUNCTION "SpProfileGetValue"(p_name text, p_user integer, p_org integer, OUT "Value" text, OUT "Msg" text) AS $$
+BEGIN
+  SELECT c."Value" INTO "Value" FROM "TsUserConfig" c WHERE c."UserId" = p_user AND c."Key" = p_name LIMIT 1;
+  IF NOT FOUND AND p_org = 1 THEN
+    SELECT c."Value" INTO "Value" FROM "TsConfig" c
+      JOIN "TsBusinessUnit" co ON co."BUCode" = c."Category"
+      JOIN "TsBusinessUnit" d ON d."CompanyID" = co."Iid"
+      JOIN "TsUser" u ON u."DepartmentID" = d."Iid"
+      WHERE u."Iid" = p_user AND c."Key" = p_name LIMIT 1;
+  END IF;
+  IF NOT FOUND THEN
+    SELECT c."Value" INTO "Value" FROM "TsConfig" c WHERE c."Category" = 'Profile' AND c."Key" = p_name LIMIT 1;
+  END IF;
+  "Msg" := CASE WHEN FOUND THEN '' ELSE '未找到配置：' || p_name END;
+  "Value" := COALESCE("Value", '');
+END $$ LANGUAGE plpgsql STABLE;
+
+CREATE FUNCTION "SpProfileSaveUser"(p_name text, p_value text, p_user integer, OUT "Msg" text) AS $$
+BEGIN
+  IF NOT EXISTS (SELECT 1 FROM "TsUser" WHERE "Iid" = p_user) THEN
+    "Msg" := '用户不存在'; RETURN;
+  END IF;
+  UPDATE "TsUserConfig" SET "Value" = p_value WHERE "UserId" = p_user AND "Key" = p_name;
+  IF NOT FOUND THEN
+    INSERT INTO "TsUserConfig" ("Key", "UserId", "Value") VALUES (p_name, p_user, p_value);
+  END IF;
+  "Msg" := '';
+END $$ LANGUAGE plpgsql;
+
+-- The posts (station in unit) a user holds in units at or below OuId, only in unit DeptId unless it
+-- is -1; type 1 keeps the default post only. Iid is the TsStationUser row, SUName "unit/station".
+CREATE FUNCTION "FnSStationAndBUByUserId"(p_user bigint, p_ou bigint, p_dept bigint, p_type integer)
+RETURNS TABLE ("Iid" bigint, "SUName" text, "Seq" integer, "IsDefault" integer) AS $$
+  SELECT su."Iid", b."BUName" || '/' || s."StationName",
+    (row_number() OVER (ORDER BY b."OrderHierarchyCode", s."OrderHierarchyCode", su."Iid"))::integer,
+    COALESCE(su."IsDefault", 0)
+  FROM "TsStationUser" su
+  JOIN "TsStation" s ON s."Iid" = su."StationID" AND COALESCE(s."IsDisabled", 0) = 0
+  JOIN "TsBusinessUnit" b ON b."Iid" = su."Buid" AND COALESCE(b."IsDisable", 0) = 0
+  JOIN "TsBusinessUnit" o ON o."Iid" = p_ou AND (b."HierarchyCode" = o."HierarchyCode" OR b."HierarchyCode" LIKE o."HierarchyCode" || '->%')
+  WHERE su."UserID" = p_user AND COALESCE(su."IsDisabled", 0) = 0
+    AND (p_dept = -1 OR su."Buid" = p_dept) AND (p_type <> 1 OR su."IsDefault" = 1)
+$$ LANGUAGE sql STABLE;
+
+-- Enabled stations, in tree order.
+CREATE VIEW "VSStation" AS
+  SELECT "Iid", "StationName", "ParentStationID", "StationType", "OrderHierarchyCode" AS "HierarchyOrder"
+  FROM "TsStation" WHERE COALESCE("IsDisabled", 0) = 0;
+
+-- Configuration the lookups read: the system currency and the attachment types.
+INSERT INTO "TkCurrency" ("CurrencyCode", "CurrencyName", "IfSys", "Rate") VALUES ('CNY', '人民币', 1, 1);
+INSERT INTO "TsLookup" ("Channel", "Value", "Text", "Orgid") VALUES ('AnnexType', 'Contract', '合同', 10000000), ('AnnexType', 'Invoice', '发票', 10000000);

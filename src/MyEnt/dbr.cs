@@ -55,7 +55,7 @@ namespace MyEnt
 
         public class Entity
         {
-            public string Iid { get; set; }
+            public long Iid { get; set; }
             public string SUName { get; set; }
             public int Seq { get; set; }
             public int IsDefault { get; set; }

@@ -46,7 +46,7 @@ namespace PortalBiz
 			return strJson;
 		}
 
-		public static JsonMsg SaveBizAnnex(TsBusinessUnitRule.Entity frm)
+		public static JsonMsg SaveBizAnnex(TsBusinessAnnexRule.Entity frm)
 		{
 			var jsonMsg = new JsonMsg();
 			var entBA = dbr.Sys.TsBusinessAnnex.FindByIid(frm.Iid);
@@ -84,7 +84,7 @@ namespace PortalBiz
 			return jsonMsg;
 		}
 
-		public static int SaveBizAnnexs(long bizid, string bizty, List<TsBusinessUnitRule.Entity> anxs)
+		public static int SaveBizAnnexs(long bizid, string bizty, List<TsBusinessAnnexRule.Entity> anxs)
 		{
 			var ret = 0;
 			// Replaces the whole set: every annex row for this type and business is deleted before
@@ -1181,7 +1181,7 @@ public static string GetfullUsrList(long id = 0)
 			var arr2 = arr.All(o =>
 			{
 				long cid = ValueProc.AsLong(o["id"]);
-				JArray ch = UCWrapper.GetUsrList_R(cid);
+				JArray ch = ValueProc.AsString(o["NoteType"]) == "D" ? UCWrapper.GetUsrList_R(cid) : new JArray(); // users have no children; a user id is no unit id
 				if (ch.HasValues)
 					((JProperty)(o["id"].Parent)).AddAfterSelf(new JProperty("children", ch));
 
@@ -1471,7 +1471,7 @@ public static string GetFullUsrs(long id = 1)
 
 	arr.All(o =>
 	{
-		long cid = ValueProc.AsLong(o["id"]);
+		long cid = ValueProc.AsLong(o["Id"]);
 		JArray ch = UCWrapper.GetUsrs_R(cid);
 		if (ch.HasValues)
 			((JProperty)(o["Id"].Parent)).AddAfterSelf(new JProperty("children", ch));
@@ -1493,7 +1493,7 @@ public static JArray GetUsrs_R(long id)
 	arr.All(o =>
 	{
 		long cid = ValueProc.AsLong(o["id"]);
-		JArray ch = UCWrapper.GetUsrs_R(cid);
+		JArray ch = ValueProc.AsString(o["NoteType"]) == "D" ? UCWrapper.GetUsrs_R(cid) : new JArray(); // users have no children; a user id is no unit id
 		if (ch.HasValues)
 			((JProperty)(o["id"].Parent)).AddAfterSelf(new JProperty("children", ch));
 

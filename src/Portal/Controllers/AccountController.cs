@@ -2,9 +2,11 @@
 // alone (no password) and fills the session keys the business layer reads.
 using System.Web.Mvc;
 using MyCon;
+using MyCon.Sys;
 using MyEnt;
 using MyEnt.SysGroup;
 using MyOql;
+using PortalBiz;
 
 namespace Portal.Controllers
 {
@@ -26,6 +28,8 @@ namespace Portal.Controllers
             MySession.Set(MySessionKey.UserName, user.UserName);
             MySession.Set(MySessionKey.TenantCode, company?.BUCode);
             MySession.Set(MySessionKey.IsSysAdmin, user.IsAdmin == 1);
+            // The user's rights in the company (the OR of the posts' powers; everything for an admin).
+            MySession.Set(MySessionKey.MyPower, company == null ? new PowerJson() : AdminBiz.GetBuPower((int)user.Iid, (int)company.Iid));
             msg.success = true;
             msg.data = new { user.Iid, user.UserCode, user.UserName, TenantCode = company?.BUCode };
             return msg;

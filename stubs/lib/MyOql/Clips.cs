@@ -285,7 +285,10 @@ namespace MyOql
             return r;
         }
 
-        public string ToSql(SqlContext c) => string.Join(", ", Items.Select(i => i.Key.ToSql(c) + (i.Value ? " DESC" : " ASC")));
+        public string ToSql(SqlContext c) => ToSql(c, new ColumnClip[0]);
+
+        public string ToSql(SqlContext c, ColumnClip[] aggregates) => string.Join(", ", Items.Select(i =>
+            (i.Key.Rule == null ? i.Key : aggregates.FirstOrDefault(a => a.Name == i.Key.Name) ?? i.Key).ToSql(c) + (i.Value ? " DESC" : " ASC")));
     }
 
     public static class ClipExtension

@@ -147,7 +147,8 @@ namespace MyOql
             var e = Activator.CreateInstance(type);
             foreach (var kv in row)
             {
-                var p = type.GetProperty(kv.Key, BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase);
+                // The exact name first: an entity may have two columns differing only in case (TkProject BuID, Buid).
+                var p = type.GetProperty(kv.Key) ?? type.GetProperty(kv.Key, BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase);
                 if (p != null && p.CanWrite) p.SetValue(e, Db.ToProperty(kv.Value, p.PropertyType));
             }
             return e;

@@ -47,7 +47,9 @@ namespace MyOql
             // Paging needs a stable order: without one, rows are taken in key order.
             if (order == null && skip > 0 && group == null && !distinct && unions.Count == 0 && from.GetPrimaryKeys().Length > 0)
                 order = from.GetPrimaryKeys().Select(k => k.Asc).Aggregate((a, b) => a & b);
-            if (order != null) sql += " ORDER BY " + order.ToSql(c);
+            // Under GROUP BY, a column selected only as an aggregate orders by that aggregate.
+            if (order != null) sql += " ORDER BY " + order.ToSql(c, group == null ? new ColumnClip[0] :
+                cols.Where(a => a.IsAggregate && !group.Any(g => g.Name == a.Name)).ToArray());
             if (take > 0) sql += " LIMIT " + take;
             if (skip > 0) sql += " OFFSET " + skip;
             return sql;
