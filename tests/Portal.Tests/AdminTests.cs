@@ -95,6 +95,21 @@ INSERT INTO ""TsSysPowerClick"" (""ClickCount"",""MenuCode"",""UserCode"") VALUE
         }
 
         [Fact]
+        public void Sign_in_keeps_the_users_rights_in_the_company_as_MyPower()
+        {
+            Sql(@"INSERT INTO ""TsBusinessUnit"" (""Iid"",""BUCode"",""BUName"",""BUType"",""CompanyID"",""HierarchyCode"",""ParentID"") VALUES (9111,'A9111','考勤部',1,1,'1->9111',1);
+INSERT INTO ""TsUser"" (""Iid"",""UserCode"",""UserName"",""DepartmentID"",""IsAdmin"") VALUES (9111,'u9111','赵六',9111,0),(9112,'u9112','钱七',9111,0);
+INSERT INTO ""TsStation"" (""Iid"",""StationName"",""StationType"",""Power"") VALUES (9111,'考勤员',0,'{""Action"":""16""}');
+INSERT INTO ""TsStationUser"" (""Iid"",""UserID"",""StationID"",""Buid"",""IsDefault"",""IsDisabled"") VALUES (9111,9111,9111,9111,1,0);
+INSERT INTO ""TarPunchDetail"" (""Id"",""UserId"",""ActivityStatus"",""PunchTime"",""RecordDate"",""PunchType"") VALUES ('x9111','9111','Y',now(),now(),'Company')");
+            string detail = "SignInBiz/GetSignInDetail?keyvalue=&startDate=&endDate=&ouId=1&deptId=9111";
+            host.Login("u9111");
+            Assert.Contains("公司打卡", host.GetText(detail));
+            host.Login("u9112");
+            Assert.Equal("[]", host.GetText(detail));
+        }
+
+        [Fact]
         public void GetPowerLst_flags_each_action_of_the_unit()
         {
             var rows = JArray.Parse(Get("GetPowerLst?userid=9101&buid=9102&app=ADM9101"));
