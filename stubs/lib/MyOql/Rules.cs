@@ -147,8 +147,8 @@ namespace MyOql
             var e = Activator.CreateInstance(type);
             foreach (var kv in row)
             {
-                // The exact name first: an entity may have two columns differing only in case (TkProject BuID, Buid).
-                var p = type.GetProperty(kv.Key) ?? type.GetProperty(kv.Key, BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase);
+                // The exact name first: an entity may hold two columns that differ only in case (BuID, Buid).
+                var p = type.GetProperty(kv.Key, BindingFlags.Public | BindingFlags.Instance) ?? type.GetProperty(kv.Key, BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase);
                 if (p != null && p.CanWrite) p.SetValue(e, Db.ToProperty(kv.Value, p.PropertyType));
             }
             return e;
