@@ -81,10 +81,11 @@ namespace MyEnt.CrmGroup
             public decimal CkBcTotal { get; set; }
             public int ContractID { get; set; }
             public decimal FsRoomBcTotal { get; set; }
-            public int HtBctotal { get; set; }
+            public decimal HtBctotal { get; set; }
             public decimal RmbBcTotal { get; set; }
             public decimal RoomBcTotal { get; set; }
             public long UserID { get; set; }
+            public long Iid { get; set; }
         }
     }
 
@@ -418,7 +419,7 @@ namespace MyEnt.CrmGroup
         }
     }
 
-    public class TrCstAttachRule : TableRule<TrCstAttachRule, TrCstAttachRule.Entity>
+    public partial class TrCstAttachRule : TableRule<TrCstAttachRule, TrCstAttachRule.Entity>
     {
         public ColumnClip Buid, CreatedOn, CstID, Fi1, Fi2, Fi21, Fi22, Fi3, Iid, IsGuid, ProjID, UserID, Ysy;
         public TrCstAttachRule() : base("TrCstAttach") { }
@@ -620,7 +621,7 @@ namespace MyEnt.CrmGroup
 
         public class Entity
         {
-            public int Amount { get; set; }
+            public decimal Amount { get; set; }
             public string Bz { get; set; }
             public decimal ExRate { get; set; }
             public int GetinID { get; set; }
@@ -632,7 +633,7 @@ namespace MyEnt.CrmGroup
             public int LastUser { get; set; }
             public int ProjID { get; set; }
             public int RelInfo { get; set; }
-            public int RmbAmount { get; set; }
+            public decimal RmbAmount { get; set; }
             public decimal RmbYe { get; set; }
             public int Sequence { get; set; }
             public string Tag { get; set; }
@@ -1413,10 +1414,10 @@ namespace MyEnt.CrmGroup
         }
     }
 
-    public class TrYjQrbRule : TableRule<TrYjQrbRule, TrYjQrbRule.Entity>
+    public class TrYjQrbView : TableRule<TrYjQrbView, TrYjQrbView.Entity>
     {
         public ColumnClip Iid, IsBuJf, IsBuJhcCpltion, IsBuTraFin;
-        public TrYjQrbRule() : base("TrYjQrb") { }
+        public TrYjQrbView() : base("TrYjQrb") { }
 
         public class Entity
         {
@@ -1441,12 +1442,12 @@ namespace MyEnt.CrmGroup
             public int IsFinished { get; set; }
             public int IsSubmit { get; set; }
             public int OppID { get; set; }
-            public string SubmitYj { get; set; }
-            public string SubmitYjChuan { get; set; }
+            public decimal SubmitYj { get; set; }
+            public decimal SubmitYjChuan { get; set; }
             public string XcYj { get; set; }
-            public string YwRefGw { get; set; }
-            public string lpYj { get; set; }
-            public string lpYjChuan { get; set; }
+            public long YwRefGw { get; set; }
+            public decimal lpYj { get; set; }
+            public decimal lpYjChuan { get; set; }
         }
     }
 
@@ -1525,7 +1526,7 @@ namespace MyEnt
             public static readonly CrmGroup.TrTradeRule TrTrade = new CrmGroup.TrTradeRule();
             public static readonly CrmGroup.TrTrade2CstRule TrTrade2Cst = new CrmGroup.TrTrade2CstRule();
             public static readonly CrmGroup.TrVoucherRule TrVoucher = new CrmGroup.TrVoucherRule();
-            public static readonly CrmGroup.TrYjQrbRule TrYjQrb = new CrmGroup.TrYjQrbRule();
+            public static readonly CrmGroup.TrYjQrbView TrYjQrb = new CrmGroup.TrYjQrbView();
             public static readonly CrmGroup.TrYjjsRule TrYjjs = new CrmGroup.TrYjjsRule();
             public static readonly CrmGroup.TrYsAjMaterialRule TrYsAjMaterial = new CrmGroup.TrYsAjMaterialRule();
         }

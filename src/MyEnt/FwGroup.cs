@@ -4,13 +4,15 @@ using MyOql;
 
 namespace MyEnt.FwGroup
 {
+    /// <summary>TrBcWork as the daily work sheet writes it: the Crm columns keyed by Iid.</summary>
     public class TrBcWorkRule : TableRule<TrBcWorkRule, TrBcWorkRule.Entity>
     {
+        public ColumnClip Attr1, BcDateType, Bcfa, CkBcTotal, ContractID, FsRoomBcTotal, HtBctotal, Iid, RmbBcTotal, RoomBcTotal, UserID;
         public TrBcWorkRule() : base("TrBcWork") { }
-        protected override string[] Keys => new string[] {  };
 
-        public class Entity
+        public class Entity : CrmGroup.TrBcWorkRule.Entity
         {
+            public long Iid { get; set; }
         }
     }
 }

@@ -237,7 +237,7 @@ namespace MyEnt.SysGroup
 
     public class TsPrjCqglRule : TableRule<TsPrjCqglRule, TsPrjCqglRule.Entity>
     {
-        public ColumnClip Iid, IsDzhyGu, RefKey;
+        public ColumnClip Iid, IsDzhyGu, RefKey, UserID;
         public TsPrjCqglRule() : base("TsPrjCqgl") { }
         public Entity FindByIid(long Iid) => FindBy(this.Iid, Iid);
 
@@ -246,6 +246,9 @@ namespace MyEnt.SysGroup
             public long Iid { get; set; }
             public YesNo IsDzhyGu { get; set; }
             public string RefKey { get; set; }
+            public long UserID { get; set; }
+            /// <summary>The user this worker row belongs to.</summary>
+            public TsUserRule.Entity TsUser => dbr.Sys.TsUser.FindByIid(UserID);
         }
     }
 

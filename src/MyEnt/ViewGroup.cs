@@ -368,7 +368,7 @@ namespace MyEnt.ViewGroup
 
     public class VrClientOppRule : TableRule<VrClientOppRule, VrClientOppRule.Entity>
     {
-        public ColumnClip Address, BankCardFile, BirthDate, BizLicence, BuyHouseTimes, CStatus, CardBackfile, CardID, CognizeAve, Competitor, Corporation, Country, CstID, CstName, CstType, Description, EduLevel, Email, FailType, Family, Gender, GfYs, Gfyt, GivenName, GjDate, GjFs, GjNr, GjNrSub, Gjxw, GzJg, GzQs, HomeArea, HomeAreaDl, HomeAreaXl, HomeTel, IdCardfile, Iid, IntentRatio, IsBmTz, IsGfJcz, JzYt, MaritalStatus, Memo, MobileTel, MtZl, Nationality, NextGjDate, NextGjNr, OfficeTel, OfficeTelFj, OfficeTelQh, OppID, OppSort, OppSource, OppStatus, Photofile, PostCode, Preferred, Probability, Remark, SignFile, StartDatetimeActive, Status, StatusReason, SurName, UserID, VipType, Work, WorkArea, WorkAreaDl, WorkAreaXl, XmGz1, XmGz2, XmGz3, Xq, XqHx, XqMj, XqTs, XqYt, Znsl;
+        public ColumnClip Address, BankCardFile, BirthDate, BizLicence, BuyHouseTimes, CStatus, CardBackfile, CardID, CognizeAve, Competitor, Corporation, Country, CstID, CstName, CstType, Description, EduLevel, Email, FailType, Family, Gender, GfYs, Gfyt, GivenName, GjDate, GjFs, GjNr, GjNrSub, Gjxw, GzJg, GzQs, HomeArea, HomeAreaDl, HomeAreaXl, HomeTel, IdCardfile, Iid, IntentRatio, IsBmTz, IsGfJcz, JzYt, MaritalStatus, Memo, MobileTel, MtZl, Nationality, NextGjDate, NextGjNr, OfficeTel, OfficeTelFj, OfficeTelQh, OppID, OppSort, OppSource, OppStatus, Photofile, PostCode, Preferred, Probability, Remark, SignFile, StartDatetimeActive, Status, StatusReason, SurName, UserID, VipType, Work, WorkArea, WorkAreaDl, WorkAreaXl, XmGz1, XmGz2, XmGz3, XqHx, XqMj, XqTs, XqYt, Znsl;
         public VrClientOppRule() : base("VrClientOpp") { }
 
         public class Entity
@@ -438,7 +438,7 @@ namespace MyEnt.ViewGroup
             public string Status { get; set; }
             public string StatusReason { get; set; }
             public string SurName { get; set; }
-            public long? UserID { get; set; }
+            public long UserID { get; set; }
             public string VipType { get; set; }
             public string Work { get; set; }
             public string WorkArea { get; set; }
@@ -447,7 +447,7 @@ namespace MyEnt.ViewGroup
             public string XmGz1 { get; set; }
             public string XmGz2 { get; set; }
             public string XmGz3 { get; set; }
-            public string Xq { get; set; }
+            public System.Collections.Generic.List<MyEnt.CrmGroup.TrOpp2XqRule.Entity> Xq { get; set; }
             public string XqHx { get; set; }
             public string XqMj { get; set; }
             public string XqTs { get; set; }

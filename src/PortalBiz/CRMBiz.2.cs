@@ -193,7 +193,7 @@ namespace PortalBiz
                 var dc = dbo.SelectCount(dbr.Sys.TrUser2Org, new[] { dbr.Sys.TrUser2Org.Iid },dbr.Sys.TrUser2Org.UserID==o.UserID & dbr.Sys.TrUser2Org.BuID==o.Attr1).Execute();
                 if (dc <= 0)
                 {
-                    dbo.Insert(dbr.Sys.TrUser2Org, new[] { TrUser2OrgRule.UserID.GetBy(o.UserID), TrUser2OrgRule.BuID.GetBy(o.Attr1) }).Execute();
+                    dbo.Insert(dbr.Sys.TrUser2Org, new[] { dbr.Sys.TrUser2Org.UserID.GetBy(o.UserID), dbr.Sys.TrUser2Org.BuID.GetBy(o.Attr1) }).Execute();
                 }
                 return true;
             });
@@ -213,7 +213,7 @@ namespace PortalBiz
                 var dc = dbo.SelectCount(dbr.Sys.TrUser2Org, new[] { dbr.Sys.TrUser2Org.Iid }, dbr.Sys.TrUser2Org.UserID == o.UserID & dbr.Sys.TrUser2Org.BuID == o.Attr1).Execute();
                 if (dc <= 0)
                 {
-                    dbo.Insert(dbr.Sys.TrUser2Org, new[] { TrUser2OrgRule.UserID.GetBy(o.UserID), TrUser2OrgRule.BuID.GetBy(o.Attr1) }).Execute();
+                    dbo.Insert(dbr.Sys.TrUser2Org, new[] { dbr.Sys.TrUser2Org.UserID.GetBy(o.UserID), dbr.Sys.TrUser2Org.BuID.GetBy(o.Attr1) }).Execute();
                 }
 
                 return true;
@@ -233,7 +233,7 @@ namespace PortalBiz
                 var dc = dbo.SelectCount(dbr.Sys.TrUser2Org, new[] { dbr.Sys.TrUser2Org.Iid }, dbr.Sys.TrUser2Org.UserID == o.UserID & dbr.Sys.TrUser2Org.BuID == o.Attr1).Execute();
                 if (dc <= 0)
                 {
-                    dbo.Insert(dbr.Sys.TrUser2Org, new[] { TrUser2OrgRule.UserID.GetBy(o.UserID), TrUser2OrgRule.BuID.GetBy(o.Attr1) }).Execute();
+                    dbo.Insert(dbr.Sys.TrUser2Org, new[] { dbr.Sys.TrUser2Org.UserID.GetBy(o.UserID), dbr.Sys.TrUser2Org.BuID.GetBy(o.Attr1) }).Execute();
                 }
                 return true;
             });

@@ -374,7 +374,7 @@ namespace PortalBiz
                     jm.msg = "不是财务收支，不能操作";
                     return jm;
                 }
-                if (bp.PassDate != (DBNull)null)
+                if (bp.PassDate != null)
                 {
                     jm.msg = "已传递,不能保存.";
                     return jm;

@@ -146,7 +146,7 @@ namespace PortalBiz
 
 
             // One time stamp, tks[0], is used as LastDate for every fee written in this call.
-            DateTime[] tks = AdminBiz.GetTimeTickets();
+            DateTime[] tks = { DateTime.Parse("1970-1-1").AddMilliseconds(AdminBiz.GetTimeTickets()) };
 
             i = 0;
             // Each voucher is paired with getin[i] by position, so the getin list must be in the
@@ -174,7 +174,7 @@ namespace PortalBiz
                 if (o.IfReport == "是") { Crm.TrGetin.Update(Crm.TrGetin.Iid == o.GetinID, new { IsInv = "是", InvAmount = o.Amount, InvCode = o.VouchCode }); }
 
                 // When no proc user is held in session, 0 is passed to the receipt save.
-                int _procUid = (int)(MyCon.MySession.Get(MyCon.MySessionKey.ProcUser) ?? 0);
+                int _procUid = ValueProc.AsInt(MyCon.MySession.Get(MyCon.MySessionKey.ProcUser) ?? "0");
 
                 Crm.TrGetin.Save(getin[i], _procUid, null);
                 // After the save, the first receipt whose Iid is still 0 is taken out of the list,

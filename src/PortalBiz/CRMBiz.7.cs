@@ -88,7 +88,7 @@ namespace PortalBiz
                 msg.msg = "没找到服务";
                 return msg;
             }
-            if (AdminBiz.HasProjPower(ValueProc.AsInt(MySession.Get(MyBC.SERVICE_CONTACTID)), ValueProc.AsInt(sales_ent1.ProjID), AdminBiz.Clas.XiaoShou) == false)
+            if (AdminBiz.HasProjPower(ValueProc.AsInt(MySession.Get(MyBC.SERVICE_CONTACTID)), ValueProc.AsInt(sales_ent1.ProjID), (int)EGrant.CrmSale) == false)
             {
                 msg.msg = "不是销支，不能删除服务";
                 return msg;
@@ -227,7 +227,7 @@ namespace PortalBiz
                 msg.msg = "没找到服务";
                 return msg;
             }
-            if (AdminBiz.HasProjPower(ValueProc.AsInt(MySession.Get(MyBC.SERVICE_CONTACTID)), ValueProc.AsInt(sales_ent1.ProjID), AdminBiz.Clas.XiaoShou) == false)
+            if (AdminBiz.HasProjPower(ValueProc.AsInt(MySession.Get(MyBC.SERVICE_CONTACTID)), ValueProc.AsInt(sales_ent1.ProjID), (int)EGrant.CrmSale) == false)
             {
                 msg.msg = "不是销支，不能删除服务";
                 return msg;
@@ -390,7 +390,7 @@ namespace PortalBiz
                     FsettleNo = frm.FsettleNo,
                     FsettlCode = frm.FsettlCode,
                     RzBank = frm.RzBank,
-                    OutDate = (DBNull)null,
+                    OutDate = null,
                 };
                 res = dbo.Insert(dbr.Crm.TrVoucher, v).Execute();
 

@@ -35,7 +35,7 @@ namespace PortalBiz
         public static ActionResult SaveDsQkd(TrDsfeeQkdRule.Entity qkd, string fees)
         {
             var json = new JsonMsg();
-            if (!AdminBiz.HaveProjPower((int)qkd.ProjID, "收入管理", "收支管理", "权证管理", ValueProc.AsInt(MySession.Get(MySessionKey.LoginType, true))))
+            if (!AdminBiz.HaveProjPower((int)qkd.ProjID, "收入管理", "收支管理", "权证管理", ValueProc.AsInt(MySession.Get(MySessionKey.UserId, true))))
             {
                 json.msg = "需要权证管理权限";
                 return json;
@@ -106,7 +106,7 @@ namespace PortalBiz
             var ret = dbo
                 .SkipPower(
                 dbo.Select<DualRule>(dbr.Dual,o=>new ColumnClip[] {})
-                .LeftJoin(dbr.Crm.TrDsfeeQkd, (a, b) => a.Iid == id, o => new[]
+                .LeftJoin(dbr.Crm.TrDsfeeQkd, (a, b) => b.Iid == id, o => new[]
                 {o.Service , o.Iid,  o.ProjID.As("TkProjectID"), o.Amt,o.Descpt,o.Status, o.Receiver, o.BankName,o.SaleType,
                  o.BankAccount, new FuncColumn(SqlFunction.IfNull, o.RecDate, new ConstColumn("1900-1-1")).As("RecDate")})
                 .LeftJoin(dbr.Fin.TkProject, (a, b) => b.Iid == ouid,o => new []{o.OuName,o.ProjShortName,o.CompName,o.RegTel,o.RegAddress,o.TaxpayerNo,o.Bank,o.BankAccount.As("ProjBankNo" )})

@@ -101,7 +101,7 @@ namespace MyOql
         public static InsertClip Insert(RuleBase t, object entity) => new InsertClip(t, Mapper.Values(t, entity, false), entity);
         public static InsertClip InsertEx(RuleBase t, object entity) => Insert(t, entity);
         public static InsertClip Insert<R>(R t, object entity) where R : RuleBase => Insert((RuleBase)t, entity);
-        public static InsertClip Insert(RuleBase t, SetItem[] items) => new InsertClip(t, items.ToList());
+        public static InsertClip Insert<R>(R t, SetItem[] items) where R : RuleBase => new InsertClip(t, items.ToList());
         public static InsertClip Insert<R>(R t, Func<R, WhereClip> values) where R : RuleBase => new InsertClip(t, values(Fresh(t)).SetItems());
         public static InsertClip Insert<R>(R t, Func<R, R> values) where R : RuleBase => new InsertClip(t, values(Fresh(t)).PendingSets);
         public static InsertClip Insert<R>(R t, Expression<Func<R, object>> values) where R : RuleBase => new InsertClip(t, Sets(t, values));

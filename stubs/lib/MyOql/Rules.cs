@@ -133,7 +133,17 @@ namespace MyOql
         public bool Exists(WhereClip where) => dbo.Select((TRule)this, o => o.Count()).Where(where).ToScalar().AsInt() > 0;
         public int ComCount(Func<TRule, WhereClip> where) => dbo.Count((TRule)this, where);
         public int Update(TEntity entity) => dbo.Update((TRule)this, entity).Execute();
-        public int Update(Expression<Func<TRule, object>> set, Func<TRule, WhereClip> where) => dbo.Update((TRule)this, set, where).Execute();
+        public UpdateClip Update(Expression<Func<TRule, object>> set, Func<TRule, WhereClip> where) => dbo.Update((TRule)this, set, where);
+        /// <summary>Sets the members of an object (new { A = v }) on the rows matching the condition.</summary>
+        public int Update(WhereClip where, object set) =>
+            new UpdateClip(this, set.GetType().GetProperties().Select(p => new SetItem(GetColumn(p.Name), p.GetValue(set))).Where(i => !ReferenceEquals(i.Column, null)).ToList(), where).Execute();
+        /// <summary>Inserts the entity when its key is unset (0), else updates its row; the operator and options are not used.</summary>
+        public int Save(TEntity entity, int procUser = 0, object options = null)
+        {
+            var key = GetPrimaryKeys().FirstOrDefault();
+            var value = ReferenceEquals(key, null) ? null : typeof(TEntity).GetProperty(key.Name)?.GetValue(entity);
+            return value == null || Convert.ToInt64(value) == 0 ? dbo.Insert(this, entity).Execute() : Update(entity);
+        }
 
         /// <summary>Maps a row or another object onto a new entity by property name.</summary>
         public static TEntity ToEntity(IDictionary<string, object> row) => (TEntity)Mapper.Map(row, typeof(TEntity));

@@ -53,6 +53,8 @@ namespace MyOql
             return sql;
         }
 
+        public SelectClip OrderBy(OrderByClip order) { orderBy = order; return this; }
+
         public List<XmlDictionary<string, object>> ToDictList()
         {
             var c = new SqlContext();
@@ -137,7 +139,7 @@ namespace MyOql
             public SelectClip<R> On(WhereClip on) { clip.joins.Add(new JoinPart { Kind = kind, Rule = rule, On = on }); return clip; }
         }
 
-        public SelectClip<R> OrderBy(OrderByClip order) { orderBy = order; return this; }
+        public new SelectClip<R> OrderBy(OrderByClip order) { orderBy = order; return this; }
         public SelectClip<R> OrderBy(Func<R, OrderByClip> order) => OrderBy(order(Rule));
         public SelectClip<R> GroupBy(params ColumnClip[] cols) { groupBy = cols; return this; }
         public SelectClip<R> GroupBy(Func<R, ColumnClip[]> cols) => GroupBy(cols(Rule));
