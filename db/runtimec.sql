@@ -776,7 +776,7 @@ CREATE TABLE "TrDsfeeQkMx" (
   "ItemType" text,
   "LayOffFeeID" text,
   "Result" integer,
-  "RmbAmount" integer,
+  "RmbAmount" numeric,
   "RmbYe" numeric,
   "RoomID" integer,
   "RoomInfo" text,
@@ -898,7 +898,7 @@ CREATE TABLE "TrJobNewMx" (
 
 CREATE TABLE "TrOpp2Cst" (
   "CstID" integer,
-  "CstNum" integer,
+  "CstNum" integer DEFAULT 1,
   "IsValue" integer,
   "OppID" integer
 );
@@ -1166,7 +1166,7 @@ CREATE TABLE "TrSaleService" (
   "Cqqzh" text,
   "Cqstbh" text,
   "Cqzh" text,
-  "Cqzjrq" text,
+  "Cqzjrq" timestamp,
   "CreateBy" text,
   "CreateDate" timestamp,
   "CreateID" integer,
@@ -1194,7 +1194,7 @@ CREATE TABLE "TrSaleService" (
   "Gbssj" text,
   "Ghk" text,
   "Ghksllx" text,
-  "Gsfsl" text,
+  "Gsfsl" timestamp,
   "HbId" integer,
   "HkzzsDzpzh" text,
   "HkzzsDzzzlsh" text,
@@ -1272,7 +1272,7 @@ CREATE TABLE "TrSaleService" (
   "Yazdr" text,
   "Ycsprxx" text,
   "Yhbl" text,
-  "Yhfht" text,
+  "Yhfht" timestamp,
   "Ysqzsd" text,
   "Zjsf" text,
   "Zydah" timestamp,
@@ -2090,3 +2090,286 @@ VALUES (1, 'admin', '管理员', 1, 1, 0, 1, '13800000000', 1),
        (2, 'retired', '停用用户', 1, 0, 1, 0, '13800000001', 1);
 SELECT setval(pg_get_serial_sequence('"TsBusinessUnit"', 'Iid'), 100);
 SELECT setval(pg_get_serial_sequence('"TsUser"', 'Iid'), 100);
+
+-- == CRM ==
+-- Rooms with their company (the project's unit); none is deleted here.
+CREATE VIEW "VrRoom" AS
+SELECT r."Iid" AS "RoomID", r."Iid" AS "Roomid", CAST(p."Buid" AS bigint) AS "Buid", 0 AS "IsDelete",
+       r."RoomCode" AS "RoomInfo", r."Status"
+FROM "TrRoom" r LEFT JOIN "TkProject" p ON p."Iid" = r."ProjID";
+
+-- The stations each user holds, by the company (unit) they are held in.
+CREATE VIEW "VrMyStationToNewMode" AS
+SELECT su."UserID", su."StationID", CAST(su."Buid" AS integer) AS "CompanyID"
+FROM "TsStationUser" su WHERE COALESCE(su."IsDisabled", 0) = 0;
+
+-- Bill numbers: prefix, date and a running number, e.g. SM202612130001.
+CREATE SEQUENCE "SeqBillSigns";
+CREATE FUNCTION "SpCrtBillSigns"(objecttype integer, operatetype integer, prefix text, buid bigint, INOUT no text) AS $$
+BEGIN
+  no := prefix || to_char(now(), 'YYYYMMDD') || lpad(CAST(nextval('"SeqBillSigns"') AS text), 4, '0');
+END $$ LANGUAGE plpgsql;
+CREATE VIEW "VrClientOpp" AS
+SELECT c."Address" AS "Address",
+       CAST(NULL AS text) AS "BankCardFile",
+       c."BirthDate" AS "BirthDate",
+       c."BizLicence" AS "BizLicence",
+       a."BuyHouseTimes" AS "BuyHouseTimes",
+       o."Status" AS "CStatus",
+       CAST(NULL AS text) AS "CardBackfile",
+       c."CardID" AS "CardID",
+       o."CognizeAve" AS "CognizeAve",
+       o."Competitor" AS "Competitor",
+       c."Corporation" AS "Corporation",
+       c."Country" AS "Country",
+       c."Iid" AS "CstID",
+       COALESCE(c."CstName", o."CstName") AS "CstName",
+       c."CstType" AS "CstType",
+       o."Description" AS "Description",
+       a."EduLevel" AS "EduLevel",
+       c."Email" AS "Email",
+       o."FailType" AS "FailType",
+       a."Family" AS "Family",
+       c."Gender" AS "Gender",
+       o."GfYs" AS "GfYs",
+       o."GfYt" AS "Gfyt",
+       c."GivenName" AS "GivenName",
+       CAST(NULL AS text) AS "GjDate",
+       CAST(NULL AS text) AS "GjFs",
+       o."ZjGjNr" AS "GjNr",
+       CAST(NULL AS text) AS "GjNrSub",
+       o."Gjxw" AS "Gjxw",
+       o."GzJg" AS "GzJg",
+       o."GzQs" AS "GzQs",
+       COALESCE(o."HomeAreaDl", '') || '--' || COALESCE(o."HomeAreaXl", '') AS "HomeArea",
+       o."HomeAreaDl" AS "HomeAreaDl",
+       o."HomeAreaXl" AS "HomeAreaXl",
+       c."HomeTel" AS "HomeTel",
+       CAST(NULL AS text) AS "IdCardfile",
+       o."Iid" AS "Iid",
+       CAST(NULL AS text) AS "IntentRatio",
+       a."IsBmTz" AS "IsBmTz",
+       c."IsGfJcz" AS "IsGfJcz",
+       a."JzYt" AS "JzYt",
+       c."MaritalStatus" AS "MaritalStatus",
+       CAST(NULL AS text) AS "Memo",
+       c."MobileTel" AS "MobileTel",
+       o."MtZl" AS "MtZl",
+       c."Nationality" AS "Nationality",
+       o."NextGjDate" AS "NextGjDate",
+       o."NextGjNr" AS "NextGjNr",
+       c."OfficeTel" AS "OfficeTel",
+       c."OfficeTelFj" AS "OfficeTelFj",
+       c."OfficeTelQh" AS "OfficeTelQh",
+       o."Iid" AS "OppID",
+       o."OppSort" AS "OppSort",
+       o."OppSource" AS "OppSource",
+       o."OppStatus" AS "OppStatus",
+       CAST(NULL AS text) AS "Photofile",
+       c."PostCode" AS "PostCode",
+       c."Preferred" AS "Preferred",
+       o."Probability" AS "Probability",
+       c."Remark" AS "Remark",
+       CAST(NULL AS text) AS "SignFile",
+       o."StartDatetimeActive" AS "StartDatetimeActive",
+       o."Status" AS "Status",
+       o."StatusReason" AS "StatusReason",
+       c."SurName" AS "SurName",
+       o."UserID" AS "UserID",
+       c."VipType" AS "VipType",
+       a."Work" AS "Work",
+       COALESCE(o."WorkAreaDl", '') || '--' || COALESCE(o."WorkAreaXl", '') AS "WorkArea",
+       o."WorkAreaDl" AS "WorkAreaDl",
+       o."WorkAreaXl" AS "WorkAreaXl",
+       o."XmGz1" AS "XmGz1",
+       o."XmGz2" AS "XmGz2",
+       o."XmGz3" AS "XmGz3",
+       CAST(NULL AS text) AS "XqHx",
+       CAST(NULL AS text) AS "XqMj",
+       o."XqTs" AS "XqTs",
+       CAST(NULL AS text) AS "XqYt",
+       a."Znsl" AS "Znsl"
+FROM "TrOpportunity" o
+LEFT JOIN "TrOpp2Cst" oc ON oc."OppID" = o."Iid" AND oc."CstNum" = 1
+LEFT JOIN "TrCustomer" c ON c."Iid" = oc."CstID"
+LEFT JOIN "TrCstAttribute" a ON a."CstID" = c."Iid";
+
+CREATE VIEW "VrXsdClientOpp" AS
+SELECT bu."BUName" AS "BUName",
+       d."Buid" AS "Buid",
+       CAST(NULL AS text) AS "Bz",
+       (SELECT string_agg(CAST(tc."CstID" AS text), ',') FROM "TrTrade2Cst" tc WHERE tc."TradeID" = d."TradeID") AS "CstIDList",
+       t."CstAllName" AS "CstName",
+       op."Iid" AS "OppID",
+       d."OrderType" AS "OrderType",
+       r."ProjID" AS "ProjID",
+       p."ProjName" AS "ProjName",
+       d."QSDate" AS "QSDate",
+       r."RoomCode" AS "Roominfo",
+       CAST('激活' AS text) AS "Status",
+       d."CjTotal" AS "Total",
+       d."Iid" AS "XsdID",
+       op."Ywy" AS "Ywy"
+FROM "TrOrder" d
+LEFT JOIN "TrRoom" r ON r."Iid" = d."RoomID"
+LEFT JOIN "TrTrade" t ON t."Iid" = d."TradeID"
+LEFT JOIN "TkProject" p ON p."Iid" = r."ProjID"
+LEFT JOIN "TsBusinessUnit" bu ON bu."Iid" = d."Buid"
+LEFT JOIN "TrOpportunity" op ON op."RoomID" = d."RoomID";
+
+CREATE VIEW "VesBatchPass" AS
+SELECT b."Iid" AS "BatchPassID",
+       CAST(NULL AS text) AS "Casher",
+       CAST(NULL AS timestamp) AS "CreatedOn",
+       CAST(NULL AS text) AS "CreatorName",
+       p."Buid" AS "OUID",
+       p."OuName" AS "OUName",
+       b."PassOn" AS "PassOn",
+       b."ProjID" AS "ProjID",
+       p."ProjName" AS "ProjName",
+       b."PassName" AS "Remark"
+FROM "TrBatchPass" b LEFT JOIN "TkProject" p ON p."Iid" = b."ProjID";
+
+CREATE VIEW "VesBatchDsfLh" AS
+SELECT c."AjTotal" AS "AjTotal",
+       c."AjYear" AS "AjYear",
+       CAST(NULL AS text) AS "BProductTypeCode",
+       c."BldArea" AS "BldArea",
+       c."BldCjPrice" AS "BldCjPrice",
+       c."CalMode" AS "CalMode",
+       c."HtTotal" AS "CjTotal",
+       c."ContractNO" AS "ContractNo",
+       t."CstID1" AS "CstAllID",
+       t."CstAllName" AS "CstName",
+       CAST(NULL AS numeric) AS "GjjTotal",
+       c."QSDate" AS "QSDate",
+       c."RmbHtTotal" AS "RmbCjTotal",
+       r."BldArea" AS "RoomBldArea",
+       t."RoomID" AS "RoomID",
+       r."RoomCode" AS "RoomInfo",
+       c."ScBldArea" AS "RoomScBldArea",
+       c."ScTnArea" AS "RoomScTnArea",
+       r."TnArea" AS "RoomTnArea",
+       r."BldArea" AS "RoomYsBldArea",
+       r."TnArea" AS "RoomYsTnArea",
+       t."Iid" AS "SaleID",
+       CAST('交易' AS text) AS "Saletype",
+       c."SjBcTotal" AS "SjBcTotal",
+       c."TnCjPrice" AS "TnCjPrice",
+       t."Iid" AS "TradeID"
+FROM "TrTrade" t
+LEFT JOIN "TrContract" c ON c."TradeID" = t."Iid"
+LEFT JOIN "TrRoom" r ON r."Iid" = t."RoomID";
+
+CREATE VIEW "VesSaleService" AS
+SELECT c."AjBank" AS "AjBank",
+       c."AjTotal" AS "AjTotal",
+       c."AjYear" AS "AjYear",
+       CAST(NULL AS numeric) AS "Amount",
+       s."BaDate" AS "BaDate",
+       s."BankJbr" AS "BankJbr",
+       s."BgnDate" AS "BgnDate",
+       c."BldArea" AS "BldArea",
+       CAST(NULL AS text) AS "Bz",
+       s."CompleteDate" AS "CompleteDate",
+       CAST(s."ContractID" AS text) AS "ContractID",
+       c."ContractNO" AS "ContractNO",
+       s."Cqbdcfph" AS "Cqbdcfph",
+       s."Cqblfs" AS "Cqblfs",
+       s."Cqfflx" AS "Cqfflx",
+       s."Cqjzh" AS "Cqjzh",
+       s."Cqlqr" AS "Cqlqr",
+       s."Cqqzh" AS "Cqqzh",
+       s."Cqstbh" AS "Cqstbh",
+       CAST(s."Cqzjrq" AS timestamp) AS "Cqzjrq",
+       t."CstAllName" AS "CstName",
+       CAST(NULL AS text) AS "CstTel",
+       s."EndDate" AS "EndDate",
+       CAST(NULL AS text) AS "FcInfo",
+       CAST(NULL AS text) AS "GjjBank",
+       CAST(NULL AS numeric) AS "GjjTotal",
+       CAST(NULL AS text) AS "GjjYear",
+       CAST(s."Gsfsl" AS timestamp) AS "Gsfsl",
+       s."HtBaNo" AS "HtBaNo",
+       c."HtTotal" AS "HtTotal",
+       s."IsFull" AS "IsFull",
+       CAST(NULL AS timestamp) AS "JFDate",
+       s."Khgz" AS "Khgz",
+       s."NotRcvFile" AS "NotRcvFile",
+       c."PayformName" AS "PayformName",
+       s."ProjID" AS "ProjID",
+       c."QSDate" AS "QSDate",
+       s."Iid" AS "SaleServiceID",
+       CAST(NULL AS text) AS "Saler",
+       s."ServiceItem" AS "ServiceItem",
+       s."ServiceMemo" AS "ServiceMemo",
+       s."ServiceProc" AS "ServiceProc",
+       c."SjjfDate" AS "SjjfDate",
+       CAST(NULL AS timestamp) AS "SjjfScDate",
+       CAST(NULL AS text) AS "SjjfShState",
+       c."TnArea" AS "TnArea",
+       c."TradeID" AS "TradeID",
+       CAST(NULL AS numeric) AS "Ye",
+       s."Yhbl" AS "Yhbl",
+       CAST(s."Yhfht" AS timestamp) AS "Yhfht"
+FROM "TrSaleService" s LEFT JOIN "TrContract" c ON c."Iid" = s."ContractID"
+LEFT JOIN "TrTrade" t ON t."Iid" = c."TradeID";
+
+CREATE VIEW "VrDsfeeQk" AS
+SELECT c."AjTotal" AS "AjTotal",
+       f."Amount" AS "Amount",
+       f."Bz" AS "Bz",
+       c."Iid" AS "ContractID",
+       c."ContractNO" AS "ContractNO",
+       t."CstAllName" AS "CstName",
+       t."CstID1" AS "CstallID",
+       f."ExRate" AS "ExRate",
+       f."Iid" AS "FeeID",
+       c."HtTotal" AS "HtTotal",
+       f."ItemName" AS "ItemName",
+       f."ItemType" AS "ItemType",
+       c."PayformName" AS "PayformName",
+       f."ProjID" AS "ProjID",
+       c."QSDate" AS "QsDate",
+       f."RmbAmount" AS "RmbAmount",
+       f."RmbYe" AS "RmbYe",
+       CAST(NULL AS numeric) AS "RoomBcTotal",
+       t."RoomID" AS "RoomID",
+       r."RoomCode" AS "RoomInfo",
+       c."ScBldArea" AS "ScBldArea",
+       f."TradeID" AS "TradeID",
+       r."BldArea" AS "YsBldArea"
+FROM "TrFee" f
+JOIN "TrTrade" t ON t."Iid" = f."TradeID"
+LEFT JOIN "TrContract" c ON c."TradeID" = f."TradeID"
+LEFT JOIN "TrRoom" r ON r."Iid" = t."RoomID";
+
+CREATE VIEW "VrTrade" AS
+SELECT t."CstAllName" AS "CstName",
+       t."CstID1" AS "CstallID",
+       c."ContractNO" AS "PotocolNo",
+       CAST('激活' AS text) AS "Status",
+       t."Iid" AS "TradeID"
+FROM "TrTrade" t LEFT JOIN "TrContract" c ON c."TradeID" = t."Iid";
+
+
+-- A customer's name, phones or ID card may not be another customer's who already has a trade;
+-- err is '' when the data is free.
+CREATE FUNCTION "CheckCst2Trade"(cstid bigint, cstname text, mobile text, tel text, cardid text, INOUT err text) AS $$
+BEGIN
+  SELECT '客户《' || c."CstName" || '》已有交易，电话或证件号码不能重复' INTO err
+  FROM "TrCustomer" c JOIN "TrTrade2Cst" tc ON tc."CstID" = c."Iid"
+  WHERE c."Iid" <> cstid AND ((mobile <> '' AND c."MobileTel" IN (mobile, tel)) OR (cardid <> '' AND c."CardID" = cardid))
+  LIMIT 1;
+  err := COALESCE(err, '');
+END $$ LANGUAGE plpgsql;
+
+-- Recalculates a trade's open balances after its fees or receipts changed: each fee's RmbYe is its
+-- amount less the receipts (not void) booked against it. result 0 = done.
+CREATE FUNCTION "SpCaleFine"(tradeid bigint, INOUT result integer) AS $$
+BEGIN
+  UPDATE "TrFee" f SET "RmbYe" = COALESCE(f."RmbAmount", 0) - COALESCE((SELECT SUM(g."RmbAmount") FROM "TrGetin" g
+    WHERE g."LayOffFeeID" = f."Iid" AND COALESCE(g."Status", '') <> '作废'), 0)
+  WHERE f."TradeID" = tradeid;
+  result := 0;
+END $$ LANGUAGE plpgsql;

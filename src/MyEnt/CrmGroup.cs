@@ -578,7 +578,7 @@ namespace MyEnt.CrmGroup
             public string ItemType { get; set; }
             public string LayOffFeeID { get; set; }
             public int Result { get; set; }
-            public int RmbAmount { get; set; }
+            public decimal RmbAmount { get; set; }
             public decimal RmbYe { get; set; }
             public int RoomID { get; set; }
             public string RoomInfo { get; set; }
@@ -1120,7 +1120,7 @@ namespace MyEnt.CrmGroup
             public string Cqqzh { get; set; }
             public string Cqstbh { get; set; }
             public string Cqzh { get; set; }
-            public string Cqzjrq { get; set; }
+            public DateTime? Cqzjrq { get; set; }
             public string CreateBy { get; set; }
             public DateTime CreateDate { get; set; }
             public int CreateID { get; set; }
@@ -1148,7 +1148,7 @@ namespace MyEnt.CrmGroup
             public string Gbssj { get; set; }
             public string Ghk { get; set; }
             public string Ghksllx { get; set; }
-            public string Gsfsl { get; set; }
+            public DateTime? Gsfsl { get; set; }
             public int HbId { get; set; }
             public string HkzzsDzpzh { get; set; }
             public string HkzzsDzzzlsh { get; set; }
@@ -1226,7 +1226,7 @@ namespace MyEnt.CrmGroup
             public string Yazdr { get; set; }
             public string Ycsprxx { get; set; }
             public string Yhbl { get; set; }
-            public string Yhfht { get; set; }
+            public DateTime? Yhfht { get; set; }
             public string Ysqzsd { get; set; }
             public string Zjsf { get; set; }
             public DateTime? Zydah { get; set; }

@@ -479,7 +479,7 @@ namespace MyEnt.ViewGroup
             public string PayformName { get; set; }
             public int ProjID { get; set; }
             public DateTime QsDate { get; set; }
-            public int RmbAmount { get; set; }
+            public decimal RmbAmount { get; set; }
             public decimal RmbYe { get; set; }
             public decimal RoomBcTotal { get; set; }
             public int RoomID { get; set; }

@@ -338,13 +338,13 @@ namespace PortalBiz
             listenerOptions.Timeout = new TimeSpan(0, 10, 0);
             using (var scope = new System.Transactions.TransactionScope(TransactionScopeOption.RequiresNew, listenerOptions))
             {
-                r = dbo.Update(dbr.Crm.TrOpportunity, o => new { o.UserID,o.Ysy, o.OppZt, o.ValidDate }, 
+                r = dbo.Update(dbr.Crm.TrOpportunity, o => new { UserID = nsaler.Iid, Ysy = nsaler.UserName, o.OppZt, ValidDate = dt }, 
                         o => o.Iid == oppid
 						).Execute();
 
                 // The customer's attachment row is moved along with the opportunity, keyed by the
                 // first customer linked to it.
-                r = dbo.Update(dbr.Crm.TrCstAttach, o => new { o.UserID, o.Ysy },
+                r = dbo.Update(dbr.Crm.TrCstAttach, o => new { UserID = nsaler.Iid, Ysy = nsaler.UserName },
                         o => o.CstID == cstid
 						).Execute();
 

@@ -1,6 +1,9 @@
 using System.Collections.Generic;
 using System.Web.Mvc;
 using MyCmn;
+using MyEnt;
+using MyEnt.CrmGroup;
+using MyOql;
 
 namespace PortalBiz
 {
@@ -16,6 +19,15 @@ namespace PortalBiz
         /// <summary>The time stamp GenAjLines takes from its template.</summary>
         string tks;
 
-        static bool jtail(XmlDictionary<string, object> row) => true;
+        /// <summary>
+        /// Re-inserts a fee row as a detail line of the request it names (DsfeeQkdID); rows that
+        /// name none are passed over. Always true, so All visits every row.
+        /// </summary>
+        static bool jtail(XmlDictionary<string, object> row)
+        {
+            if (row.ContainsKey("DsfeeQkdID"))
+                dbo.Insert(dbr.Crm.TrDsfeeQkMx, TrDsfeeQkMxRule.ToEntity(row)).Execute();
+            return true;
+        }
     }
 }

@@ -483,7 +483,7 @@ namespace PortalBiz
             {
          
               var  qkdid_res = dbr.Crm.TrDsfeeQkd.Update(o1 => o1.QkSpStatus == "审核中", o =>
-                            o.Iid == qkdid & o.QkSpStatus == "审核中")
+                            o.Iid == qkdid & o.QkSpStatus.IsNull("") == "")
                 .Execute();
                 // The update is committed only here. An exception before this line rolls it back.
                 scope.Complete();

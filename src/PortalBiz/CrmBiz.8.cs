@@ -78,7 +78,7 @@ namespace PortalBiz
                    .SkipPower(dbo.Select<VrDsfeeQkRule>(dbr.View.VrDsfeeQk,
                         o => new[] { o.TradeID.As("SaleID"), new ConstColumn("交易").As("SaleType"),
                             o.FeeID.As("LayOffFeeID"), o.ItemType, o.ItemName, o.Amount, o.Bz, o.ExRate, o.RmbAmount, new ConstColumn("").As("GetForm"),
-                            o.CstName, o.CstallID.As("CstAllID" ), o.RoomInfo, o.RoomID ,o.RmbYe })
+                            o.CstName, o.CstallID.As("CstAllID" ), o.RoomInfo, o.RoomID ,o.RmbYe, new ConstColumn(qkd.Iid).As("DsfeeQkdID") })
                     .Where(dbr.View.VrDsfeeQk.FeeID.In(ids))
                     .OrderBy(dbr.View.VrDsfeeQk.RoomInfo.Asc & dbr.View.VrDsfeeQk.ItemName.Asc))
                     .ToDictList();

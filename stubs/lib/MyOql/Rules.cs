@@ -157,7 +157,8 @@ namespace MyOql
             var e = Activator.CreateInstance(type);
             foreach (var kv in row)
             {
-                var p = type.GetProperty(kv.Key, BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase);
+                // Exact case first: a view may have columns differing only in case (RoomID, Roomid).
+                var p = type.GetProperty(kv.Key, BindingFlags.Public | BindingFlags.Instance) ?? type.GetProperty(kv.Key, BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase);
                 if (p != null && p.CanWrite) p.SetValue(e, Db.ToProperty(kv.Value, p.PropertyType));
             }
             return e;

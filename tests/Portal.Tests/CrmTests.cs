@@ -1,0 +1,344 @@
+using System;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Portal.Tests
+{
+    /// <summary>The CRM jobs (CRMBiz) over HTTP; test rows use Iids from 9,100,000 up.</summary>
+    [Collection("portal")]
+    public class CrmTests
+    {
+        readonly PortalHost host;
+        public CrmTests(PortalHost host) { this.host = host; host.Login(); AdminCheck(); }
+
+        /// <summary>The admin check the permission calls rest on is the admin area's; a plain one when it is missing.</summary>
+        static void AdminCheck() => Sql("DO $$ BEGIN IF to_regprocedure('\"SpIsAdmin\"(bigint,bigint)') IS NULL THEN "
+            + "CREATE FUNCTION \"SpIsAdmin\"(u bigint, b bigint, OUT \"IsAdmin\" text) AS 'SELECT CASE WHEN EXISTS (SELECT 1 FROM \"TsUser\" WHERE \"Iid\" = u AND \"IsAdmin\" = 1) THEN ''Y'' ELSE ''N'' END' LANGUAGE sql; END IF; END $$");
+
+        static object Sql(string sql, params object[] args) => PortalHost.Sql(sql, args);
+        JObject Get(string path) => JObject.Parse(host.GetText(path));
+
+        /// <summary>A project (unit 1), a room, a trade and a contract/order on it.</summary>
+        static void Sale(int id, string calMode = "按套内面积")
+        {
+            Sql("INSERT INTO \"TkProject\" (\"Iid\",\"Buid\",\"BuID\",\"ProjName\") VALUES (@p0,1,1,'P'||@p0) ON CONFLICT DO NOTHING", id);
+            Sql("INSERT INTO \"TrRoom\" (\"Iid\",\"ProjID\",\"RoomCode\",\"Status\",\"TnArea\",\"BldArea\") VALUES (@p0,@p0,'R'||@p0,'签约',90,100)", id);
+            Sql("INSERT INTO \"TrTrade\" (\"Iid\",\"RoomID\") VALUES (@p0,@p0)", id);
+            Sql("INSERT INTO \"TrContract\" (\"Iid\",\"RoomID\",\"TradeID\",\"Buid\",\"ProjID\",\"CalMode\",\"TnArea\",\"BldArea\",\"TnCjPrice\",\"BldCjPrice\",\"RmbHtTotal\") VALUES (@p0,@p0,@p0,1,@p0,@p1,90,100,10000,9000,900000)", id, calMode);
+            Sql("INSERT INTO \"TrOrder\" (\"Iid\",\"RoomID\",\"TradeID\",\"Buid\",\"CalMode\",\"TnArea\",\"BldArea\",\"TnCjPrice\",\"BldCjPrice\") VALUES (@p0,@p0,@p0,1,@p1,90,100,10000,9000)", id, calMode);
+        }
+
+        [Fact]
+        public void Crm1_2_modification_applications_load_defaults_from_the_contract_or_order()
+        {
+            Sale(9100001);
+            var c = Get("CRMBiz/GetAgreementModiApplyForEdit?id=0&contractid=9100001");
+            Assert.Equal("", (string)c["msg"]);
+            Assert.Equal(90m, (decimal)c["data"]["JjArea"]);
+            Assert.Equal("其它变更", (string)c["data"]["BgType"]);
+            Assert.StartsWith("SM", (string)c["data"]["BgNo"]);
+            Assert.Equal("签约", (string)c["data"]["Status"]);
+
+            Sql("INSERT INTO \"TrGetin\" (\"Iid\",\"SaleID\",\"SaleType\",\"BeforeRmbYe\") VALUES (9100001,9100001,'交易',5)");
+            var o = Get("CRMBiz/GetOrderModiApplyForEdit?id=0&orderid=9100001&apptype=换房");
+            Assert.Equal("换房", (string)o["data"]["BgType"]);
+            Assert.Equal(9100001, (int)o["data"]["RoomID"]);
+        }
+
+        [Fact]
+        public void Crm1_2_refuse_missing_settled_or_unpaid_records()
+        {
+            Assert.Equal("没找到销售合同", (string)Get("CRMBiz/GetAgreementModiApplyForEdit?id=0&contractid=9100099")["msg"]);
+            Sale(9100002);
+            Sql("UPDATE \"TrContract\" SET \"BcJbDate\" = now() WHERE \"Iid\" = 9100002");
+            Assert.Equal("销售合同已补差", (string)Get("CRMBiz/GetAgreementModiApplyForEdit?id=0&contractid=9100002")["msg"]);
+            Assert.Equal("没找到实收记录，请用作废功能", (string)Get("CRMBiz/GetOrderModiApplyForEdit?id=0&orderid=9100002")["msg"]);
+            Assert.Equal("没找到销售定单", (string)Get("CRMBiz/GetOrderModiApplyForEdit?id=0&orderid=9100099")["msg"]);
+        }
+
+        [Fact]
+        public void Crm3_4_saving_an_opportunity_creates_customer_follow_up_and_demands()
+        {
+            string mobile = "139" + new Random().Next(10000000, 99999999);
+            Sql("INSERT INTO \"TkProject\" (\"Iid\",\"Buid\",\"BuID\",\"ProjName\") VALUES (9100030,1,1,'P30') ON CONFLICT DO NOTHING");
+            var r = JObject.Parse(host.PostJson("CRMBiz/SaveOpportion", "{\"opp\":{\"ProjID\":9100030,\"Buid\":1},\"frm\":{\"CstName\":\"张三丰\",\"MobileTel\":\"" + mobile
+                + "\",\"CardID\":\"\",\"GjDate\":\"2026-12-01\",\"NextGjDate\":\"2026-12-08\",\"OppStatus\":\"有效\",\"GjFs\":\"售场接待\",\"GjNr\":\"来访\",\"NextGjNr\":\"回访\",\"HomeArea\":\"南山--科技园\",\"UserID\":1},"
+                + "\"lst\":[{\"XqYt\":\"住宅\",\"XqHx\":\"三房\",\"XqMj\":\"90\"}]}"));
+            Assert.Equal("", (string)r["msg"]);
+            Assert.Equal("张三丰", (string)r["data"]["CstName"]);
+            Assert.Equal("南山--科技园", (string)r["data"]["HomeArea"]);
+            Assert.Equal("回访", (string)r["data"]["GjNr"]);
+            int opp = (int)r["data"]["OppID"], cst = (int)r["data"]["CstID"];
+            Assert.Equal("张", (string)Sql("SELECT \"SurName\" FROM \"TrCustomer\" WHERE \"Iid\" = @p0", cst));
+
+            var gj = JArray.Parse(host.GetText("CRMBiz/GetOpp2GjLst?oppid=" + opp));
+            Assert.Equal("继续跟进", (string)gj[0]["GjZt"]);
+            Assert.Equal("三房", (string)JArray.Parse(host.GetText("CRMBiz/GetOpp2XqLst?oppid=" + opp))[0]["XqHx"]);
+            Assert.Equal(1, (int)Get("CRMBiz/GetOpportionForEdit?id=" + opp)["data"]["DfNum"]);
+            Assert.Equal("[]", host.GetText("CRMBiz/GetHisOppGjLst?cstid=" + cst + "&oppid=" + opp));
+            Assert.Equal("[]", host.GetText("CRMBiz/GetXsdLst?cstid=0&oppid=0"));
+
+            // The same mobile for a new customer is refused, naming who entered it.
+            var dup = JObject.Parse(host.PostJson("CRMBiz/SaveOpportion", "{\"opp\":{\"ProjID\":9100030,\"Buid\":1},\"frm\":{\"CstName\":\"李四\",\"MobileTel\":\"" + mobile + "\",\"CardID\":\"x\"}}"));
+            Assert.StartsWith("您填写的电话或证件号码", (string)dup["msg"]);
+            Assert.Equal("没找到销售机会", (string)Get("CRMBiz/GetOpportionForEdit?id=9100099")["msg"]);
+            Assert.Equal("没找到项目", (string)Get("CRMBiz/GetOpportionForEdit?id=0&projid=9100099")["msg"]);
+        }
+
+        [Fact]
+        public void Crm4_sales_orders_and_other_follow_ups_of_a_customer()
+        {
+            Sale(9100040);
+            Sql("UPDATE \"TrOrder\" SET \"QSDate\" = '2026-11-02', \"CjTotal\" = 800000 WHERE \"Iid\" = 9100040");
+            Sql("INSERT INTO \"TrTrade2Cst\" (\"TradeID\",\"CstID\") VALUES (9100040, 9100040)");
+            var x = JArray.Parse(host.GetText("CRMBiz/GetXsdLst?cstid=9100040&oppid=0"));
+            Assert.Equal("2026-11-02", (string)x[0]["QSDate"]);
+            Assert.Equal("R9100040", (string)x[0]["Roominfo"]);
+
+            Sql("INSERT INTO \"TrOpportunity\" (\"Iid\",\"ProjID\",\"Buid\") VALUES (9100041,9100040,1),(9100042,9100040,1)");
+            Sql("INSERT INTO \"TrOpp2Cst\" (\"OppID\",\"CstID\") VALUES (9100041,9100040),(9100042,9100040)");
+            Sql("INSERT INTO \"TrOpp2Gj\" (\"Iid\",\"OppID\",\"GjDate\",\"GjFs\") VALUES (9100041,9100041,'2026-10-01 10:00','电话')");
+            var h = JArray.Parse(host.GetText("CRMBiz/GetHisOppGjLst?cstid=9100040&oppid=9100042"));
+            Assert.Single(h);
+            Assert.Equal("2026-10-01", (string)h[0]["GjDate"]);
+            Assert.Equal("总公司", (string)h[0]["BUName"]);
+        }
+
+        [Fact]
+        public void Crm5_assign_saler_moves_the_opportunity_and_records_the_handover()
+        {
+            Sql("INSERT INTO \"TsUser\" (\"Iid\",\"UserCode\",\"UserName\",\"DepartmentID\",\"IsAdmin\",\"IsDisabeld\") VALUES (9100050,'crm9100050','新顾问',1,0,0)");
+            Sql("INSERT INTO \"TrOpportunity\" (\"Iid\",\"ProjID\",\"Buid\",\"UserID\",\"Probability\") VALUES (9100050,9100050,1,1,'A')");
+            Sql("INSERT INTO \"TsBizParamOption\" (\"ParamName\",\"ParamValue\",\"ScopeID\",\"Bzts\") VALUES ('s_Follow','A',9100050,5)");
+            Assert.Equal("no found Customer", (string)Get("CRMBiz/AssignSaler?oppid=9100050&userid=9100050")["msg"]);
+            Sql("INSERT INTO \"TrOpp2Cst\" (\"OppID\",\"CstID\") VALUES (9100050,9100050)");
+            Sql("INSERT INTO \"TrCstAttach\" (\"Iid\",\"CstID\",\"UserID\") VALUES (9100050,9100050,1)");
+            Assert.Equal("no found new saler.", (string)Get("CRMBiz/AssignSaler?oppid=9100050&userid=9100099")["msg"]);
+            Assert.Equal("", (string)Get("CRMBiz/AssignSaler?oppid=9100050&userid=9100050")["msg"]);
+            Assert.Equal("新顾问:9100050:5", (string)Sql("SELECT \"Ysy\" || ':' || \"UserID\" || ':' || (CAST(\"ValidDate\" AS date) - current_date) FROM \"TrOpportunity\" WHERE \"Iid\" = 9100050"));
+            Assert.Equal(9100050, Convert.ToInt32(Sql("SELECT \"UserID\" FROM \"TrCstAttach\" WHERE \"Iid\" = 9100050")));
+            Assert.Equal("新顾问", (string)Sql("SELECT \"New_Ysy\" FROM \"TrOpp2Fpjl\" WHERE \"OppID\" = 9100050"));
+            Assert.Equal("no found TrOpportunity", (string)Get("CRMBiz/AssignSaler?oppid=9100099&userid=1")["msg"]);
+        }
+
+        [Fact]
+        public void Crm6_contacts_and_relations_are_replaced_and_listed()
+        {
+            Sql("INSERT INTO \"TrCustomer\" (\"Iid\",\"CstName\") VALUES (9100060,'甲'),(9100061,'乙')");
+            var r = JObject.Parse(host.PostJson("CRMBiz/SaveBargainContact", "{\"cstid\":9100060,\"contacts\":[{\"ContName\":\"王五\",\"MobileTel\":\"1\"},{\"ContName\":\"赵六\",\"IsPrimary\":1}]}"));
+            Assert.Equal("", (string)r["msg"]);
+            var c = JArray.Parse(host.GetText("CRMBiz/GetContactLst?cstid=9100060"));
+            Assert.Equal(2, c.Count);
+            Assert.Equal("", (string)c[1]["MobileTel"]);
+            Assert.Equal("没有客户", (string)JObject.Parse(host.PostJson("CRMBiz/SaveBargainContact", "{\"cstid\":9100099,\"contacts\":[]}"))["msg"]);
+
+            host.PostJson("CRMBiz/SaveCstRelation", "{\"cstid\":9100060,\"rels\":[{\"CstID1\":9100060,\"CstID2\":9100061,\"Relation\":\"夫妻\"}]}");
+            var rel = JArray.Parse(host.GetText("CRMBiz/GetCstRelationLst?cstid=9100060"));
+            Assert.Equal("乙", (string)rel[0]["CstName2"]);
+            Assert.Equal("甲", (string)rel[0]["CstName1"]);
+            Assert.Equal("[]", host.GetText("CRMBiz/GetContactLst?cstid=9100099"));
+
+            Sql("INSERT INTO \"TrCstAttach\" (\"Iid\",\"CstID\",\"IsGuid\") VALUES (9100060,9100060,0)");
+            Assert.Equal("true", host.PostJson("CRMBiz/SaveCstAttr", "{\"xm\":{\"Iid\":9100060,\"IsGuid\":1}}"));
+            Assert.Equal(1, Convert.ToInt32(Sql("SELECT \"IsGuid\" FROM \"TrCstAttach\" WHERE \"Iid\" = 9100060")));
+        }
+
+        [Fact]
+        public void Crm7_region_pickers_start_with_a_blank_row()
+        {
+            Sql("INSERT INTO \"TrProvince\" (\"ProvinceID\",\"ProvinceName\") VALUES (9100070,'粤')");
+            Sql("INSERT INTO \"TrCity\" (\"CityID\",\"CityName\",\"ProvinceID\") VALUES (9100070,'深圳',9100070)");
+            Sql("INSERT INTO \"TrDistrict\" (\"DistrictID\",\"DistrictName\",\"CityID\") VALUES (9100070,'南山',9100070)");
+            Assert.Contains("\"Name\":\"粤\"", host.GetText("CRMBiz/GetProvinceLst"));
+            Assert.Equal(1, JArray.Parse(host.GetText("CRMBiz/GetProvinceLst?country=外国")).Count);
+            Assert.Contains("深圳", host.GetText("CRMBiz/GetCityLst?province=粤"));
+            Assert.Contains("南山", host.GetText("CRMBiz/GetDistrictLst?city=深圳"));
+        }
+
+        [Fact]
+        public void Crm8_option_lists_are_scoped_and_led_by_a_blank_entry()
+        {
+            Sql("INSERT INTO \"TsBizParamOption\" (\"ParamName\",\"ParamValue\",\"ParamCode\",\"ScopeID\") VALUES ('s_ReasonSort','价格','1',9100080),('s_DemandArea','90平','1',9100080),('s_DemandArea','旧','2',9100081)");
+            Assert.Equal("价格", (string)JArray.Parse(host.GetText("CRMBiz/GetReasonSortLst?ouid=9100080"))[0]["text"]);
+            Assert.Equal("[]", host.GetText("CRMBiz/GetReasonSortLst?ouid=9100099"));
+            var mj = JArray.Parse(host.GetText("CRMBiz/GetXqMjLst?projid=9100080"));
+            Assert.Equal(2, mj.Count);
+            Assert.Equal("90平", (string)mj[1]["Text"]);
+            Sql("INSERT INTO \"TrBank\" (\"Iid\",\"BankName\",\"BankCode\",\"Buid\",\"ProjID\") VALUES (9100080,'建行','01',9100080,1),(9100081,'无','0',9100080,1)");
+            Assert.Equal(2, JArray.Parse(host.GetText("CRMBiz/GetBankLst?ouid=9100080")).Count);
+            Assert.Single(JArray.Parse(host.GetText("CRMBiz/GetXqHxLst?projid=9100099")));
+        }
+
+        [Fact]
+        public void Crm9_work_sheet_rows_are_upserted_and_grant_units_once()
+        {
+            host.PostJson("CRMBiz/SaveBcWork", "{\"works\":[{\"UserID\":9100090,\"Attr1\":\"9100090\",\"Bcfa\":\"日效\"}]}");
+            long id = Convert.ToInt64(Sql("SELECT \"Iid\" FROM \"TrBcWork\" WHERE \"UserID\" = 9100090"));
+            host.PostJson("CRMBiz/SaveBcWork", "{\"works\":[{\"Iid\":" + id + ",\"UserID\":9100090,\"Attr1\":\"9100090\",\"Bcfa\":\"改\"}]}");
+            Assert.Equal("改", (string)Sql("SELECT string_agg(\"Bcfa\", ',') FROM \"TrBcWork\" WHERE \"UserID\" = 9100090"));
+
+            string works = "{\"works\":[{\"UserID\":9100090,\"Attr1\":\"9100091\"}]}";
+            Assert.Equal("", (string)JObject.Parse(host.PostJson("CRMBiz/QxBcWork", works))["msg"]);
+            host.PostJson("CRMBiz/CpuBcWork", works);
+            Assert.Equal(1L, Convert.ToInt64(Sql("SELECT COUNT(*) FROM \"TrUser2Org\" WHERE \"UserID\" = 9100090 AND \"BuID\" = 9100091")));
+        }
+
+        /// <summary>Signs in as a new user with no station, i.e. no project rights.</summary>
+        void LoginWithoutRights(int id)
+        {
+            Sql("INSERT INTO \"TsUser\" (\"Iid\",\"UserCode\",\"UserName\",\"DepartmentID\",\"IsAdmin\",\"IsDisabeld\") VALUES (@p0,'crm'||@p0,'无权',1,0,0) ON CONFLICT DO NOTHING", id);
+            host.Login("crm" + id);
+        }
+
+        [Fact]
+        public void Crm10_batch_pass_is_saved_listed_and_executed()
+        {
+            Sale(9100100);
+            Sql("INSERT INTO \"TrBatchPass\" (\"Iid\",\"ProjID\",\"PassName\") VALUES (9100100,9100100,'一批')");
+            var saved = JObject.Parse(host.PostJson("CRMBiz/SaveBatchPass", "{\"frm\":{\"Iid\":9100100,\"ProjID\":9100100,\"PassName\":\"二批\"},\"fees\":[{\"PassID\":9100100,\"PassId\":9100100,\"TradeID\":9100100,\"Amount\":9500,\"OldAmount\":10000,\"IsPass\":1}]}"));
+            Assert.Equal("二批", (string)saved["data"]["Remark"]);
+            var lst = JArray.Parse(host.GetText("CRMBiz/GetBatchDsfLst?id=9100100"));
+            Assert.Equal(500m, (decimal)lst[0]["DiffAmount"]);
+            Assert.Equal(0, (int)lst[0]["isReadOnly"]);
+            var ex = Get("CRMBiz/ExecBatchPass?id=9100100");
+            Assert.Equal(DateTime.Today.ToString("yyyy-MM-dd"), (string)ex["data"]["PassOn"]);
+            Assert.Equal("没有费用", (string)JObject.Parse(host.PostJson("CRMBiz/SaveBatchPass", "{\"frm\":{\"ProjID\":9100100},\"fees\":[]}"))["msg"]);
+            Assert.Equal("没找到传递对象", (string)Get("CRMBiz/ExecBatchPass?id=9100199")["msg"]);
+            Assert.Equal("没找到批量调整", (string)Get("CRMBiz/GetBatchPassForEdit?id=9100199")["msg"]);
+            LoginWithoutRights(9100101);
+            Assert.Equal("不是财务收支，不能操作", (string)Get("CRMBiz/ExecBatchPass?id=9100100")["msg"]);
+        }
+
+        [Fact]
+        public void Crm11_withheld_receipt_books_receipt_voucher_and_negative_fee()
+        {
+            Sale(9100110);
+            Sql("INSERT INTO \"TrFee\" (\"Iid\",\"TradeID\",\"ProjID\",\"ItemType\",\"ItemName\",\"Amount\",\"RmbAmount\") VALUES (9100110,9100110,9100110,'款项','按揭款',5000,5000)");
+            var form = JArray.Parse(host.GetText("CRMBiz/GetDKGetInForEdit?ids=9100110"));
+            Assert.Equal("按揭款", (string)form[0]["ItemName"]);
+            Assert.Equal("人民币", (string)form[0]["Bz"]);
+            Assert.Equal("R9100110", (string)form[0]["RoomCode"]);
+
+            var r = JObject.Parse(host.PostJson("CRMBiz/SaveDKGetIn", "{\"vouch\":[{\"ProjID\":9100110,\"TradeID\":9100110,\"Amount\":5000,\"RmbAmount\":5000,\"IfReport\":\"否\",\"VouchCode\":\"V9100110\"}],"
+                + "\"getin\":[{\"SaleID\":9100110,\"SaleType\":\"交易\",\"ItemName\":\"按揭款\",\"Amount\":5000,\"RmbAmount\":5000,\"Remark\":\"g9100110\"}]}"));
+            Assert.Equal("", (string)r["msg"]);
+            Assert.Equal(-5000m, Convert.ToDecimal(Sql("SELECT f.\"Amount\" FROM \"TrFee\" f JOIN \"TrGetin\" g ON g.\"Iid\" = f.\"GetinID\" WHERE g.\"Remark\" = 'g9100110' AND f.\"ItemName\" = '代扣收款'")));
+            Assert.Equal(1L, Convert.ToInt64(Sql("SELECT COUNT(*) FROM \"TrVoucher\" WHERE \"VouchCode\" = 'V9100110'")));
+            LoginWithoutRights(9100111);
+            Assert.Equal("不是财务收支，不能操作", (string)JObject.Parse(host.PostJson("CRMBiz/SaveDKGetIn", "{\"vouch\":[{\"ProjID\":9100110}],\"getin\":[{}]}"))["msg"]);
+        }
+
+        [Fact]
+        public void Crm12_services_are_generated_from_the_project_set_edited_and_removed()
+        {
+            Sale(9100120);
+            Sql("UPDATE \"TrContract\" SET \"QSDate\" = '2026-01-01' WHERE \"Iid\" = 9100120");
+            Sql("INSERT INTO \"TrSaleServiceSet\" (\"Iid\",\"ProjID\",\"ServiceItem\",\"Action\",\"BgnDay\") VALUES (9100120,9100120,'合同备案','BgnDate',10)");
+            Sql("INSERT INTO \"TrSaleServiceProcSet\" (\"Iid\",\"ServiceID\",\"Sequence\",\"ServiceProc\") VALUES (9100120,9100120,1,'未办理'),(9100121,9100120,2,'已备案')");
+            Sql("INSERT INTO \"TsApplication\" (\"Iid\",\"ApplicationName\") VALUES (9100120,'收入管理') ON CONFLICT DO NOTHING");
+            Sql("INSERT INTO \"TsFunction\" (\"Iid\",\"Applicationid\",\"FunctionName\") VALUES (9100120,9100120,'销售支持') ON CONFLICT DO NOTHING");
+            Sql("INSERT INTO \"TsAction\" (\"Iid\",\"FunctionID\",\"ActionName\") VALUES (9100120,9100120,'管理') ON CONFLICT DO NOTHING");
+            Assert.Equal("", (string)JObject.Parse(host.GetText("CRMBiz/GenSaleService?contractid=9100120"))["msg"]);
+            var lst = JArray.Parse(host.GetText("CRMBiz/GetSaleServiceLst?contractid=9100120"));
+            Assert.Equal("2026-01-11", (string)lst[0]["BgnDate"]);
+            Assert.Equal("未办理", (string)lst[0]["ServiceProc"]);
+            int sid = (int)lst[0]["Iid"];
+            Assert.Equal(2, JArray.Parse(host.GetText("CRMBiz/GetSaleServiceProcSetLst?projid=9100120&serviceitem=合同备案")).Count - 1);
+            Assert.Contains("已备案", host.GetText("CRMBiz/GetSaleServiceProcSet?serviceid=" + sid + "&serviceitem=合同备案"));
+
+            var dup = JObject.Parse(host.PostJson("CRMBiz/SaveSaleService", "{\"frm\":{\"ProjID\":9100120,\"ContractID\":9100120,\"ServiceItem\":\"合同备案\"}}"));
+            Assert.Equal("已存在的服务.", (string)dup["msg"]);
+            var add = JObject.Parse(host.PostJson("CRMBiz/SaveSaleService", "{\"frm\":{\"ProjID\":9100120,\"ContractID\":9100120,\"ServiceItem\":\"按揭贷款\",\"BgnDate\":\"2026-02-01\",\"EndDate\":\"2026-03-01\"}}"));
+            Assert.Equal("按揭贷款", (string)add["data"]["ServiceItem"]);
+            Assert.Equal("", (string)JObject.Parse(host.GetText("CRMBiz/RemoveSaleService?saleserviceid=" + (int)add["data"]["Iid"]))["msg"]);
+            Assert.Single(JArray.Parse(host.GetText("CRMBiz/GetSaleServiceLst?contractid=9100120")));
+            Assert.Equal("没找到合同", (string)Get("CRMBiz/GetSaleServiceForEdit?saleserviceid=0&contractid=9100199")["msg"]);
+            LoginWithoutRights(9100121);
+            Assert.Equal("不是销支，不能删除服务", (string)JObject.Parse(host.GetText("CRMBiz/RemoveSaleService?saleserviceid=" + sid))["msg"]);
+            Assert.Equal("需要收入管理/销售支持/管理", (string)JObject.Parse(host.GetText("CRMBiz/GenSaleService?contractid=9100120"))["msg"]);
+        }
+
+        [Fact]
+        public void Crm13_service_steps_are_recorded_removed_and_completed()
+        {
+            Sale(9100130);
+            Sql("INSERT INTO \"TrSaleService\" (\"Iid\",\"ContractID\",\"ProjID\",\"ServiceItem\") VALUES (9100130,9100130,9100130,'产权服务')");
+            var s = JObject.Parse(host.PostJson("CRMBiz/SaveSaleServiceProc", "{\"frm\":{\"SaleServiceID\":9100130,\"ServiceProc\":\"已收件\",\"CompleteDate\":\"2026-05-01\",\"Jbr\":\"甲\"}}"));
+            Assert.Equal("已收件", (string)s["data"]["ServiceProc"]);
+            Assert.Equal("2026-05-01", (string)s["data"]["CompleteDate"]);
+            var steps = JArray.Parse(host.GetText("CRMBiz/GetSaleServiceProc?saleserviceid=9100130"));
+            Assert.Equal("产权服务", (string)steps[0]["ServiceItem"]);
+            Assert.Equal("已收件", (string)Sql("SELECT \"ServiceProc\" FROM \"TrSaleService\" WHERE \"Iid\" = 9100130"));
+
+            Assert.Equal("", (string)JObject.Parse(host.GetText("CRMBiz/RemoveSaleServiceProc?saleserviceprocid=" + (int)steps[0]["Iid"]))["msg"]);
+            Assert.Null(Sql("SELECT \"ServiceProc\" FROM \"TrSaleService\" WHERE \"Iid\" = 9100130") as string);
+            Assert.Equal("删除", (string)Sql("SELECT \"UserOpr\" FROM \"TrSaleServiceRecord\" WHERE \"SaleServiceID\" = 9100130"));
+            Assert.Equal("no found TrSaleServiceProc", (string)JObject.Parse(host.GetText("CRMBiz/RemoveSaleServiceProc?saleserviceprocid=9100199"))["msg"]);
+            Assert.Equal("没找到服务", (string)JObject.Parse(host.PostJson("CRMBiz/SaveSaleServiceProc", "{\"frm\":{\"SaleServiceID\":9100199}}"))["msg"]);
+        }
+
+        [Fact]
+        public void Crm14_progress_sheet_is_saved_per_item_and_reset()
+        {
+            Sale(9100140);
+            Sql("INSERT INTO \"TrSaleService\" (\"Iid\",\"ContractID\",\"ProjID\",\"ServiceItem\",\"AjState\") VALUES (9100140,9100140,9100140,'按揭银行','办理中')");
+            host.PostJson("CRMBiz/SaveSetProc", "{\"jm\":{\"msg\":\"\"},\"ent\":{\"ContractID\":\"9100140\",\"ServiceItem\":\"按揭银行\"},\"frm\":{\"SaleServiceID\":9100140,\"ServiceMemo\":\"已面签\",\"AjBank\":\"建行\",\"AjTotal\":300000}}");
+            var v = Get("CRMBiz/GetVesSaleServiceForEdit?saleserviceid=9100140");
+            Assert.Equal("已面签", (string)v["data"]["ServiceMemo"]);
+            Assert.Equal("建行", (string)v["data"]["AjBank"]);
+
+            Sql("UPDATE \"TrSaleService\" SET \"ServiceItem\" = '按揭贷款', \"Ajhth\" = 'H1' WHERE \"Iid\" = 9100140");
+            var reset = JObject.Parse(host.PostJson("CRMBiz/SaveVesSaleService", "{\"frm\":{\"SaleServiceID\":9100140,\"ProjID\":9100140}}"));
+            Assert.Equal("", (string)reset["msg"]);
+            Assert.Equal("", (string)Sql("SELECT \"Ajhth\" || \"AjState\" FROM \"TrSaleService\" WHERE \"Iid\" = 9100140"));
+            Assert.Equal("没找到服务", (string)Get("CRMBiz/GetVesSaleServiceForEdit?saleserviceid=9100199")["msg"]);
+            LoginWithoutRights(9100141);
+            Assert.Equal("不是销支，不能删除服务", (string)JObject.Parse(host.PostJson("CRMBiz/SaveVesSaleService", "{\"frm\":{\"SaleServiceID\":9100140,\"ProjID\":9100140}}"))["msg"]);
+        }
+
+        [Fact]
+        public void Crm15_16_fee_request_is_saved_submitted_approved_and_executed()
+        {
+            Sale(9100150);
+            Sql("UPDATE \"TrContract\" SET \"ContractNO\" = 'HT9100150', \"Status\" = '激活' WHERE \"Iid\" = 9100150");
+            Sql("UPDATE \"TrTrade\" SET \"CstAllName\" = '钱七' WHERE \"Iid\" = 9100150");
+            Sql("INSERT INTO \"TrFee\" (\"Iid\",\"TradeID\",\"ProjID\",\"ItemType\",\"ItemName\",\"Amount\",\"RmbAmount\",\"RmbYe\") VALUES (9100150,9100150,9100150,'代收','契税',3000,3000,0)");
+            Sql("INSERT INTO \"TsApplication\" (\"Iid\",\"ApplicationName\") VALUES (9100120,'收入管理') ON CONFLICT DO NOTHING");
+            Sql("INSERT INTO \"TsFunction\" (\"Iid\",\"Applicationid\",\"FunctionName\") VALUES (9100150,9100120,'收支管理') ON CONFLICT DO NOTHING");
+            Sql("INSERT INTO \"TsAction\" (\"Iid\",\"FunctionID\",\"ActionName\") VALUES (9100150,9100150,'权证管理') ON CONFLICT DO NOTHING");
+            var fees = JArray.Parse(host.GetText("CRMBiz/GetDsfeesLst?projid=9100150&items=契税&fees=0"));
+            Assert.Equal("HT9100150", (string)fees[0]["ContractNO"]);
+            Assert.Equal("[]", host.GetText("CRMBiz/GetDsfeesLst?projid=9100150&items=契税&fees=9100150"));
+
+            var saved = JObject.Parse(host.PostText("CRMBiz/SaveDsQkd", new System.Collections.Generic.Dictionary<string, string> { { "qkd.ProjID", "9100150" }, { "qkd.BuID", "1" }, { "qkd.Service", "代缴契税" }, { "fees", "9100150" } }));
+            Assert.Equal("", (string)saved["msg"]);
+            int id = (int)saved["data"]["Iid"];
+            Assert.Equal("代缴契税", (string)saved["data"]["Service"]);
+            Assert.Equal("钱七", (string)JArray.Parse(host.GetText("CRMBiz/GetDsfeeQkMxLst?id=" + id))[0]["CstName"]);
+
+            Assert.Equal("没找到可审核的请款单", (string)JObject.Parse(host.GetText("CRMBiz/ApproveDsQkd?qkdid=" + id + "&result=OK"))["msg"]);
+            Assert.Equal("", (string)JObject.Parse(host.GetText("CRMBiz/SubmitDsQkd?qkdid=" + id))["msg"]);
+            Assert.Equal("审核中", (string)Sql("SELECT \"QkSpStatus\" FROM \"TrDsfeeQkd\" WHERE \"Iid\" = @p0", id));
+            Assert.Equal("没找到可以提交的请款单", (string)JObject.Parse(host.GetText("CRMBiz/SubmitDsQkd?qkdid=" + id))["msg"]);
+            Assert.Equal("已提交,不能保存.", (string)JObject.Parse(host.PostText("CRMBiz/SaveDsQkd", new System.Collections.Generic.Dictionary<string, string> { { "qkd.Iid", id.ToString() }, { "qkd.ProjID", "9100150" }, { "fees", "9100150" } }))["msg"]);
+            Assert.Equal("请款单未审核", (string)Get("CRMBiz/GetDsQkdForExec?qkdid=" + id)["msg"]);
+            JObject.Parse(host.GetText("CRMBiz/ApproveDsQkd?qkdid=" + id + "&result=OK"));
+            Assert.Equal("已审核", (string)Sql("SELECT \"QkSpStatus\" FROM \"TrDsfeeQkd\" WHERE \"Iid\" = @p0", id));
+
+            // CRM-16: execution reads the approved request and books a transfer voucher.
+            Assert.Equal(3000m, (decimal)Get("CRMBiz/GetDsQkdForExec?qkdid=" + id)["data"]["Amount"]);
+            var mx = JArray.Parse(host.GetText("CRMBiz/GetDsQkdMxForExec?qkdid=" + id));
+            Assert.Equal("HT9100150", (string)mx[0]["ContractNO"]);
+            Assert.Single(JArray.Parse(host.GetText("CRMBiz/GetDsQkdForExecMx?qkdid=" + id)));
+            var ex = JObject.Parse(host.PostJson("CRMBiz/SaveDsQkdExec", "{\"frm\":{\"DsfeeQkdID\":" + id + ",\"BuID\":1,\"ProjID\":9100150},\"mx\":[{\"Result\":-1,\"Amount\":3000}]}"));
+            Assert.Equal(1, (int)ex["data"]["IsExcutive"]);
+            Assert.Equal(3000m, Convert.ToDecimal(Sql("SELECT \"PosAmount\" FROM \"TrVoucher\" WHERE \"DsfeeQkdID\" = @p0 AND \"VouchType\" = '划拨单'", id)));
+            Assert.Equal("已执行的请款单", (string)JObject.Parse(host.GetText("CRMBiz/ApproveDsQkd?qkdid=" + id + "&result=NG"))["msg"]);
+            Assert.Equal("[]", host.GetText("CRMBiz/GetGetinForDsQkdMx?vouchid=9100199"));
+
+            LoginWithoutRights(9100151);
+            Assert.Equal("不是管理员，不能操作", (string)JObject.Parse(host.GetText("CRMBiz/ApproveDsQkd?qkdid=" + id + "&result=NG"))["msg"]);
+            Assert.Equal("需要权证管理权限", (string)JObject.Parse(host.PostText("CRMBiz/SaveDsQkd", new System.Collections.Generic.Dictionary<string, string> { { "qkd.ProjID", "9100150" }, { "fees", "9100150" } }))["msg"]);
+        }
+    }
+}
