@@ -4,6 +4,8 @@
 set -e
 ROOT="$(cd "$(dirname "$0")" && pwd)"
 RUN=/tmp/portal-run
+# The servers started here must not hold the caller's open files (a lock, for one).
+for fd in $(ls /proc/$$/fd); do [ "$fd" -gt 2 ] && [ "$fd" -lt 255 ] && eval "exec $fd>&-" 2>/dev/null; done
 mkdir -p "$RUN"
 export MONO_IOMAP=all
 
