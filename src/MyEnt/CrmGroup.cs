@@ -44,7 +44,7 @@ namespace MyEnt.CrmGroup
             public int Iid { get; set; }
             public DateTime? PassDate { get; set; }
             public string PassName { get; set; }
-            public DateTime PassOn { get; set; }
+            public DateTime? PassOn { get; set; }
             public int ProjID { get; set; }
         }
     }
@@ -52,7 +52,8 @@ namespace MyEnt.CrmGroup
     public class TrBatchPass2TradeRule : TableRule<TrBatchPass2TradeRule, TrBatchPass2TradeRule.Entity>
     {
         public ColumnClip Amount, ExRate, IsPass, OldAmount, PassID, PassId, TradeID;
-        public TrBatchPass2TradeRule() : base("TrBatchPass2Trade") { }
+        /// <summary>PassID and PassId are one column, PassId (a form binds names ignoring case).</summary>
+        public TrBatchPass2TradeRule() : base("TrBatchPass2Trade") { PassID = PassId; }
         protected override string[] Keys => new string[] {  };
 
         public class Entity
@@ -61,7 +62,6 @@ namespace MyEnt.CrmGroup
             public decimal ExRate { get; set; }
             public int IsPass { get; set; }
             public decimal OldAmount { get; set; }
-            public int PassID { get; set; }
             public int PassId { get; set; }
             public int TradeID { get; set; }
         }
@@ -96,7 +96,7 @@ namespace MyEnt.CrmGroup
 
         public class Entity
         {
-            public int BcAmount { get; set; }
+            public decimal BcAmount { get; set; }
             public DateTime BcDate { get; set; }
             public string BcReason { get; set; }
             public int ContractID { get; set; }
@@ -606,7 +606,7 @@ namespace MyEnt.CrmGroup
             public int IsExcutive { get; set; }
             public int ProjID { get; set; }
             public string QkSpStatus { get; set; }
-            public DateTime RecDate { get; set; }
+            public DateTime? RecDate { get; set; }
             public string Receiver { get; set; }
             public string SaleType { get; set; }
             public string Service { get; set; }

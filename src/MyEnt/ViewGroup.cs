@@ -467,12 +467,12 @@ namespace MyEnt.ViewGroup
             public decimal AjTotal { get; set; }
             public decimal Amount { get; set; }
             public string Bz { get; set; }
-            public string ContractID { get; set; }
+            public int ContractID { get; set; }
             public string ContractNO { get; set; }
             public string CstName { get; set; }
             public int CstallID { get; set; }
             public decimal ExRate { get; set; }
-            public string FeeID { get; set; }
+            public int FeeID { get; set; }
             public decimal HtTotal { get; set; }
             public string ItemName { get; set; }
             public string ItemType { get; set; }

@@ -50,7 +50,7 @@ namespace PortalBiz
                     res = dbo.Update(dbr.Crm.TrSaleService, o1 => new TrSaleServiceRule.Entity
                         {
                             ServiceProc = (string)ent1.First()["ServiceProc"],
-                            CompleteDate = (MyDate)ent1.First()["CompleteDate"],
+                            CompleteDate = ValueProc.AsDateTime(ent1.First()["CompleteDate"]),
                         }, o => o.Iid == ent.SaleServiceID
                     ).Execute();
                 }

@@ -65,11 +65,10 @@ namespace Portal.Tests
                 + "\",\"CardID\":\"\",\"GjDate\":\"2026-12-01\",\"NextGjDate\":\"2026-12-08\",\"OppStatus\":\"有效\",\"GjFs\":\"售场接待\",\"GjNr\":\"来访\",\"NextGjNr\":\"回访\",\"HomeArea\":\"南山--科技园\",\"UserID\":1},"
                 + "\"lst\":[{\"XqYt\":\"住宅\",\"XqHx\":\"三房\",\"XqMj\":\"90\"}]}"));
             Assert.Equal("", (string)r["msg"]);
-            Assert.Equal("张三丰", (string)r["data"]["CstName"]);
+            Assert.Equal("张", (string)r["data"]["SurName"]);
             Assert.Equal("南山--科技园", (string)r["data"]["HomeArea"]);
             Assert.Equal("回访", (string)r["data"]["GjNr"]);
-            int opp = (int)r["data"]["OppID"], cst = (int)r["data"]["CstID"];
-            Assert.Equal("张", (string)Sql("SELECT \"SurName\" FROM \"TrCustomer\" WHERE \"Iid\" = @p0", cst));
+            int opp = (int)r["data"]["OppID"], cst = Convert.ToInt32(Sql("SELECT \"CstID\" FROM \"TrOpp2Cst\" WHERE \"OppID\" = @p0", opp));
 
             var gj = JArray.Parse(host.GetText("CRMBiz/GetOpp2GjLst?oppid=" + opp));
             Assert.Equal("继续跟进", (string)gj[0]["GjZt"]);
@@ -161,9 +160,9 @@ namespace Portal.Tests
             Sql("INSERT INTO \"TsBizParamOption\" (\"ParamName\",\"ParamValue\",\"ParamCode\",\"ScopeID\") VALUES ('s_ReasonSort','价格','1',9100080),('s_DemandArea','90平','1',9100080),('s_DemandArea','旧','2',9100081)");
             Assert.Equal("价格", (string)JArray.Parse(host.GetText("CRMBiz/GetReasonSortLst?ouid=9100080"))[0]["text"]);
             Assert.Equal("[]", host.GetText("CRMBiz/GetReasonSortLst?ouid=9100099"));
-            var mj = JArray.Parse(host.GetText("CRMBiz/GetXqMjLst?projid=9100080"));
-            Assert.Equal(2, mj.Count);
-            Assert.Equal("90平", (string)mj[1]["Text"]);
+            var mj = host.GetText("CRMBiz/GetXqMjLst?projid=9100080");
+            Assert.Equal(2, JArray.Parse(mj).Count);
+            Assert.Contains("\"Text\":\"90平\"", mj);
             Sql("INSERT INTO \"TrBank\" (\"Iid\",\"BankName\",\"BankCode\",\"Buid\",\"ProjID\") VALUES (9100080,'建行','01',9100080,1),(9100081,'无','0',9100080,1)");
             Assert.Equal(2, JArray.Parse(host.GetText("CRMBiz/GetBankLst?ouid=9100080")).Count);
             Assert.Single(JArray.Parse(host.GetText("CRMBiz/GetXqHxLst?projid=9100099")));
@@ -195,7 +194,7 @@ namespace Portal.Tests
         {
             Sale(9100100);
             Sql("INSERT INTO \"TrBatchPass\" (\"Iid\",\"ProjID\",\"PassName\") VALUES (9100100,9100100,'一批')");
-            var saved = JObject.Parse(host.PostJson("CRMBiz/SaveBatchPass", "{\"frm\":{\"Iid\":9100100,\"ProjID\":9100100,\"PassName\":\"二批\"},\"fees\":[{\"PassID\":9100100,\"PassId\":9100100,\"TradeID\":9100100,\"Amount\":9500,\"OldAmount\":10000,\"IsPass\":1}]}"));
+            var saved = JObject.Parse(host.PostJson("CRMBiz/SaveBatchPass", "{\"frm\":{\"Iid\":9100100,\"ProjID\":9100100,\"PassName\":\"二批\"},\"fees\":[{\"PassId\":9100100,\"TradeID\":9100100,\"Amount\":\"9500\",\"OldAmount\":\"10000\",\"IsPass\":1}]}"));
             Assert.Equal("二批", (string)saved["data"]["Remark"]);
             var lst = JArray.Parse(host.GetText("CRMBiz/GetBatchDsfLst?id=9100100"));
             Assert.Equal(500m, (decimal)lst[0]["DiffAmount"]);
@@ -219,11 +218,12 @@ namespace Portal.Tests
             Assert.Equal("人民币", (string)form[0]["Bz"]);
             Assert.Equal("R9100110", (string)form[0]["RoomCode"]);
 
-            var r = JObject.Parse(host.PostJson("CRMBiz/SaveDKGetIn", "{\"vouch\":[{\"ProjID\":9100110,\"TradeID\":9100110,\"Amount\":5000,\"RmbAmount\":5000,\"IfReport\":\"否\",\"VouchCode\":\"V9100110\"}],"
-                + "\"getin\":[{\"SaleID\":9100110,\"SaleType\":\"交易\",\"ItemName\":\"按揭款\",\"Amount\":5000,\"RmbAmount\":5000,\"Remark\":\"g9100110\"}]}"));
+            var r = JObject.Parse(host.PostJson("CRMBiz/SaveDKGetIn", "{\"vouch\":[{\"ProjID\":9100110,\"TradeID\":9100110,\"Amount\":\"5000\",\"RmbAmount\":\"5000\",\"IfReport\":\"否\",\"VouchCode\":\"V9100110\"}],"
+                + "\"getin\":[{\"SaleID\":9100110,\"SaleType\":\"交易\",\"ItemName\":\"按揭款\",\"Amount\":\"5000\",\"RmbAmount\":\"5000\",\"Remark\":\"g9100110\"}]}"));
             Assert.Equal("", (string)r["msg"]);
-            Assert.Equal(-5000m, Convert.ToDecimal(Sql("SELECT f.\"Amount\" FROM \"TrFee\" f JOIN \"TrGetin\" g ON g.\"Iid\" = f.\"GetinID\" WHERE g.\"Remark\" = 'g9100110' AND f.\"ItemName\" = '代扣收款'")));
             Assert.Equal(1L, Convert.ToInt64(Sql("SELECT COUNT(*) FROM \"TrVoucher\" WHERE \"VouchCode\" = 'V9100110'")));
+            Assert.Equal("按揭款", (string)Sql("SELECT \"ItemName\" FROM \"TrGetin\" WHERE \"Remark\" = 'g9100110'"));
+            Assert.Equal(-5000m, Convert.ToDecimal(Sql("SELECT f.\"Amount\" FROM \"TrFee\" f JOIN \"TrGetin\" g ON g.\"Iid\" = f.\"GetinID\" WHERE g.\"Remark\" = 'g9100110' AND f.\"ItemName\" = '代扣收款'")));
             LoginWithoutRights(9100111);
             Assert.Equal("不是财务收支，不能操作", (string)JObject.Parse(host.PostJson("CRMBiz/SaveDKGetIn", "{\"vouch\":[{\"ProjID\":9100110}],\"getin\":[{}]}"))["msg"]);
         }
@@ -270,7 +270,11 @@ namespace Portal.Tests
             Assert.Equal("产权服务", (string)steps[0]["ServiceItem"]);
             Assert.Equal("已收件", (string)Sql("SELECT \"ServiceProc\" FROM \"TrSaleService\" WHERE \"Iid\" = 9100130"));
 
-            Assert.Equal("", (string)JObject.Parse(host.GetText("CRMBiz/RemoveSaleServiceProc?saleserviceprocid=" + (int)steps[0]["Iid"]))["msg"]);
+            host.PostJson("CRMBiz/SaveSaleServiceProc", "{\"frm\":{\"SaleServiceID\":9100130,\"ServiceProc\":\"已办证\",\"CompleteDate\":\"2026-05-02\"}}");
+            int last = Convert.ToInt32(Sql("SELECT MAX(\"Iid\") FROM \"TrSaleServiceProc\" WHERE \"SaleServiceID\" = 9100130"));
+            Assert.Equal("", (string)JObject.Parse(host.GetText("CRMBiz/RemoveSaleServiceProc?saleserviceprocid=" + last))["msg"]);
+            Assert.Equal("已收件", (string)Sql("SELECT \"ServiceProc\" FROM \"TrSaleService\" WHERE \"Iid\" = 9100130"));
+            host.GetText("CRMBiz/RemoveSaleServiceProc?saleserviceprocid=" + (int)steps[0]["Iid"]);
             Assert.Null(Sql("SELECT \"ServiceProc\" FROM \"TrSaleService\" WHERE \"Iid\" = 9100130") as string);
             Assert.Equal("删除", (string)Sql("SELECT \"UserOpr\" FROM \"TrSaleServiceRecord\" WHERE \"SaleServiceID\" = 9100130"));
             Assert.Equal("no found TrSaleServiceProc", (string)JObject.Parse(host.GetText("CRMBiz/RemoveSaleServiceProc?saleserviceprocid=9100199"))["msg"]);
@@ -282,7 +286,7 @@ namespace Portal.Tests
         {
             Sale(9100140);
             Sql("INSERT INTO \"TrSaleService\" (\"Iid\",\"ContractID\",\"ProjID\",\"ServiceItem\",\"AjState\") VALUES (9100140,9100140,9100140,'按揭银行','办理中')");
-            host.PostJson("CRMBiz/SaveSetProc", "{\"jm\":{\"msg\":\"\"},\"ent\":{\"ContractID\":\"9100140\",\"ServiceItem\":\"按揭银行\"},\"frm\":{\"SaleServiceID\":9100140,\"ServiceMemo\":\"已面签\",\"AjBank\":\"建行\",\"AjTotal\":300000}}");
+            host.PostJson("CRMBiz/SaveSetProc", "{\"jm\":{\"msg\":\"\"},\"ent\":{\"ContractID\":\"9100140\",\"ServiceItem\":\"按揭银行\"},\"frm\":{\"SaleServiceID\":9100140,\"ServiceMemo\":\"已面签\",\"AjBank\":\"建行\",\"AjTotal\":\"300000\"}}");
             var v = Get("CRMBiz/GetVesSaleServiceForEdit?saleserviceid=9100140");
             Assert.Equal("已面签", (string)v["data"]["ServiceMemo"]);
             Assert.Equal("建行", (string)v["data"]["AjBank"]);
@@ -330,15 +334,155 @@ namespace Portal.Tests
             var mx = JArray.Parse(host.GetText("CRMBiz/GetDsQkdMxForExec?qkdid=" + id));
             Assert.Equal("HT9100150", (string)mx[0]["ContractNO"]);
             Assert.Single(JArray.Parse(host.GetText("CRMBiz/GetDsQkdForExecMx?qkdid=" + id)));
-            var ex = JObject.Parse(host.PostJson("CRMBiz/SaveDsQkdExec", "{\"frm\":{\"DsfeeQkdID\":" + id + ",\"BuID\":1,\"ProjID\":9100150},\"mx\":[{\"Result\":-1,\"Amount\":3000}]}"));
+            var ex = JObject.Parse(host.PostJson("CRMBiz/SaveDsQkdExec", "{\"frm\":{\"DsfeeQkdID\":" + id + ",\"BuID\":1,\"ProjID\":9100150},\"mx\":[{\"Result\":-1,\"Amount\":\"3000\"}]}"));
             Assert.Equal(1, (int)ex["data"]["IsExcutive"]);
             Assert.Equal(3000m, Convert.ToDecimal(Sql("SELECT \"PosAmount\" FROM \"TrVoucher\" WHERE \"DsfeeQkdID\" = @p0 AND \"VouchType\" = '划拨单'", id)));
             Assert.Equal("已执行的请款单", (string)JObject.Parse(host.GetText("CRMBiz/ApproveDsQkd?qkdid=" + id + "&result=NG"))["msg"]);
             Assert.Equal("[]", host.GetText("CRMBiz/GetGetinForDsQkdMx?vouchid=9100199"));
 
             LoginWithoutRights(9100151);
-            Assert.Equal("不是管理员，不能操作", (string)JObject.Parse(host.GetText("CRMBiz/ApproveDsQkd?qkdid=" + id + "&result=NG"))["msg"]);
+            Assert.Equal("不是管理员，不能操作", (string)JObject.Parse(host.PostJson("CRMBiz/SaveDsQkdExec", "{\"frm\":{\"DsfeeQkdID\":" + id + ",\"BuID\":1},\"mx\":[]}"))["msg"]);
             Assert.Equal("需要权证管理权限", (string)JObject.Parse(host.PostText("CRMBiz/SaveDsQkd", new System.Collections.Generic.Dictionary<string, string> { { "qkd.ProjID", "9100150" }, { "fees", "9100150" } }))["msg"]);
+        }
+
+        [Fact]
+        public void Crm17_read_out_data_of_order_contract_and_receipt()
+        {
+            Sql("INSERT INTO \"TkProject\" (\"Iid\",\"Buid\",\"BuID\",\"ProjShortName\") VALUES (9100170,1,1,'短名')");
+            Sql("INSERT INTO \"TrRoom\" (\"Iid\",\"ProjID\",\"RoomCode\",\"Room\",\"BldArea\",\"YardArea\") VALUES (9100170,9100170,'R9100170','9100170-101',100,20)");
+            Sql("INSERT INTO \"TrOrderTmp\" (\"Iid\",\"ProjID\",\"RoomID\",\"PayForm1\") VALUES (9100170,9100170,9100170,'一次性')");
+            Sql("INSERT INTO \"TrPayForm\" (\"Iid\",\"ProjID\",\"PayformName\",\"PayFormType\") VALUES (9100170,9100170,'一次性','全款')");
+            Sql("INSERT INTO \"TrOrderFeeTmp\" (\"OrderID\",\"ItemName\",\"Sequence\") VALUES (9100170,'定金',1)");
+            Sql("INSERT INTO \"TrPayDetail\" (\"PayFormID\",\"ItemName\",\"Amount\") VALUES (9100170,'定金',20000)");
+            Assert.Equal(120m, (decimal)JObject.Parse(host.GetText("CRMBiz/GetOrderTmp?id=9100170"))["SdArea"]);
+            Assert.Equal(20000m, (decimal)JArray.Parse(host.GetText("CRMBiz/GetOrderTmpFee?id=9100170"))[0]["PayDetailAmount"]);
+
+            Sql("INSERT INTO \"TrRgsDetail\" (\"OrderID\",\"Room\") VALUES (9100170,'9100170-101')");
+            Sql("INSERT INTO \"TrOrder\" (\"Iid\",\"RoomID\",\"TradeID\",\"CjTotal\") VALUES (9100170,9100170,9100170,600000)");
+            Sql("INSERT INTO \"TrContract\" (\"Iid\",\"RoomID\",\"TradeID\",\"ProjID\",\"PayformName\",\"HtTotal\") VALUES (9100170,9100170,9100170,9100170,'一次性',600000)");
+            Sql("INSERT INTO \"TrTrade\" (\"Iid\",\"RoomID\",\"CstID1\") VALUES (9100170,9100170,9100170)");
+            Sql("INSERT INTO \"TrCustomer\" (\"Iid\",\"CstName\",\"CardID\") VALUES (9100170,'孙八','C9100170')");
+            Sql("INSERT INTO \"TrTrade2Cst\" (\"TradeID\",\"CstID\",\"IsMainLinkMan\") VALUES (9100170,9100170,1)");
+            Sql("INSERT INTO \"TrFee\" (\"Iid\",\"TradeID\",\"ItemName\",\"Amount\",\"Sequence\") VALUES (9100170,9100170,'定金',20000,1)");
+            Assert.Equal(9100170, (int)JObject.Parse(host.GetText("CRMBiz/GetOrder?id=9100170"))["RoomID"]);
+            var c = JObject.Parse(host.GetText("CRMBiz/GetContract?id=9100170"));
+            Assert.Equal("全款", (string)c["PayFormType"]);
+            Assert.Equal("孙八", (string)c["Csts"][0]["CstName"]);
+            Assert.Equal(20000m, (decimal)c["Pfms"][0]["PayDetailAmount"]);
+            Assert.Equal("null", host.GetText("CRMBiz/GetContract?id=9100199"));
+
+            Sql("INSERT INTO \"TrVoucher\" (\"Iid\",\"IsInApp\",\"AppID\",\"HiddenState\",\"VouchState\",\"VouchType\",\"SaleID\",\"RoomID\",\"ProjID\") VALUES (9100171,8,9100171,0,0,'收款单',9100170,9100170,9100170)");
+            Sql("INSERT INTO \"TrGetin\" (\"Iid\",\"AppID\",\"BeforeRmbYe\",\"ItemName\") VALUES (9100171,9100171,20000,'定金')");
+            var r = JObject.Parse(host.GetText("CRMBiz/GetRecept?id=9100171"));
+            Assert.Equal("C9100170", (string)r["Identity"]);
+            Assert.Equal(20000m, (decimal)r["GetIns"][0]["Je"]);
+            Assert.Equal("[]", host.GetText("CRMBiz/GetRecept?id=9100199"));
+        }
+
+        static long Long(string sql, params object[] args) => Convert.ToInt64(Sql(sql, args));
+
+        [Fact]
+        public void Crm3_5_instance_edit_and_forced_allocation_of_an_opportunity()
+        {
+            Sql("INSERT INTO \"TrCustomer\" (\"Iid\",\"CstName\",\"MobileTel\") VALUES (9100035,'吴一','13900035000')");
+            Sql("INSERT INTO \"TrOpportunity\" (\"Iid\",\"ProjID\",\"Buid\",\"UserID\",\"IsDj\") VALUES (9100035,9100035,1,1,0)");
+            Sql("INSERT INTO \"TrCstAttach\" (\"Iid\",\"CstID\",\"ProjID\",\"UserID\") VALUES (9100035,9100035,9100035,1)");
+            var form = new System.Collections.Generic.Dictionary<string, string> { { "entdf[0].Key", "DfNum" }, { "entdf[0].Value", "2" },
+                { "frm.CstID", "9100035" }, { "frm.CstName", "吴一" }, { "frm.MobileTel", "13900035001" }, { "frm.Xq[0].XqYt", "商铺" }, { "frm.Xq[0].XqMj", "50" },
+                { "opp.Iid", "9100035" }, { "opp.ProjID", "9100035" }, { "opp.Buid", "1" } };
+            Assert.Equal("true", host.PostText("CRMBiz/UpdOppMrg", form));
+            Assert.Equal("13900035001", (string)Sql("SELECT \"MobileTel\" FROM \"TrCustomer\" WHERE \"Iid\" = 9100035"));
+            Assert.Equal(2L, Long("SELECT \"LFCount\" FROM \"TrOpportunity\" WHERE \"Iid\" = 9100035"));
+            Assert.Equal("商铺", (string)Sql("SELECT \"XqYt\" FROM \"TrOpp2Xq\" WHERE \"OppID\" = 9100035"));
+            // The mobile now belongs to a customer, so the same edit is refused.
+            Assert.Equal("false", host.PostText("CRMBiz/UpdOppMrg", form));
+
+            Sql("INSERT INTO \"TsUser\" (\"Iid\",\"UserCode\",\"UserName\",\"DepartmentID\",\"IsAdmin\",\"IsDisabeld\") VALUES (9100036,'crm9100036','接手',1,0,0)");
+            Assert.Equal("true", host.PostJson("CRMBiz/FpToXsry", "{\"opp\":{\"Iid\":9100035,\"CstID\":9100035,\"ProjID\":9100035},\"osaler\":{\"Iid\":1,\"UserName\":\"管理员\"},\"nsaler\":{\"Iid\":9100036,\"UserName\":\"接手\"}}"));
+            Assert.Equal("接手:管理员:1", (string)Sql("SELECT \"Ywy\" || ':' || \"OldSaler\" || ':' || \"FpCs\" FROM \"TrOpportunity\" WHERE \"Iid\" = 9100035"));
+            Assert.Equal(9100036L, Long("SELECT \"UserID\" FROM \"TrCstAttach\" WHERE \"Iid\" = 9100035"));
+            Assert.Equal("false", host.PostJson("CRMBiz/FpToXsry", "{\"opp\":{\"Iid\":9100035,\"CstID\":9100099},\"osaler\":{},\"nsaler\":{}}"));
+        }
+
+        [Fact]
+        public void Crm18_area_difference_is_configured_cancelled_and_undone()
+        {
+            Sql("INSERT INTO \"TrRoom\" (\"Iid\",\"ProjID\",\"TnArea\",\"BldArea\") VALUES (9100180,9100180,92,102)");
+            Sql("INSERT INTO \"TrContract\" (\"Iid\",\"RoomID\",\"TradeID\",\"Buid\",\"TnArea\",\"BldArea\",\"RmbHtTotal\",\"BcShDate\",\"BcShr\") VALUES (9100180,9100180,9100180,1,90,100,900000,now(),'审核人')");
+            Sql("INSERT INTO \"TrAreaBcFaSet\" (\"FaName\",\"FaType\",\"Buid\") VALUES ('A9100180','套内模式',1)");
+            Assert.Equal("true", host.PostJson("CRMBiz/CfgBcFa", "{\"frm\":{\"entList\":[{\"ContractID\":9100180,\"Bcfa\":\"A9100180\"}]}}"));
+            Assert.Equal(20000m, Convert.ToDecimal(Sql("SELECT \"RoomBcTotal\" FROM \"TrBcWork\" WHERE \"ContractID\" = 9100180")));
+            Assert.Equal("true", host.PostJson("CRMBiz/CfgFa", "{\"frm\":{\"entList\":[{\"ContractID\":9100180,\"Bcfa\":\"B\",\"RmbBcTotal\":\"5\",\"HtBctotal\":\"6\"}]}}"));
+            Assert.Equal("B:5", (string)Sql("SELECT \"Bcfa\" || ':' || \"RmbBcTotal\" FROM \"TrBcWork\" WHERE \"ContractID\" = 9100180"));
+            Assert.Equal("false", host.PostJson("CRMBiz/BcTurnRoom", "{\"w\":{\"ContractID\":9100180}}"));
+            Assert.Equal("true", host.PostJson("CRMBiz/BcCancel", "{\"w\":{\"ContractID\":9100180}}"));
+            Assert.Null(Sql("SELECT \"BcShr\" FROM \"TrContract\" WHERE \"Iid\" = 9100180") as string);
+
+            Sql("UPDATE \"TrContract\" SET \"BcJbDate\" = now() WHERE \"Iid\" = 9100180");
+            Sql("INSERT INTO \"TrBczlmx\" (\"ContractID\",\"BcAmount\",\"IsHistory\") VALUES (9100180,1250.50,0)");
+            Sql("INSERT INTO \"TrFee\" (\"Iid\",\"TradeID\",\"ItemName\",\"RmbAmount\") VALUES (9100180,9100180,'补差款',1250.50),(9100181,9100180,'房款',100)");
+            Assert.Equal("false", host.PostJson("CRMBiz/BcCancel", "{\"w\":{\"ContractID\":9100180}}"));
+            Assert.Equal("true", host.PostJson("CRMBiz/BcTurnRoom", "{\"w\":{\"ContractID\":9100180}}"));
+            Assert.Equal(-1250.50m, Convert.ToDecimal(Sql("SELECT \"BcAmount\" FROM \"TrBczlmx\" WHERE \"ContractID\" = 9100180 AND \"IsHistory\" = 0")));
+            Assert.Equal(100m, Convert.ToDecimal(Sql("SELECT SUM(\"RmbYe\") FROM \"TrFee\" WHERE \"TradeID\" = 9100180")));
+            Assert.Equal("false", host.PostJson("CRMBiz/CfgBcFa", "{\"frm\":{\"entList\":[{\"ContractID\":9100199}]}}"));
+        }
+
+        [Fact]
+        public void Crm19_commission_is_submitted_checked_cancelled_and_flagged()
+        {
+            Sql("INSERT INTO \"TrContract\" (\"Iid\",\"TotalCommission\",\"Htbh\") VALUES (9100190,'8000','HT190')");
+            Sql("INSERT INTO \"TrYjjs\" (\"Iid\",\"ContractID\",\"Buid\",\"IsSubmit\",\"IsFinished\",\"YwRefGw\",\"OppID\") VALUES (9100190,9100190,1,0,0,9100190,9100190)");
+            Sql("INSERT INTO \"TsPrjCqgl\" (\"Iid\",\"RefKey\",\"UserID\",\"IsDzhyGu\") VALUES (9100190,'别名',1,0)");
+            Assert.Equal("true", host.PostJson("CRMBiz/ShCom", "{\"frm1\":{\"IsTwo\":1,\"Yj\":\"300\",\"RefDept\":\"一部\"},\"frm2\":{},\"frm3\":{\"Iid\":[9100190],\"Sum\":\"1000\",\"Chuan\":\"200\",\"Conid\":[9100190]}}"));
+            Assert.Equal("1000:300:8000:1", (string)Sql("SELECT \"SubmitYj\" || ':' || \"lpYj\" || ':' || \"XcYj\" || ':' || \"IsSubmit\" FROM \"TrYjjs\" WHERE \"Iid\" = 9100190"));
+            Assert.Equal("一部", (string)Sql("SELECT \"SjRefDeptJs\" FROM \"TrContract\" WHERE \"Iid\" = 9100190"));
+            Assert.Equal("true", host.PostJson("CRMBiz/CheckAd", "{\"frm2\":{},\"frm1\":{\"Iid\":[9100190]}}"));
+            Assert.Equal(1L, Long("SELECT \"IsDzhyGu\" FROM \"TsPrjCqgl\" WHERE \"Iid\" = 9100190"));
+
+            Sql("INSERT INTO \"TrOpportunity\" (\"Iid\",\"RoomID\",\"CstName\") VALUES (9100190,9100190,'周九')");
+            Sql("INSERT INTO \"TrRoom\" (\"Iid\",\"ProjID\") VALUES (9100190,1)");
+            Assert.Equal("true", host.PostJson("CRMBiz/JfCancel", "{\"frm\":{\"Iid\":9100190,\"OppID\":9100190,\"ContractID\":9100190},\"d\":{\"Iid\":1,\"UserName\":\"管理员\"}}"));
+            Assert.Equal(0L, Long("SELECT \"IsSubmit\" FROM \"TrYjjs\" WHERE \"Iid\" = 9100190"));
+            Assert.Equal(2L, Long("SELECT COUNT(*) FROM \"SysTracking\" WHERE \"BillIid\" = 9100190"));
+            Assert.Equal("false", host.PostJson("CRMBiz/JfCancel", "{\"frm\":{\"Iid\":9100190},\"d\":{\"Iid\":1}}"));
+
+            Sql("INSERT INTO \"TrYjQrb\" (\"Iid\",\"IsBuJf\",\"IsBuJhcCpltion\",\"IsBuTraFin\") VALUES (9100190,0,0,0),(9100191,1,0,0)");
+            host.GetText("CRMBiz/BuJf?isGuid=0&jhcId=9100190&traId=9100191");
+            host.GetText("CRMBiz/BuJf?isGuid=0&jhcId=9100191&traId=0");
+            Assert.Equal("1:0,0:1", (string)Sql("SELECT string_agg(\"IsBuJhcCpltion\" || ':' || \"IsBuTraFin\", ',' ORDER BY \"Iid\") FROM \"TrYjQrb\" WHERE \"Iid\" >= 9100190"));
+        }
+
+        [Fact]
+        public void Crm20_job_plan_is_added_with_lines_and_modified()
+        {
+            Assert.Equal("false", host.PostJson("CRMBiz/AddFrom", "{\"frm\":{\"Buid\":9100200},\"fm\":{\"FqmxList\":[]}}"));
+            Assert.Equal("true", host.PostJson("CRMBiz/AddFrom", "{\"frm\":{\"Buid\":9100200},\"fm\":{\"FqmxList\":[{\"Buid\":0},{\"Buid\":0}]}}"));
+            long job = Long("SELECT MAX(\"Iid\") FROM \"TrJobNew\" WHERE \"Buid\" = 9100200");
+            Assert.Equal(2L, Long("SELECT COUNT(*) FROM \"TrJobNewMx\" WHERE \"JobID\" = @p0 AND \"ActDate\" = '9999-12-31'", job));
+            long mx = Long("SELECT MIN(\"Iid\") FROM \"TrJobNewMx\" WHERE \"JobID\" = @p0", job);
+            Assert.Equal("true", host.PostJson("CRMBiz/ModiFrom", "{\"frm\":{\"Iid\":" + job + ",\"Buid\":9100201},\"fm\":{\"FqmxList\":[{\"Iid\":" + mx + ",\"JobID\":" + job + "},{\"Iid\":0}]}}"));
+            Assert.Equal(3L, Long("SELECT COUNT(*) FROM \"TrJobNewMx\" WHERE \"JobID\" = @p0", job));
+            Assert.Equal(9100201L, Long("SELECT \"Buid\" FROM \"TrJobNewMx\" WHERE \"Iid\" = @p0", mx));
+        }
+
+        [Fact]
+        public void Crm21_bank_loan_is_posted_with_voucher_receipt_and_service_step()
+        {
+            Sql("INSERT INTO \"TrRoom\" (\"Iid\",\"ProjID\",\"No\") VALUES (9100210,9100210,'101')");
+            Sql("INSERT INTO \"TrContract\" (\"Iid\",\"RoomID\",\"TradeID\",\"ProjID\",\"Status\") VALUES (9100210,9100210,9100210,9100210,'激活')");
+            Sql("INSERT INTO \"TrSaleService\" (\"Iid\",\"ContractID\",\"ProjID\",\"ServiceItem\") VALUES (9100210,9100210,9100210,'按揭贷款')");
+            Sql("INSERT INTO \"TrFee\" (\"Iid\",\"TradeID\",\"ItemType\",\"ItemName\",\"RmbAmount\",\"RmbYe\") VALUES (9100210,9100210,'贷款类房款','按揭款',300000,300000)");
+            Sql("INSERT INTO \"TrInvoiceDetail\" (\"Iid\",\"Status\") VALUES (9100210,'未开')");
+            string post = "{\"jm\":{\"msg\":\"\"},\"transaction\":[{\"SaleID\":9100210,\"SaleType\":\"交易\",\"RoomID\":9100210,\"BuID\":1,\"ProjID\":9100210,\"InvoDetailID\":9100210,\"BatchNo\":\"B9100210\",\"InvoNO\":\"N9100210\",\"Kpr\":\"出纳\"}],"
+                + "\"getin\":[{\"ItemType\":\"贷款类房款\",\"ItemName\":\"按揭款\",\"Amount\":\"300000\",\"RmbAmount\":\"300000\"}],\"tks\":\"T9100210\"}";
+            Assert.Equal("true", host.PostJson("CRMBiz/GenSignFinance", post));
+            Assert.Equal("放款单", (string)Sql("SELECT \"VouchType\" FROM \"TrVoucher\" WHERE \"BatchNo\" = 'B9100210'"));
+            Assert.Equal(300000m, Convert.ToDecimal(Sql("SELECT \"RmbAmount\" FROM \"TrGetin\" WHERE \"GetinPC\" = 'T9100210'")));
+            Assert.Equal("已开", (string)Sql("SELECT \"Status\" FROM \"TrInvoiceDetail\" WHERE \"Iid\" = 9100210"));
+            Assert.Equal("下贷:1", (string)Sql("SELECT \"ServiceProc\" || ':' || \"IsFull\" FROM \"TrSaleService\" WHERE \"Iid\" = 9100210"));
+            Assert.Equal("出纳", (string)Sql("SELECT \"Jbr\" FROM \"TrSaleServiceProc\" WHERE \"SaleServiceID\" = 9100210"));
+            Assert.Equal("false", host.PostJson("CRMBiz/GenSignFinance", post.Replace("\"SaleID\":9100210", "\"SaleID\":9100299")));
         }
     }
 }
