@@ -352,6 +352,7 @@ CREATE TABLE "TrBatchPass2Trade" (
   "ExRate" numeric,
   "IsPass" integer,
   "OldAmount" numeric,
+  "PassID" integer,
   "PassId" integer,
   "TradeID" integer
 );

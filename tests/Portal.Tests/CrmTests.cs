@@ -17,6 +17,8 @@ namespace Portal.Tests
 
         static object Sql(string sql, params object[] args) => PortalHost.Sql(sql, args);
         JObject Get(string path) => JObject.Parse(host.GetText(path));
+        JObject Post(string path, string json) => JObject.Parse(host.PostJson(path, json));
+        JArray List(string path) => JArray.Parse(host.GetText(path));
 
         /// <summary>A project (unit 1), a room, a trade and a contract/order on it.</summary>
         static void Sale(int id, string calMode = "按套内面积")
@@ -61,24 +63,24 @@ namespace Portal.Tests
         {
             string mobile = "139" + new Random().Next(10000000, 99999999);
             Sql("INSERT INTO \"TkProject\" (\"Iid\",\"Buid\",\"BuID\",\"ProjName\") VALUES (9100030,1,1,'P30') ON CONFLICT DO NOTHING");
-            var r = JObject.Parse(host.PostJson("CRMBiz/SaveOpportion", "{\"opp\":{\"ProjID\":9100030,\"Buid\":1},\"frm\":{\"CstName\":\"张三丰\",\"MobileTel\":\"" + mobile
+            var r = Post("CRMBiz/SaveOpportion", "{\"opp\":{\"ProjID\":9100030,\"Buid\":1},\"frm\":{\"CstName\":\"张三丰\",\"MobileTel\":\"" + mobile
                 + "\",\"CardID\":\"\",\"GjDate\":\"2026-12-01\",\"NextGjDate\":\"2026-12-08\",\"OppStatus\":\"有效\",\"GjFs\":\"售场接待\",\"GjNr\":\"来访\",\"NextGjNr\":\"回访\",\"HomeArea\":\"南山--科技园\",\"UserID\":1},"
-                + "\"lst\":[{\"XqYt\":\"住宅\",\"XqHx\":\"三房\",\"XqMj\":\"90\"}]}"));
+                + "\"lst\":[{\"XqYt\":\"住宅\",\"XqHx\":\"三房\",\"XqMj\":\"90\"}]}");
             Assert.Equal("", (string)r["msg"]);
             Assert.Equal("张", (string)r["data"]["SurName"]);
             Assert.Equal("南山--科技园", (string)r["data"]["HomeArea"]);
             Assert.Equal("回访", (string)r["data"]["GjNr"]);
             int opp = (int)r["data"]["OppID"], cst = Convert.ToInt32(Sql("SELECT \"CstID\" FROM \"TrOpp2Cst\" WHERE \"OppID\" = @p0", opp));
 
-            var gj = JArray.Parse(host.GetText("CRMBiz/GetOpp2GjLst?oppid=" + opp));
+            var gj = List("CRMBiz/GetOpp2GjLst?oppid=" + opp);
             Assert.Equal("继续跟进", (string)gj[0]["GjZt"]);
-            Assert.Equal("三房", (string)JArray.Parse(host.GetText("CRMBiz/GetOpp2XqLst?oppid=" + opp))[0]["XqHx"]);
+            Assert.Equal("三房", (string)List("CRMBiz/GetOpp2XqLst?oppid=" + opp)[0]["XqHx"]);
             Assert.Equal(1, (int)Get("CRMBiz/GetOpportionForEdit?id=" + opp)["data"]["DfNum"]);
             Assert.Equal("[]", host.GetText("CRMBiz/GetHisOppGjLst?cstid=" + cst + "&oppid=" + opp));
             Assert.Equal("[]", host.GetText("CRMBiz/GetXsdLst?cstid=0&oppid=0"));
 
             // The same mobile for a new customer is refused, naming who entered it.
-            var dup = JObject.Parse(host.PostJson("CRMBiz/SaveOpportion", "{\"opp\":{\"ProjID\":9100030,\"Buid\":1},\"frm\":{\"CstName\":\"李四\",\"MobileTel\":\"" + mobile + "\",\"CardID\":\"x\"}}"));
+            var dup = Post("CRMBiz/SaveOpportion", "{\"opp\":{\"ProjID\":9100030,\"Buid\":1},\"frm\":{\"CstName\":\"李四\",\"MobileTel\":\"" + mobile + "\",\"CardID\":\"x\"}}");
             Assert.StartsWith("您填写的电话或证件号码", (string)dup["msg"]);
             Assert.Equal("没找到销售机会", (string)Get("CRMBiz/GetOpportionForEdit?id=9100099")["msg"]);
             Assert.Equal("没找到项目", (string)Get("CRMBiz/GetOpportionForEdit?id=0&projid=9100099")["msg"]);
@@ -90,14 +92,14 @@ namespace Portal.Tests
             Sale(9100040);
             Sql("UPDATE \"TrOrder\" SET \"QSDate\" = '2026-11-02', \"CjTotal\" = 800000 WHERE \"Iid\" = 9100040");
             Sql("INSERT INTO \"TrTrade2Cst\" (\"TradeID\",\"CstID\") VALUES (9100040, 9100040)");
-            var x = JArray.Parse(host.GetText("CRMBiz/GetXsdLst?cstid=9100040&oppid=0"));
+            var x = List("CRMBiz/GetXsdLst?cstid=9100040&oppid=0");
             Assert.Equal("2026-11-02", (string)x[0]["QSDate"]);
             Assert.Equal("R9100040", (string)x[0]["Roominfo"]);
 
             Sql("INSERT INTO \"TrOpportunity\" (\"Iid\",\"ProjID\",\"Buid\") VALUES (9100041,9100040,1),(9100042,9100040,1)");
             Sql("INSERT INTO \"TrOpp2Cst\" (\"OppID\",\"CstID\") VALUES (9100041,9100040),(9100042,9100040)");
             Sql("INSERT INTO \"TrOpp2Gj\" (\"Iid\",\"OppID\",\"GjDate\",\"GjFs\") VALUES (9100041,9100041,'2026-10-01 10:00','电话')");
-            var h = JArray.Parse(host.GetText("CRMBiz/GetHisOppGjLst?cstid=9100040&oppid=9100042"));
+            var h = List("CRMBiz/GetHisOppGjLst?cstid=9100040&oppid=9100042");
             Assert.Single(h);
             Assert.Equal("2026-10-01", (string)h[0]["GjDate"]);
             Assert.Equal("总公司", (string)h[0]["BUName"]);
@@ -124,15 +126,15 @@ namespace Portal.Tests
         public void Crm6_contacts_and_relations_are_replaced_and_listed()
         {
             Sql("INSERT INTO \"TrCustomer\" (\"Iid\",\"CstName\") VALUES (9100060,'甲'),(9100061,'乙')");
-            var r = JObject.Parse(host.PostJson("CRMBiz/SaveBargainContact", "{\"cstid\":9100060,\"contacts\":[{\"ContName\":\"王五\",\"MobileTel\":\"1\"},{\"ContName\":\"赵六\",\"IsPrimary\":1}]}"));
+            var r = Post("CRMBiz/SaveBargainContact", "{\"cstid\":9100060,\"contacts\":[{\"ContName\":\"王五\",\"MobileTel\":\"1\"},{\"ContName\":\"赵六\",\"IsPrimary\":1}]}");
             Assert.Equal("", (string)r["msg"]);
-            var c = JArray.Parse(host.GetText("CRMBiz/GetContactLst?cstid=9100060"));
+            var c = List("CRMBiz/GetContactLst?cstid=9100060");
             Assert.Equal(2, c.Count);
             Assert.Equal("", (string)c[1]["MobileTel"]);
-            Assert.Equal("没有客户", (string)JObject.Parse(host.PostJson("CRMBiz/SaveBargainContact", "{\"cstid\":9100099,\"contacts\":[]}"))["msg"]);
+            Assert.Equal("没有客户", (string)Post("CRMBiz/SaveBargainContact", "{\"cstid\":9100099,\"contacts\":[]}")["msg"]);
 
             host.PostJson("CRMBiz/SaveCstRelation", "{\"cstid\":9100060,\"rels\":[{\"CstID1\":9100060,\"CstID2\":9100061,\"Relation\":\"夫妻\"}]}");
-            var rel = JArray.Parse(host.GetText("CRMBiz/GetCstRelationLst?cstid=9100060"));
+            var rel = List("CRMBiz/GetCstRelationLst?cstid=9100060");
             Assert.Equal("乙", (string)rel[0]["CstName2"]);
             Assert.Equal("甲", (string)rel[0]["CstName1"]);
             Assert.Equal("[]", host.GetText("CRMBiz/GetContactLst?cstid=9100099"));
@@ -149,7 +151,7 @@ namespace Portal.Tests
             Sql("INSERT INTO \"TrCity\" (\"CityID\",\"CityName\",\"ProvinceID\") VALUES (9100070,'深圳',9100070)");
             Sql("INSERT INTO \"TrDistrict\" (\"DistrictID\",\"DistrictName\",\"CityID\") VALUES (9100070,'南山',9100070)");
             Assert.Contains("\"Name\":\"粤\"", host.GetText("CRMBiz/GetProvinceLst"));
-            Assert.Equal(1, JArray.Parse(host.GetText("CRMBiz/GetProvinceLst?country=外国")).Count);
+            Assert.Equal(1, List("CRMBiz/GetProvinceLst?country=外国").Count);
             Assert.Contains("深圳", host.GetText("CRMBiz/GetCityLst?province=粤"));
             Assert.Contains("南山", host.GetText("CRMBiz/GetDistrictLst?city=深圳"));
         }
@@ -158,14 +160,14 @@ namespace Portal.Tests
         public void Crm8_option_lists_are_scoped_and_led_by_a_blank_entry()
         {
             Sql("INSERT INTO \"TsBizParamOption\" (\"ParamName\",\"ParamValue\",\"ParamCode\",\"ScopeID\") VALUES ('s_ReasonSort','价格','1',9100080),('s_DemandArea','90平','1',9100080),('s_DemandArea','旧','2',9100081)");
-            Assert.Equal("价格", (string)JArray.Parse(host.GetText("CRMBiz/GetReasonSortLst?ouid=9100080"))[0]["text"]);
+            Assert.Equal("价格", (string)List("CRMBiz/GetReasonSortLst?ouid=9100080")[0]["text"]);
             Assert.Equal("[]", host.GetText("CRMBiz/GetReasonSortLst?ouid=9100099"));
             var mj = host.GetText("CRMBiz/GetXqMjLst?projid=9100080");
             Assert.Equal(2, JArray.Parse(mj).Count);
             Assert.Contains("\"Text\":\"90平\"", mj);
             Sql("INSERT INTO \"TrBank\" (\"Iid\",\"BankName\",\"BankCode\",\"Buid\",\"ProjID\") VALUES (9100080,'建行','01',9100080,1),(9100081,'无','0',9100080,1)");
-            Assert.Equal(2, JArray.Parse(host.GetText("CRMBiz/GetBankLst?ouid=9100080")).Count);
-            Assert.Single(JArray.Parse(host.GetText("CRMBiz/GetXqHxLst?projid=9100099")));
+            Assert.Equal(2, List("CRMBiz/GetBankLst?ouid=9100080").Count);
+            Assert.Single(List("CRMBiz/GetXqHxLst?projid=9100099"));
         }
 
         [Fact]
@@ -177,9 +179,17 @@ namespace Portal.Tests
             Assert.Equal("改", (string)Sql("SELECT string_agg(\"Bcfa\", ',') FROM \"TrBcWork\" WHERE \"UserID\" = 9100090"));
 
             string works = "{\"works\":[{\"UserID\":9100090,\"Attr1\":\"9100091\"}]}";
-            Assert.Equal("", (string)JObject.Parse(host.PostJson("CRMBiz/QxBcWork", works))["msg"]);
+            Assert.Equal("", (string)Post("CRMBiz/QxBcWork", works)["msg"]);
             host.PostJson("CRMBiz/CpuBcWork", works);
             Assert.Equal(1L, Convert.ToInt64(Sql("SELECT COUNT(*) FROM \"TrUser2Org\" WHERE \"UserID\" = 9100090 AND \"BuID\" = 9100091")));
+        }
+
+        /// <summary>The action 收入管理/fun/act, so that the named-right checks find it.</summary>
+        static void Right(int id, string fun, string act)
+        {
+            Sql("INSERT INTO \"TsApplication\" (\"Iid\",\"ApplicationName\") VALUES (9100120,'收入管理') ON CONFLICT DO NOTHING");
+            Sql("INSERT INTO \"TsFunction\" (\"Iid\",\"Applicationid\",\"FunctionName\") VALUES (@p0,9100120,@p1)", id, fun);
+            Sql("INSERT INTO \"TsAction\" (\"Iid\",\"FunctionID\",\"ActionName\") VALUES (@p0,@p0,@p1)", id, act);
         }
 
         /// <summary>Signs in as a new user with no station, i.e. no project rights.</summary>
@@ -194,14 +204,14 @@ namespace Portal.Tests
         {
             Sale(9100100);
             Sql("INSERT INTO \"TrBatchPass\" (\"Iid\",\"ProjID\",\"PassName\") VALUES (9100100,9100100,'一批')");
-            var saved = JObject.Parse(host.PostJson("CRMBiz/SaveBatchPass", "{\"frm\":{\"Iid\":9100100,\"ProjID\":9100100,\"PassName\":\"二批\"},\"fees\":[{\"PassId\":9100100,\"TradeID\":9100100,\"Amount\":\"9500\",\"OldAmount\":\"10000\",\"IsPass\":1}]}"));
+            var saved = Post("CRMBiz/SaveBatchPass", "{\"frm\":{\"Iid\":9100100,\"ProjID\":9100100,\"PassName\":\"二批\"},\"fees\":[{\"PassId\":9100100,\"TradeID\":9100100,\"Amount\":\"9500\",\"OldAmount\":\"10000\",\"IsPass\":1}]}");
             Assert.Equal("二批", (string)saved["data"]["Remark"]);
-            var lst = JArray.Parse(host.GetText("CRMBiz/GetBatchDsfLst?id=9100100"));
+            var lst = List("CRMBiz/GetBatchDsfLst?id=9100100");
             Assert.Equal(500m, (decimal)lst[0]["DiffAmount"]);
-            Assert.Equal(0, (int)lst[0]["isReadOnly"]);
+            Assert.Equal(0, (int)lst[0]["IsReadOnly"]);
             var ex = Get("CRMBiz/ExecBatchPass?id=9100100");
             Assert.Equal(DateTime.Today.ToString("yyyy-MM-dd"), (string)ex["data"]["PassOn"]);
-            Assert.Equal("没有费用", (string)JObject.Parse(host.PostJson("CRMBiz/SaveBatchPass", "{\"frm\":{\"ProjID\":9100100},\"fees\":[]}"))["msg"]);
+            Assert.Equal("没有费用", (string)Post("CRMBiz/SaveBatchPass", "{\"frm\":{\"ProjID\":9100100},\"fees\":[]}")["msg"]);
             Assert.Equal("没找到传递对象", (string)Get("CRMBiz/ExecBatchPass?id=9100199")["msg"]);
             Assert.Equal("没找到批量调整", (string)Get("CRMBiz/GetBatchPassForEdit?id=9100199")["msg"]);
             LoginWithoutRights(9100101);
@@ -213,19 +223,19 @@ namespace Portal.Tests
         {
             Sale(9100110);
             Sql("INSERT INTO \"TrFee\" (\"Iid\",\"TradeID\",\"ProjID\",\"ItemType\",\"ItemName\",\"Amount\",\"RmbAmount\") VALUES (9100110,9100110,9100110,'款项','按揭款',5000,5000)");
-            var form = JArray.Parse(host.GetText("CRMBiz/GetDKGetInForEdit?ids=9100110"));
+            var form = List("CRMBiz/GetDKGetInForEdit?ids=9100110");
             Assert.Equal("按揭款", (string)form[0]["ItemName"]);
             Assert.Equal("人民币", (string)form[0]["Bz"]);
             Assert.Equal("R9100110", (string)form[0]["RoomCode"]);
 
-            var r = JObject.Parse(host.PostJson("CRMBiz/SaveDKGetIn", "{\"vouch\":[{\"ProjID\":9100110,\"TradeID\":9100110,\"Amount\":\"5000\",\"RmbAmount\":\"5000\",\"IfReport\":\"否\",\"VouchCode\":\"V9100110\"}],"
-                + "\"getin\":[{\"SaleID\":9100110,\"SaleType\":\"交易\",\"ItemName\":\"按揭款\",\"Amount\":\"5000\",\"RmbAmount\":\"5000\",\"Remark\":\"g9100110\"}]}"));
+            var r = Post("CRMBiz/SaveDKGetIn", "{\"vouch\":[{\"ProjID\":9100110,\"TradeID\":9100110,\"Amount\":\"5000\",\"RmbAmount\":\"5000\",\"IfReport\":\"否\",\"VouchCode\":\"V9100110\"}],"
+                + "\"getin\":[{\"SaleID\":9100110,\"SaleType\":\"交易\",\"ItemName\":\"按揭款\",\"Amount\":\"5000\",\"RmbAmount\":\"5000\",\"Remark\":\"g9100110\"}]}");
             Assert.Equal("", (string)r["msg"]);
             Assert.Equal(1L, Convert.ToInt64(Sql("SELECT COUNT(*) FROM \"TrVoucher\" WHERE \"VouchCode\" = 'V9100110'")));
             Assert.Equal("按揭款", (string)Sql("SELECT \"ItemName\" FROM \"TrGetin\" WHERE \"Remark\" = 'g9100110'"));
             Assert.Equal(-5000m, Convert.ToDecimal(Sql("SELECT f.\"Amount\" FROM \"TrFee\" f JOIN \"TrGetin\" g ON g.\"Iid\" = f.\"GetinID\" WHERE g.\"Remark\" = 'g9100110' AND f.\"ItemName\" = '代扣收款'")));
             LoginWithoutRights(9100111);
-            Assert.Equal("不是财务收支，不能操作", (string)JObject.Parse(host.PostJson("CRMBiz/SaveDKGetIn", "{\"vouch\":[{\"ProjID\":9100110}],\"getin\":[{}]}"))["msg"]);
+            Assert.Equal("不是财务收支，不能操作", (string)Post("CRMBiz/SaveDKGetIn", "{\"vouch\":[{\"ProjID\":9100110}],\"getin\":[{}]}")["msg"]);
         }
 
         [Fact]
@@ -235,27 +245,25 @@ namespace Portal.Tests
             Sql("UPDATE \"TrContract\" SET \"QSDate\" = '2026-01-01' WHERE \"Iid\" = 9100120");
             Sql("INSERT INTO \"TrSaleServiceSet\" (\"Iid\",\"ProjID\",\"ServiceItem\",\"Action\",\"BgnDay\") VALUES (9100120,9100120,'合同备案','BgnDate',10)");
             Sql("INSERT INTO \"TrSaleServiceProcSet\" (\"Iid\",\"ServiceID\",\"Sequence\",\"ServiceProc\") VALUES (9100120,9100120,1,'未办理'),(9100121,9100120,2,'已备案')");
-            Sql("INSERT INTO \"TsApplication\" (\"Iid\",\"ApplicationName\") VALUES (9100120,'收入管理') ON CONFLICT DO NOTHING");
-            Sql("INSERT INTO \"TsFunction\" (\"Iid\",\"Applicationid\",\"FunctionName\") VALUES (9100120,9100120,'销售支持') ON CONFLICT DO NOTHING");
-            Sql("INSERT INTO \"TsAction\" (\"Iid\",\"FunctionID\",\"ActionName\") VALUES (9100120,9100120,'管理') ON CONFLICT DO NOTHING");
-            Assert.Equal("", (string)JObject.Parse(host.GetText("CRMBiz/GenSaleService?contractid=9100120"))["msg"]);
-            var lst = JArray.Parse(host.GetText("CRMBiz/GetSaleServiceLst?contractid=9100120"));
+            Right(9100120, "销售支持", "管理");
+            Assert.Equal("", (string)Get("CRMBiz/GenSaleService?contractid=9100120")["msg"]);
+            var lst = List("CRMBiz/GetSaleServiceLst?contractid=9100120");
             Assert.Equal("2026-01-11", (string)lst[0]["BgnDate"]);
             Assert.Equal("未办理", (string)lst[0]["ServiceProc"]);
             int sid = (int)lst[0]["Iid"];
-            Assert.Equal(2, JArray.Parse(host.GetText("CRMBiz/GetSaleServiceProcSetLst?projid=9100120&serviceitem=合同备案")).Count - 1);
+            Assert.Equal(2, List("CRMBiz/GetSaleServiceProcSetLst?projid=9100120&serviceitem=合同备案").Count - 1);
             Assert.Contains("已备案", host.GetText("CRMBiz/GetSaleServiceProcSet?serviceid=" + sid + "&serviceitem=合同备案"));
 
-            var dup = JObject.Parse(host.PostJson("CRMBiz/SaveSaleService", "{\"frm\":{\"ProjID\":9100120,\"ContractID\":9100120,\"ServiceItem\":\"合同备案\"}}"));
+            var dup = Post("CRMBiz/SaveSaleService", "{\"frm\":{\"ProjID\":9100120,\"ContractID\":9100120,\"ServiceItem\":\"合同备案\"}}");
             Assert.Equal("已存在的服务.", (string)dup["msg"]);
-            var add = JObject.Parse(host.PostJson("CRMBiz/SaveSaleService", "{\"frm\":{\"ProjID\":9100120,\"ContractID\":9100120,\"ServiceItem\":\"按揭贷款\",\"BgnDate\":\"2026-02-01\",\"EndDate\":\"2026-03-01\"}}"));
+            var add = Post("CRMBiz/SaveSaleService", "{\"frm\":{\"ProjID\":9100120,\"ContractID\":9100120,\"ServiceItem\":\"按揭贷款\",\"BgnDate\":\"2026-02-01\",\"EndDate\":\"2026-03-01\"}}");
             Assert.Equal("按揭贷款", (string)add["data"]["ServiceItem"]);
-            Assert.Equal("", (string)JObject.Parse(host.GetText("CRMBiz/RemoveSaleService?saleserviceid=" + (int)add["data"]["Iid"]))["msg"]);
-            Assert.Single(JArray.Parse(host.GetText("CRMBiz/GetSaleServiceLst?contractid=9100120")));
+            Assert.Equal("", (string)Get("CRMBiz/RemoveSaleService?saleserviceid=" + (int)add["data"]["Iid"])["msg"]);
+            Assert.Single(List("CRMBiz/GetSaleServiceLst?contractid=9100120"));
             Assert.Equal("没找到合同", (string)Get("CRMBiz/GetSaleServiceForEdit?saleserviceid=0&contractid=9100199")["msg"]);
             LoginWithoutRights(9100121);
-            Assert.Equal("不是销支，不能删除服务", (string)JObject.Parse(host.GetText("CRMBiz/RemoveSaleService?saleserviceid=" + sid))["msg"]);
-            Assert.Equal("需要收入管理/销售支持/管理", (string)JObject.Parse(host.GetText("CRMBiz/GenSaleService?contractid=9100120"))["msg"]);
+            Assert.Equal("不是销支，不能删除服务", (string)Get("CRMBiz/RemoveSaleService?saleserviceid=" + sid)["msg"]);
+            Assert.Equal("需要收入管理/销售支持/管理", (string)Get("CRMBiz/GenSaleService?contractid=9100120")["msg"]);
         }
 
         [Fact]
@@ -263,22 +271,22 @@ namespace Portal.Tests
         {
             Sale(9100130);
             Sql("INSERT INTO \"TrSaleService\" (\"Iid\",\"ContractID\",\"ProjID\",\"ServiceItem\") VALUES (9100130,9100130,9100130,'产权服务')");
-            var s = JObject.Parse(host.PostJson("CRMBiz/SaveSaleServiceProc", "{\"frm\":{\"SaleServiceID\":9100130,\"ServiceProc\":\"已收件\",\"CompleteDate\":\"2026-05-01\",\"Jbr\":\"甲\"}}"));
+            var s = Post("CRMBiz/SaveSaleServiceProc", "{\"frm\":{\"SaleServiceID\":9100130,\"ServiceProc\":\"已收件\",\"CompleteDate\":\"2026-05-01\",\"Jbr\":\"甲\"}}");
             Assert.Equal("已收件", (string)s["data"]["ServiceProc"]);
             Assert.Equal("2026-05-01", (string)s["data"]["CompleteDate"]);
-            var steps = JArray.Parse(host.GetText("CRMBiz/GetSaleServiceProc?saleserviceid=9100130"));
+            var steps = List("CRMBiz/GetSaleServiceProc?saleserviceid=9100130");
             Assert.Equal("产权服务", (string)steps[0]["ServiceItem"]);
             Assert.Equal("已收件", (string)Sql("SELECT \"ServiceProc\" FROM \"TrSaleService\" WHERE \"Iid\" = 9100130"));
 
             host.PostJson("CRMBiz/SaveSaleServiceProc", "{\"frm\":{\"SaleServiceID\":9100130,\"ServiceProc\":\"已办证\",\"CompleteDate\":\"2026-05-02\"}}");
             int last = Convert.ToInt32(Sql("SELECT MAX(\"Iid\") FROM \"TrSaleServiceProc\" WHERE \"SaleServiceID\" = 9100130"));
-            Assert.Equal("", (string)JObject.Parse(host.GetText("CRMBiz/RemoveSaleServiceProc?saleserviceprocid=" + last))["msg"]);
+            Assert.Equal("", (string)Get("CRMBiz/RemoveSaleServiceProc?saleserviceprocid=" + last)["msg"]);
             Assert.Equal("已收件", (string)Sql("SELECT \"ServiceProc\" FROM \"TrSaleService\" WHERE \"Iid\" = 9100130"));
             host.GetText("CRMBiz/RemoveSaleServiceProc?saleserviceprocid=" + (int)steps[0]["Iid"]);
             Assert.Null(Sql("SELECT \"ServiceProc\" FROM \"TrSaleService\" WHERE \"Iid\" = 9100130") as string);
             Assert.Equal("删除", (string)Sql("SELECT \"UserOpr\" FROM \"TrSaleServiceRecord\" WHERE \"SaleServiceID\" = 9100130"));
-            Assert.Equal("no found TrSaleServiceProc", (string)JObject.Parse(host.GetText("CRMBiz/RemoveSaleServiceProc?saleserviceprocid=9100199"))["msg"]);
-            Assert.Equal("没找到服务", (string)JObject.Parse(host.PostJson("CRMBiz/SaveSaleServiceProc", "{\"frm\":{\"SaleServiceID\":9100199}}"))["msg"]);
+            Assert.Equal("no found TrSaleServiceProc", (string)Get("CRMBiz/RemoveSaleServiceProc?saleserviceprocid=9100199")["msg"]);
+            Assert.Equal("没找到服务", (string)Post("CRMBiz/SaveSaleServiceProc", "{\"frm\":{\"SaleServiceID\":9100199}}")["msg"]);
         }
 
         [Fact]
@@ -292,12 +300,12 @@ namespace Portal.Tests
             Assert.Equal("建行", (string)v["data"]["AjBank"]);
 
             Sql("UPDATE \"TrSaleService\" SET \"ServiceItem\" = '按揭贷款', \"Ajhth\" = 'H1' WHERE \"Iid\" = 9100140");
-            var reset = JObject.Parse(host.PostJson("CRMBiz/SaveVesSaleService", "{\"frm\":{\"SaleServiceID\":9100140,\"ProjID\":9100140}}"));
+            var reset = Post("CRMBiz/SaveVesSaleService", "{\"frm\":{\"SaleServiceID\":9100140,\"ProjID\":9100140}}");
             Assert.Equal("", (string)reset["msg"]);
             Assert.Equal("", (string)Sql("SELECT \"Ajhth\" || \"AjState\" FROM \"TrSaleService\" WHERE \"Iid\" = 9100140"));
             Assert.Equal("没找到服务", (string)Get("CRMBiz/GetVesSaleServiceForEdit?saleserviceid=9100199")["msg"]);
             LoginWithoutRights(9100141);
-            Assert.Equal("不是销支，不能删除服务", (string)JObject.Parse(host.PostJson("CRMBiz/SaveVesSaleService", "{\"frm\":{\"SaleServiceID\":9100140,\"ProjID\":9100140}}"))["msg"]);
+            Assert.Equal("不是销支，不能删除服务", (string)Post("CRMBiz/SaveVesSaleService", "{\"frm\":{\"SaleServiceID\":9100140,\"ProjID\":9100140}}")["msg"]);
         }
 
         [Fact]
@@ -307,10 +315,8 @@ namespace Portal.Tests
             Sql("UPDATE \"TrContract\" SET \"ContractNO\" = 'HT9100150', \"Status\" = '激活' WHERE \"Iid\" = 9100150");
             Sql("UPDATE \"TrTrade\" SET \"CstAllName\" = '钱七' WHERE \"Iid\" = 9100150");
             Sql("INSERT INTO \"TrFee\" (\"Iid\",\"TradeID\",\"ProjID\",\"ItemType\",\"ItemName\",\"Amount\",\"RmbAmount\",\"RmbYe\") VALUES (9100150,9100150,9100150,'代收','契税',3000,3000,0)");
-            Sql("INSERT INTO \"TsApplication\" (\"Iid\",\"ApplicationName\") VALUES (9100120,'收入管理') ON CONFLICT DO NOTHING");
-            Sql("INSERT INTO \"TsFunction\" (\"Iid\",\"Applicationid\",\"FunctionName\") VALUES (9100150,9100120,'收支管理') ON CONFLICT DO NOTHING");
-            Sql("INSERT INTO \"TsAction\" (\"Iid\",\"FunctionID\",\"ActionName\") VALUES (9100150,9100150,'权证管理') ON CONFLICT DO NOTHING");
-            var fees = JArray.Parse(host.GetText("CRMBiz/GetDsfeesLst?projid=9100150&items=契税&fees=0"));
+            Right(9100150, "收支管理", "权证管理");
+            var fees = List("CRMBiz/GetDsfeesLst?projid=9100150&items=契税&fees=0");
             Assert.Equal("HT9100150", (string)fees[0]["ContractNO"]);
             Assert.Equal("[]", host.GetText("CRMBiz/GetDsfeesLst?projid=9100150&items=契税&fees=9100150"));
 
@@ -318,30 +324,30 @@ namespace Portal.Tests
             Assert.Equal("", (string)saved["msg"]);
             int id = (int)saved["data"]["Iid"];
             Assert.Equal("代缴契税", (string)saved["data"]["Service"]);
-            Assert.Equal("钱七", (string)JArray.Parse(host.GetText("CRMBiz/GetDsfeeQkMxLst?id=" + id))[0]["CstName"]);
+            Assert.Equal("钱七", (string)List("CRMBiz/GetDsfeeQkMxLst?id=" + id)[0]["CstName"]);
 
-            Assert.Equal("没找到可审核的请款单", (string)JObject.Parse(host.GetText("CRMBiz/ApproveDsQkd?qkdid=" + id + "&result=OK"))["msg"]);
-            Assert.Equal("", (string)JObject.Parse(host.GetText("CRMBiz/SubmitDsQkd?qkdid=" + id))["msg"]);
+            Assert.Equal("没找到可审核的请款单", (string)Get("CRMBiz/ApproveDsQkd?qkdid=" + id + "&result=OK")["msg"]);
+            Assert.Equal("", (string)Get("CRMBiz/SubmitDsQkd?qkdid=" + id)["msg"]);
             Assert.Equal("审核中", (string)Sql("SELECT \"QkSpStatus\" FROM \"TrDsfeeQkd\" WHERE \"Iid\" = @p0", id));
-            Assert.Equal("没找到可以提交的请款单", (string)JObject.Parse(host.GetText("CRMBiz/SubmitDsQkd?qkdid=" + id))["msg"]);
+            Assert.Equal("没找到可以提交的请款单", (string)Get("CRMBiz/SubmitDsQkd?qkdid=" + id)["msg"]);
             Assert.Equal("已提交,不能保存.", (string)JObject.Parse(host.PostText("CRMBiz/SaveDsQkd", new System.Collections.Generic.Dictionary<string, string> { { "qkd.Iid", id.ToString() }, { "qkd.ProjID", "9100150" }, { "fees", "9100150" } }))["msg"]);
             Assert.Equal("请款单未审核", (string)Get("CRMBiz/GetDsQkdForExec?qkdid=" + id)["msg"]);
-            JObject.Parse(host.GetText("CRMBiz/ApproveDsQkd?qkdid=" + id + "&result=OK"));
+            Get("CRMBiz/ApproveDsQkd?qkdid=" + id + "&result=OK");
             Assert.Equal("已审核", (string)Sql("SELECT \"QkSpStatus\" FROM \"TrDsfeeQkd\" WHERE \"Iid\" = @p0", id));
 
             // CRM-16: execution reads the approved request and books a transfer voucher.
             Assert.Equal(3000m, (decimal)Get("CRMBiz/GetDsQkdForExec?qkdid=" + id)["data"]["Amount"]);
-            var mx = JArray.Parse(host.GetText("CRMBiz/GetDsQkdMxForExec?qkdid=" + id));
+            var mx = List("CRMBiz/GetDsQkdMxForExec?qkdid=" + id);
             Assert.Equal("HT9100150", (string)mx[0]["ContractNO"]);
-            Assert.Single(JArray.Parse(host.GetText("CRMBiz/GetDsQkdForExecMx?qkdid=" + id)));
-            var ex = JObject.Parse(host.PostJson("CRMBiz/SaveDsQkdExec", "{\"frm\":{\"DsfeeQkdID\":" + id + ",\"BuID\":1,\"ProjID\":9100150},\"mx\":[{\"Result\":-1,\"Amount\":\"3000\"}]}"));
+            Assert.Single(List("CRMBiz/GetDsQkdForExecMx?qkdid=" + id));
+            var ex = Post("CRMBiz/SaveDsQkdExec", "{\"frm\":{\"DsfeeQkdID\":" + id + ",\"BuID\":1,\"ProjID\":9100150},\"mx\":[{\"Result\":-1,\"Amount\":\"3000\"}]}");
             Assert.Equal(1, (int)ex["data"]["IsExcutive"]);
             Assert.Equal(3000m, Convert.ToDecimal(Sql("SELECT \"PosAmount\" FROM \"TrVoucher\" WHERE \"DsfeeQkdID\" = @p0 AND \"VouchType\" = '划拨单'", id)));
-            Assert.Equal("已执行的请款单", (string)JObject.Parse(host.GetText("CRMBiz/ApproveDsQkd?qkdid=" + id + "&result=NG"))["msg"]);
+            Assert.Equal("已执行的请款单", (string)Get("CRMBiz/ApproveDsQkd?qkdid=" + id + "&result=NG")["msg"]);
             Assert.Equal("[]", host.GetText("CRMBiz/GetGetinForDsQkdMx?vouchid=9100199"));
 
             LoginWithoutRights(9100151);
-            Assert.Equal("不是管理员，不能操作", (string)JObject.Parse(host.PostJson("CRMBiz/SaveDsQkdExec", "{\"frm\":{\"DsfeeQkdID\":" + id + ",\"BuID\":1},\"mx\":[]}"))["msg"]);
+            Assert.Equal("不是管理员，不能操作", (string)Post("CRMBiz/SaveDsQkdExec", "{\"frm\":{\"DsfeeQkdID\":" + id + ",\"BuID\":1},\"mx\":[]}")["msg"]);
             Assert.Equal("需要权证管理权限", (string)JObject.Parse(host.PostText("CRMBiz/SaveDsQkd", new System.Collections.Generic.Dictionary<string, string> { { "qkd.ProjID", "9100150" }, { "fees", "9100150" } }))["msg"]);
         }
 
@@ -354,8 +360,8 @@ namespace Portal.Tests
             Sql("INSERT INTO \"TrPayForm\" (\"Iid\",\"ProjID\",\"PayformName\",\"PayFormType\") VALUES (9100170,9100170,'一次性','全款')");
             Sql("INSERT INTO \"TrOrderFeeTmp\" (\"OrderID\",\"ItemName\",\"Sequence\") VALUES (9100170,'定金',1)");
             Sql("INSERT INTO \"TrPayDetail\" (\"PayFormID\",\"ItemName\",\"Amount\") VALUES (9100170,'定金',20000)");
-            Assert.Equal(120m, (decimal)JObject.Parse(host.GetText("CRMBiz/GetOrderTmp?id=9100170"))["SdArea"]);
-            Assert.Equal(20000m, (decimal)JArray.Parse(host.GetText("CRMBiz/GetOrderTmpFee?id=9100170"))[0]["PayDetailAmount"]);
+            Assert.Equal(120m, (decimal)Get("CRMBiz/GetOrderTmp?id=9100170")["SdArea"]);
+            Assert.Equal(20000m, (decimal)List("CRMBiz/GetOrderTmpFee?id=9100170")[0]["PayDetailAmount"]);
 
             Sql("INSERT INTO \"TrRgsDetail\" (\"OrderID\",\"Room\") VALUES (9100170,'9100170-101')");
             Sql("INSERT INTO \"TrOrder\" (\"Iid\",\"RoomID\",\"TradeID\",\"CjTotal\") VALUES (9100170,9100170,9100170,600000)");
@@ -364,8 +370,8 @@ namespace Portal.Tests
             Sql("INSERT INTO \"TrCustomer\" (\"Iid\",\"CstName\",\"CardID\") VALUES (9100170,'孙八','C9100170')");
             Sql("INSERT INTO \"TrTrade2Cst\" (\"TradeID\",\"CstID\",\"IsMainLinkMan\") VALUES (9100170,9100170,1)");
             Sql("INSERT INTO \"TrFee\" (\"Iid\",\"TradeID\",\"ItemName\",\"Amount\",\"Sequence\") VALUES (9100170,9100170,'定金',20000,1)");
-            Assert.Equal(9100170, (int)JObject.Parse(host.GetText("CRMBiz/GetOrder?id=9100170"))["RoomID"]);
-            var c = JObject.Parse(host.GetText("CRMBiz/GetContract?id=9100170"));
+            Assert.Equal(9100170, (int)Get("CRMBiz/GetOrder?id=9100170")["RoomID"]);
+            var c = Get("CRMBiz/GetContract?id=9100170");
             Assert.Equal("全款", (string)c["PayFormType"]);
             Assert.Equal("孙八", (string)c["Csts"][0]["CstName"]);
             Assert.Equal(20000m, (decimal)c["Pfms"][0]["PayDetailAmount"]);
@@ -373,7 +379,7 @@ namespace Portal.Tests
 
             Sql("INSERT INTO \"TrVoucher\" (\"Iid\",\"IsInApp\",\"AppID\",\"HiddenState\",\"VouchState\",\"VouchType\",\"SaleID\",\"RoomID\",\"ProjID\") VALUES (9100171,8,9100171,0,0,'收款单',9100170,9100170,9100170)");
             Sql("INSERT INTO \"TrGetin\" (\"Iid\",\"AppID\",\"BeforeRmbYe\",\"ItemName\") VALUES (9100171,9100171,20000,'定金')");
-            var r = JObject.Parse(host.GetText("CRMBiz/GetRecept?id=9100171"));
+            var r = Get("CRMBiz/GetRecept?id=9100171");
             Assert.Equal("C9100170", (string)r["Identity"]);
             Assert.Equal(20000m, (decimal)r["GetIns"][0]["Je"]);
             Assert.Equal("[]", host.GetText("CRMBiz/GetRecept?id=9100199"));
@@ -387,15 +393,14 @@ namespace Portal.Tests
             Sql("INSERT INTO \"TrCustomer\" (\"Iid\",\"CstName\",\"MobileTel\") VALUES (9100035,'吴一','13900035000')");
             Sql("INSERT INTO \"TrOpportunity\" (\"Iid\",\"ProjID\",\"Buid\",\"UserID\",\"IsDj\") VALUES (9100035,9100035,1,1,0)");
             Sql("INSERT INTO \"TrCstAttach\" (\"Iid\",\"CstID\",\"ProjID\",\"UserID\") VALUES (9100035,9100035,9100035,1)");
-            var form = new System.Collections.Generic.Dictionary<string, string> { { "entdf[0].Key", "DfNum" }, { "entdf[0].Value", "2" },
-                { "frm.CstID", "9100035" }, { "frm.CstName", "吴一" }, { "frm.MobileTel", "13900035001" }, { "frm.Xq[0].XqYt", "商铺" }, { "frm.Xq[0].XqMj", "50" },
-                { "opp.Iid", "9100035" }, { "opp.ProjID", "9100035" }, { "opp.Buid", "1" } };
-            Assert.Equal("true", host.PostText("CRMBiz/UpdOppMrg", form));
+            string form = "{\"entdf\":[{\"Key\":\"DfNum\",\"Value\":2},{\"Key\":\"GjDate\",\"Value\":\"2026-12-02\"}],\"frm\":{\"CstID\":9100035,\"CstName\":\"吴一\",\"MobileTel\":\"13900035001\",\"Xq\":[{\"XqYt\":\"商铺\",\"XqMj\":\"50\"}]},"
+                + "\"opp\":{\"Iid\":9100035,\"ProjID\":9100035,\"Buid\":1}}";
+            Assert.Equal("true", host.PostJson("CRMBiz/UpdOppMrg", form));
             Assert.Equal("13900035001", (string)Sql("SELECT \"MobileTel\" FROM \"TrCustomer\" WHERE \"Iid\" = 9100035"));
             Assert.Equal(2L, Long("SELECT \"LFCount\" FROM \"TrOpportunity\" WHERE \"Iid\" = 9100035"));
             Assert.Equal("商铺", (string)Sql("SELECT \"XqYt\" FROM \"TrOpp2Xq\" WHERE \"OppID\" = 9100035"));
             // The mobile now belongs to a customer, so the same edit is refused.
-            Assert.Equal("false", host.PostText("CRMBiz/UpdOppMrg", form));
+            Assert.Equal("false", host.PostJson("CRMBiz/UpdOppMrg", form));
 
             Sql("INSERT INTO \"TsUser\" (\"Iid\",\"UserCode\",\"UserName\",\"DepartmentID\",\"IsAdmin\",\"IsDisabeld\") VALUES (9100036,'crm9100036','接手',1,0,0)");
             Assert.Equal("true", host.PostJson("CRMBiz/FpToXsry", "{\"opp\":{\"Iid\":9100035,\"CstID\":9100035,\"ProjID\":9100035},\"osaler\":{\"Iid\":1,\"UserName\":\"管理员\"},\"nsaler\":{\"Iid\":9100036,\"UserName\":\"接手\"}}"));
@@ -456,7 +461,7 @@ namespace Portal.Tests
         [Fact]
         public void Crm20_job_plan_is_added_with_lines_and_modified()
         {
-            Assert.Equal("false", host.PostJson("CRMBiz/AddFrom", "{\"frm\":{\"Buid\":9100200},\"fm\":{\"FqmxList\":[]}}"));
+            Assert.Equal("false", host.PostJson("CRMBiz/AddFrom", "{\"frm\":{\"Buid\":9100200},\"fm\":{\"FqmxList\":null}}"));
             Assert.Equal("true", host.PostJson("CRMBiz/AddFrom", "{\"frm\":{\"Buid\":9100200},\"fm\":{\"FqmxList\":[{\"Buid\":0},{\"Buid\":0}]}}"));
             long job = Long("SELECT MAX(\"Iid\") FROM \"TrJobNew\" WHERE \"Buid\" = 9100200");
             Assert.Equal(2L, Long("SELECT COUNT(*) FROM \"TrJobNewMx\" WHERE \"JobID\" = @p0 AND \"ActDate\" = '9999-12-31'", job));
