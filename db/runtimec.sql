@@ -2109,6 +2109,7 @@ CREATE FUNCTION "SpCrtBillSigns"(objecttype integer, operatetype integer, prefix
 BEGIN
   no := prefix || to_char(now(), 'YYYYMMDD') || lpad(CAST(nextval('"SeqBillSigns"') AS text), 4, '0');
 END $$ LANGUAGE plpgsql;
+-- An opportunity with its first customer (CstNum 1) and the customer's attributes; areas as "big--small".
 CREATE VIEW "VrClientOpp" AS
 SELECT c."Address" AS "Address",
        CAST(NULL AS text) AS "BankCardFile",
@@ -2194,6 +2195,7 @@ LEFT JOIN "TrOpp2Cst" oc ON oc."OppID" = o."Iid" AND oc."CstNum" = 1
 LEFT JOIN "TrCustomer" c ON c."Iid" = oc."CstID"
 LEFT JOIN "TrCstAttribute" a ON a."CstID" = c."Iid";
 
+-- Sales orders with room, project, unit, the trade's customers (CstIDList) and the opportunity on the room.
 CREATE VIEW "VrXsdClientOpp" AS
 SELECT bu."BUName" AS "BUName",
        d."Buid" AS "Buid",
@@ -2217,6 +2219,7 @@ LEFT JOIN "TkProject" p ON p."Iid" = r."ProjID"
 LEFT JOIN "TsBusinessUnit" bu ON bu."Iid" = d."Buid"
 LEFT JOIN "TrOpportunity" op ON op."RoomID" = d."RoomID";
 
+-- Batch passes with their project and unit.
 CREATE VIEW "VesBatchPass" AS
 SELECT b."Iid" AS "BatchPassID",
        CAST(NULL AS text) AS "Casher",
@@ -2230,6 +2233,7 @@ SELECT b."Iid" AS "BatchPassID",
        b."PassName" AS "Remark"
 FROM "TrBatchPass" b LEFT JOIN "TkProject" p ON p."Iid" = b."ProjID";
 
+-- Trades with their contract and room figures, for batch passes.
 CREATE VIEW "VesBatchDsfLh" AS
 SELECT c."AjTotal" AS "AjTotal",
        c."AjYear" AS "AjYear",
@@ -2261,6 +2265,7 @@ FROM "TrTrade" t
 LEFT JOIN "TrContract" c ON c."TradeID" = t."Iid"
 LEFT JOIN "TrRoom" r ON r."Iid" = t."RoomID";
 
+-- After-sale services with their contract figures (the progress sheet).
 CREATE VIEW "VesSaleService" AS
 SELECT c."AjBank" AS "AjBank",
        c."AjTotal" AS "AjTotal",
@@ -2315,6 +2320,7 @@ SELECT c."AjBank" AS "AjBank",
 FROM "TrSaleService" s LEFT JOIN "TrContract" c ON c."Iid" = s."ContractID"
 LEFT JOIN "TrTrade" t ON t."Iid" = c."TradeID";
 
+-- Fees of trades with their contract and room, for fee requests.
 CREATE VIEW "VrDsfeeQk" AS
 SELECT c."AjTotal" AS "AjTotal",
        f."Amount" AS "Amount",
@@ -2344,6 +2350,7 @@ JOIN "TrTrade" t ON t."Iid" = f."TradeID"
 LEFT JOIN "TrContract" c ON c."TradeID" = f."TradeID"
 LEFT JOIN "TrRoom" r ON r."Iid" = t."RoomID";
 
+-- Trades with their contract number and customer name.
 CREATE VIEW "VrTrade" AS
 SELECT t."CstAllName" AS "CstName",
        t."CstID1" AS "CstallID",

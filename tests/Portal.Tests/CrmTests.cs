@@ -290,6 +290,17 @@ namespace Portal.Tests
         }
 
         [Fact]
+        public void Crm13_completing_the_last_open_step_fulfils_the_service()
+        {
+            Sql("INSERT INTO \"TrSaleService\" (\"Iid\",\"ProjID\",\"ServiceItem\",\"CurrProcOrder\") VALUES (9100135,9100135,'产权服务',0)");
+            Sql("INSERT INTO \"TrSaleServiceProcSet\" (\"Iid\",\"ServiceID\",\"ProcID\",\"ProcName\",\"ProcOrder\",\"ProcDay\") VALUES (9100135,9100135,'收件','收件',1,5),(9100136,9100135,'领证','领证',2,10)");
+            Sql("INSERT INTO \"TrSaleServiceProc\" (\"Iid\",\"SaleServiceID\",\"ServiceProc\",\"ProcID\") VALUES (9100135,9100135,'收件','收件')");
+            host.PostJson("CRMBiz/SaveSetProcComplete", "{\"jm\":{\"msg\":\"\"},\"ent\":{\"Iid\":9100135,\"SaleServiceID\":9100135,\"ServiceProc\":\"收件\",\"CompleteDate\":\"2026-05-01\"}}");
+            Assert.Equal("1:1:完成", (string)Sql("SELECT \"CurrProcOrder\" || ':' || \"IsFullFill\" || ':' || \"ServiceProc\" FROM \"TrSaleService\" WHERE \"Iid\" = 9100135"));
+            Assert.Equal("管理员", (string)Sql("SELECT \"Jbr\" FROM \"TrSaleServiceProc\" WHERE \"Iid\" = 9100135"));
+        }
+
+        [Fact]
         public void Crm14_progress_sheet_is_saved_per_item_and_reset()
         {
             Sale(9100140);
