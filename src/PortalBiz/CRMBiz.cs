@@ -399,7 +399,7 @@ namespace PortalBiz
                     , o2.BuyerNum
                     , o2.AgentCostRatio
                     , o2.OppSort
-                    , o2.Iid
+                    , o2.Iid, o2.CreatedOn
                 })
                 .LeftJoin<CrmGroup.TrCustomerRule>(dbr.Crm.TrCustomer
                 , (a, b) => dbr.View.VrClientOpp.CstID == b.Iid

@@ -76,6 +76,8 @@ namespace Portal.Tests
             Assert.Equal("继续跟进", (string)gj[0]["GjZt"]);
             Assert.Equal("三房", (string)List("CRMBiz/GetOpp2XqLst?oppid=" + opp)[0]["XqHx"]);
             Assert.Equal(1, (int)Get("CRMBiz/GetOpportionForEdit?id=" + opp)["data"]["DfNum"]);
+            Assert.Equal("回访", (string)Get("CRMBiz/GetBargainOpportunityForEdit?id=" + opp)["data"]["GjNr"]);
+            Assert.Equal("没找到项目", (string)Get("CRMBiz/GetBargainOpportunityForEdit?id=0&projid=9100099")["msg"]);
             Assert.Equal("[]", host.GetText("CRMBiz/GetHisOppGjLst?cstid=" + cst + "&oppid=" + opp));
             Assert.Equal("[]", host.GetText("CRMBiz/GetXsdLst?cstid=0&oppid=0"));
 
@@ -168,6 +170,17 @@ namespace Portal.Tests
             Sql("INSERT INTO \"TrBank\" (\"Iid\",\"BankName\",\"BankCode\",\"Buid\",\"ProjID\") VALUES (9100080,'建行','01',9100080,1),(9100081,'无','0',9100080,1)");
             Assert.Equal(2, List("CRMBiz/GetBankLst?ouid=9100080").Count);
             Assert.Single(List("CRMBiz/GetXqHxLst?projid=9100099"));
+            foreach (var l in new[] { "GfYs:s_Budget", "MtZl:s_Medium", "ProjMtZl:s_ProjMedium", "Gzjg:s_Gzjg", "Gzqs:s_Gzqs", "Jzds:s_Jzds", "HomeArea:s_Area", "MtDl:s_CognizeAve" })
+            {
+                string[] m = l.Split(':');
+                Sql("INSERT INTO \"TsBizParamOption\" (\"ParamName\",\"ParamValue\",\"ScopeID\",\"Parentname\") VALUES (@p0,'v'||@p0,9100082,'')", m[1]);
+                Assert.Contains("v" + m[1], host.GetText("CRMBiz/Get" + m[0] + "Lst?projid=9100082&ouid=9100082"));
+            }
+            Assert.Contains("vs_Budget", host.GetText("CRMBiz/GetNotRcvFileLst?ouid=9100082&ty=s_Budget"));
+            Sql("INSERT INTO \"TrPayForm\" (\"Iid\",\"ProjID\",\"PayformName\") VALUES (9100082,9100082,'按揭')");
+            Assert.Equal("按揭", (string)List("CRMBiz/GetProjPayFormLst?projid=9100082")[0]["PayFormName"]);
+            Sql("INSERT INTO \"TrBuildProductType\" (\"BProductTypeName\",\"IfEnd\") VALUES ('型9100082',1)");
+            Assert.Contains("型9100082", host.GetText("CRMBiz/GetXqYtLst"));
         }
 
         [Fact]
@@ -181,6 +194,7 @@ namespace Portal.Tests
             string works = "{\"works\":[{\"UserID\":9100090,\"Attr1\":\"9100091\"}]}";
             Assert.Equal("", (string)Post("CRMBiz/QxBcWork", works)["msg"]);
             host.PostJson("CRMBiz/CpuBcWork", works);
+            host.PostJson("CRMBiz/QxShBcWork", works);
             Assert.Equal(1L, Convert.ToInt64(Sql("SELECT COUNT(*) FROM \"TrUser2Org\" WHERE \"UserID\" = 9100090 AND \"BuID\" = 9100091")));
         }
 
@@ -253,6 +267,7 @@ namespace Portal.Tests
             int sid = (int)lst[0]["Iid"];
             Assert.Equal(2, List("CRMBiz/GetSaleServiceProcSetLst?projid=9100120&serviceitem=合同备案").Count - 1);
             Assert.Contains("已备案", host.GetText("CRMBiz/GetSaleServiceProcSet?serviceid=" + sid + "&serviceitem=合同备案"));
+            Assert.Equal("BgnDate", (string)List("CRMBiz/GetSaleServiceSet?projid=9100120")[0]["Action"]);
 
             var dup = Post("CRMBiz/SaveSaleService", "{\"frm\":{\"ProjID\":9100120,\"ContractID\":9100120,\"ServiceItem\":\"合同备案\"}}");
             Assert.Equal("已存在的服务.", (string)dup["msg"]);
