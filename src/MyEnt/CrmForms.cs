@@ -70,13 +70,7 @@ namespace MyEnt.CrmGroup
             public int Iid { get; set; }
             public int IsGuid { get; set; }
         }
-    }
-}
 
-namespace MyEnt.CrmGroup
-{
-    public partial class TrCstAttachRule
-    {
         /// <summary>The customer of a customer id.</summary>
         public TrCustomerRule.Entity FindCstByIid(long cstId) => dbr.Crm.TrCustomer.FindByIid(cstId);
 
@@ -86,7 +80,6 @@ namespace MyEnt.CrmGroup
         /// <summary>Sets "a == x" on the rows matching the condition.</summary>
         public int Upd(System.Func<TrCstAttachRule, WhereClip> set, System.Func<TrCstAttachRule, WhereClip> where) => dbo.Update(this, set, where).Execute();
     }
-
 }
 
 namespace MyEnt
@@ -123,7 +116,6 @@ namespace MyEnt
         public static bool WithKey(this FwGroup.TrBcWorkRule.Entity t, CrmGroup.TrBcWorkRule.Entity o)
         {
             foreach (var p in typeof(CrmGroup.TrBcWorkRule.Entity).GetProperties()) p.SetValue(t, p.GetValue(o));
-            t.Iid = o.Iid;
             return t.Iid > 0;
         }
     }

@@ -12,7 +12,6 @@ namespace MyEnt.FwGroup
 
         public class Entity : CrmGroup.TrBcWorkRule.Entity
         {
-            public long Iid { get; set; }
         }
     }
 }

@@ -313,6 +313,12 @@ namespace Portal.Tests
             host.PostJson("CRMBiz/SaveSetProcComplete", "{\"jm\":{\"msg\":\"\"},\"ent\":{\"Iid\":9100135,\"SaleServiceID\":9100135,\"ServiceProc\":\"收件\",\"CompleteDate\":\"2026-05-01\"}}");
             Assert.Equal("1:1:完成", (string)Sql("SELECT \"CurrProcOrder\" || ':' || \"IsFullFill\" || ':' || \"ServiceProc\" FROM \"TrSaleService\" WHERE \"Iid\" = 9100135"));
             Assert.Equal("管理员", (string)Sql("SELECT \"Jbr\" FROM \"TrSaleServiceProc\" WHERE \"Iid\" = 9100135"));
+
+            // A project whose step set is at the payment step marks the posted service paid.
+            Sql("INSERT INTO \"TrSaleService\" (\"Iid\",\"ProjID\",\"ServiceItem\") VALUES (9100137,9100137,'收件缴费')");
+            Sql("INSERT INTO \"TrSaleServiceProcSet\" (\"Iid\",\"ServiceID\",\"ProcID\") VALUES (9100137,9100137,'缴费')");
+            host.PostJson("CRMBiz/SaveSetFee", "{\"jm\":{\"msg\":\"\"},\"frm\":{\"Iid\":9100137,\"ProjID\":9100137,\"ServiceItem\":\"收件缴费\"}}");
+            Assert.Equal("缴费", (string)Sql("SELECT \"ServiceProc\" FROM \"TrSaleService\" WHERE \"Iid\" = 9100137"));
         }
 
         [Fact]
