@@ -44,7 +44,7 @@ namespace MyEnt.CrmGroup
             public int Iid { get; set; }
             public DateTime? PassDate { get; set; }
             public string PassName { get; set; }
-            public DateTime PassOn { get; set; }
+            public DateTime? PassOn { get; set; }
             public int ProjID { get; set; }
         }
     }
@@ -52,7 +52,8 @@ namespace MyEnt.CrmGroup
     public class TrBatchPass2TradeRule : TableRule<TrBatchPass2TradeRule, TrBatchPass2TradeRule.Entity>
     {
         public ColumnClip Amount, ExRate, IsPass, OldAmount, PassID, PassId, TradeID;
-        public TrBatchPass2TradeRule() : base("TrBatchPass2Trade") { }
+        /// <summary>PassID and PassId are one column, PassId (a form binds names ignoring case).</summary>
+        public TrBatchPass2TradeRule() : base("TrBatchPass2Trade") { PassID = PassId; }
         protected override string[] Keys => new string[] {  };
 
         public class Entity
@@ -61,7 +62,6 @@ namespace MyEnt.CrmGroup
             public decimal ExRate { get; set; }
             public int IsPass { get; set; }
             public decimal OldAmount { get; set; }
-            public int PassID { get; set; }
             public int PassId { get; set; }
             public int TradeID { get; set; }
         }
@@ -81,10 +81,11 @@ namespace MyEnt.CrmGroup
             public decimal CkBcTotal { get; set; }
             public int ContractID { get; set; }
             public decimal FsRoomBcTotal { get; set; }
-            public int HtBctotal { get; set; }
+            public decimal HtBctotal { get; set; }
             public decimal RmbBcTotal { get; set; }
             public decimal RoomBcTotal { get; set; }
             public long UserID { get; set; }
+            public long Iid { get; set; }
         }
     }
 
@@ -95,7 +96,7 @@ namespace MyEnt.CrmGroup
 
         public class Entity
         {
-            public int BcAmount { get; set; }
+            public decimal BcAmount { get; set; }
             public DateTime BcDate { get; set; }
             public string BcReason { get; set; }
             public int ContractID { get; set; }
@@ -418,7 +419,7 @@ namespace MyEnt.CrmGroup
         }
     }
 
-    public class TrCstAttachRule : TableRule<TrCstAttachRule, TrCstAttachRule.Entity>
+    public partial class TrCstAttachRule : TableRule<TrCstAttachRule, TrCstAttachRule.Entity>
     {
         public ColumnClip Buid, CreatedOn, CstID, Fi1, Fi2, Fi21, Fi22, Fi3, Iid, IsGuid, ProjID, UserID, Ysy;
         public TrCstAttachRule() : base("TrCstAttach") { }
@@ -577,7 +578,7 @@ namespace MyEnt.CrmGroup
             public string ItemType { get; set; }
             public string LayOffFeeID { get; set; }
             public int Result { get; set; }
-            public int RmbAmount { get; set; }
+            public decimal RmbAmount { get; set; }
             public decimal RmbYe { get; set; }
             public int RoomID { get; set; }
             public string RoomInfo { get; set; }
@@ -605,7 +606,7 @@ namespace MyEnt.CrmGroup
             public int IsExcutive { get; set; }
             public int ProjID { get; set; }
             public string QkSpStatus { get; set; }
-            public DateTime RecDate { get; set; }
+            public DateTime? RecDate { get; set; }
             public string Receiver { get; set; }
             public string SaleType { get; set; }
             public string Service { get; set; }
@@ -620,7 +621,7 @@ namespace MyEnt.CrmGroup
 
         public class Entity
         {
-            public int Amount { get; set; }
+            public decimal Amount { get; set; }
             public string Bz { get; set; }
             public decimal ExRate { get; set; }
             public int GetinID { get; set; }
@@ -632,7 +633,7 @@ namespace MyEnt.CrmGroup
             public int LastUser { get; set; }
             public int ProjID { get; set; }
             public int RelInfo { get; set; }
-            public int RmbAmount { get; set; }
+            public decimal RmbAmount { get; set; }
             public decimal RmbYe { get; set; }
             public int Sequence { get; set; }
             public string Tag { get; set; }
@@ -1119,7 +1120,7 @@ namespace MyEnt.CrmGroup
             public string Cqqzh { get; set; }
             public string Cqstbh { get; set; }
             public string Cqzh { get; set; }
-            public string Cqzjrq { get; set; }
+            public DateTime? Cqzjrq { get; set; }
             public string CreateBy { get; set; }
             public DateTime CreateDate { get; set; }
             public int CreateID { get; set; }
@@ -1147,7 +1148,7 @@ namespace MyEnt.CrmGroup
             public string Gbssj { get; set; }
             public string Ghk { get; set; }
             public string Ghksllx { get; set; }
-            public string Gsfsl { get; set; }
+            public DateTime? Gsfsl { get; set; }
             public int HbId { get; set; }
             public string HkzzsDzpzh { get; set; }
             public string HkzzsDzzzlsh { get; set; }
@@ -1225,7 +1226,7 @@ namespace MyEnt.CrmGroup
             public string Yazdr { get; set; }
             public string Ycsprxx { get; set; }
             public string Yhbl { get; set; }
-            public string Yhfht { get; set; }
+            public DateTime? Yhfht { get; set; }
             public string Ysqzsd { get; set; }
             public string Zjsf { get; set; }
             public DateTime? Zydah { get; set; }
@@ -1413,10 +1414,10 @@ namespace MyEnt.CrmGroup
         }
     }
 
-    public class TrYjQrbRule : TableRule<TrYjQrbRule, TrYjQrbRule.Entity>
+    public class TrYjQrbView : TableRule<TrYjQrbView, TrYjQrbView.Entity>
     {
         public ColumnClip Iid, IsBuJf, IsBuJhcCpltion, IsBuTraFin;
-        public TrYjQrbRule() : base("TrYjQrb") { }
+        public TrYjQrbView() : base("TrYjQrb") { }
 
         public class Entity
         {
@@ -1441,12 +1442,12 @@ namespace MyEnt.CrmGroup
             public int IsFinished { get; set; }
             public int IsSubmit { get; set; }
             public int OppID { get; set; }
-            public string SubmitYj { get; set; }
-            public string SubmitYjChuan { get; set; }
+            public decimal SubmitYj { get; set; }
+            public decimal SubmitYjChuan { get; set; }
             public string XcYj { get; set; }
-            public string YwRefGw { get; set; }
-            public string lpYj { get; set; }
-            public string lpYjChuan { get; set; }
+            public long YwRefGw { get; set; }
+            public decimal lpYj { get; set; }
+            public decimal lpYjChuan { get; set; }
         }
     }
 
@@ -1525,7 +1526,7 @@ namespace MyEnt
             public static readonly CrmGroup.TrTradeRule TrTrade = new CrmGroup.TrTradeRule();
             public static readonly CrmGroup.TrTrade2CstRule TrTrade2Cst = new CrmGroup.TrTrade2CstRule();
             public static readonly CrmGroup.TrVoucherRule TrVoucher = new CrmGroup.TrVoucherRule();
-            public static readonly CrmGroup.TrYjQrbRule TrYjQrb = new CrmGroup.TrYjQrbRule();
+            public static readonly CrmGroup.TrYjQrbView TrYjQrb = new CrmGroup.TrYjQrbView();
             public static readonly CrmGroup.TrYjjsRule TrYjjs = new CrmGroup.TrYjjsRule();
             public static readonly CrmGroup.TrYsAjMaterialRule TrYsAjMaterial = new CrmGroup.TrYsAjMaterialRule();
         }

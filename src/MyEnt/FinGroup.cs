@@ -79,8 +79,6 @@ namespace MyEnt.FinGroup
         {
             public string Bank { get; set; }
             public string BankAccount { get; set; }
-            /// <summary>Buid under the spelling one caller uses (one column where names ignore case); a field, so that the model binder sees one property.</summary>
-            public int BuID;
             public int Buid { get; set; }
             public string CompName { get; set; }
             public string ContactPhone { get; set; }

@@ -368,7 +368,7 @@ namespace MyEnt.ViewGroup
 
     public class VrClientOppRule : TableRule<VrClientOppRule, VrClientOppRule.Entity>
     {
-        public ColumnClip Address, BankCardFile, BirthDate, BizLicence, BuyHouseTimes, CStatus, CardBackfile, CardID, CognizeAve, Competitor, Corporation, Country, CstID, CstName, CstType, Description, EduLevel, Email, FailType, Family, Gender, GfYs, Gfyt, GivenName, GjDate, GjFs, GjNr, GjNrSub, Gjxw, GzJg, GzQs, HomeArea, HomeAreaDl, HomeAreaXl, HomeTel, IdCardfile, Iid, IntentRatio, IsBmTz, IsGfJcz, JzYt, MaritalStatus, Memo, MobileTel, MtZl, Nationality, NextGjDate, NextGjNr, OfficeTel, OfficeTelFj, OfficeTelQh, OppID, OppSort, OppSource, OppStatus, Photofile, PostCode, Preferred, Probability, Remark, SignFile, StartDatetimeActive, Status, StatusReason, SurName, UserID, VipType, Work, WorkArea, WorkAreaDl, WorkAreaXl, XmGz1, XmGz2, XmGz3, Xq, XqHx, XqMj, XqTs, XqYt, Znsl;
+        public ColumnClip Address, BankCardFile, BirthDate, BizLicence, BuyHouseTimes, CStatus, CardBackfile, CardID, CognizeAve, Competitor, Corporation, Country, CstID, CstName, CstType, Description, EduLevel, Email, FailType, Family, Gender, GfYs, Gfyt, GivenName, GjDate, GjFs, GjNr, GjNrSub, Gjxw, GzJg, GzQs, HomeArea, HomeAreaDl, HomeAreaXl, HomeTel, IdCardfile, Iid, IntentRatio, IsBmTz, IsGfJcz, JzYt, MaritalStatus, Memo, MobileTel, MtZl, Nationality, NextGjDate, NextGjNr, OfficeTel, OfficeTelFj, OfficeTelQh, OppID, OppSort, OppSource, OppStatus, Photofile, PostCode, Preferred, Probability, Remark, SignFile, StartDatetimeActive, Status, StatusReason, SurName, UserID, VipType, Work, WorkArea, WorkAreaDl, WorkAreaXl, XmGz1, XmGz2, XmGz3, XqHx, XqMj, XqTs, XqYt, Znsl;
         public VrClientOppRule() : base("VrClientOpp") { }
 
         public class Entity
@@ -438,7 +438,7 @@ namespace MyEnt.ViewGroup
             public string Status { get; set; }
             public string StatusReason { get; set; }
             public string SurName { get; set; }
-            public long? UserID { get; set; }
+            public long UserID { get; set; }
             public string VipType { get; set; }
             public string Work { get; set; }
             public string WorkArea { get; set; }
@@ -447,7 +447,7 @@ namespace MyEnt.ViewGroup
             public string XmGz1 { get; set; }
             public string XmGz2 { get; set; }
             public string XmGz3 { get; set; }
-            public string Xq { get; set; }
+            public System.Collections.Generic.List<MyEnt.CrmGroup.TrOpp2XqRule.Entity> Xq { get; set; }
             public string XqHx { get; set; }
             public string XqMj { get; set; }
             public string XqTs { get; set; }
@@ -467,19 +467,19 @@ namespace MyEnt.ViewGroup
             public decimal AjTotal { get; set; }
             public decimal Amount { get; set; }
             public string Bz { get; set; }
-            public string ContractID { get; set; }
+            public int ContractID { get; set; }
             public string ContractNO { get; set; }
             public string CstName { get; set; }
             public int CstallID { get; set; }
             public decimal ExRate { get; set; }
-            public string FeeID { get; set; }
+            public int FeeID { get; set; }
             public decimal HtTotal { get; set; }
             public string ItemName { get; set; }
             public string ItemType { get; set; }
             public string PayformName { get; set; }
             public int ProjID { get; set; }
             public DateTime QsDate { get; set; }
-            public int RmbAmount { get; set; }
+            public decimal RmbAmount { get; set; }
             public decimal RmbYe { get; set; }
             public decimal RoomBcTotal { get; set; }
             public int RoomID { get; set; }

@@ -164,7 +164,7 @@ namespace PortalBiz
                 ,new ConstColumn(qkd.EmpID).As("EmpID")
                 ,new ConstColumn(qkd.EmpName+"").As("EmpName")
                 ,new ConstColumn(proj.CompName+"").As("CompName")
-                ,new ConstColumn(proj.BuID).As("BuID")
+                ,new ConstColumn(proj.Buid).As("BuID")
               })
               .SkipPower()
               .ToDictionary();
@@ -483,7 +483,7 @@ namespace PortalBiz
             {
          
               var  qkdid_res = dbr.Crm.TrDsfeeQkd.Update(o1 => o1.QkSpStatus == "审核中", o =>
-                            o.Iid == qkdid & o.QkSpStatus == "审核中")
+                            o.Iid == qkdid & o.QkSpStatus.IsNull("") == "")
                 .Execute();
                 // The update is committed only here. An exception before this line rolls it back.
                 scope.Complete();
