@@ -38,12 +38,12 @@ INSERT INTO ""TrGetin"" (""RoomID"", ""SaleID"", ""VouchID"", ""Status"", ""Item
         [Fact]
         public void Project_collections_whole_days_and_detail_with_totals_by_type()
         {
-            Seed(9100010);
+            Seed(9400010);
             // The end day 03-06 counts in full: its 11:00 payments are in.
-            var x = Array("ReportBiz/GetXmhk?projID=9100010" + Range).Single();
+            var x = Array("ReportBiz/GetXmhk?projID=9400010" + Range).Single();
             Assert.Equal(new[] { 360000m, 840000m, 14400m, 1214400m }, new[] { "Fk", "Dk", "Dsk", "Total" }.Select(k => (decimal)x[k]));
 
-            string detail = "ReportBiz/GetXmhkDetailLst?ProjIDList=9100010&BuCode=FC&ProjCode=&BgnDate=2026-03-01&EndDate=2026-03-06";
+            string detail = "ReportBiz/GetXmhkDetailLst?ProjIDList=9400010&BuCode=FC&ProjCode=&BgnDate=2026-03-01&EndDate=2026-03-06";
             var houses = Array(detail + "&IsHj=1&Type=1");
             Assert.Equal(new[] { "首付款", "按揭款", null }, houses.Select(r => (string)r["ItemName"]));
             Assert.Equal(1200000m, (decimal)Row(houses, "ProjName", "合计")["Amount"]);
@@ -54,8 +54,8 @@ INSERT INTO ""TrGetin"" (""RoomID"", ""SaleID"", ""VouchID"", ""Status"", ""Item
         [Fact]
         public void Daily_sales_and_payment_reports()
         {
-            Seed(9100020);
-            const string q = "?projID=9100020" + Range;
+            Seed(9400020);
+            const string q = "?projID=9400020" + Range;
             var szrb = JObject.Parse(host.GetText("ReportBiz/GetTjbgCrmSzrb" + q));
             Assert.Equal(3, (int)szrb["total"]);
             Assert.Equal(new[] { "2026-03-05", "2026-03-06", "合计" }, szrb["rows"].Select(r => (string)r["KpDate"]));
@@ -80,8 +80,8 @@ INSERT INTO ""TrGetin"" (""RoomID"", ""SaleID"", ""VouchID"", ""Status"", ""Item
         [Fact]
         public void Subscription_and_enterprise_statistics()
         {
-            Seed(9100030);
-            const string q = "?projID=9100030" + Range;
+            Seed(9400030);
+            const string q = "?projID=9400030" + Range;
             var rg = Array("ReportBiz/GetRgTj" + q);
             Assert.Equal(new[] { "R1", "R2", null }, rg.Select(r => (string)r["RoomCode"]));
             Assert.Equal(1480000m, (decimal)rg[2]["CjTotal"]);
@@ -95,8 +95,8 @@ INSERT INTO ""TrGetin"" (""RoomID"", ""SaleID"", ""VouchID"", ""Status"", ""Item
         [Fact]
         public void Sales_control_table_shares_and_average_prices()
         {
-            Seed(9100040);
-            var all = Array("ReportBiz/GetSCTReportData?projID=9100040&bldID=0");
+            Seed(9400040);
+            var all = Array("ReportBiz/GetSCTReportData?projID=9400040&bldID=0");
             var signed = Row(all, "status", "签约");
             Assert.Equal("33.33%", (string)signed["tsPer"]);
             Assert.Equal("37.04%", (string)signed["ysjmPer"]);
@@ -107,22 +107,22 @@ INSERT INTO ""TrGetin"" (""RoomID"", ""SaleID"", ""VouchID"", ""Status"", ""Item
             Assert.Equal(3, (int)total["ts"]);
             Assert.Null(total["tsPer"]);
             // One building only: the rooms of building 1.
-            Assert.Equal(2, (int)Row(Array("ReportBiz/GetSCTReportData?projID=9100040&bldID=1"), "status", "合计")["ts"]);
+            Assert.Equal(2, (int)Row(Array("ReportBiz/GetSCTReportData?projID=9400040&bldID=1"), "status", "合计")["ts"]);
         }
 
         [Fact]
         public void Service_progress_and_fund_summary()
         {
-            Seed(9100050);
-            PortalHost.Sql(@"INSERT INTO ""TrSaleService"" (""Iid"", ""ProjID"", ""ServiceName"") VALUES (9100050, 9100050, '按揭服务'), (9100051, 9100050, '按揭服务');
-INSERT INTO ""TrSaleServiceProc"" (""SaleServiceID"", ""ServiceProc"", ""CompleteDate"") VALUES (9100050, '资料收集', now()), (9100051, '资料收集', NULL);
-INSERT INTO ""TrGetin"" (""RoomID"", ""Status"", ""ItemType"", ""GetDate"", ""RmbAmount"") VALUES (91000501, '激活', '房款', now(), 1000);");
-            var proc = JObject.Parse(host.GetText("ReportBiz/GetAjSaleServiceProc?projID=9100050"));
+            Seed(9400050);
+            PortalHost.Sql(@"INSERT INTO ""TrSaleService"" (""Iid"", ""ProjID"", ""ServiceName"") VALUES (9400050, 9400050, '按揭服务'), (9400051, 9400050, '按揭服务');
+INSERT INTO ""TrSaleServiceProc"" (""SaleServiceID"", ""ServiceProc"", ""CompleteDate"") VALUES (9400050, '资料收集', now()), (9400051, '资料收集', NULL);
+INSERT INTO ""TrGetin"" (""RoomID"", ""Status"", ""ItemType"", ""GetDate"", ""RmbAmount"") VALUES (94000501, '激活', '房款', now(), 1000);");
+            var proc = JObject.Parse(host.GetText("ReportBiz/GetAjSaleServiceProc?projID=9400050"));
             Assert.Equal(1, (int)proc["total"]);
             var row = proc["rows"][0];
             Assert.Equal(new[] { 2, 1, 1 }, new[] { "Ts", "Wcs", "Wwcs" }.Select(k => (int)row[k]));
 
-            var fund = JObject.Parse(host.GetText("ReportBiz/GetZtzj?projID=9100050"));
+            var fund = JObject.Parse(host.GetText("ReportBiz/GetZtzj?projID=9400050"));
             var house = Row(fund["rows"], "ItemType", "房款");
             Assert.Equal(1000m, (decimal)house["Bz"]);
             Assert.Equal(361000m, (decimal)house["Lj"]);
@@ -131,12 +131,12 @@ INSERT INTO ""TrGetin"" (""RoomID"", ""Status"", ""ItemType"", ""GetDate"", ""Rm
         [Fact]
         public void Reports_of_a_project_without_data_are_empty()
         {
-            const string q = "?projID=9100099" + Range;
+            const string q = "?projID=9400099" + Range;
             Assert.Equal("[]", host.GetText("ReportBiz/GetXmhk" + q));
             Assert.Equal("[]", host.GetText("ReportBiz/GetRgTj" + q));
-            Assert.Equal("[]", host.GetText("ReportBiz/GetSCTReportData?projID=9100099&bldID=0"));
+            Assert.Equal("[]", host.GetText("ReportBiz/GetSCTReportData?projID=9400099&bldID=0"));
             Assert.Equal(0, (int)JObject.Parse(host.GetText("ReportBiz/GetTjbgCrmSzrb" + q))["total"]);
-            Assert.Equal(0, (int)JObject.Parse(host.GetText("ReportBiz/GetZtzj?projID=9100099"))["total"]);
+            Assert.Equal(0, (int)JObject.Parse(host.GetText("ReportBiz/GetZtzj?projID=9400099"))["total"]);
         }
     }
 }
