@@ -61,7 +61,7 @@ namespace MyEnt.ViewGroup
 
         public class Entity
         {
-            public int ApplyDeptID { get; set; }
+            public string ApplyDeptID { get; set; }
             public long InstId { get; set; }
         }
     }

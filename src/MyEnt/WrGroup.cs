@@ -112,15 +112,22 @@ namespace MyEnt.WrGroup
 
     public class TwrDefStepRule : TableRule<TwrDefStepRule, TwrDefStepRule.Entity>
     {
-        public ColumnClip Description, Name;
+        public ColumnClip Description, Iid, Name;
         public TwrDefStepRule() : base("TwrDefStep") { }
-        protected override string[] Keys => new string[] {  };
 
         public class Entity
         {
             public string Description { get; set; }
+            public long Iid { get; set; }
             public string Name { get; set; }
         }
+    }
+
+    public static class TwrInstStepExtend
+    {
+        /// <summary>The definition step of an instance step: Tid is the TwrDefStep id it was made from.</summary>
+        public static TwrDefStepRule.Entity GetTwrDefStep(this TwrInstStepRule.Entity step) =>
+            dbo.SelectWhere(dbr.Wr.TwrDefStep, o => o.Iid == step.Tid).ToEntity<TwrDefStepRule.Entity>() ?? new TwrDefStepRule.Entity();
     }
 
     public class TwrDefStepAssigneeClsRule : TableRule<TwrDefStepAssigneeClsRule, TwrDefStepAssigneeClsRule.Entity>

@@ -10,9 +10,9 @@ namespace MyEnt
     /// <summary>Right bits of a project (bit positions).</summary>
     public enum EGrant { CrmSale = 5, CrmFinance = 6 }
 
-    public enum StatusWithApproval { 未发起 = 0, 审批中 = 1, 已通过 = 2, 已驳回 = 3 }
+    public enum StatusWithApproval { 未发起 = 0, 审批中 = 1, 已通过 = 5, 已撤回 = 6, 已驳回 = 7 }
 
-    public enum StepStatus { WaitingAssignee = 0, ToApproval = 1, Approved = 2 }
+    public enum StepStatus { WaitingAssignee = 1, ToApproval = 2, Approved = 3 }
 
     public enum ObjectType { btCrmSaleMoniApply = 1 }
 

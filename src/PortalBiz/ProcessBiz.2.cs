@@ -47,7 +47,7 @@ namespace PortalBiz
             // A duplicate id in assigneeIds is inserted twice, since only the old list is checked,
             // not ids already inserted in this loop.
             var _assigneeIdArr = assigneeIds.Split(',');
-            var _oldArr = _oldAssigneeIds.Split(',');
+            var _oldArr = (_oldAssigneeIds ?? "").Split(',');
             foreach (var id1 in _assigneeIdArr)
             {
                 var _exists = false;
@@ -75,7 +75,7 @@ namespace PortalBiz
                             Step = step,
                             UserId = _assigneeId,
                             IsCompleted = 0,
-                            Creator = MyCon.MySession.Get(MyCon.MySessionKey.LoginName, true).AsLong(),
+                            Creator = MyCon.MySession.Get(MyCon.MySessionKey.UserId, true).AsLong(),
                             CreatedDate = DateTime.Now,
                             Type = type
                         };
@@ -434,7 +434,7 @@ namespace PortalBiz
         /// <param name="defId">流程模板的iid</param>
         public static long CreateProcess(string type, long businessId, string formData, long defId, long OuId = 0, string reviewerIds = "")
         {
-            long _myLogin = MyCon.MySession.Get(MyCon.MySessionKey.LoginName, true).AsLong();        
+            long _myLogin = MyCon.MySession.Get(MyCon.MySessionKey.UserId, true).AsLong();        
             var _instId = -1L;
             Guid _businessGUID = Guid.Empty;
 
@@ -507,7 +507,7 @@ namespace PortalBiz
                 .Join<TwrBusinessRule>(
                     dbr.Wr.TwrBusiness, (a, b) => a.BusinessGUID == b.BusinessGUID
                 )
-                .Where(dbr.Wr.TwrBusiness.Type == type & dbr.Wr.TwrBusiness.Iid == businessId)
+                .Where(dbr.Wr.TwrBusiness.Type == type & dbr.Wr.TwrBusiness.BusinessId == businessId)
                 .Take(1)
             )
             .ToEntity<TwrInstRule.Entity>();

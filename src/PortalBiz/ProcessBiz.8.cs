@@ -177,7 +177,7 @@ namespace PortalBiz
             var msg = new JObject();
             var objInst = dbr.Wr.TwrInst.FindByIid(id);
             int stepIndex = 0;
-            var processStepId = getInstStepId(id, objInst.SeqPos, ref stepIndex);
+            var processStepId = getInstStepId(id, objInst.SeqPos, out stepIndex);
             bool isProofreadingAllowed = false;
             var isAdmin = MySession.IsSysAdmin() ? 1 : 0;
 

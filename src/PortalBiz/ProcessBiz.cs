@@ -7,6 +7,7 @@ using MyCmn;
 using MyOql;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using MyEnt;
 using MyEnt.ViewGroup;
 using MyEnt.WrGroup;
 using MyEnt.SysGroup;

@@ -1,0 +1,172 @@
+using System;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Portal.Tests
+{
+    [Collection("portal")]
+    public class WorkflowTests
+    {
+        readonly PortalHost host;
+        public WorkflowTests(PortalHost host) { this.host = host; }
+
+        /// <summary>Users base+1..base+3 (codes wf{base}a..c) and a one-step definition base; returns its id.</summary>
+        static long Setup(long b)
+        {
+            PortalHost.Sql(@"INSERT INTO ""TsUser"" (""Iid"",""UserCode"",""UserName"",""DepartmentID"",""IsAdmin"",""IsDisabeld"")
+                VALUES (@p0+1,'wf'||@p0||'a','甲',1,0,0),(@p0+2,'wf'||@p0||'b','乙',1,0,0),(@p0+3,'wf'||@p0||'c','丙',1,0,0);
+                INSERT INTO ""TwrDef"" (""Iid"",""ClsId"",""Name"",""Version"") VALUES (@p0,@p0,'请假','1');
+                INSERT INTO ""TwrDefStep"" (""DefId"",""Step"",""Name"",""Description"") VALUES (@p0,1,'审核','部门审核')", b);
+            return b;
+        }
+
+        long Draft(long def, string subject, string assignees)
+        {
+            long id = long.Parse(host.GetText($"ProcessBiz/CreateProcess?type=Leave&businessId={def * 10 + new Random().Next(9)}&defId={def}"
+                + "&formData=" + Uri.EscapeDataString("{\"Subject\":\"" + subject + "\"}")));
+            Assert.Equal("1", host.GetText($"ProcessBiz/SaveProcessStepAssigneeAdded?id={id}&step=1&assigneeIds={assignees}"));
+            return id;
+        }
+
+        static JObject J(string s) => JObject.Parse(s);
+
+        [Fact]
+        public void Flow_draft_start_todo_reassign_approve_done_history()
+        {
+            long def = Setup(9100);
+            host.Login();
+            long id = Draft(def, "请假单9100", "9101,9102");
+            Assert.Equal(0, (int)J(host.GetText($"ProcessBiz/Start?id={id}"))["Code"]);
+            // Each assignee sees it: REST and SQL to-do lists
+            var todo = J(host.GetText("ProcessBiz/TaskToDoQuery?page=1&rows=10&UserCode=wf9100a"));
+            Assert.Equal("请假单9100", (string)todo["rows"][0]["Description"]);
+            Assert.Equal(1, (int)todo["total"]);
+            var todo1 = J(host.GetText("ProcessBiz/TaskToDoQuery1?page=1&rows=10&UserCode=wf9100b&needCount=1"));
+            Assert.Equal("请假单9100", (string)todo1["rows"][0]["Description"]);
+            host.Login("wf9100a");
+            Assert.Contains("待办任务(1)", host.GetText("ProcessBiz/Count"));
+            host.Login();
+            Assert.Contains("请假单9100", host.GetText("ProcessBiz/ProcessQuery?page=1&rows=10&UserId=9101&Type=ProcessInvolved&QueryString="));
+            // Reassign b's step to c before anyone approves, then a and c approve
+            Assert.Equal(0, (int)J(host.GetText($"ProcessBiz/Reassign?id={id}&userId=9102&assigneeId=9103"))["Code"]);
+            Assert.Equal(0, (int)J(host.GetText("ProcessBiz/TaskToDoQuery?page=1&rows=10&UserCode=wf9100b"))["total"]);
+            Assert.Equal(0, (int)J(host.GetText($"ProcessBiz/Approve?id={id}&assigneeId=9101&condition=OK&opinion=同意"))["Code"]);
+            Assert.Equal(0, (int)J(host.GetText($"ProcessBiz/Approve?id={id}&assigneeId=9103&condition=OK&opinion=可以"))["Code"]);
+            // Done lists (REST and SQL), history and the header
+            Assert.Equal("请假单9100", (string)J(host.GetText("ProcessBiz/TaskDoneQuery?page=1&rows=10&UserCode=wf9100c&Subject="))["rows"][0]["Description"]);
+            Assert.Contains("请假单9100", host.GetText("ProcessBiz/TaskDoneQuery1?page=1&rows=10&UserCode=wf9100a"));
+            var history = host.GetText($"ProcessBiz/GetProcessStepsAndApprovals?Id={id}");
+            Assert.Contains("同意", history);
+            Assert.Contains("可以", history);
+            Assert.Contains("已通过", host.GetText($"ProcessBiz/GetProcess?processId={id}"));
+        }
+
+        [Fact]
+        public void Start_and_approve_and_reassign_refusals()
+        {
+            long def = Setup(9200);
+            host.Login();
+            Assert.Equal(4, (int)J(host.GetText("ProcessBiz/Start?id=99999999"))["Code"]);
+            Assert.Equal(4, (int)J(host.GetText("ProcessBiz/Approve?id=99999999&assigneeId=9201&condition=OK&opinion=x"))["Code"]);
+            long id = Draft(def, "单9200", "9201,9202");
+            Assert.Equal(0, (int)J(host.GetText($"ProcessBiz/Start?id={id}"))["Code"]);
+            Assert.Equal(5, (int)J(host.GetText($"ProcessBiz/Start?id={id}"))["Code"]);
+            // c has no task on this process
+            Assert.Equal("没有需要您审批的任务", (string)J(host.GetText($"ProcessBiz/Approve?id={id}&assigneeId=9203&condition=OK&opinion=x"))["Message"]);
+            Assert.Equal(0, (int)J(host.GetText($"ProcessBiz/Approve?id={id}&assigneeId=9201&condition=OK&opinion=ok"))["Code"]);
+            // once a step has an approval its other assignees can no longer be reassigned
+            Assert.Equal("不允许改派", (string)J(host.GetText($"ProcessBiz/Reassign?id={id}&userId=9202&assigneeId=9203"))["Message"]);
+            Assert.Contains("\"text\":\"乙\"", host.GetText($"ProcessBiz/GetProcessActiveAssignee?id={id}"));
+        }
+
+        [Fact]
+        public void Draft_again_business_lookup_added_assignees_and_step_check()
+        {
+            Setup(9300);
+            host.Login();
+            string create = "ProcessBiz/CreateProcess?type=Trip&businessId=93001&formData=%7B%7D&defId=9300&reviewerIds=9301,9302,2";
+            long id = long.Parse(host.GetText(create));
+            Assert.Equal(id, long.Parse(host.GetText(create)));  // a draft is updated, not added again
+            Assert.Equal(id, long.Parse(host.GetText("ProcessBiz/GetProcessIdByBusiness?type=Trip&businessId=93001")));
+            Assert.Equal("-1", host.GetText("ProcessBiz/GetProcessIdByBusiness?type=Trip&businessId=93002"));
+            // reviewers go to step 2; the disabled user 2 is skipped
+            string added = host.GetText($"ProcessBiz/GetProcessStepAssigneeAdded?id={id}&step=2&type=1");
+            Assert.Contains("9301", added);
+            Assert.DoesNotContain(":2}", added);
+            Assert.Contains("缺少流程步骤", host.GetText("ProcessBiz/CheckProcessSteps?Id=" + long.Parse(host.GetText(
+                "ProcessBiz/CreateProcess?type=Trip&businessId=93003&formData=%7B%7D&defId=1"))));
+            Assert.Equal("1", host.GetText($"ProcessBiz/SaveProcessSU?id={id}&SUId=5"));
+        }
+
+        [Fact]
+        public void Header_control_and_engine_id_of_a_started_process()
+        {
+            long def = Setup(9400);
+            host.Login();
+            long id = Draft(def, "单9400", "9401");
+            PortalHost.Sql(@"INSERT INTO ""TwrInstStepAssignee"" (""InstStepId"",""UserId"",""GroupId"") SELECT ""Iid"", 1, 1 FROM ""TwrInstStep"" WHERE ""InstId""=@p0", id);
+            Assert.Equal("0", (string)J(host.GetText($"ProcessBiz/GetControlInfo?id={id}"))["IsApproveAllowed"]);
+            host.GetText($"ProcessBiz/Start?id={id}");
+            Assert.Equal(1, (int)J(host.GetText($"ProcessBiz/GetControlInfo?id={id}"))["IsApproveAllowed"]);
+            Assert.Contains("\"AssigneeId\":1", host.GetText($"ProcessBiz/GetCurrentAssignee?id={id}"));
+            Assert.Equal("Leave", (string)J(host.GetText($"ProcessBiz/GetBusiness?processId={id}"))["BusinessType"]);
+            Assert.Equal("admin", (string)J(host.GetText($"ProcessBiz/GetProcessCreator?processId={id}"))["UserCode"]);
+            Assert.Equal("1", host.GetText($"ProcessBiz/GetProcessApplyDeptID?processId={id}"));
+            Assert.Equal("审批中", (string)J(host.GetText($"ProcessBiz/GetBasicInfo?id={id}"))["ProcessData"]["StatusName"]);
+            string peId = (string)PortalHost.Sql(@"SELECT ""PEId"" FROM ""TwrInst"" WHERE ""Iid""=@p0", id);
+            Assert.Equal(id.ToString(), host.GetText("ProcessBiz/GetProcessIdByPEId?PEId=" + peId));
+            Assert.Equal(id.ToString(), (string)J(host.GetText("ProcessBiz/GetProcessIdByHistoricInfoPEId?PEId=" + peId))["Message"]);
+            Assert.Equal("-1", host.GetText("ProcessBiz/GetProcessIdByPEId?PEId=99999999"));
+            Assert.Equal("/portal/oa/process/process.aspx?id=" + id, host.GetText($"ProcessBiz/GetBusinessUrl?id={id}"));
+            Assert.Contains("单9400", host.GetText("ProcessBiz/ProcessQuery?page=1&rows=10&UserId=1&Type=ProcessStarted&QueryString=9400"));
+        }
+
+        [Fact]
+        public void Inform_reaches_the_to_do_list_and_closes()
+        {
+            Setup(9500);
+            host.Login();
+            Assert.Equal(0, (int)J(host.GetText("ProcessBiz/Inform?processToken=9500&desc=会议通知9500&shortDesc=会议&userCodes=wf9500a"))["Code"]);
+            var todo = J(host.GetText("ProcessBiz/TaskToDoQuery?page=1&rows=10&UserCode=wf9500a&Type=Inform"));
+            Assert.Equal("会议通知9500", (string)todo["rows"][0]["Description"]);
+            string url = (string)todo["rows"][0]["OperationUrl"][0];
+            string taskId = url.Substring(url.IndexOf("taskId=") + 7);
+            Assert.Equal(0, (int)J(host.GetText("ProcessBiz/CloseTaskInfo?id=" + taskId))["Code"]);
+            Assert.Equal(0, (int)J(host.GetText("ProcessBiz/TaskToDoQuery?page=1&rows=10&UserCode=wf9500a&Type=Inform"))["total"]);
+        }
+
+        [Fact]
+        public void Negotiate_saves_and_sends_an_inform_task()
+        {
+            long def = Setup(9600);
+            host.Login();
+            long id = Draft(def, "单9600", "9601");
+            host.GetText($"ProcessBiz/Start?id={id}");
+            var r = J(host.GetText($"ProcessBiz/Negotiate?id={id}&_step=1&assigneeId=9601&srcAssigneeId=9601&destAssigneeId=9602&opinion=请看看"));
+            Assert.Equal(0, (int)r["Code"]);
+            Assert.Contains("收到甲的协商意见", host.GetText("ProcessBiz/TaskToDoQuery?page=1&rows=10&UserCode=wf9600b&Type=InformTask"));
+            Assert.Contains("请看看", host.GetText($"ProcessBiz/GetProcessNegotiations?Id={id}"));
+            Assert.Equal("1", host.GetText($"ProcessBiz/EndNegotiation?id={id}&assigneeId=9602"));
+        }
+
+        [Fact]
+        public void Definition_catalogue_steps_and_routes()
+        {
+            PortalHost.Sql(@"INSERT INTO ""TwrDefCls"" (""Iid"",""Fid"",""Name"",""IsEnd"",""IsEnabled"",""FullPath"",""OrderCode"",""BUId"") VALUES
+                (9700,0,'目录',0,1,'9700','1',1),(9701,9700,'报销9701',1,1,'9700->9701','2',1);
+                INSERT INTO ""TwrDefStepCls"" (""Iid"",""DefId"",""Step"",""Name"",""Type"") VALUES (9701,9701,1,'填写',1),(9702,9701,2,'审核',1);
+                INSERT INTO ""TwrDef"" (""Iid"",""ClsId"",""Name"",""Version"") VALUES (9700,9701,'报销','1');
+                INSERT INTO ""TwrInst"" (""DefId"",""Status"",""IsNewest"") VALUES (9700,1,1)");
+            host.Login();
+            Assert.Equal(1, (int)J(host.GetText("ProcessBiz/findProcessDefList?fid=9700"))["total"]);
+            Assert.Equal("[]", host.GetText("ProcessBiz/findProcessDefList?fid=9700&keyValue=nothing"));
+            Assert.Contains("报销9701", host.GetText("ProcessBiz/findProcessDefdetail?processDefId=9701"));
+            Assert.Contains("no found", host.GetText("ProcessBiz/findProcessDefdetail?processDefId=1"));
+            Assert.Contains("审核", host.GetText("ProcessBiz/findProcessDefSteps?processDefId=9701"));
+            Assert.Contains("\"msg\":\"\"", host.GetText("ProcessBiz/addStepRouter?sourceid=9701&steps=2"));
+            Assert.Equal(2L, PortalHost.Sql(@"SELECT count(*) FROM ""TwrDefStepGotoCls"" WHERE ""SourceDefStepId""=9701"));
+            Assert.Contains("\"msg\":\"\"", host.GetText("ProcessBiz/deleteStep?stepId=9702"));
+            Assert.Contains("不能删除", host.GetText("ProcessBiz/deleteProcessDef?defId=9701"));
+        }
+    }
+}
