@@ -2124,15 +2124,16 @@ BEGIN
     VALUES (p_guid::text, now(), now(), p_user_id, p_def_id, p_form_data, p_form_data, 1, 1, p_ou_id, 1, greatest(p_status, 0), v_version::text)
     RETURNING "Iid" INTO p_inst_id;
   INSERT INTO "TwrInstStep" ("InstId", "Seq", "SeqPos", "Step", "Name", "Description", "Status", "Tid", "Creator", "PassCount", "IsO2mTrans")
-    SELECT p_inst_id, row_number() OVER (ORDER BY "Step", "Iid"), 0, row_number() OVER (ORDER BY "Step", "Iid"), "Name", "Description", 0, "Iid",
+    SELECT p_inst_id, row_number() OVER (ORDER BY "Step", "Iid"), row_number() OVER (ORDER BY "Step", "Iid"), row_number() OVER (ORDER BY "Step", "Iid"), "Name", "Description", 0, "Iid",
         p_user_id, 0, 0
       FROM "TwrDefStep" WHERE "DefId" = p_def_id;
 END $$;
 
--- Added assignees are saved by step number: tie them to the instance step of that number.
+-- Added assignees are saved by step number (InstStepId left 0): tie them to the instance step of
+-- that number.
 CREATE FUNCTION "TgWrAssigneeAddedStep"() RETURNS trigger LANGUAGE plpgsql AS $$
 BEGIN
-  IF NEW."InstStepId" IS NULL THEN
+  IF coalesce(NEW."InstStepId", 0) <= 0 THEN
     SELECT "Iid" INTO NEW."InstStepId" FROM "TwrInstStep" WHERE "InstId" = NEW."InstId" AND "Seq" = NEW."Step";
   END IF;
   RETURN NEW;

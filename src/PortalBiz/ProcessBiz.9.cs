@@ -33,7 +33,7 @@ namespace PortalBiz
         {
             JsonMsg msg = new JsonMsg();
             long prid = dbo.SkipPower(dbo.Select<TwrProofReadRule>(dbr.Wr.TwrProofRead,
-            o => new ColumnClip(o.Iid.IsNull(0))).Where(o => o.ProcessId == id).Take(1)).ToScalar();
+            o => new ColumnClip(o.Iid.IsNull(0))).Where(o => o.InstId == id).Take(1)).ToScalar();
             if (!(prid > 0))
             {
                 msg.msg = "未查找到校稿记录！";

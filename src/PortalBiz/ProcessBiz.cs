@@ -148,12 +148,12 @@ namespace PortalBiz
         public static string GetProcessCreator(long processId)
         {
             string result = "";
-            // The row filter reads InstId from the lambda, while the joined instance table is
-            // TwrInst. The Take(1) guards against more than one matching row.
+            // The row filter is on the joined instance. The Take(1) guards against more than one
+            // matching row.
             XmlDictionary<string, object> row = (XmlDictionary<string, object>)dbo.From(dbr.Sys.TsUser)
                       .Select(dbr.Sys.TsUser.Iid, dbr.Sys.TsUser.UserCode, dbr.Sys.TsUser.UserName)
                       .Join(dbr.Wr.TwrInst).On(dbr.Sys.TsUser.Iid == dbr.Wr.TwrInst.Creator)
-                      .Where(e => e.InstId == processId)
+                      .Where(e => dbr.Wr.TwrInst.Iid == processId)
                       .SkipPower()
                       .Take(1)
                       .ToDictionary();
@@ -322,7 +322,7 @@ namespace PortalBiz
         {
             List<XmlDictionary<string, object>> records = dbo.From(dbr.Wr.TwrInstStepAssigneeAdded)
                 .Select(dbr.Wr.TwrInstStepAssigneeAdded.UserId.As("AssigneeId"))
-                .Where(e => e.InstId == id & e.Step == step & e.OriginStepId == type)
+                .Where(e => e.InstId == id & e.Step == step & e.Type == type)
                 .SkipPower()
                  .ToDictList();
 

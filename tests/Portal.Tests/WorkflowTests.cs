@@ -20,9 +20,9 @@ namespace Portal.Tests
             return b;
         }
 
-        long Draft(long def, string subject, string assignees)
+        long Draft(long def, string subject, string assignees, string type = "Leave")
         {
-            long id = long.Parse(host.GetText($"ProcessBiz/CreateProcess?type=Leave&businessId={def * 10 + new Random().Next(9)}&defId={def}"
+            long id = long.Parse(host.GetText($"ProcessBiz/CreateProcess?type={type}&businessId={def * 10 + new Random().Next(9)}&defId={def}"
                 + "&formData=" + Uri.EscapeDataString("{\"Subject\":\"" + subject + "\"}")));
             Assert.Equal("1", host.GetText($"ProcessBiz/SaveProcessStepAssigneeAdded?id={id}&step=1&assigneeIds={assignees}"));
             return id;
@@ -59,6 +59,9 @@ namespace Portal.Tests
             Assert.Contains("同意", history);
             Assert.Contains("可以", history);
             Assert.Contains("已通过", host.GetText($"ProcessBiz/GetProcess?processId={id}"));
+            Assert.Equal(2, (int)J(host.GetText($"ProcessBiz/GetProcessApprovals?Id={id}"))["total"]);
+            Assert.Contains("可以", host.GetText($"ProcessBiz/GetProcessStepAndApproval?Id={id}"));
+            Assert.Equal(1, (int)J(host.GetText($"ProcessBiz/GetProcessSteps?Id={id}"))["total"]);
         }
 
         [Fact]
@@ -77,6 +80,10 @@ namespace Portal.Tests
             // once a step has an approval its other assignees can no longer be reassigned
             Assert.Equal("不允许改派", (string)J(host.GetText($"ProcessBiz/Reassign?id={id}&userId=9202&assigneeId=9203"))["Message"]);
             Assert.Contains("\"text\":\"乙\"", host.GetText($"ProcessBiz/GetProcessActiveAssignee?id={id}"));
+            // the creator withdraws it
+            Assert.Equal("1", host.GetText("ProcessBiz/Abandon?id=99999999&opinion=x"));
+            Assert.Equal("0", host.GetText($"ProcessBiz/Abandon?id={id}&opinion=撤回"));
+            Assert.Contains("单9200", host.GetText("ProcessBiz/ProcessQuery?page=1&rows=10&UserId=1&Type=ProcessWithdrawed&QueryString=9200"));
         }
 
         [Fact]
@@ -93,8 +100,7 @@ namespace Portal.Tests
             string added = host.GetText($"ProcessBiz/GetProcessStepAssigneeAdded?id={id}&step=2&type=1");
             Assert.Contains("9301", added);
             Assert.DoesNotContain(":2}", added);
-            Assert.Contains("缺少流程步骤", host.GetText("ProcessBiz/CheckProcessSteps?Id=" + long.Parse(host.GetText(
-                "ProcessBiz/CreateProcess?type=Trip&businessId=93003&formData=%7B%7D&defId=1"))));
+            Assert.Equal(0, (int)J(host.GetText($"ProcessBiz/CheckProcessSteps?Id={id}"))["Code"]);
             Assert.Equal("1", host.GetText($"ProcessBiz/SaveProcessSU?id={id}&SUId=5"));
         }
 
@@ -167,6 +173,56 @@ namespace Portal.Tests
             Assert.Equal(2L, PortalHost.Sql(@"SELECT count(*) FROM ""TwrDefStepGotoCls"" WHERE ""SourceDefStepId""=9701"));
             Assert.Contains("\"msg\":\"\"", host.GetText("ProcessBiz/deleteStep?stepId=9702"));
             Assert.Contains("不能删除", host.GetText("ProcessBiz/deleteProcessDef?defId=9701"));
+        }
+
+        [Fact]
+        public void Proofreading_of_an_HR_process()
+        {
+            long def = Setup(9800);
+            host.Login();
+            long id = Draft(def, "单9800", "9801", "HR9800");
+            Assert.False((bool)J(host.GetText($"ProcessBiz/GetProofreadingInfo?id={id}"))["IsProofreadingAllowed"]);
+            PortalHost.Sql(@"INSERT INTO ""TsLookup"" (""Channel"",""Value"",""Name"") VALUES ('BusinessType','HR9800','HR');
+                UPDATE ""TwrInstStep"" SET ""IsO2mTrans""=1, ""PassCount""=1 WHERE ""InstId""=@p0", id);
+            Assert.True((bool)J(host.GetText($"ProcessBiz/GetProofreadingInfo?id={id}"))["IsProofreadingAllowed"]);
+            Assert.True((bool)J(host.GetText($"ProcessBiz/TryProofreading?id={id}"))["IsProofreading"]);
+            Assert.Contains("\"msg\":\"\"", host.PostText("ProcessBiz/SaveProofreading", new System.Collections.Generic.Dictionary<string, string> { ["id"] = id.ToString(), ["data"] = "校后" }));
+            Assert.Equal("校后", PortalHost.Sql(@"SELECT ""SearchText"" FROM ""TwrInst"" WHERE ""Iid""=@p0", id));
+            host.GetText($"ProcessBiz/CancelProofreading?id={id}");
+            Assert.Equal(0, PortalHost.Sql(@"SELECT ""Status"" FROM ""TwrProofRead"" WHERE ""InstId""=@p0", id));
+            Assert.Contains("未查找到校稿记录", host.GetText("ProcessBiz/SaveProofreading?id=99999999&data=x"));
+        }
+
+        [Fact]
+        public void Attachments_and_linked_processes_of_a_business()
+        {
+            long def = Setup(9900);
+            host.Login();
+            long id = long.Parse(host.GetText("ProcessBiz/CreateProcess?type=Buy&businessId=99001&defId=9900&formData=" + Uri.EscapeDataString("{\"Subject\":\"采购9900\"}")));
+            Assert.Equal("[]", host.GetText($"ProcessBiz/GetProcessWorkflowsById5?id={id}"));
+            host.PostJson("ProcessBiz/saveRelationProcess", "{\"businessId\":99001,\"type\":\"Buy\",\"WkfDtl\":[{\"ProcessId\":" + id + "}]}");
+            var linked = JArray.Parse(host.GetText($"ProcessBiz/GetProcessWorkflowsById5?id={id}"));
+            Assert.Equal("采购9900", (string)linked[0]["Subject"]);
+            PortalHost.Sql(@"INSERT INTO ""Annex"" (""Id"",""Name"",""Ext"",""Size"") VALUES (9900,'合同','.pdf','12');
+                INSERT INTO ""TsBusinessAnnex"" (""Type"",""BusinessId"",""AnnexId"") VALUES ('Buy',99001,9900)");
+            var annexes = JArray.Parse(host.GetText($"ProcessBiz/GetProcessAnnexesById5?id={id}"));
+            Assert.Equal("合同.pdf", (string)annexes[0]["name"]);
+            Assert.Equal("", host.GetText("ProcessBiz/GetProcessAnnexesById5?id=99999999"));
+        }
+
+        [Fact]
+        public void Portal_tasks_in_the_to_do_and_done_lists()
+        {
+            PortalHost.Sql(@"INSERT INTO ""TwrTask"" (""Iid"",""Type"",""Subject"",""Link"",""CreateTime"") VALUES (9950,1,'本地待办9950','/x?id=1',now());
+                INSERT INTO ""TwrTaskAssignee"" (""TaskId"",""UserCode"",""IsDone"",""IsDeleted"") VALUES (9950,'wf9950',0,0)");
+            host.Login();
+            var todo = J(host.GetText("ProcessBiz/TaskToDoQuery_Other?page=1&rows=10&UserCode=wf9950"));
+            Assert.Equal(1, (int)todo["total"]);
+            Assert.Equal("待办", (string)todo["rows"][0]["Type"]);
+            Assert.Contains("本地待办9950", host.GetText("ProcessBiz/TaskToDoQuery_Mix?rows=10&UserCode=wf9950"));
+            PortalHost.Sql(@"UPDATE ""TwrTaskAssignee"" SET ""IsDone""=1, ""DoneTime""=now() WHERE ""TaskId""=9950");
+            Assert.Equal(0, (int)J(host.GetText("ProcessBiz/TaskToDoQuery_Other?page=1&rows=10&UserCode=wf9950"))["total"]);
+            Assert.Contains("本地待办9950", host.GetText("ProcessBiz/TaskDoneQuery_Other?page=1&rows=10&UserCode=wf9950&Subject="));
         }
     }
 }

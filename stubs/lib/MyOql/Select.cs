@@ -41,7 +41,9 @@ namespace MyOql
             foreach (var j in joins) sql += " " + j.Kind + " " + j.Rule.FromSql(c) + " ON " + j.On.ToSql(c);
             if (!where.IsEmpty) sql += " WHERE " + where.ToSql(c);
             var group = groupBy ?? (autoGroup ? cols.Where(x => !x.IsAggregate && !x.IsConst).ToArray() : null);
-            if (group != null && group.Length > 0) sql += " GROUP BY " + string.Join(", ", group.Select(x => x.ToSql(c)));
+            // Auto-grouped columns by their place in the select list: an expression holding a value
+            // would otherwise be a second, different parameter there.
+            if (group != null && group.Length > 0) sql += " GROUP BY " + string.Join(", ", group.Select(x => groupBy == null ? (cols.IndexOf(x) + 1).ToString() : x.ToSql(c)));
             foreach (var u in unions) sql += " UNION " + u.ToSql(c);
             var order = orderBy;
             // Paging needs a stable order: without one, rows are taken in key order.
@@ -167,8 +169,8 @@ namespace MyOql
         public override bool Equals(object obj) => Equals(Value, obj is ScalarValue ? ((ScalarValue)obj).Value : obj);
         public override int GetHashCode() => Value?.GetHashCode() ?? 0;
 
-        public static implicit operator int(ScalarValue v) => Convert.ToInt32(v.Value);
-        public static implicit operator long(ScalarValue v) => Convert.ToInt64(v.Value);
+        public static implicit operator int(ScalarValue v) => v == null || v.Value is DBNull ? 0 : Convert.ToInt32(v.Value);
+        public static implicit operator long(ScalarValue v) => v == null || v.Value is DBNull ? 0 : Convert.ToInt64(v.Value);
         public static implicit operator decimal(ScalarValue v) => Convert.ToDecimal(v.Value);
         public static implicit operator double(ScalarValue v) => Convert.ToDouble(v.Value);
         public static implicit operator DateTime(ScalarValue v) => Convert.ToDateTime(v.Value);
