@@ -38,7 +38,7 @@ namespace Portal.Tests
             long id = Draft(def, "请假单9100", "9101,9102");
             Assert.Equal(0, (int)J(host.GetText($"ProcessBiz/Start?id={id}"))["Code"]);
             // Each assignee sees it: REST and SQL to-do lists
-            var todo = J(host.GetText("ProcessBiz/TaskToDoQuery?page=1&rows=10&UserCode=wf9100a"));
+            var todo = J(host.GetText("ProcessBiz/TaskToDoQuery?page=1&rows=10&UserCode=wf9100a&needCount=1"));
             Assert.Equal("请假单9100", (string)todo["rows"][0]["Description"]);
             Assert.Equal(1, (int)todo["total"]);
             var todo1 = J(host.GetText("ProcessBiz/TaskToDoQuery1?page=1&rows=10&UserCode=wf9100b&needCount=1"));
@@ -49,7 +49,7 @@ namespace Portal.Tests
             Assert.Contains("请假单9100", host.GetText("ProcessBiz/ProcessQuery?page=1&rows=10&UserId=9101&Type=ProcessInvolved&QueryString="));
             // Reassign b's step to c before anyone approves, then a and c approve
             Assert.Equal(0, (int)J(host.GetText($"ProcessBiz/Reassign?id={id}&userId=9102&assigneeId=9103"))["Code"]);
-            Assert.Equal(0, (int)J(host.GetText("ProcessBiz/TaskToDoQuery?page=1&rows=10&UserCode=wf9100b"))["total"]);
+            Assert.Empty(J(host.GetText("ProcessBiz/TaskToDoQuery?page=1&rows=10&UserCode=wf9100b"))["rows"]);
             Assert.Equal(0, (int)J(host.GetText($"ProcessBiz/Approve?id={id}&assigneeId=9101&condition=OK&opinion=同意"))["Code"]);
             Assert.Equal(0, (int)J(host.GetText($"ProcessBiz/Approve?id={id}&assigneeId=9103&condition=OK&opinion=可以"))["Code"]);
             // Done lists (REST and SQL), history and the header
@@ -102,6 +102,11 @@ namespace Portal.Tests
             Assert.DoesNotContain(":2}", added);
             Assert.Equal(0, (int)J(host.GetText($"ProcessBiz/CheckProcessSteps?Id={id}"))["Code"]);
             Assert.Equal("1", host.GetText($"ProcessBiz/SaveProcessSU?id={id}&SUId=5"));
+            // a finished instance is drafted again as a new version
+            PortalHost.Sql(@"UPDATE ""TwrInst"" SET ""Status""=5 WHERE ""Iid""=@p0", id);
+            long id2 = long.Parse(host.GetText(create));
+            Assert.NotEqual(id, id2);
+            Assert.Equal(1, (int)J(host.GetText($"ProcessBiz/GetOldVersions?Id={id2}"))["total"]);
         }
 
         [Fact]
@@ -138,7 +143,12 @@ namespace Portal.Tests
             string url = (string)todo["rows"][0]["OperationUrl"][0];
             string taskId = url.Substring(url.IndexOf("taskId=") + 7);
             Assert.Equal(0, (int)J(host.GetText("ProcessBiz/CloseTaskInfo?id=" + taskId))["Code"]);
-            Assert.Equal(0, (int)J(host.GetText("ProcessBiz/TaskToDoQuery?page=1&rows=10&UserCode=wf9500a&Type=Inform"))["total"]);
+            Assert.Empty(J(host.GetText("ProcessBiz/TaskToDoQuery?page=1&rows=10&UserCode=wf9500a&Type=Inform"))["rows"]);
+            // a task is also force-closed with a condition
+            host.GetText("ProcessBiz/Inform?processToken=9501&desc=第二次9501&shortDesc=二&userCodes=wf9500b");
+            url = (string)J(host.GetText("ProcessBiz/TaskToDoQuery?page=1&rows=10&UserCode=wf9500b&Type=Inform"))["rows"][0]["OperationUrl"][0];
+            Assert.Equal(0, (int)J(host.GetText("ProcessBiz/CloseTask?condition=OK&taskId=" + url.Substring(url.IndexOf("taskId=") + 7)))["Code"]);
+            Assert.Equal(3, (int)J(host.GetText("ProcessBiz/CloseTask?condition=OK&taskId=99999999"))["Code"]);
         }
 
         [Fact]
@@ -173,6 +183,9 @@ namespace Portal.Tests
             Assert.Equal(2L, PortalHost.Sql(@"SELECT count(*) FROM ""TwrDefStepGotoCls"" WHERE ""SourceDefStepId""=9701"));
             Assert.Contains("\"msg\":\"\"", host.GetText("ProcessBiz/deleteStep?stepId=9702"));
             Assert.Contains("不能删除", host.GetText("ProcessBiz/deleteProcessDef?defId=9701"));
+            Assert.Contains("目录", host.GetText("ProcessBiz/findProcessDefByBuidAndIsEnd?buid=1"));
+            Assert.Contains("填写", host.GetText("ProcessBiz/findProcessDefStep?stepId=9701"));
+            Assert.Equal("[]", host.GetText("ProcessBiz/findStepAssignees?stepId=9701"));
         }
 
         [Fact]
@@ -223,6 +236,10 @@ namespace Portal.Tests
             PortalHost.Sql(@"UPDATE ""TwrTaskAssignee"" SET ""IsDone""=1, ""DoneTime""=now() WHERE ""TaskId""=9950");
             Assert.Equal(0, (int)J(host.GetText("ProcessBiz/TaskToDoQuery_Other?page=1&rows=10&UserCode=wf9950"))["total"]);
             Assert.Contains("本地待办9950", host.GetText("ProcessBiz/TaskDoneQuery_Other?page=1&rows=10&UserCode=wf9950&Subject="));
+            PortalHost.Sql(@"INSERT INTO ""TwrTaskWake"" (""Iid"",""TaskId"") VALUES (9950,99501)");
+            Assert.Equal("9950", host.GetText("ProcessBiz/GetNoticeIdByTaskId?taskId=99501"));
+            Assert.Equal("-1", host.GetText("ProcessBiz/GetNoticeIdByTaskId?taskId=1"));
+            Assert.Contains("99501", host.GetText("ProcessBiz/GetNotice?noticeId=9950"));
         }
     }
 }
