@@ -2144,7 +2144,7 @@ CREATE TRIGGER "TgWrAssigneeAddedStep" BEFORE INSERT ON "TwrInstStepAssigneeAdde
 CREATE VIEW "VWRInstStepUser" AS
   SELECT a."InstStepId", a."UserId", a."GroupId", 'Assignee' AS "JoinType" FROM "TwrInstStepAssignee" a
   UNION
-  SELECT d."InstStepId", d."UserId", NULL::bigint, 'Added' FROM "TwrInstStepAssigneeAdded" d;
+  SELECT d."InstStepId", d."UserId", 0::bigint, 'Added' FROM "TwrInstStepAssigneeAdded" d;
 
 CREATE VIEW "VWRInstStep" AS
   SELECT s."Iid", s."InstId", s."Seq", s."Step", s."Name", s."Description", s."Status", s."Tid" FROM "TwrInstStep" s;

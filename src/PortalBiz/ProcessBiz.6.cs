@@ -230,7 +230,7 @@ namespace PortalBiz
             // An unknown user code yields an empty dictionary rather than zero counts.
             if (userId == null) return drProcess;
             else
-                UserId = (long)userId;
+                UserId = userId.AsLong();
 
             if (Type == "ProcessCreated")//我发起的
             {

@@ -73,7 +73,7 @@ namespace PortalBiz
             var msg = new JsonMsg();
             dbo.Delete<TwrDefStepClsRule>(dbr.Wr.TwrDefStepCls, o => o.Iid == stepId).Execute();
             dbo.Delete<TwrDefStepAssigneeClsRule>(dbr.Wr.TwrDefStepAssigneeCls, o => o.DefStepId == stepId).Execute();
-            dbo.Delete<TwrDefStepGotoClsRule>(dbr.Wr.TwrDefStepGotoCls, o => o.StepId == stepId).Execute();
+            dbo.Delete<TwrDefStepGotoClsRule>(dbr.Wr.TwrDefStepGotoCls, o => o.SourceDefStepId == stepId).Execute();
             return msg;
         }
 

@@ -315,8 +315,7 @@ namespace PortalBiz
 
         /// <summary>
         /// Returns the assignees added to one step as a JSON array of AssigneeId. The type argument
-        /// is compared with OriginStepId, and its default of 0 selects the entries recorded with
-        /// origin 0.
+        /// is compared with the Type the entries were saved with (0 extra assignees, 1 reviewers).
         /// </summary>
         public static string GetProcessStepAssigneeAdded(long id, int step, int type = 0)
         {

@@ -181,11 +181,13 @@ namespace Portal.Tests
             Assert.Contains("审核", host.GetText("ProcessBiz/findProcessDefSteps?processDefId=9701"));
             Assert.Contains("\"msg\":\"\"", host.GetText("ProcessBiz/addStepRouter?sourceid=9701&steps=2"));
             Assert.Equal(2L, PortalHost.Sql(@"SELECT count(*) FROM ""TwrDefStepGotoCls"" WHERE ""SourceDefStepId""=9701"));
-            Assert.Contains("\"msg\":\"\"", host.GetText("ProcessBiz/deleteStep?stepId=9702"));
-            Assert.Contains("不能删除", host.GetText("ProcessBiz/deleteProcessDef?defId=9701"));
             Assert.Contains("目录", host.GetText("ProcessBiz/findProcessDefByBuidAndIsEnd?buid=1"));
             Assert.Contains("填写", host.GetText("ProcessBiz/findProcessDefStep?stepId=9701"));
             Assert.Equal("[]", host.GetText("ProcessBiz/findStepAssignees?stepId=9701"));
+            // a step goes with its routes
+            Assert.Contains("\"msg\":\"\"", host.GetText("ProcessBiz/deleteStep?stepId=9701"));
+            Assert.Equal(0L, PortalHost.Sql(@"SELECT count(*) FROM ""TwrDefStepGotoCls"" WHERE ""SourceDefStepId""=9701"));
+            Assert.Contains("不能删除", host.GetText("ProcessBiz/deleteProcessDef?defId=9701"));
         }
 
         [Fact]
