@@ -51,7 +51,9 @@ namespace Portal.Tests
             Assert.Equal(0, (int)J(host.GetText($"ProcessBiz/Reassign?id={id}&userId=9102&assigneeId=9103"))["Code"]);
             Assert.Empty(J(host.GetText("ProcessBiz/TaskToDoQuery?page=1&rows=10&UserCode=wf9100b"))["rows"]);
             Assert.Equal(0, (int)J(host.GetText($"ProcessBiz/Approve?id={id}&assigneeId=9101&condition=OK&opinion=同意"))["Code"]);
+            host.Login("wf9100c");  // c approves its own task
             Assert.Equal(0, (int)J(host.GetText($"ProcessBiz/Approve?id={id}&assigneeId=9103&condition=OK&opinion=可以"))["Code"]);
+            host.Login();
             // Done lists (REST and SQL), history and the header
             Assert.Equal("请假单9100", (string)J(host.GetText("ProcessBiz/TaskDoneQuery?page=1&rows=10&UserCode=wf9100c&Subject="))["rows"][0]["Description"]);
             Assert.Contains("请假单9100", host.GetText("ProcessBiz/TaskDoneQuery1?page=1&rows=10&UserCode=wf9100a"));
@@ -168,11 +170,13 @@ namespace Portal.Tests
         [Fact]
         public void Definition_catalogue_steps_and_routes()
         {
-            PortalHost.Sql(@"INSERT INTO ""TwrDefCls"" (""Iid"",""Fid"",""Name"",""IsEnd"",""IsEnabled"",""FullPath"",""OrderCode"",""BUId"") VALUES
-                (9700,0,'目录',0,1,'9700','1',1),(9701,9700,'报销9701',1,1,'9700->9701','2',1);
+            PortalHost.Sql(@"INSERT INTO ""TwrDefCls"" (""Iid"",""Fid"",""Name"",""IsEnd"",""IsEnabled"",""FullPath"",""OrderCode"",""BUId"",""FormUrl"") VALUES
+                (9700,0,'目录',0,1,'9700','1',1,NULL),(9701,9700,'报销9701',1,1,'9700->9701','2',1,'/form/bx.aspx');
+                INSERT INTO ""Annex"" (""Id"",""Name"") VALUES (9701,'模板');
+                INSERT INTO ""TsBusinessAnnex"" (""Type"",""BusinessId"",""AnnexId"") VALUES ('WRDef',9701,9701);
                 INSERT INTO ""TwrDefStepCls"" (""Iid"",""DefId"",""Step"",""Name"",""Type"") VALUES (9701,9701,1,'填写',1),(9702,9701,2,'审核',1);
                 INSERT INTO ""TwrDef"" (""Iid"",""ClsId"",""Name"",""Version"") VALUES (9700,9701,'报销','1');
-                INSERT INTO ""TwrInst"" (""DefId"",""Status"",""IsNewest"") VALUES (9700,1,1)");
+                INSERT INTO ""TwrInst"" (""Iid"",""DefId"",""Status"",""IsNewest"") VALUES (9700,9700,1,1)");
             host.Login();
             Assert.Equal(1, (int)J(host.GetText("ProcessBiz/findProcessDefList?fid=9700"))["total"]);
             Assert.Equal("[]", host.GetText("ProcessBiz/findProcessDefList?fid=9700&keyValue=nothing"));
@@ -182,6 +186,8 @@ namespace Portal.Tests
             Assert.Contains("\"msg\":\"\"", host.GetText("ProcessBiz/addStepRouter?sourceid=9701&steps=2"));
             Assert.Equal(2L, PortalHost.Sql(@"SELECT count(*) FROM ""TwrDefStepGotoCls"" WHERE ""SourceDefStepId""=9701"));
             Assert.Contains("目录", host.GetText("ProcessBiz/findProcessDefByBuidAndIsEnd?buid=1"));
+            Assert.Equal("/form/bx.aspx", host.GetText("ProcessBiz/GetFormUrl?processId=9700"));
+            Assert.Equal("9701", host.GetText("ProcessBiz/GetProcessModule?defId=9701"));
             Assert.Contains("填写", host.GetText("ProcessBiz/findProcessDefStep?stepId=9701"));
             Assert.Equal("[]", host.GetText("ProcessBiz/findStepAssignees?stepId=9701"));
             // a step goes with its routes
