@@ -132,6 +132,11 @@ namespace Portal.Tests
             Assert.Equal("-1", host.GetText("ProcessBiz/GetProcessIdByPEId?PEId=99999999"));
             Assert.Equal("/portal/oa/process/process.aspx?id=" + id, host.GetText($"ProcessBiz/GetBusinessUrl?id={id}"));
             Assert.Contains("单9400", host.GetText("ProcessBiz/ProcessQuery?page=1&rows=10&UserId=1&Type=ProcessStarted&QueryString=9400"));
+            Assert.Contains("单9400", host.GetText("ProcessBiz/ProcessQuery?page=1&rows=50&UserId=1&Type=ProcessAll&QueryString="));
+            PortalHost.Sql(@"INSERT INTO ""TsStation"" (""Iid"",""StationName"") VALUES (9400,'经理');
+                INSERT INTO ""TsStationUser"" (""Iid"",""StationID"",""Buid"",""UserID"") VALUES (9400,9400,1,1);
+                UPDATE ""TwrInst"" SET ""StationAndBUId""=9400 WHERE ""Iid""=@p0", id);
+            Assert.Equal("经理---总公司", host.GetText($"ProcessBiz/GetSUInfo?processId={id}"));
         }
 
         [Fact]
