@@ -168,19 +168,19 @@ namespace PortalBiz
         public static string GetProcessStationAndBU(long processId)
         {
             // BU2 is the level-1 business unit whose hierarchy code prefixes that of the station's
-            // unit, so the text reads "station----top-level unit". The cast throws if the database
-            // returns DBNull.
+            // unit, so the text reads "station----top-level unit"; null when the instance is
+            // missing.
             object value = dbo.From(dbr.Wr.TwrInst)
                     .Select((dbr.Sys.TsStation.StationName + "----" + dbr.Sys.TsBusinessUnit.BUName.FromTable("BU2")).As("StationAndBUName"))
                     .LeftJoin(dbr.Sys.TsStationUser).On(dbr.Wr.TwrInst.StationAndBUId == dbr.Sys.TsStationUser.Iid)
                     .LeftJoin(dbr.Sys.TsStation).On(dbr.Sys.TsStationUser.StationID == dbr.Sys.TsStation.Iid)
                     .LeftJoin(dbr.Sys.TsBusinessUnit).On(dbr.Sys.TsStationUser.Buid == dbr.Sys.TsBusinessUnit.Iid)
                     .LeftJoin(dbr.Sys.TsBusinessUnit.As("BU2")).On(dbr.Sys.TsBusinessUnit.HierarchyCode.Like(dbr.Sys.TsBusinessUnit.HierarchyCode.FromTable("BU2")+"%") & dbr.Sys.TsBusinessUnit.Level.FromTable("BU2") == 1)
-                    .Where(e => e.InstId == processId)
+                    .Where(e => dbr.Wr.TwrInst.Iid == processId)
                     .SkipPower()
                     .Take(1)
                     .ToScalar();
-            return (string)value;
+            return value?.ToString();
         }
         public static string GetProcessStationAndBU2(long processId)
         {
@@ -192,13 +192,13 @@ namespace PortalBiz
                     .LeftJoin(dbr.Sys.TsStation).On(dbr.Sys.TsStationUser.StationID == dbr.Sys.TsStation.Iid)
                     .LeftJoin(dbr.Sys.TsBusinessUnit).On(dbr.Sys.TsStationUser.Buid == dbr.Sys.TsBusinessUnit.Iid)
                     .LeftJoin(dbr.Sys.TsBusinessUnit.As("BU2")).On(dbr.Sys.TsBusinessUnit.HierarchyCode.Like(dbr.Sys.TsBusinessUnit.HierarchyCode.FromTable("BU2") + "%") & dbr.Sys.TsBusinessUnit.Level.FromTable("BU2") == 1)
-                    .Where(e => e.InstId == processId)
+                    .Where(e => dbr.Wr.TwrInst.Iid == processId)
                     .SkipPower()
                     .Take(1)
                     .ToScalar();
             if (value != null && value!=DBNull.Value)
             {
-                return (string)value;
+                return value.AsString();
             }
             return "";
         }

@@ -137,6 +137,8 @@ namespace Portal.Tests
                 INSERT INTO ""TsStationUser"" (""Iid"",""StationID"",""Buid"",""UserID"") VALUES (9400,9400,1,1);
                 UPDATE ""TwrInst"" SET ""StationAndBUId""=9400 WHERE ""Iid""=@p0", id);
             Assert.Equal("经理---总公司", host.GetText($"ProcessBiz/GetSUInfo?processId={id}"));
+            Assert.Equal("经理----总公司", host.GetText($"ProcessBiz/GetProcessStationAndBU?processId={id}"));
+            Assert.Equal("经理----总公司", (string)J(host.GetText($"ProcessBiz/GetBasicInfo?id={id}"))["StationAndBU"]);
         }
 
         [Fact]
