@@ -190,6 +190,9 @@ namespace Portal.Tests
             Assert.Contains("报销9701", host.GetText("ProcessBiz/findProcessDefdetail?processDefId=9701"));
             Assert.Contains("no found", host.GetText("ProcessBiz/findProcessDefdetail?processDefId=1"));
             Assert.Contains("审核", host.GetText("ProcessBiz/findProcessDefSteps?processDefId=9701"));
+            // a step type without configured outlets gets no default routes
+            Assert.Equal("[]", host.GetText("ProcessBiz/findProcessDefStepsRouter?sourceStepId=9702"));
+            Assert.Contains("\"msg\":\"\"", host.GetText("ProcessBiz/setDefaultStepRouter?defId=9701"));
             Assert.Contains("\"msg\":\"\"", host.GetText("ProcessBiz/addStepRouter?sourceid=9701&steps=2"));
             Assert.Equal(2L, PortalHost.Sql(@"SELECT count(*) FROM ""TwrDefStepGotoCls"" WHERE ""SourceDefStepId""=9701"));
             Assert.Contains("目录", host.GetText("ProcessBiz/findProcessDefByBuidAndIsEnd?buid=1"));
