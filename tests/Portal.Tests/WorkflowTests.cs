@@ -172,6 +172,9 @@ namespace Portal.Tests
             Assert.Contains("收到甲的协商意见", host.GetText("ProcessBiz/TaskToDoQuery?page=1&rows=10&UserCode=wf9600b&Type=InformTask"));
             Assert.Contains("请看看", host.GetText($"ProcessBiz/GetProcessNegotiations?Id={id}"));
             Assert.Equal("1", host.GetText($"ProcessBiz/EndNegotiation?id={id}&assigneeId=9602"));
+            // the inform tasks of the step are closed for the assignee
+            Assert.Equal("0", host.GetText($"ProcessBiz/EndInformTasks?id={id}&assigneeId=9602"));
+            Assert.DoesNotContain("收到甲的协商意见", host.GetText("ProcessBiz/TaskToDoQuery?page=1&rows=10&UserCode=wf9600b&Type=InformTask"));
         }
 
         [Fact]
