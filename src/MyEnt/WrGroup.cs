@@ -166,15 +166,15 @@ namespace MyEnt.WrGroup
 
     public class TwrDefStepGotoClsRule : TableRule<TwrDefStepGotoClsRule, TwrDefStepGotoClsRule.Entity>
     {
-        public ColumnClip Condition, ConditionProcedure, DestDefStepId, SourceDefStepId, StepId;
+        public ColumnClip Condition, ConditionProcedure, DestDefStepId, Iid, SourceDefStepId, StepId;
         public TwrDefStepGotoClsRule() : base("TwrDefStepGotoCls") { }
-        protected override string[] Keys => new string[] {  };
 
         public class Entity
         {
             public string Condition { get; set; }
             public string ConditionProcedure { get; set; }
             public long DestDefStepId { get; set; }
+            public long Iid { get; set; }
             public long SourceDefStepId { get; set; }
             public long StepId { get; set; }
         }

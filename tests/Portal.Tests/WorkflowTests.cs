@@ -203,6 +203,11 @@ namespace Portal.Tests
             Assert.Equal("9701", host.GetText("ProcessBiz/GetProcessModule?defId=9701"));
             Assert.Contains("填写", host.GetText("ProcessBiz/findProcessDefStep?stepId=9701"));
             Assert.Equal("[]", host.GetText("ProcessBiz/findStepAssignees?stepId=9701"));
+            host.GetText("ProcessBiz/addStepRouter?sourceid=9702&steps=1");
+            long route = (long)PortalHost.Sql(@"SELECT ""Iid"" FROM ""TwrDefStepGotoCls"" WHERE ""SourceDefStepId""=9702");
+            host.PostJson("ProcessBiz/UpdataStepRouter", "{\"stepGotos\":[{\"Iid\":" + route
+                + ",\"SourceDefStepId\":9702,\"DestDefStepId\":9701,\"Condition\":\"OK\",\"ConditionProcedure\":\"null\"}]}");
+            Assert.Contains("\"Name\":\"填写\"", host.GetText("ProcessBiz/findProcessDefStepsRouter?sourceStepId=9702"));
             // a step goes with its routes
             Assert.Contains("\"msg\":\"\"", host.GetText("ProcessBiz/deleteStep?stepId=9701"));
             Assert.Equal(0L, PortalHost.Sql(@"SELECT count(*) FROM ""TwrDefStepGotoCls"" WHERE ""SourceDefStepId""=9701"));
