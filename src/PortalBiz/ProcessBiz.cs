@@ -7,6 +7,7 @@ using MyCmn;
 using MyOql;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using MyEnt;
 using MyEnt.ViewGroup;
 using MyEnt.WrGroup;
 using MyEnt.SysGroup;
@@ -147,12 +148,12 @@ namespace PortalBiz
         public static string GetProcessCreator(long processId)
         {
             string result = "";
-            // The row filter reads InstId from the lambda, while the joined instance table is
-            // TwrInst. The Take(1) guards against more than one matching row.
+            // The row filter is on the joined instance. The Take(1) guards against more than one
+            // matching row.
             XmlDictionary<string, object> row = (XmlDictionary<string, object>)dbo.From(dbr.Sys.TsUser)
                       .Select(dbr.Sys.TsUser.Iid, dbr.Sys.TsUser.UserCode, dbr.Sys.TsUser.UserName)
                       .Join(dbr.Wr.TwrInst).On(dbr.Sys.TsUser.Iid == dbr.Wr.TwrInst.Creator)
-                      .Where(e => e.InstId == processId)
+                      .Where(e => dbr.Wr.TwrInst.Iid == processId)
                       .SkipPower()
                       .Take(1)
                       .ToDictionary();
@@ -167,19 +168,19 @@ namespace PortalBiz
         public static string GetProcessStationAndBU(long processId)
         {
             // BU2 is the level-1 business unit whose hierarchy code prefixes that of the station's
-            // unit, so the text reads "station----top-level unit". The cast throws if the database
-            // returns DBNull.
+            // unit, so the text reads "station----top-level unit"; null when the instance is
+            // missing.
             object value = dbo.From(dbr.Wr.TwrInst)
                     .Select((dbr.Sys.TsStation.StationName + "----" + dbr.Sys.TsBusinessUnit.BUName.FromTable("BU2")).As("StationAndBUName"))
                     .LeftJoin(dbr.Sys.TsStationUser).On(dbr.Wr.TwrInst.StationAndBUId == dbr.Sys.TsStationUser.Iid)
                     .LeftJoin(dbr.Sys.TsStation).On(dbr.Sys.TsStationUser.StationID == dbr.Sys.TsStation.Iid)
                     .LeftJoin(dbr.Sys.TsBusinessUnit).On(dbr.Sys.TsStationUser.Buid == dbr.Sys.TsBusinessUnit.Iid)
                     .LeftJoin(dbr.Sys.TsBusinessUnit.As("BU2")).On(dbr.Sys.TsBusinessUnit.HierarchyCode.Like(dbr.Sys.TsBusinessUnit.HierarchyCode.FromTable("BU2")+"%") & dbr.Sys.TsBusinessUnit.Level.FromTable("BU2") == 1)
-                    .Where(e => e.InstId == processId)
+                    .Where(e => dbr.Wr.TwrInst.Iid == processId)
                     .SkipPower()
                     .Take(1)
                     .ToScalar();
-            return (string)value;
+            return value?.ToString();
         }
         public static string GetProcessStationAndBU2(long processId)
         {
@@ -191,13 +192,13 @@ namespace PortalBiz
                     .LeftJoin(dbr.Sys.TsStation).On(dbr.Sys.TsStationUser.StationID == dbr.Sys.TsStation.Iid)
                     .LeftJoin(dbr.Sys.TsBusinessUnit).On(dbr.Sys.TsStationUser.Buid == dbr.Sys.TsBusinessUnit.Iid)
                     .LeftJoin(dbr.Sys.TsBusinessUnit.As("BU2")).On(dbr.Sys.TsBusinessUnit.HierarchyCode.Like(dbr.Sys.TsBusinessUnit.HierarchyCode.FromTable("BU2") + "%") & dbr.Sys.TsBusinessUnit.Level.FromTable("BU2") == 1)
-                    .Where(e => e.InstId == processId)
+                    .Where(e => dbr.Wr.TwrInst.Iid == processId)
                     .SkipPower()
                     .Take(1)
                     .ToScalar();
             if (value != null && value!=DBNull.Value)
             {
-                return (string)value;
+                return value.AsString();
             }
             return "";
         }
@@ -314,14 +315,13 @@ namespace PortalBiz
 
         /// <summary>
         /// Returns the assignees added to one step as a JSON array of AssigneeId. The type argument
-        /// is compared with OriginStepId, and its default of 0 selects the entries recorded with
-        /// origin 0.
+        /// is compared with the Type the entries were saved with (0 extra assignees, 1 reviewers).
         /// </summary>
         public static string GetProcessStepAssigneeAdded(long id, int step, int type = 0)
         {
             List<XmlDictionary<string, object>> records = dbo.From(dbr.Wr.TwrInstStepAssigneeAdded)
                 .Select(dbr.Wr.TwrInstStepAssigneeAdded.UserId.As("AssigneeId"))
-                .Where(e => e.InstId == id & e.Step == step & e.OriginStepId == type)
+                .Where(e => e.InstId == id & e.Step == step & e.Type == type)
                 .SkipPower()
                  .ToDictList();
 
