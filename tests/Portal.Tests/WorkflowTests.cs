@@ -33,30 +33,30 @@ namespace Portal.Tests
         [Fact]
         public void Flow_draft_start_todo_reassign_approve_done_history()
         {
-            long def = Setup(9100);
+            long def = Setup(79100);
             host.Login();
-            long id = Draft(def, "请假单9100", "9101,9102");
+            long id = Draft(def, "请假单79100", "79101,79102");
             Assert.Equal(0, (int)J(host.GetText($"ProcessBiz/Start?id={id}"))["Code"]);
             // Each assignee sees it: REST and SQL to-do lists
-            var todo = J(host.GetText("ProcessBiz/TaskToDoQuery?page=1&rows=10&UserCode=wf9100a&needCount=1"));
-            Assert.Equal("请假单9100", (string)todo["rows"][0]["Description"]);
+            var todo = J(host.GetText("ProcessBiz/TaskToDoQuery?page=1&rows=10&UserCode=wf79100a&needCount=1"));
+            Assert.Equal("请假单79100", (string)todo["rows"][0]["Description"]);
             Assert.Equal(1, (int)todo["total"]);
-            var todo1 = J(host.GetText("ProcessBiz/TaskToDoQuery1?page=1&rows=10&UserCode=wf9100b&needCount=1"));
-            Assert.Equal("请假单9100", (string)todo1["rows"][0]["Description"]);
-            host.Login("wf9100a");
+            var todo1 = J(host.GetText("ProcessBiz/TaskToDoQuery1?page=1&rows=10&UserCode=wf79100b&needCount=1"));
+            Assert.Equal("请假单79100", (string)todo1["rows"][0]["Description"]);
+            host.Login("wf79100a");
             Assert.Contains("待办任务(1)", host.GetText("ProcessBiz/Count"));
             host.Login();
-            Assert.Contains("请假单9100", host.GetText("ProcessBiz/ProcessQuery?page=1&rows=10&UserId=9101&Type=ProcessInvolved&QueryString="));
+            Assert.Contains("请假单79100", host.GetText("ProcessBiz/ProcessQuery?page=1&rows=10&UserId=79101&Type=ProcessInvolved&QueryString="));
             // Reassign b's step to c before anyone approves, then a and c approve
-            Assert.Equal(0, (int)J(host.GetText($"ProcessBiz/Reassign?id={id}&userId=9102&assigneeId=9103"))["Code"]);
-            Assert.Empty(J(host.GetText("ProcessBiz/TaskToDoQuery?page=1&rows=10&UserCode=wf9100b"))["rows"]);
-            Assert.Equal(0, (int)J(host.GetText($"ProcessBiz/Approve?id={id}&assigneeId=9101&condition=OK&opinion=同意"))["Code"]);
-            host.Login("wf9100c");  // c approves its own task
-            Assert.Equal(0, (int)J(host.GetText($"ProcessBiz/Approve?id={id}&assigneeId=9103&condition=OK&opinion=可以"))["Code"]);
+            Assert.Equal(0, (int)J(host.GetText($"ProcessBiz/Reassign?id={id}&userId=79102&assigneeId=79103"))["Code"]);
+            Assert.Empty(J(host.GetText("ProcessBiz/TaskToDoQuery?page=1&rows=10&UserCode=wf79100b"))["rows"]);
+            Assert.Equal(0, (int)J(host.GetText($"ProcessBiz/Approve?id={id}&assigneeId=79101&condition=OK&opinion=同意"))["Code"]);
+            host.Login("wf79100c");  // c approves its own task
+            Assert.Equal(0, (int)J(host.GetText($"ProcessBiz/Approve?id={id}&assigneeId=79103&condition=OK&opinion=可以"))["Code"]);
             host.Login();
             // Done lists (REST and SQL), history and the header
-            Assert.Equal("请假单9100", (string)J(host.GetText("ProcessBiz/TaskDoneQuery?page=1&rows=10&UserCode=wf9100c&Subject="))["rows"][0]["Description"]);
-            Assert.Contains("请假单9100", host.GetText("ProcessBiz/TaskDoneQuery1?page=1&rows=10&UserCode=wf9100a"));
+            Assert.Equal("请假单79100", (string)J(host.GetText("ProcessBiz/TaskDoneQuery?page=1&rows=10&UserCode=wf79100c&Subject="))["rows"][0]["Description"]);
+            Assert.Contains("请假单79100", host.GetText("ProcessBiz/TaskDoneQuery1?page=1&rows=10&UserCode=wf79100a"));
             var history = host.GetText($"ProcessBiz/GetProcessStepsAndApprovals?Id={id}");
             Assert.Contains("同意", history);
             Assert.Contains("可以", history);
@@ -69,38 +69,38 @@ namespace Portal.Tests
         [Fact]
         public void Start_and_approve_and_reassign_refusals()
         {
-            long def = Setup(9200);
+            long def = Setup(79200);
             host.Login();
             Assert.Equal(4, (int)J(host.GetText("ProcessBiz/Start?id=99999999"))["Code"]);
-            Assert.Equal(4, (int)J(host.GetText("ProcessBiz/Approve?id=99999999&assigneeId=9201&condition=OK&opinion=x"))["Code"]);
-            long id = Draft(def, "单9200", "9201,9202");
+            Assert.Equal(4, (int)J(host.GetText("ProcessBiz/Approve?id=99999999&assigneeId=79201&condition=OK&opinion=x"))["Code"]);
+            long id = Draft(def, "单79200", "79201,79202");
             Assert.Equal(0, (int)J(host.GetText($"ProcessBiz/Start?id={id}"))["Code"]);
             Assert.Equal(5, (int)J(host.GetText($"ProcessBiz/Start?id={id}"))["Code"]);
             // c has no task on this process
-            Assert.Equal("没有需要您审批的任务", (string)J(host.GetText($"ProcessBiz/Approve?id={id}&assigneeId=9203&condition=OK&opinion=x"))["Message"]);
-            Assert.Equal(0, (int)J(host.GetText($"ProcessBiz/Approve?id={id}&assigneeId=9201&condition=OK&opinion=ok"))["Code"]);
+            Assert.Equal("没有需要您审批的任务", (string)J(host.GetText($"ProcessBiz/Approve?id={id}&assigneeId=79203&condition=OK&opinion=x"))["Message"]);
+            Assert.Equal(0, (int)J(host.GetText($"ProcessBiz/Approve?id={id}&assigneeId=79201&condition=OK&opinion=ok"))["Code"]);
             // once a step has an approval its other assignees can no longer be reassigned
-            Assert.Equal("不允许改派", (string)J(host.GetText($"ProcessBiz/Reassign?id={id}&userId=9202&assigneeId=9203"))["Message"]);
+            Assert.Equal("不允许改派", (string)J(host.GetText($"ProcessBiz/Reassign?id={id}&userId=79202&assigneeId=79203"))["Message"]);
             Assert.Contains("\"text\":\"乙\"", host.GetText($"ProcessBiz/GetProcessActiveAssignee?id={id}"));
             // the creator withdraws it
             Assert.Equal("1", host.GetText("ProcessBiz/Abandon?id=99999999&opinion=x"));
             Assert.Equal("0", host.GetText($"ProcessBiz/Abandon?id={id}&opinion=撤回"));
-            Assert.Contains("单9200", host.GetText("ProcessBiz/ProcessQuery?page=1&rows=10&UserId=1&Type=ProcessWithdrawed&QueryString=9200"));
+            Assert.Contains("单79200", host.GetText("ProcessBiz/ProcessQuery?page=1&rows=10&UserId=1&Type=ProcessWithdrawed&QueryString=79200"));
         }
 
         [Fact]
         public void Draft_again_business_lookup_added_assignees_and_step_check()
         {
-            Setup(9300);
+            Setup(79300);
             host.Login();
-            string create = "ProcessBiz/CreateProcess?type=Trip&businessId=93001&formData=%7B%7D&defId=9300&reviewerIds=9301,9302,2";
+            string create = "ProcessBiz/CreateProcess?type=Trip&businessId=93001&formData=%7B%7D&defId=79300&reviewerIds=79301,79302,2";
             long id = long.Parse(host.GetText(create));
             Assert.Equal(id, long.Parse(host.GetText(create)));  // a draft is updated, not added again
             Assert.Equal(id, long.Parse(host.GetText("ProcessBiz/GetProcessIdByBusiness?type=Trip&businessId=93001")));
             Assert.Equal("-1", host.GetText("ProcessBiz/GetProcessIdByBusiness?type=Trip&businessId=93002"));
             // reviewers go to step 2; the disabled user 2 is skipped
             string added = host.GetText($"ProcessBiz/GetProcessStepAssigneeAdded?id={id}&step=2&type=1");
-            Assert.Contains("9301", added);
+            Assert.Contains("79301", added);
             Assert.DoesNotContain(":2}", added);
             Assert.Equal(0, (int)J(host.GetText($"ProcessBiz/CheckProcessSteps?Id={id}"))["Code"]);
             Assert.Equal("1", host.GetText($"ProcessBiz/SaveProcessSU?id={id}&SUId=5"));
@@ -114,9 +114,9 @@ namespace Portal.Tests
         [Fact]
         public void Header_control_and_engine_id_of_a_started_process()
         {
-            long def = Setup(9400);
+            long def = Setup(79400);
             host.Login();
-            long id = Draft(def, "单9400", "9401");
+            long id = Draft(def, "单79400", "79401");
             PortalHost.Sql(@"INSERT INTO ""TwrInstStepAssignee"" (""InstStepId"",""UserId"",""GroupId"") SELECT ""Iid"", 1, 1 FROM ""TwrInstStep"" WHERE ""InstId""=@p0", id);
             Assert.Equal("0", (string)J(host.GetText($"ProcessBiz/GetControlInfo?id={id}"))["IsApproveAllowed"]);
             host.GetText($"ProcessBiz/Start?id={id}");
@@ -131,11 +131,11 @@ namespace Portal.Tests
             Assert.Equal(id.ToString(), (string)J(host.GetText("ProcessBiz/GetProcessIdByHistoricInfoPEId?PEId=" + peId))["Message"]);
             Assert.Equal("-1", host.GetText("ProcessBiz/GetProcessIdByPEId?PEId=99999999"));
             Assert.Equal("/portal/oa/process/process.aspx?id=" + id, host.GetText($"ProcessBiz/GetBusinessUrl?id={id}"));
-            Assert.Contains("单9400", host.GetText("ProcessBiz/ProcessQuery?page=1&rows=10&UserId=1&Type=ProcessStarted&QueryString=9400"));
-            Assert.Contains("单9400", host.GetText("ProcessBiz/ProcessQuery?page=1&rows=50&UserId=1&Type=ProcessAll&QueryString="));
-            PortalHost.Sql(@"INSERT INTO ""TsStation"" (""Iid"",""StationName"") VALUES (9400,'经理');
-                INSERT INTO ""TsStationUser"" (""Iid"",""StationID"",""Buid"",""UserID"") VALUES (9400,9400,1,1);
-                UPDATE ""TwrInst"" SET ""StationAndBUId""=9400 WHERE ""Iid""=@p0", id);
+            Assert.Contains("单79400", host.GetText("ProcessBiz/ProcessQuery?page=1&rows=10&UserId=1&Type=ProcessStarted&QueryString=79400"));
+            Assert.Contains("单79400", host.GetText("ProcessBiz/ProcessQuery?page=1&rows=50&UserId=1&Type=ProcessAll&QueryString="));
+            PortalHost.Sql(@"INSERT INTO ""TsStation"" (""Iid"",""StationName"") VALUES (79400,'经理');
+                INSERT INTO ""TsStationUser"" (""Iid"",""StationID"",""Buid"",""UserID"") VALUES (79400,79400,1,1);
+                UPDATE ""TwrInst"" SET ""StationAndBUId""=79400 WHERE ""Iid""=@p0", id);
             Assert.Equal("经理---总公司", host.GetText($"ProcessBiz/GetSUInfo?processId={id}"));
             Assert.Equal("经理----总公司", host.GetText($"ProcessBiz/GetProcessStationAndBU?processId={id}"));
             Assert.Equal("经理----总公司", (string)J(host.GetText($"ProcessBiz/GetBasicInfo?id={id}"))["StationAndBU"]);
@@ -144,18 +144,18 @@ namespace Portal.Tests
         [Fact]
         public void Inform_reaches_the_to_do_list_and_closes()
         {
-            Setup(9500);
+            Setup(79500);
             host.Login();
-            Assert.Equal(0, (int)J(host.GetText("ProcessBiz/Inform?processToken=9500&desc=会议通知9500&shortDesc=会议&userCodes=wf9500a"))["Code"]);
-            var todo = J(host.GetText("ProcessBiz/TaskToDoQuery?page=1&rows=10&UserCode=wf9500a&Type=Inform"));
-            Assert.Equal("会议通知9500", (string)todo["rows"][0]["Description"]);
+            Assert.Equal(0, (int)J(host.GetText("ProcessBiz/Inform?processToken=79500&desc=会议通知79500&shortDesc=会议&userCodes=wf79500a"))["Code"]);
+            var todo = J(host.GetText("ProcessBiz/TaskToDoQuery?page=1&rows=10&UserCode=wf79500a&Type=Inform"));
+            Assert.Equal("会议通知79500", (string)todo["rows"][0]["Description"]);
             string url = (string)todo["rows"][0]["OperationUrl"][0];
             string taskId = url.Substring(url.IndexOf("taskId=") + 7);
             Assert.Equal(0, (int)J(host.GetText("ProcessBiz/CloseTaskInfo?id=" + taskId))["Code"]);
-            Assert.Empty(J(host.GetText("ProcessBiz/TaskToDoQuery?page=1&rows=10&UserCode=wf9500a&Type=Inform"))["rows"]);
+            Assert.Empty(J(host.GetText("ProcessBiz/TaskToDoQuery?page=1&rows=10&UserCode=wf79500a&Type=Inform"))["rows"]);
             // a task is also force-closed with a condition
-            host.GetText("ProcessBiz/Inform?processToken=9501&desc=第二次9501&shortDesc=二&userCodes=wf9500b");
-            url = (string)J(host.GetText("ProcessBiz/TaskToDoQuery?page=1&rows=10&UserCode=wf9500b&Type=Inform"))["rows"][0]["OperationUrl"][0];
+            host.GetText("ProcessBiz/Inform?processToken=79501&desc=第二次79501&shortDesc=二&userCodes=wf79500b");
+            url = (string)J(host.GetText("ProcessBiz/TaskToDoQuery?page=1&rows=10&UserCode=wf79500b&Type=Inform"))["rows"][0]["OperationUrl"][0];
             Assert.Equal(0, (int)J(host.GetText("ProcessBiz/CloseTask?condition=OK&taskId=" + url.Substring(url.IndexOf("taskId=") + 7)))["Code"]);
             Assert.Equal(3, (int)J(host.GetText("ProcessBiz/CloseTask?condition=OK&taskId=99999999"))["Code"]);
         }
@@ -163,65 +163,65 @@ namespace Portal.Tests
         [Fact]
         public void Negotiate_saves_and_sends_an_inform_task()
         {
-            long def = Setup(9600);
+            long def = Setup(79600);
             host.Login();
-            long id = Draft(def, "单9600", "9601");
+            long id = Draft(def, "单79600", "79601");
             host.GetText($"ProcessBiz/Start?id={id}");
-            var r = J(host.GetText($"ProcessBiz/Negotiate?id={id}&_step=1&assigneeId=9601&srcAssigneeId=9601&destAssigneeId=9602&opinion=请看看"));
+            var r = J(host.GetText($"ProcessBiz/Negotiate?id={id}&_step=1&assigneeId=79601&srcAssigneeId=79601&destAssigneeId=79602&opinion=请看看"));
             Assert.Equal(0, (int)r["Code"]);
-            Assert.Contains("收到甲的协商意见", host.GetText("ProcessBiz/TaskToDoQuery?page=1&rows=10&UserCode=wf9600b&Type=InformTask"));
+            Assert.Contains("收到甲的协商意见", host.GetText("ProcessBiz/TaskToDoQuery?page=1&rows=10&UserCode=wf79600b&Type=InformTask"));
             Assert.Contains("请看看", host.GetText($"ProcessBiz/GetProcessNegotiations?Id={id}"));
-            Assert.Equal("1", host.GetText($"ProcessBiz/EndNegotiation?id={id}&assigneeId=9602"));
+            Assert.Equal("1", host.GetText($"ProcessBiz/EndNegotiation?id={id}&assigneeId=79602"));
             // the inform tasks of the step are closed for the assignee
-            Assert.Equal("0", host.GetText($"ProcessBiz/EndInformTasks?id={id}&assigneeId=9602"));
-            Assert.DoesNotContain("收到甲的协商意见", host.GetText("ProcessBiz/TaskToDoQuery?page=1&rows=10&UserCode=wf9600b&Type=InformTask"));
+            Assert.Equal("0", host.GetText($"ProcessBiz/EndInformTasks?id={id}&assigneeId=79602"));
+            Assert.DoesNotContain("收到甲的协商意见", host.GetText("ProcessBiz/TaskToDoQuery?page=1&rows=10&UserCode=wf79600b&Type=InformTask"));
         }
 
         [Fact]
         public void Definition_catalogue_steps_and_routes()
         {
             PortalHost.Sql(@"INSERT INTO ""TwrDefCls"" (""Iid"",""Fid"",""Name"",""IsEnd"",""IsEnabled"",""FullPath"",""OrderCode"",""BUId"",""FormUrl"") VALUES
-                (9700,0,'目录',0,1,'9700','1',1,NULL),(9701,9700,'报销9701',1,1,'9700->9701','2',1,'/form/bx.aspx');
-                INSERT INTO ""Annex"" (""Id"",""Name"") VALUES (9701,'模板');
-                INSERT INTO ""TsBusinessAnnex"" (""Type"",""BusinessId"",""AnnexId"") VALUES ('WRDef',9701,9701);
-                INSERT INTO ""TwrDefStepCls"" (""Iid"",""DefId"",""Step"",""Name"",""Type"") VALUES (9701,9701,1,'填写',1),(9702,9701,2,'审核',1);
-                INSERT INTO ""TwrDef"" (""Iid"",""ClsId"",""Name"",""Version"") VALUES (9700,9701,'报销','1');
-                INSERT INTO ""TwrInst"" (""Iid"",""DefId"",""Status"",""IsNewest"") VALUES (9700,9700,1,1)");
+                (79700,0,'目录',0,1,'79700','1',1,NULL),(79701,79700,'报销79701',1,1,'79700->79701','2',1,'/form/bx.aspx');
+                INSERT INTO ""Annex"" (""Id"",""Name"") VALUES (79701,'模板');
+                INSERT INTO ""TsBusinessAnnex"" (""Type"",""BusinessId"",""AnnexId"") VALUES ('WRDef',79701,79701);
+                INSERT INTO ""TwrDefStepCls"" (""Iid"",""DefId"",""Step"",""Name"",""Type"") VALUES (79701,79701,1,'填写',1),(79702,79701,2,'审核',1);
+                INSERT INTO ""TwrDef"" (""Iid"",""ClsId"",""Name"",""Version"") VALUES (79700,79701,'报销','1');
+                INSERT INTO ""TwrInst"" (""Iid"",""DefId"",""Status"",""IsNewest"") VALUES (79700,79700,1,1)");
             host.Login();
-            Assert.Equal(1, (int)J(host.GetText("ProcessBiz/findProcessDefList?fid=9700"))["total"]);
-            Assert.Equal("[]", host.GetText("ProcessBiz/findProcessDefList?fid=9700&keyValue=nothing"));
-            Assert.Contains("报销9701", host.GetText("ProcessBiz/findProcessDefdetail?processDefId=9701"));
+            Assert.Equal(1, (int)J(host.GetText("ProcessBiz/findProcessDefList?fid=79700"))["total"]);
+            Assert.Equal("[]", host.GetText("ProcessBiz/findProcessDefList?fid=79700&keyValue=nothing"));
+            Assert.Contains("报销79701", host.GetText("ProcessBiz/findProcessDefdetail?processDefId=79701"));
             Assert.Contains("no found", host.GetText("ProcessBiz/findProcessDefdetail?processDefId=1"));
-            Assert.Contains("审核", host.GetText("ProcessBiz/findProcessDefSteps?processDefId=9701"));
+            Assert.Contains("审核", host.GetText("ProcessBiz/findProcessDefSteps?processDefId=79701"));
             // a step type without configured outlets gets no default routes
-            Assert.Equal("[]", host.GetText("ProcessBiz/findProcessDefStepsRouter?sourceStepId=9702"));
-            Assert.Contains("\"msg\":\"\"", host.GetText("ProcessBiz/setDefaultStepRouter?defId=9701"));
-            Assert.Contains("\"msg\":\"\"", host.GetText("ProcessBiz/addStepRouter?sourceid=9701&steps=2"));
-            Assert.Equal(2L, PortalHost.Sql(@"SELECT count(*) FROM ""TwrDefStepGotoCls"" WHERE ""SourceDefStepId""=9701"));
+            Assert.Equal("[]", host.GetText("ProcessBiz/findProcessDefStepsRouter?sourceStepId=79702"));
+            Assert.Contains("\"msg\":\"\"", host.GetText("ProcessBiz/setDefaultStepRouter?defId=79701"));
+            Assert.Contains("\"msg\":\"\"", host.GetText("ProcessBiz/addStepRouter?sourceid=79701&steps=2"));
+            Assert.Equal(2L, PortalHost.Sql(@"SELECT count(*) FROM ""TwrDefStepGotoCls"" WHERE ""SourceDefStepId""=79701"));
             Assert.Contains("目录", host.GetText("ProcessBiz/findProcessDefByBuidAndIsEnd?buid=1"));
-            Assert.Equal("/form/bx.aspx", host.GetText("ProcessBiz/GetFormUrl?processId=9700"));
-            Assert.Equal("9701", host.GetText("ProcessBiz/GetProcessModule?defId=9701"));
-            Assert.Contains("填写", host.GetText("ProcessBiz/findProcessDefStep?stepId=9701"));
-            Assert.Equal("[]", host.GetText("ProcessBiz/findStepAssignees?stepId=9701"));
-            host.GetText("ProcessBiz/addStepRouter?sourceid=9702&steps=1");
-            long route = (long)PortalHost.Sql(@"SELECT ""Iid"" FROM ""TwrDefStepGotoCls"" WHERE ""SourceDefStepId""=9702");
+            Assert.Equal("/form/bx.aspx", host.GetText("ProcessBiz/GetFormUrl?processId=79700"));
+            Assert.Equal("79701", host.GetText("ProcessBiz/GetProcessModule?defId=79701"));
+            Assert.Contains("填写", host.GetText("ProcessBiz/findProcessDefStep?stepId=79701"));
+            Assert.Equal("[]", host.GetText("ProcessBiz/findStepAssignees?stepId=79701"));
+            host.GetText("ProcessBiz/addStepRouter?sourceid=79702&steps=1");
+            long route = (long)PortalHost.Sql(@"SELECT ""Iid"" FROM ""TwrDefStepGotoCls"" WHERE ""SourceDefStepId""=79702");
             host.PostJson("ProcessBiz/UpdataStepRouter", "{\"stepGotos\":[{\"Iid\":" + route
-                + ",\"SourceDefStepId\":9702,\"DestDefStepId\":9701,\"Condition\":\"OK\",\"ConditionProcedure\":\"null\"}]}");
-            Assert.Contains("\"Name\":\"填写\"", host.GetText("ProcessBiz/findProcessDefStepsRouter?sourceStepId=9702"));
+                + ",\"SourceDefStepId\":79702,\"DestDefStepId\":79701,\"Condition\":\"OK\",\"ConditionProcedure\":\"null\"}]}");
+            Assert.Contains("\"Name\":\"填写\"", host.GetText("ProcessBiz/findProcessDefStepsRouter?sourceStepId=79702"));
             // a step goes with its routes
-            Assert.Contains("\"msg\":\"\"", host.GetText("ProcessBiz/deleteStep?stepId=9701"));
-            Assert.Equal(0L, PortalHost.Sql(@"SELECT count(*) FROM ""TwrDefStepGotoCls"" WHERE ""SourceDefStepId""=9701"));
-            Assert.Contains("不能删除", host.GetText("ProcessBiz/deleteProcessDef?defId=9701"));
+            Assert.Contains("\"msg\":\"\"", host.GetText("ProcessBiz/deleteStep?stepId=79701"));
+            Assert.Equal(0L, PortalHost.Sql(@"SELECT count(*) FROM ""TwrDefStepGotoCls"" WHERE ""SourceDefStepId""=79701"));
+            Assert.Contains("不能删除", host.GetText("ProcessBiz/deleteProcessDef?defId=79701"));
         }
 
         [Fact]
         public void Proofreading_of_an_HR_process()
         {
-            long def = Setup(9800);
+            long def = Setup(79800);
             host.Login();
-            long id = Draft(def, "单9800", "9801", "HR9800");
+            long id = Draft(def, "单79800", "79801", "HR79800");
             Assert.False((bool)J(host.GetText($"ProcessBiz/GetProofreadingInfo?id={id}"))["IsProofreadingAllowed"]);
-            PortalHost.Sql(@"INSERT INTO ""TsLookup"" (""Channel"",""Value"",""Name"") VALUES ('BusinessType','HR9800','HR');
+            PortalHost.Sql(@"INSERT INTO ""TsLookup"" (""Channel"",""Value"",""Name"") VALUES ('BusinessType','HR79800','HR');
                 UPDATE ""TwrInstStep"" SET ""IsO2mTrans""=1, ""PassCount""=1 WHERE ""InstId""=@p0", id);
             Assert.True((bool)J(host.GetText($"ProcessBiz/GetProofreadingInfo?id={id}"))["IsProofreadingAllowed"]);
             Assert.True((bool)J(host.GetText($"ProcessBiz/TryProofreading?id={id}"))["IsProofreading"]);
@@ -235,15 +235,15 @@ namespace Portal.Tests
         [Fact]
         public void Attachments_and_linked_processes_of_a_business()
         {
-            long def = Setup(9900);
+            long def = Setup(79900);
             host.Login();
-            long id = long.Parse(host.GetText("ProcessBiz/CreateProcess?type=Buy&businessId=99001&defId=9900&formData=" + Uri.EscapeDataString("{\"Subject\":\"采购9900\"}")));
+            long id = long.Parse(host.GetText("ProcessBiz/CreateProcess?type=Buy&businessId=99001&defId=79900&formData=" + Uri.EscapeDataString("{\"Subject\":\"采购79900\"}")));
             Assert.Equal("[]", host.GetText($"ProcessBiz/GetProcessWorkflowsById5?id={id}"));
             host.PostJson("ProcessBiz/saveRelationProcess", "{\"businessId\":99001,\"type\":\"Buy\",\"WkfDtl\":[{\"ProcessId\":" + id + "}]}");
             var linked = JArray.Parse(host.GetText($"ProcessBiz/GetProcessWorkflowsById5?id={id}"));
-            Assert.Equal("采购9900", (string)linked[0]["Subject"]);
-            PortalHost.Sql(@"INSERT INTO ""Annex"" (""Id"",""Name"",""Ext"",""Size"") VALUES (9900,'合同','.pdf','12');
-                INSERT INTO ""TsBusinessAnnex"" (""Type"",""BusinessId"",""AnnexId"") VALUES ('Buy',99001,9900)");
+            Assert.Equal("采购79900", (string)linked[0]["Subject"]);
+            PortalHost.Sql(@"INSERT INTO ""Annex"" (""Id"",""Name"",""Ext"",""Size"") VALUES (79900,'合同','.pdf','12');
+                INSERT INTO ""TsBusinessAnnex"" (""Type"",""BusinessId"",""AnnexId"") VALUES ('Buy',99001,79900)");
             var annexes = JArray.Parse(host.GetText($"ProcessBiz/GetProcessAnnexesById5?id={id}"));
             Assert.Equal("合同.pdf", (string)annexes[0]["name"]);
             Assert.Equal("", host.GetText("ProcessBiz/GetProcessAnnexesById5?id=99999999"));
@@ -252,20 +252,20 @@ namespace Portal.Tests
         [Fact]
         public void Portal_tasks_in_the_to_do_and_done_lists()
         {
-            PortalHost.Sql(@"INSERT INTO ""TwrTask"" (""Iid"",""Type"",""Subject"",""Link"",""CreateTime"") VALUES (9950,1,'本地待办9950','/x?id=1',now());
-                INSERT INTO ""TwrTaskAssignee"" (""TaskId"",""UserCode"",""IsDone"",""IsDeleted"") VALUES (9950,'wf9950',0,0)");
+            PortalHost.Sql(@"INSERT INTO ""TwrTask"" (""Iid"",""Type"",""Subject"",""Link"",""CreateTime"") VALUES (79950,1,'本地待办79950','/x?id=1',now());
+                INSERT INTO ""TwrTaskAssignee"" (""TaskId"",""UserCode"",""IsDone"",""IsDeleted"") VALUES (79950,'wf79950',0,0)");
             host.Login();
-            var todo = J(host.GetText("ProcessBiz/TaskToDoQuery_Other?page=1&rows=10&UserCode=wf9950"));
+            var todo = J(host.GetText("ProcessBiz/TaskToDoQuery_Other?page=1&rows=10&UserCode=wf79950"));
             Assert.Equal(1, (int)todo["total"]);
             Assert.Equal("待办", (string)todo["rows"][0]["Type"]);
-            Assert.Contains("本地待办9950", host.GetText("ProcessBiz/TaskToDoQuery_Mix?rows=10&UserCode=wf9950"));
-            PortalHost.Sql(@"UPDATE ""TwrTaskAssignee"" SET ""IsDone""=1, ""DoneTime""=now() WHERE ""TaskId""=9950");
-            Assert.Equal(0, (int)J(host.GetText("ProcessBiz/TaskToDoQuery_Other?page=1&rows=10&UserCode=wf9950"))["total"]);
-            Assert.Contains("本地待办9950", host.GetText("ProcessBiz/TaskDoneQuery_Other?page=1&rows=10&UserCode=wf9950&Subject="));
-            PortalHost.Sql(@"INSERT INTO ""TwrTaskWake"" (""Iid"",""TaskId"") VALUES (9950,99501)");
-            Assert.Equal("9950", host.GetText("ProcessBiz/GetNoticeIdByTaskId?taskId=99501"));
+            Assert.Contains("本地待办79950", host.GetText("ProcessBiz/TaskToDoQuery_Mix?rows=10&UserCode=wf79950"));
+            PortalHost.Sql(@"UPDATE ""TwrTaskAssignee"" SET ""IsDone""=1, ""DoneTime""=now() WHERE ""TaskId""=79950");
+            Assert.Equal(0, (int)J(host.GetText("ProcessBiz/TaskToDoQuery_Other?page=1&rows=10&UserCode=wf79950"))["total"]);
+            Assert.Contains("本地待办79950", host.GetText("ProcessBiz/TaskDoneQuery_Other?page=1&rows=10&UserCode=wf79950&Subject="));
+            PortalHost.Sql(@"INSERT INTO ""TwrTaskWake"" (""Iid"",""TaskId"") VALUES (79950,99501)");
+            Assert.Equal("79950", host.GetText("ProcessBiz/GetNoticeIdByTaskId?taskId=99501"));
             Assert.Equal("-1", host.GetText("ProcessBiz/GetNoticeIdByTaskId?taskId=1"));
-            Assert.Contains("99501", host.GetText("ProcessBiz/GetNotice?noticeId=9950"));
+            Assert.Contains("99501", host.GetText("ProcessBiz/GetNotice?noticeId=79950"));
         }
     }
 }
