@@ -1,5 +1,4 @@
 // Namespaces of the product that the first commit's files import but take nothing from.
-namespace MyEnt { }
 namespace MyCon.Init { }
 namespace MyCon.Common { }
 namespace MyRes { }
@@ -19,12 +18,10 @@ namespace Portal.Areas.DORVOLIO.Models { }
 namespace PortalBiz.Models { }
 namespace Activiti.RESTSevice.Models { }
 
-// Namespaces of outside libraries (stand-ins in stubs/) that the files import before the stand-ins hold types there.
-namespace MyOql { }
+// Namespaces of outside libraries and of MyEnt/MyOql that the files import but take nothing from.
 namespace MyCmn.Log { }
 namespace MyCmn.Web { }
 namespace MyCmn.Ofc { }
-namespace Discuz.Common { }
 namespace Discuz.Common.Generic { }
 namespace Aliyun.Acs.Core.Http { }
 namespace MyEnt.MyEnum { }
@@ -50,6 +47,3 @@ namespace MyOql.Util { }
 namespace MyOql.Extend { }
 namespace MyOql.Extensions { }
 namespace MyOql.RefFld.SysGroup { }
-namespace Aliyun.Acs.Core.Exceptions { }
-namespace Aliyun.Acs.Core.Profile { }
-namespace Aliyun.Acs.Dysmsapi.Model.V20170525 { }
