@@ -446,7 +446,8 @@ namespace MyEnt.CrmGroup
     {
         public ColumnClip BuyHouseTimes, CorpSort, CreateDate, CstID, CstMemo, EduLevel, Family, ICRegisteredName, Industry, IsBmTz, Jyfw, JzYt, NumberOfEmployees, Principal, WebSiteUrl, Work, Znsl;
         public TrCstAttributeRule() : base("TrCstAttribute") { }
-        protected override string[] Keys => new string[] {  };
+        protected override string[] Keys => new[] { "CstID" };
+        protected override bool Identity => false;
         public Entity FindByCstID(long CstID) => FindBy(this.CstID, CstID);
 
         public class Entity

@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Web;
 using System.Web.Mvc;
 using System.Web.Routing;
@@ -19,6 +20,9 @@ namespace Portal
         protected void Application_Start()
         {
             RegisterRoutes(RouteTable.Routes);
+            // JSON bodies bind through the dispatcher's own factory in the place of MVC's.
+            var json = ValueProviderFactories.Factories.OfType<JsonValueProviderFactory>().First();
+            ValueProviderFactories.Factories[ValueProviderFactories.Factories.IndexOf(json)] = new Controllers.JsonBodyValueProviderFactory();
         }
     }
 }

@@ -53,6 +53,9 @@ INSERT INTO ""TsSysPowerClick"" (""ClickCount"",""MenuCode"",""UserCode"") VALUE
             host.Login("u9101");
             Assert.Equal(new[] { "M9101b", "M9101a" }, JArray.Parse(Get("GetMenuList")).Select(o => (string)o["Code"]));
             Assert.Equal("/b", (string)JArray.Parse(Get("GetMenuList?topnum=1")).Single()["Url"]);
+            // A refused sign-in leaves no one signed in.
+            host.GetText("Account/Login?userCode=nobody");
+            Assert.Equal("[]", Get("GetMenuList"));
         }
 
         [Fact]

@@ -15,6 +15,13 @@ namespace Portal.Tests
         JObject Get(string path) => JObject.Parse(host.GetText(path));
         JObject Post(string path, string json) => JObject.Parse(host.PostJson(path, json));
         JArray List(string path) => JArray.Parse(host.GetText(path));
+        /// <summary>An instance method's return value; its message beside it is the one expected.</summary>
+        string Ret(string path, string json, string msg = null)
+        {
+            var answer = Post(path, json);
+            if (msg != null) Assert.StartsWith(msg, (string)answer["jm"]["msg"]);
+            return answer["return"].ToString(Newtonsoft.Json.Formatting.None);
+        }
 
         /// <summary>A project (unit 1), a room, a trade and a contract/order on it.</summary>
         static void Sale(int id, string calMode = "按套内面积")
@@ -71,11 +78,18 @@ namespace Portal.Tests
             var gj = List("CRMBiz/GetOpp2GjLst?oppid=" + opp);
             Assert.Equal("继续跟进", (string)gj[0]["GjZt"]);
             Assert.Equal("三房", (string)List("CRMBiz/GetOpp2XqLst?oppid=" + opp)[0]["XqHx"]);
-            Assert.Equal(1, (int)Get("CRMBiz/GetOpportionForEdit?id=" + opp)["data"]["DfNum"]);
+            var edit = Get("CRMBiz/GetOpportionForEdit?id=" + opp)["data"];
+            Assert.Equal(1, (int)edit["DfNum"]);
+            Assert.Equal(cst + ":张三丰", edit["CstID"] + ":" + edit["CstName"]);
             Assert.Equal("回访", (string)Get("CRMBiz/GetBargainOpportunityForEdit?id=" + opp)["data"]["GjNr"]);
             Assert.Equal("没找到项目", (string)Get("CRMBiz/GetBargainOpportunityForEdit?id=0&projid=9100099")["msg"]);
             Assert.Equal("[]", host.GetText("CRMBiz/GetHisOppGjLst?cstid=" + cst + "&oppid=" + opp));
             Assert.Equal("[]", host.GetText("CRMBiz/GetXsdLst?cstid=0&oppid=0"));
+
+            // Saving again for the customer writes its own attribute row only.
+            Sql("INSERT INTO \"TrCstAttribute\" (\"CstID\",\"JzYt\") VALUES (9100031,'别墅')");
+            Post("CRMBiz/SaveOpportion", "{\"opp\":{\"Iid\":" + opp + ",\"ProjID\":9100030,\"Buid\":1},\"frm\":{\"CstID\":" + cst + ",\"CstName\":\"张三丰\",\"MobileTel\":\"" + mobile + "\",\"JzYt\":\"公寓\",\"GjDate\":\"2026-12-02\",\"NextGjDate\":\"2026-12-09\"}}");
+            Assert.Equal("公寓|别墅", (string)Sql("SELECT string_agg(\"JzYt\", '|' ORDER BY \"CstID\") FROM \"TrCstAttribute\" WHERE \"CstID\" IN (9100031, @p0)", cst));
 
             // The same mobile for a new customer is refused, naming who entered it.
             var dup = Post("CRMBiz/SaveOpportion", "{\"opp\":{\"ProjID\":9100030,\"Buid\":1},\"frm\":{\"CstName\":\"李四\",\"MobileTel\":\"" + mobile + "\",\"CardID\":\"x\"}}");
@@ -138,17 +152,19 @@ namespace Portal.Tests
             Assert.Equal("[]", host.GetText("CRMBiz/GetContactLst?cstid=9100099"));
 
             Sql("INSERT INTO \"TrCstAttach\" (\"Iid\",\"CstID\",\"IsGuid\") VALUES (9100060,9100060,0)");
-            Assert.Equal("true", host.PostJson("CRMBiz/SaveCstAttr", "{\"xm\":{\"Iid\":9100060,\"IsGuid\":1}}"));
+            Assert.Equal("true", Ret("CRMBiz/SaveCstAttr", "{\"xm\":{\"Iid\":9100060,\"IsGuid\":1}}"));
             Assert.Equal(1, Convert.ToInt32(Sql("SELECT \"IsGuid\" FROM \"TrCstAttach\" WHERE \"Iid\" = 9100060")));
         }
 
         [Fact]
         public void Crm7_region_pickers_start_with_a_blank_row()
         {
-            Sql("INSERT INTO \"TrProvince\" (\"ProvinceID\",\"ProvinceName\") VALUES (9100070,'粤')");
+            Sql("INSERT INTO \"TrProvince\" (\"ProvinceID\",\"ProvinceName\") VALUES (9100070,'粤'),(9100071,'湘'),(9100072,'桂'),(9100073,'闽')");
             Sql("INSERT INTO \"TrCity\" (\"CityID\",\"CityName\",\"ProvinceID\") VALUES (9100070,'深圳',9100070)");
             Sql("INSERT INTO \"TrDistrict\" (\"DistrictID\",\"DistrictName\",\"CityID\") VALUES (9100070,'南山',9100070)");
-            Assert.Contains("\"Name\":\"粤\"", host.GetText("CRMBiz/GetProvinceLst"));
+            var provinces = List("CRMBiz/GetProvinceLst");
+            Assert.Equal(0, (int)provinces[0]["Iid"]);
+            Assert.Contains(provinces, p => (string)p["Name"] == "粤");
             Assert.Equal(1, List("CRMBiz/GetProvinceLst?country=外国").Count);
             Assert.Contains("深圳", host.GetText("CRMBiz/GetCityLst?province=粤"));
             Assert.Contains("南山", host.GetText("CRMBiz/GetDistrictLst?city=深圳"));
@@ -285,6 +301,7 @@ namespace Portal.Tests
             var s = Post("CRMBiz/SaveSaleServiceProc", "{\"frm\":{\"SaleServiceID\":9100130,\"ServiceProc\":\"已收件\",\"CompleteDate\":\"2026-05-01\",\"Jbr\":\"甲\"}}");
             Assert.Equal("已收件", (string)s["data"]["ServiceProc"]);
             Assert.Equal("2026-05-01", (string)s["data"]["CompleteDate"]);
+            Assert.Equal("已收件", (string)Sql("SELECT \"ServiceProc\" FROM \"TrSaleServiceProc\" WHERE \"Iid\" = @p0", (int)s["data"]["Iid"]));
             var steps = List("CRMBiz/GetSaleServiceProc?saleserviceid=9100130");
             Assert.Equal("产权服务", (string)steps[0]["ServiceItem"]);
             Assert.Equal("已收件", (string)Sql("SELECT \"ServiceProc\" FROM \"TrSaleService\" WHERE \"Iid\" = 9100130"));
@@ -313,7 +330,7 @@ namespace Portal.Tests
             // A project whose step set is at the payment step marks the posted service paid.
             Sql("INSERT INTO \"TrSaleService\" (\"Iid\",\"ProjID\",\"ServiceItem\") VALUES (9100137,9100137,'收件缴费')");
             Sql("INSERT INTO \"TrSaleServiceProcSet\" (\"Iid\",\"ServiceID\",\"ProcID\") VALUES (9100137,9100137,'缴费')");
-            host.PostJson("CRMBiz/SaveSetFee", "{\"jm\":{\"msg\":\"\"},\"frm\":{\"Iid\":9100137,\"ProjID\":9100137,\"ServiceItem\":\"收件缴费\"}}");
+            Assert.Equal("已完成缴费.", (string)Post("CRMBiz/SaveSetFee", "{\"frm\":{\"Iid\":9100137,\"ProjID\":9100137,\"ServiceItem\":\"收件缴费\"}}")["msg"]);
             Assert.Equal("缴费", (string)Sql("SELECT \"ServiceProc\" FROM \"TrSaleService\" WHERE \"Iid\" = 9100137"));
         }
 
@@ -423,18 +440,18 @@ namespace Portal.Tests
             Sql("INSERT INTO \"TrCstAttach\" (\"Iid\",\"CstID\",\"ProjID\",\"UserID\") VALUES (9100035,9100035,9100035,1)");
             string form = "{\"entdf\":[{\"Key\":\"DfNum\",\"Value\":2},{\"Key\":\"GjDate\",\"Value\":\"2026-12-02\"}],\"frm\":{\"CstID\":9100035,\"CstName\":\"吴一\",\"MobileTel\":\"13900035001\",\"Xq\":[{\"XqYt\":\"商铺\",\"XqMj\":\"50\"}]},"
                 + "\"opp\":{\"Iid\":9100035,\"ProjID\":9100035,\"Buid\":1}}";
-            Assert.Equal("true", host.PostJson("CRMBiz/UpdOppMrg", form));
+            Assert.Equal("true", Ret("CRMBiz/UpdOppMrg", form));
             Assert.Equal("13900035001", (string)Sql("SELECT \"MobileTel\" FROM \"TrCustomer\" WHERE \"Iid\" = 9100035"));
             Assert.Equal(2L, Long("SELECT \"LFCount\" FROM \"TrOpportunity\" WHERE \"Iid\" = 9100035"));
             Assert.Equal("商铺", (string)Sql("SELECT \"XqYt\" FROM \"TrOpp2Xq\" WHERE \"OppID\" = 9100035"));
             // The mobile now belongs to a customer, so the same edit is refused.
-            Assert.Equal("false", host.PostJson("CRMBiz/UpdOppMrg", form));
+            Assert.Equal("false", Ret("CRMBiz/UpdOppMrg", form, "该移动电话或身份证号已被"));
 
             Sql("INSERT INTO \"TsUser\" (\"Iid\",\"UserCode\",\"UserName\",\"DepartmentID\",\"IsAdmin\",\"IsDisabeld\") VALUES (9100036,'crm9100036','接手',1,0,0)");
-            Assert.Equal("true", host.PostJson("CRMBiz/FpToXsry", "{\"opp\":{\"Iid\":9100035,\"CstID\":9100035,\"ProjID\":9100035},\"osaler\":{\"Iid\":1,\"UserName\":\"管理员\"},\"nsaler\":{\"Iid\":9100036,\"UserName\":\"接手\"}}"));
+            Assert.Equal("true", Ret("CRMBiz/FpToXsry", "{\"opp\":{\"Iid\":9100035,\"CstID\":9100035,\"ProjID\":9100035},\"osaler\":{\"Iid\":1,\"UserName\":\"管理员\"},\"nsaler\":{\"Iid\":9100036,\"UserName\":\"接手\"}}"));
             Assert.Equal("接手:管理员:1", (string)Sql("SELECT \"Ywy\" || ':' || \"OldSaler\" || ':' || \"FpCs\" FROM \"TrOpportunity\" WHERE \"Iid\" = 9100035"));
             Assert.Equal(9100036L, Long("SELECT \"UserID\" FROM \"TrCstAttach\" WHERE \"Iid\" = 9100035"));
-            Assert.Equal("false", host.PostJson("CRMBiz/FpToXsry", "{\"opp\":{\"Iid\":9100035,\"CstID\":9100099},\"osaler\":{},\"nsaler\":{}}"));
+            Assert.Equal("false", Ret("CRMBiz/FpToXsry", "{\"opp\":{\"Iid\":9100035,\"CstID\":9100099},\"osaler\":{},\"nsaler\":{}}", "未找到客户资料"));
         }
 
         [Fact]
@@ -443,22 +460,22 @@ namespace Portal.Tests
             Sql("INSERT INTO \"TrRoom\" (\"Iid\",\"ProjID\",\"TnArea\",\"BldArea\") VALUES (9100180,9100180,92,102)");
             Sql("INSERT INTO \"TrContract\" (\"Iid\",\"RoomID\",\"TradeID\",\"Buid\",\"TnArea\",\"BldArea\",\"RmbHtTotal\",\"BcShDate\",\"BcShr\") VALUES (9100180,9100180,9100180,1,90,100,900000,now(),'审核人')");
             Sql("INSERT INTO \"TrAreaBcFaSet\" (\"FaName\",\"FaType\",\"Buid\") VALUES ('A9100180','套内模式',1)");
-            Assert.Equal("true", host.PostJson("CRMBiz/CfgBcFa", "{\"frm\":{\"entList\":[{\"ContractID\":9100180,\"Bcfa\":\"A9100180\"}]}}"));
+            Assert.Equal("true", Ret("CRMBiz/CfgBcFa", "{\"frm\":{\"entList\":[{\"ContractID\":9100180,\"Bcfa\":\"A9100180\"}]}}"));
             Assert.Equal(20000m, Convert.ToDecimal(Sql("SELECT \"RoomBcTotal\" FROM \"TrBcWork\" WHERE \"ContractID\" = 9100180")));
-            Assert.Equal("true", host.PostJson("CRMBiz/CfgFa", "{\"frm\":{\"entList\":[{\"ContractID\":9100180,\"Bcfa\":\"B\",\"RmbBcTotal\":\"5\",\"HtBctotal\":\"6\"}]}}"));
+            Assert.Equal("true", Ret("CRMBiz/CfgFa", "{\"frm\":{\"entList\":[{\"ContractID\":9100180,\"Bcfa\":\"B\",\"RmbBcTotal\":\"5\",\"HtBctotal\":\"6\"}]}}"));
             Assert.Equal("B:5", (string)Sql("SELECT \"Bcfa\" || ':' || \"RmbBcTotal\" FROM \"TrBcWork\" WHERE \"ContractID\" = 9100180"));
-            Assert.Equal("false", host.PostJson("CRMBiz/BcTurnRoom", "{\"w\":{\"ContractID\":9100180}}"));
-            Assert.Equal("true", host.PostJson("CRMBiz/BcCancel", "{\"w\":{\"ContractID\":9100180}}"));
+            Assert.Equal("false", Ret("CRMBiz/BcTurnRoom", "{\"w\":{\"ContractID\":9100180}}", "未执行 不能取消"));
+            Assert.Equal("true", Ret("CRMBiz/BcCancel", "{\"w\":{\"ContractID\":9100180}}"));
             Assert.Null(Sql("SELECT \"BcShr\" FROM \"TrContract\" WHERE \"Iid\" = 9100180") as string);
 
             Sql("UPDATE \"TrContract\" SET \"BcJbDate\" = now() WHERE \"Iid\" = 9100180");
             Sql("INSERT INTO \"TrBczlmx\" (\"ContractID\",\"BcAmount\",\"IsHistory\") VALUES (9100180,1250.50,0)");
             Sql("INSERT INTO \"TrFee\" (\"Iid\",\"TradeID\",\"ItemName\",\"RmbAmount\") VALUES (9100180,9100180,'补差款',1250.50),(9100181,9100180,'房款',100)");
-            Assert.Equal("false", host.PostJson("CRMBiz/BcCancel", "{\"w\":{\"ContractID\":9100180}}"));
-            Assert.Equal("true", host.PostJson("CRMBiz/BcTurnRoom", "{\"w\":{\"ContractID\":9100180}}"));
+            Assert.Equal("false", Ret("CRMBiz/BcCancel", "{\"w\":{\"ContractID\":9100180}}", "已执行 不能取消"));
+            Assert.Equal("true", Ret("CRMBiz/BcTurnRoom", "{\"w\":{\"ContractID\":9100180}}"));
             Assert.Equal(-1250.50m, Convert.ToDecimal(Sql("SELECT \"BcAmount\" FROM \"TrBczlmx\" WHERE \"ContractID\" = 9100180 AND \"IsHistory\" = 0")));
             Assert.Equal(100m, Convert.ToDecimal(Sql("SELECT SUM(\"RmbYe\") FROM \"TrFee\" WHERE \"TradeID\" = 9100180")));
-            Assert.Equal("false", host.PostJson("CRMBiz/CfgBcFa", "{\"frm\":{\"entList\":[{\"ContractID\":9100199}]}}"));
+            Assert.Equal("false", Ret("CRMBiz/CfgBcFa", "{\"frm\":{\"entList\":[{\"ContractID\":9100199}]}}", "no found contract"));
         }
 
         [Fact]
@@ -467,18 +484,18 @@ namespace Portal.Tests
             Sql("INSERT INTO \"TrContract\" (\"Iid\",\"TotalCommission\",\"Htbh\") VALUES (9100190,'8000','HT190')");
             Sql("INSERT INTO \"TrYjjs\" (\"Iid\",\"ContractID\",\"Buid\",\"IsSubmit\",\"IsFinished\",\"YwRefGw\",\"OppID\") VALUES (9100190,9100190,1,0,0,9100190,9100190)");
             Sql("INSERT INTO \"TsPrjCqgl\" (\"Iid\",\"RefKey\",\"UserID\",\"IsDzhyGu\") VALUES (9100190,'别名',1,0)");
-            Assert.Equal("true", host.PostJson("CRMBiz/ShCom", "{\"frm1\":{\"IsTwo\":1,\"Yj\":\"300\",\"RefDept\":\"一部\"},\"frm2\":{},\"frm3\":{\"Iid\":[9100190],\"Sum\":\"1000\",\"Chuan\":\"200\",\"Conid\":[9100190]}}"));
+            Assert.Equal("true", Ret("CRMBiz/ShCom", "{\"frm1\":{\"IsTwo\":1,\"Yj\":\"300\",\"RefDept\":\"一部\"},\"frm2\":{},\"frm3\":{\"Iid\":[9100190],\"Sum\":\"1000\",\"Chuan\":\"200\",\"Conid\":[9100190]}}"));
             Assert.Equal("1000:300:8000:1", (string)Sql("SELECT \"SubmitYj\" || ':' || \"lpYj\" || ':' || \"XcYj\" || ':' || \"IsSubmit\" FROM \"TrYjjs\" WHERE \"Iid\" = 9100190"));
             Assert.Equal("一部", (string)Sql("SELECT \"SjRefDeptJs\" FROM \"TrContract\" WHERE \"Iid\" = 9100190"));
-            Assert.Equal("true", host.PostJson("CRMBiz/CheckAd", "{\"frm2\":{},\"frm1\":{\"Iid\":[9100190]}}"));
+            Assert.Equal("true", Ret("CRMBiz/CheckAd", "{\"frm2\":{},\"frm1\":{\"Iid\":[9100190]}}"));
             Assert.Equal(1L, Long("SELECT \"IsDzhyGu\" FROM \"TsPrjCqgl\" WHERE \"Iid\" = 9100190"));
 
             Sql("INSERT INTO \"TrOpportunity\" (\"Iid\",\"RoomID\",\"CstName\") VALUES (9100190,9100190,'周九')");
             Sql("INSERT INTO \"TrRoom\" (\"Iid\",\"ProjID\") VALUES (9100190,1)");
-            Assert.Equal("true", host.PostJson("CRMBiz/JfCancel", "{\"frm\":{\"Iid\":9100190,\"OppID\":9100190,\"ContractID\":9100190},\"d\":{\"Iid\":1,\"UserName\":\"管理员\"}}"));
+            Assert.Equal("true", Ret("CRMBiz/JfCancel", "{\"frm\":{\"Iid\":9100190,\"OppID\":9100190,\"ContractID\":9100190},\"d\":{\"Iid\":1,\"UserName\":\"管理员\"}}"));
             Assert.Equal(0L, Long("SELECT \"IsSubmit\" FROM \"TrYjjs\" WHERE \"Iid\" = 9100190"));
             Assert.Equal(2L, Long("SELECT COUNT(*) FROM \"SysTracking\" WHERE \"BillIid\" = 9100190"));
-            Assert.Equal("false", host.PostJson("CRMBiz/JfCancel", "{\"frm\":{\"Iid\":9100190},\"d\":{\"Iid\":1}}"));
+            Assert.Equal("false", Ret("CRMBiz/JfCancel", "{\"frm\":{\"Iid\":9100190},\"d\":{\"Iid\":1}}", "未结算 不能取消"));
 
             Sql("INSERT INTO \"TrYjQrb\" (\"Iid\",\"IsBuJf\",\"IsBuJhcCpltion\",\"IsBuTraFin\") VALUES (9100190,0,0,0),(9100191,1,0,0)");
             host.GetText("CRMBiz/BuJf?isGuid=0&jhcId=9100190&traId=9100191");
@@ -489,12 +506,12 @@ namespace Portal.Tests
         [Fact]
         public void Crm20_job_plan_is_added_with_lines_and_modified()
         {
-            Assert.Equal("false", host.PostJson("CRMBiz/AddFrom", "{\"frm\":{\"Buid\":9100200},\"fm\":{\"FqmxList\":null}}"));
-            Assert.Equal("true", host.PostJson("CRMBiz/AddFrom", "{\"frm\":{\"Buid\":9100200},\"fm\":{\"FqmxList\":[{\"Buid\":0},{\"Buid\":0}]}}"));
+            Assert.Equal("false", Ret("CRMBiz/AddFrom", "{\"frm\":{\"Buid\":9100200},\"fm\":{\"FqmxList\":[]}}", "还未添加明细项"));
+            Assert.Equal("true", Ret("CRMBiz/AddFrom", "{\"frm\":{\"Buid\":9100200},\"fm\":{\"FqmxList\":[{\"Buid\":0},{\"Buid\":0}]}}"));
             long job = Long("SELECT MAX(\"Iid\") FROM \"TrJobNew\" WHERE \"Buid\" = 9100200");
             Assert.Equal(2L, Long("SELECT COUNT(*) FROM \"TrJobNewMx\" WHERE \"JobID\" = @p0 AND \"ActDate\" = '9999-12-31'", job));
             long mx = Long("SELECT MIN(\"Iid\") FROM \"TrJobNewMx\" WHERE \"JobID\" = @p0", job);
-            Assert.Equal("true", host.PostJson("CRMBiz/ModiFrom", "{\"frm\":{\"Iid\":" + job + ",\"Buid\":9100201},\"fm\":{\"FqmxList\":[{\"Iid\":" + mx + ",\"JobID\":" + job + "},{\"Iid\":0}]}}"));
+            Assert.Equal("true", Ret("CRMBiz/ModiFrom", "{\"frm\":{\"Iid\":" + job + ",\"Buid\":9100201},\"fm\":{\"FqmxList\":[{\"Iid\":" + mx + ",\"JobID\":" + job + "},{\"Iid\":0}]}}"));
             Assert.Equal(3L, Long("SELECT COUNT(*) FROM \"TrJobNewMx\" WHERE \"JobID\" = @p0", job));
             Assert.Equal(9100201L, Long("SELECT \"Buid\" FROM \"TrJobNewMx\" WHERE \"Iid\" = @p0", mx));
         }
@@ -509,13 +526,13 @@ namespace Portal.Tests
             Sql("INSERT INTO \"TrInvoiceDetail\" (\"Iid\",\"Status\") VALUES (9100210,'未开')");
             string post = "{\"jm\":{\"msg\":\"\"},\"transaction\":[{\"SaleID\":9100210,\"SaleType\":\"交易\",\"RoomID\":9100210,\"BuID\":1,\"ProjID\":9100210,\"InvoDetailID\":9100210,\"BatchNo\":\"B9100210\",\"InvoNO\":\"N9100210\",\"Kpr\":\"出纳\"}],"
                 + "\"getin\":[{\"ItemType\":\"贷款类房款\",\"ItemName\":\"按揭款\",\"Amount\":\"300000\",\"RmbAmount\":\"300000\"}],\"tks\":\"T9100210\"}";
-            Assert.Equal("true", host.PostJson("CRMBiz/GenSignFinance", post));
+            Assert.Equal("true", Ret("CRMBiz/GenSignFinance", post));
             Assert.Equal("放款单", (string)Sql("SELECT \"VouchType\" FROM \"TrVoucher\" WHERE \"BatchNo\" = 'B9100210'"));
             Assert.Equal(300000m, Convert.ToDecimal(Sql("SELECT \"RmbAmount\" FROM \"TrGetin\" WHERE \"GetinPC\" = 'T9100210'")));
             Assert.Equal("已开", (string)Sql("SELECT \"Status\" FROM \"TrInvoiceDetail\" WHERE \"Iid\" = 9100210"));
             Assert.Equal("下贷:1", (string)Sql("SELECT \"ServiceProc\" || ':' || \"IsFull\" FROM \"TrSaleService\" WHERE \"Iid\" = 9100210"));
             Assert.Equal("出纳", (string)Sql("SELECT \"Jbr\" FROM \"TrSaleServiceProc\" WHERE \"SaleServiceID\" = 9100210"));
-            Assert.Equal("false", host.PostJson("CRMBiz/GenSignFinance", post.Replace("\"SaleID\":9100210", "\"SaleID\":9100299")));
+            Assert.Equal("false", Ret("CRMBiz/GenSignFinance", post.Replace("\"SaleID\":9100210", "\"SaleID\":9100299"), "没找到合同."));
         }
     }
 }

@@ -67,8 +67,9 @@ namespace Portal.Tests
             Assert.Equal(5L, PortalHost.Sql("SELECT \"ComponentQuantity\" FROM \"TaComponentsB\" WHERE \"Iid\" = @p0", long.Parse(added)));
 
             // By part: an existing line of the same part gets the new step number.
-            Assert.Equal("913221", host.PostText("MaterialBiz/addMaterialStepRelation", new Dictionary<string, string> {
-                { "materialId", "913220" }, { "routingDesignator", "主要" }, { "component.ComponentItemId", "913222" }, { "component.ComponentQuantity", "4" }, { "component.OperationSeqNum", "30" } }));
+            // A JSON body's numbers bind to the nullable step number as form fields do.
+            Assert.Equal("913221", host.PostJson("MaterialBiz/addMaterialStepRelation",
+                "{\"materialId\":913220,\"routingDesignator\":\"主要\",\"component\":{\"ComponentItemId\":913222,\"ComponentQuantity\":4,\"OperationSeqNum\":30}}"));
             Assert.Equal(30L, PortalHost.Sql("SELECT \"OperationSeqNum\" FROM \"TaComponentsB\" WHERE \"Iid\" = 913221"));
 
             Assert.Equal("0", host.GetText("MaterialBiz/deleteMateriaRelation?materialId=913221&componentId=913220"));

@@ -1,25 +1,33 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using MyCmn;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using PortalBiz;
 using Xunit;
 
 namespace Portal.Tests
 {
+    [Collection("portal")]
     public class PagerTests
     {
+        readonly PortalHost host;
+        public PagerTests(PortalHost host) { this.host = host; }
+
         static List<XmlDictionary<string, object>> Items(int n) =>
             Enumerable.Range(0, n).Select(i => new XmlDictionary<string, object> { { "Iid", i } }).ToList();
 
         [Fact]
         public void Last_page_holds_the_remainder_and_the_bar_marks_it_current()
         {
-            var page = new Pager(Items(25), 10).GetCurrentIndexItems(2);
-            var rows = (List<XmlDictionary<string, object>>)page.data;
-            Assert.Equal(new object[] { 20, 21, 22, 23, 24 }, rows.Select(r => r["Iid"]).ToArray());
-            Assert.StartsWith("共查询到 25 条记录,当前3/<span id='PageCount'>3</span>页", page.msg);
-            Assert.Contains("<a ref='2' class='current'>3</a>", page.msg);
-            Assert.Contains("<a ref='0'>1</a>", page.msg);
+            // Over HTTP the pager is made from its constructor's parameters, bound by name.
+            var page = JObject.Parse(host.GetText("Pager/GetCurrentIndexItems?PageSize=10&CurrentIndex=2&Source=" + Uri.EscapeDataString(JsonConvert.SerializeObject(Items(25)))));
+            Assert.Equal(new[] { 20, 21, 22, 23, 24 }, page["data"].Select(r => (int)r["Iid"]).ToArray());
+            string msg = (string)page["msg"];
+            Assert.StartsWith("共查询到 25 条记录,当前3/<span id='PageCount'>3</span>页", msg);
+            Assert.Contains("<a ref='2' class='current'>3</a>", msg);
+            Assert.Contains("<a ref='0'>1</a>", msg);
         }
 
         [Fact]

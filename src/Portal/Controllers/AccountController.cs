@@ -15,6 +15,7 @@ namespace Portal.Controllers
         public ActionResult Login(string userCode)
         {
             var msg = new JsonMsg();
+            Session.Clear(); // a refused sign-in leaves no one signed in
             var user = dbo.SelectWhere(dbr.Sys.TsUser, o => o.UserCode == userCode).ToEntity<TsUserRule.Entity>();
             if (user == null) { msg.msg = "用户不存在"; return msg; }
             if (user.IsDisabeld == 1) { msg.msg = "用户已停用"; return msg; }
@@ -22,7 +23,6 @@ namespace Portal.Controllers
             // The tenant is the code of the company the user's department belongs to.
             var dept = dbr.Sys.TsBusinessUnit.FindByIid(user.DepartmentID);
             var company = dept == null ? null : dbr.Sys.TsBusinessUnit.FindByIid(dept.CompanyID);
-            Session.Clear();
             MySession.Set(MySessionKey.UserId, user.Iid);
             MySession.Set(MySessionKey.UserCode, user.UserCode);
             MySession.Set(MySessionKey.UserName, user.UserName);

@@ -103,7 +103,8 @@ namespace MyOql
                 while (reader.Read())
                 {
                     var row = new XmlDictionary<string, object>();
-                    for (int i = 0; i < reader.FieldCount; i++) row[reader.GetName(i)] = reader.GetValue(i);
+                    // Of two columns of one name, the first is meant (the code selects its own table's first).
+                    for (int i = 0; i < reader.FieldCount; i++) if (!row.ContainsKey(reader.GetName(i))) row[reader.GetName(i)] = reader.GetValue(i);
                     rows.Add(row);
                 }
             }

@@ -110,6 +110,8 @@ namespace MyOql
         public static UpdateClip Update(RuleBase t, object entity)
         {
             var keys = t.GetPrimaryKeys();
+            // An update with no key to filter on would write every row.
+            if (keys.Length == 0) throw new InvalidOperationException(t.Name + " has no key: an entity update needs one.");
             var all = Mapper.Values(t, entity, true);
             return new UpdateClip(t, all.Where(i => !keys.Contains(i.Column)).ToList(),
                 all.Where(i => keys.Contains(i.Column)).Select(i => i.Column == i.Value).Aggregate(new WhereClip(), (a, b) => a & b));

@@ -44,13 +44,22 @@ namespace MyOql
             // Auto-grouped columns by their place in the select list: an expression holding a value
             // would otherwise be a second, different parameter there.
             if (group != null && group.Length > 0) sql += " GROUP BY " + string.Join(", ", group.Select(x => groupBy == null ? (cols.IndexOf(x) + 1).ToString() : x.ToSql(c)));
-            foreach (var u in unions) sql += " UNION " + u.ToSql(c);
+            // UNION removes duplicate rows; a row comes in the place of the first part that selects it
+            // (the pickers' blank row heads the list).
+            if (unions.Count > 0)
+            {
+                string names = string.Join(", ", cols.Select(x => Db.Quote(x.Key)));
+                var parts = new[] { sql }.Concat(unions.Select(u => u.ToSql(c)))
+                    .Select((part, i) => "SELECT *, " + i + " AS \"_part\" FROM (" + part + ") AS \"_u" + i + "\"");
+                sql = "SELECT " + names + " FROM (SELECT " + names + ", MIN(\"_part\") AS \"_part\" FROM ("
+                    + string.Join(" UNION ALL ", parts) + ") AS \"_all\" GROUP BY " + names + ") AS \"_union\" ORDER BY \"_part\"";
+            }
             var order = orderBy;
             // Paging needs a stable order: without one, rows are taken in key order.
             if (order == null && skip > 0 && group == null && !distinct && unions.Count == 0 && from.GetPrimaryKeys().Length > 0)
                 order = from.GetPrimaryKeys().Select(k => k.Asc).Aggregate((a, b) => a & b);
             // Under GROUP BY, a column selected only as an aggregate orders by that aggregate.
-            if (order != null) sql += " ORDER BY " + order.ToSql(c, group == null ? new ColumnClip[0] :
+            if (order != null) sql += (unions.Count > 0 ? ", " : " ORDER BY ") + order.ToSql(c, group == null ? new ColumnClip[0] :
                 cols.Where(a => a.IsAggregate && !group.Any(g => g.Name == a.Name)).ToArray());
             if (take > 0) sql += " LIMIT " + take;
             if (skip > 0) sql += " OFFSET " + skip;
