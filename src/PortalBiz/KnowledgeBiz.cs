@@ -829,7 +829,7 @@ namespace PortalBiz
             }
             jm.data = frm;
 
-            string[] us = frm.ToUserIds.Split(',');
+            string[] us = oreList.Select(o => o.Value).ToArray();
 
             var con = dbo
                 .Select(dbr.Sys.TsUser, o => new ColumnClip[]{  

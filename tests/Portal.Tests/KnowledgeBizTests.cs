@@ -182,7 +182,7 @@ namespace Portal.Tests
             string t = Guid.NewGuid().ToString("N");
             long id = Kn(t, "已审批", 1, 1);
             var share = JObject.Parse(host.PostText("KnowledgeBiz/SaveShare", new Dictionary<string, string> {
-                { "frm.BusinessType", "Knowledge" }, { "frm.BusinessId", id.ToString() }, { "frm.Creator", "1" }, { "frm.ToUserIds", "7101" }, { "frm.Comment", "请看" } }));
+                { "frm.BusinessType", "Knowledge" }, { "frm.BusinessId", id.ToString() }, { "frm.Creator", "1" }, { "frm.ToUserIds", "7101,abc" }, { "frm.Comment", "请看" } }));
             Assert.Equal("", (string)share["msg"]);
             var rows = JObject.Parse(host.GetText("KnowledgeBiz/GetOprRecordWithExtend?BusinessType=Knowledge&OprCode=Share&BusinessId=" + id))["data"]["rows"];
             Assert.Equal("7101|知识员", (string)Assert.Single(rows)["Extend"]);
