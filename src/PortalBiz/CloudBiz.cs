@@ -800,7 +800,7 @@ namespace PortalBiz
 						i = dbo.Update<TcdDirRule>(dbr.Cd.TcdDir,
 							o => o.FullFatherPathName == o.FullFatherPathName
 								.Replace(d.FullPathName, d.FullFatherPathName + "->" + name),
-							o => o.FullFatherPathName.StringIndex(d.FullPathName) == 1
+							o => (o.FullFatherPathName + "->").StringIndex(d.FullPathName + "->") == 1
 						).Execute();
 
 						DateTime dt;
@@ -1142,7 +1142,7 @@ namespace PortalBiz
 			.LeftJoin<TcdDirRule>(dbo.As<TcdDirRule>(dbr.Cd.TcdDir, "TcdDir2"), (a, b) => a.Pid == b.Iid.FromTable("TcdDir2"), o => new ColumnClip[]{
 				o.Name.FromTable("TcdDir2").As("PName")
 			})
-			.Where(dbr.Cd.TcdDir.Name.Like("%" + str + "%") & dbr.Cd.TcdDir.IsEnabled == 1 & (dbr.Cd.TcdDir.FullFatherPath + "->").Contains(dirId.AsString() + "->") & wc1)
+			.Where(dbr.Cd.TcdDir.Name.Like("%" + str + "%") & dbr.Cd.TcdDir.IsEnabled == 1 & (dbr.Cd.TcdDir.FullFatherPath + "->").Like(dirId.AsString() + "->%") & wc1)
 			.SkipPower()
 			.ToDictList();
 
@@ -1165,7 +1165,7 @@ namespace PortalBiz
 			.LeftJoin<TsUserRule>(dbr.Sys.TsUser, (a, b) => dbr.Annex.UserID == b.Iid, o => new ColumnClip[]{
 				o.UserName.As("Creator")
 			})
-			.Where((dbr.Annex.Name + dbr.Annex.Ext).Like("%" + str + "%") & dbr.Cd.TcdFile.IsEnabled == 1 & (dbr.Cd.TcdDir.FullPath + "->").Contains(dirId.AsString() + "->") & wc2)
+			.Where((dbr.Annex.Name + dbr.Annex.Ext).Like("%" + str + "%") & dbr.Cd.TcdFile.IsEnabled == 1 & (dbr.Cd.TcdDir.FullPath + "->").Like(dirId.AsString() + "->%") & wc2)
 			.SkipPower()
 			.ToDictList();
 

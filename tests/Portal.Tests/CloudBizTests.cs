@@ -94,8 +94,10 @@ namespace Portal.Tests
             Assert.Equal("2", (string)info["Level"]);
             Assert.Equal("2024-01-01", ((DateTime)PortalHost.Sql(@"SELECT ""DirDate"" FROM ""TcdDir"" WHERE ""Iid"" = @p0", dir)).ToString("yyyy-MM-dd"));
 
+            long cousin = (long)PortalHost.Sql(@"INSERT INTO ""TcdDir"" (""Name"", ""FullFatherPathName"") VALUES ('二月', @p0) RETURNING ""Iid""", n + "->年报_2024备份");
             Assert.Equal(0, (int)Call("ModifyDir?id=" + dir + "&name=年报")["Code"]);
             Assert.Equal(n + "->年报->一月", (string)Call("GetDirInfo?id=" + sub)["Info"]["DirPathName"]);
+            Assert.Equal(n + "->年报_2024备份->二月", (string)Call("GetDirInfo?id=" + cousin)["Info"]["DirPathName"]);
             Assert.Equal("同名目录已存在", (string)Call("ModifyDir?id=" + dir + "&name=年报")["Message"]);
             Assert.Equal("目录不存在", (string)Call("GetDirInfo?id=99999999")["Message"]);
 
@@ -140,6 +142,9 @@ namespace Portal.Tests
             long a = 7250 + g.Item1 * 10;
             PortalHost.Sql(@"INSERT INTO ""Annex"" (""Id"", ""Name"", ""Ext"", ""Size"", ""UserID"", ""AddTime"") VALUES (@p0, @p1, '.pdf', '1', 1, now())", a, n + "文件");
             Call("AddFile?dirId=" + dir + "&annexIds=" + a);
+            // A directory holding the file under root "1" + root, another group's.
+            PortalHost.Sql(@"WITH d AS (INSERT INTO ""TcdDir"" (""Name"", ""IsEnabled"", ""FullFatherPath"") VALUES (@p0, 1, @p1) RETURNING ""Iid"")
+                INSERT INTO ""TcdFile"" (""DirId"", ""FileId"", ""IsEnabled"") SELECT ""Iid"", @p2, 1 FROM d", n + "外", "1" + g.Item2, a);
 
             var found = JArray.Parse(host.GetText("CloudBiz/Search?groupId=" + g.Item1 + "&str=" + n));
             Assert.Equal(new[] { "Dir", "File" }, found.Select(o => (string)o["Type"]));
