@@ -249,13 +249,13 @@ namespace PortalBiz
                 if (arr.Count > 0)
                 {
                     // For a list class the stored Content is ignored and the array is rebuilt from
-                    // the Content of the child rows whose Pid is this object. If there are no
-                    // children the result is "[]".
+                    // the Content of the child rows whose Pid is this object, in the order they were
+                    // saved. If there are no children the result is "[]".
                     if (arr[0]["Constructor"].AsString() == "[]")
                     {
                         jm.data = "[]";
 
-                        var arr1 = dbo.SkipPower(dbo.Select<TaObjectRule>(dbr.Cls.TaObject, o => new ColumnClip[] { o.Content }).Join<TaClassRule>(dbr.Cls.TaClass, (a, b) => a.Clsid == b.Iid, o => new ColumnClip[] { }).Where(dbr.Cls.TaObject.Pid == arr[0]["Iid"].AsLong())).ToDictList();
+                        var arr1 = dbo.SkipPower(dbo.Select<TaObjectRule>(dbr.Cls.TaObject, o => new ColumnClip[] { o.Content }).Join<TaClassRule>(dbr.Cls.TaClass, (a, b) => a.Clsid == b.Iid, o => new ColumnClip[] { }).Where(dbr.Cls.TaObject.Pid == arr[0]["Iid"].AsLong()).OrderBy(dbr.Cls.TaObject.Iid.Asc)).ToDictList();
                         var objs = JArray.FromObject(arr1);
                         JArray arrx = new JArray();
                         objs.All(o =>

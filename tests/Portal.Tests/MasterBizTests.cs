@@ -57,7 +57,7 @@ namespace Portal.Tests
             Assert.Equal("[{\"a\":1,\"b\":\"x\"}]", (string)Get("MasterBiz/GetClsObject?classname=" + name + "&objid=0")["data"]);
             long id = (long)Get("MasterBiz/SaveClsObject?classname=" + name + "&content=" + Uri.EscapeDataString("[{\"a\":7},{\"b\":\"q\"}]"))["data"];
             var items = JArray.Parse((string)Get("MasterBiz/GetClsObject?clsid=913022&objid=" + id)["data"]).Select(o => o.ToString(Newtonsoft.Json.Formatting.None));
-            Assert.Equal(new[] { "{\"a\":1,\"b\":\"q\"}", "{\"a\":7,\"b\":\"x\"}" }, items.OrderBy(s => s));
+            Assert.Equal(new[] { "{\"a\":7,\"b\":\"x\"}", "{\"a\":1,\"b\":\"q\"}" }, items);
             Get("MasterBiz/SaveClsObject?clsid=913022&objid=" + id + "&content=[]");
             Assert.Equal("[]", (string)Get("MasterBiz/GetClsObject?clsid=913022&objid=" + id)["data"]);
         }
