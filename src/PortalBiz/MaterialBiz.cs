@@ -40,8 +40,9 @@ namespace PortalBiz
         public static string findMaterialLst(long ouid, string key = "", string value = "", long excludeId = 0, int page = 1, int rows = 20)
         {
             WhereClip where = new WhereClip();
-            // Filters only apply when a value is given; an unknown key adds no text filter but
-            // still limits to the organization. Without a value, all organizations are listed.
+            // Text filters only apply when a value is given; an unknown key adds no text filter.
+            // The organization limit applies either way.
+            where = where & dbr.Cls.TaSystemItemsB.OrganizationId == ouid;
             if (!"".Equals(value))
             {
                 if (key.Equals("Description"))
@@ -56,7 +57,6 @@ namespace PortalBiz
                 {
                     where = where & dbr.Cls.TaSystemItemsB.Attribute1.Like("%" + value + "%");
                 }
-                where = where & dbr.Cls.TaSystemItemsB.OrganizationId == ouid;
             }
 
             // Zero means nothing to exclude, so item 0 can never be excluded.
@@ -222,6 +222,7 @@ namespace PortalBiz
             {
                 structure = new TaStructuresBRule.Entity();
                 structure.AssemblyItemId = materialId;
+                structure.AlternateBomDesignator = "主要".Equals(bomDesigner) ? null : bomDesigner;
                 object billSequenceId = dbo.Select(dbr.Cls.TaStructuresB, o => o.BillSequenceId.Max()).ToScalar();
                 // The new bill sequence id is the current maximum plus one, e.g. max 41 gives 42,
                 // and 1 when the table is empty because the null max converts to 0.
@@ -427,13 +428,14 @@ namespace PortalBiz
 
             //查找工序工序明细
             List<XmlDictionary<string, object>> opereationSequence = dbo.Select(dbr.Cls.TaOperationSequences).Where(dbr.Cls.TaOperationSequences.RoutingSequenceId == alternatePrimaryRouting.Iid).ToDictList();
-            // Each step of the primary routing is copied under the new routing with its number and
-            // description.
+            // Each step of the primary routing is copied under the new routing with its number,
+            // description and department.
             opereationSequence.All(o => {
                 TaOperationSequencesRule.Entity os = new TaOperationSequencesRule.Entity();
                 os.RoutingSequenceId = routing.Iid;
                 os.OperationSeqNum = ValueProc.AsLong(o["OperationSeqNum"]);
                 os.OperationDescription = ValueProc.AsString(o["OperationDescription"]);
+                os.DepartmentId = ValueProc.AsLong(o["DepartmentId"]);
                 os.LastUpdatedBy = ValueProc.AsLong(MySession.Get(MySessionKey.UserCode));
                 os.LastUpdateDate = DateTime.Now;
                 os.CreatedBy = ValueProc.AsLong(MySession.Get(MySessionKey.UserCode));

@@ -33,6 +33,7 @@ namespace Portal.Tests
             var list = JObject.Parse(host.GetText("MaterialBiz/findMaterialLst?ouid=913200&key=Description&value=电机&excludeId=913201"));
             Assert.Equal("1|电机B|9132010", list["total"] + "|" + list["rows"][0]["Description"] + "|" + list["rows"][0]["ClassName"]);
             Assert.Equal("[]", host.GetText("MaterialBiz/findMaterialLst?ouid=913209&key=Attribute1&value=Y2"));
+            Assert.Equal(2, (int)JObject.Parse(host.GetText("MaterialBiz/findMaterialLst?ouid=913200"))["total"]);
 
             var byType = JObject.Parse(host.GetText("MaterialBiz/findMaterialByType?clsName=9132010&keyname=Attribute1&keyvalue=Y3"));
             Assert.Equal("1|913202", byType["total"] + "|" + byType["rows"][0]["Iid"]);
@@ -65,6 +66,8 @@ namespace Portal.Tests
             host.PostText("MaterialBiz/addMaterialRelation", new Dictionary<string, string> {
                 { "materialId", "913221" }, { "bomDesigner", "主要" }, { "component.Iid", added }, { "component.ComponentItemId", "913222" }, { "component.ComponentQuantity", "5" } });
             Assert.Equal(5L, PortalHost.Sql("SELECT \"ComponentQuantity\" FROM \"TaComponentsB\" WHERE \"Iid\" = @p0", long.Parse(added)));
+            host.PostText("MaterialBiz/addMaterialRelation", new Dictionary<string, string> { { "materialId", "913221" }, { "bomDesigner", "B" }, { "component.ComponentItemId", "913222" } });
+            Assert.Equal(1, (int)JObject.Parse(host.GetText("MaterialBiz/findMaterialRelationLst?materiaId=913221&bomDesignator=B"))["total"]);
 
             // By part: an existing line of the same part gets the new step number.
             Assert.Equal("913221", host.PostText("MaterialBiz/addMaterialStepRelation", new Dictionary<string, string> {
@@ -100,9 +103,10 @@ namespace Portal.Tests
 
             Assert.Equal("未找到可以拷贝的版本", host.GetText("MaterialBiz/copyRouting?materialId=913240&alternateRoutingDesignator=R2"));
             PortalHost.Sql("INSERT INTO \"TaOperationalRoutings\" (\"Iid\", \"AssemblyItemId\") VALUES (913240, 913240)");
-            PortalHost.Sql("INSERT INTO \"TaOperationSequences\" (\"Iid\", \"RoutingSequenceId\", \"OperationSeqNum\", \"OperationDescription\") VALUES (913240, 913240, 10, '下料')");
+            PortalHost.Sql("INSERT INTO \"TaOperationSequences\" (\"Iid\", \"RoutingSequenceId\", \"OperationSeqNum\", \"OperationDescription\", \"DepartmentId\") VALUES (913240, 913240, 10, '下料', 1)");
             Assert.Equal("", host.GetText("MaterialBiz/copyRouting?materialId=913240&alternateRoutingDesignator=R2"));
-            Assert.Equal("下料", (string)JObject.Parse(host.GetText("MasterBiz/findItemRoutingSteps?itemId=913240&routingDes=R2"))["rows"][0]["OperationDescription"]);
+            var step = JObject.Parse(host.GetText("MasterBiz/findItemRoutingSteps?itemId=913240&routingDes=R2"))["rows"][0];
+            Assert.Equal("下料|总公司", step["OperationDescription"] + "|" + step["BUName"]);
             Assert.Equal(2, (int)JObject.Parse(host.GetText("MaterialBiz/findMaterialRelationLst?materiaId=913240&bomDesignator=R2"))["total"]);
             Assert.Equal("版本名称不能重复", host.GetText("MaterialBiz/copyRouting?materialId=913240&alternateRoutingDesignator=R2"));
             Assert.Equal("版本名称不能为空", host.GetText("MaterialBiz/copyRouting?materialId=913240"));
