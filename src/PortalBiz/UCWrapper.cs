@@ -314,9 +314,7 @@ namespace PortalBiz
 			{
 				o["attributes"] = "{\"IfEnd\":" + o["IfEnd"].ToString() + "}";
 				var pcd = ValueProc.AsString(o["ProjCode"]);
-				// flg is not passed on, so it drops to its default of 1 and the non-admin filter
-				// applies at every deeper level.
-				JArray ch = UCWrapper.GetChildProjs(allProjects, userProjects, ouid, pcd);
+				JArray ch = UCWrapper.GetChildProjs(allProjects, userProjects, ouid, pcd, flg);
 				if (ch.HasValues)
 					((JProperty)(o["Id"].Parent)).AddAfterSelf(new JProperty("children", ch));
 

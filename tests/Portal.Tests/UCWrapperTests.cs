@@ -26,7 +26,8 @@ INSERT INTO ""TsUser"" (""Iid"",""UserCode"",""UserName"",""DepartmentID"",""IsA
 INSERT INTO ""TsStation"" (""Iid"",""StationName"",""StationType"",""ParentStationID"",""OrderHierarchyCode"") VALUES (9201,'会计',0,NULL,'9201'),(9202,'主管',0,NULL,'9202'),(9203,'助理',0,9201,'92011') ON CONFLICT DO NOTHING;
 INSERT INTO ""TsStationUser"" (""Iid"",""UserID"",""StationID"",""Buid"",""IsDefault"") VALUES (9201,9291,9201,9203,0),(9202,9291,9202,9202,1),(9203,9291,9201,9204,0) ON CONFLICT DO NOTHING;
 INSERT INTO ""TkProject"" (""Iid"",""Buid"",""ProjName"",""ProjCode"",""ParentCode"",""IfEnd"",""ProjStatus"") VALUES (9201,9201,'一期','C9201.01','C9201',0,NULL),
- (9202,9201,'一期A','C9201.01.01','C9201.01',1,NULL),(9203,9201,'一期B','C9201.01.02','C9201.01',1,'关闭'),(9204,9201,'二期','C9201.02','C9201',0,NULL),(9205,9201,'二期A','C9201.02.01','C9201.02',1,NULL) ON CONFLICT DO NOTHING;");
+ (9202,9201,'一期A','C9201.01.01','C9201.01',1,NULL),(9203,9201,'一期B','C9201.01.02','C9201.01',1,'关闭'),(9204,9201,'二期','C9201.02','C9201',0,NULL),(9205,9201,'二期A','C9201.02.01','C9201.02',1,NULL),
+ (9206,9201,'二期A1','C9201.02.01.01','C9201.02.01',1,NULL) ON CONFLICT DO NOTHING;");
         }
 
         /// <summary>One statement per call: ExecuteScalar runs only the first of a batch.</summary>
@@ -80,7 +81,9 @@ INSERT INTO ""TkProject"" (""Iid"",""Buid"",""ProjName"",""ProjCode"",""ParentCo
             var mine = JArray.Parse(Get("GetFullProjs?ouid=9201"));
             Assert.Equal(new[] { "9201" }, Ids(mine));
             Assert.Equal(new[] { "9202" }, Ids(mine[0]["children"]));
-            Assert.Equal(new[] { "9201", "9204" }, Ids(JArray.Parse(Get("GetFullProjs?ouid=9201&flg=0"))));
+            var open = JArray.Parse(Get("GetFullProjs?ouid=9201&flg=0"));
+            Assert.Equal(new[] { "9201", "9204" }, Ids(open));
+            Assert.Equal(new[] { "9206" }, Ids(open[1]["children"][0]["children"]));
             host.Login();
             var all = JArray.Parse(Get("GetFullProjs?ouid=9201"));
             Assert.Equal(new[] { "9202", "9203" }, Ids(all[0]["children"]));
