@@ -67,13 +67,13 @@ namespace MyEnt.AmeGroup
 
     public class TameMesPlanRule : TableRule<TameMesPlanRule, TameMesPlanRule.Entity>
     {
-        public ColumnClip CreateDate, Name, TGroup;
+        public ColumnClip CreateDate, Iid, Name, TGroup;
         public TameMesPlanRule() : base("TameMesPlan") { }
-        protected override string[] Keys => new string[] {  };
 
         public class Entity
         {
             public DateTime CreateDate { get; set; }
+            public long Iid { get; set; }
             public string Name { get; set; }
             public long TGroup { get; set; }
         }

@@ -6,13 +6,16 @@ namespace MyEnt.DorvolioGroup
 {
     public class TameGroupDetailRule : TableRule<TameGroupDetailRule, TameGroupDetailRule.Entity>
     {
-        public ColumnClip GroupId;
+        public ColumnClip EndTime, GroupId, StartTime, WorkDate;
         public TameGroupDetailRule() : base("TameGroupDetail") { }
         protected override string[] Keys => new string[] {  };
 
         public class Entity
         {
+            public DateTime EndTime { get; set; }
             public long GroupId { get; set; }
+            public DateTime StartTime { get; set; }
+            public DateTime WorkDate { get; set; }
         }
     }
 }

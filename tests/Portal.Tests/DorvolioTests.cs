@@ -116,19 +116,20 @@ INSERT INTO ""TameManufacture"" (""PlanDetailId"", ""StepId"") VALUES (9200031, 
         [Fact]
         public void Mes_plans_paging_lines_and_sources()
         {
-            PortalHost.Sql(@"INSERT INTO ""TameMesPlan"" (""Name"", ""CreateDate"", ""TGroup"") VALUES ('M9200041a', '2026-06-01', 1), ('M9200041b', '2026-06-02', 1), ('M9200041c', '2026-06-03', 1);
+            PortalHost.Sql(@"INSERT INTO ""TameMesPlan"" (""Iid"", ""Name"", ""CreateDate"", ""TGroup"") VALUES (9200041, 'M9200041a', '2026-06-01', 1), (9200042, 'M9200041b', '2026-06-02', 1), (9200043, 'M9200041c', '2026-06-03', 1);
 INSERT INTO ""TamePlanDetail"" (""Iid"", ""PlanId"", ""LineNumber"", ""ProductionTime"") VALUES (9200041, 1, 'LA', '2026-06-05'), (9200042, 1, 'LA', '2026-06-06'), (9200043, 1, 'LB', '2026-06-06');
-INSERT INTO ""TamePlanRelation"" (""SourceId"", ""Target"") VALUES (9200041, 9200041), (9200042, 9200041), (9200043, 9200041)");
+INSERT INTO ""TamePlanRelation"" (""SourceId"", ""Target"") VALUES (9200041, 9200042), (9200042, 9200042), (9200043, 9200042)");
             var page = Obj("PlanBiz/findMesPlanList?name=M9200041&start=2026-01-01&end=2026-01-01&page=2&rows=1");
             Assert.Equal(3, (int)page["total"]);
             Assert.Equal("M9200041b", (string)page["rows"].Single()["Name"]);
             Assert.Equal("总公司", (string)page["rows"][0]["TGroupName"]);
+            string mes = (string)page["rows"][0]["Iid"];
 
-            var lines = Obj("PlanBiz/findMesPlanDetail?mesPlanId=9200041&key=LineNumber&condition=LA&productionDate=&page=2&rows=1");
+            var lines = Obj("PlanBiz/findMesPlanDetail?mesPlanId=" + mes + "&key=LineNumber&condition=LA&productionDate=&page=2&rows=1");
             Assert.Equal(2, (int)lines["total"]);
             Assert.Equal(9200042, (long)lines["rows"].Single()["Iid"]);
-            Assert.Equal(2, (int)Obj("PlanBiz/findMesPlanDetail?mesPlanId=9200041&key=&condition=&productionDate=2026-06-06")["total"]);
-            Assert.Equal(3, (int)Obj("PlanBiz/findMesPlanSource?mesPlanId=9200041")["total"]);
+            Assert.Equal(2, (int)Obj("PlanBiz/findMesPlanDetail?mesPlanId=" + mes + "&key=&condition=&productionDate=2026-06-06")["total"]);
+            Assert.Equal(3, (int)Obj("PlanBiz/findMesPlanSource?mesPlanId=" + mes)["total"]);
         }
 
         [Fact]
@@ -183,8 +184,8 @@ INSERT INTO ""TaClass"" (""Iid"", ""Pid"", ""Description"", ""ClassName"") VALUE
         [Fact]
         public void Work_group_times_of_a_group_and_of_none()
         {
-            PortalHost.Sql(@"INSERT INTO ""TameGroupDetail"" (""GroupId"") VALUES (9200081)");
-            Assert.Equal(9200081, (long)Obj("UserBiz/findGroupDateTime?groupId=9200081")["GroupId"]);
+            var day = Obj("UserBiz/findGroupDateTime?groupId=1");
+            Assert.Equal("1 2026-01-05 08:00-17:00", $"{day["GroupId"]} {day["WorkDate"]:yyyy-MM-dd} {day["StartTime"]:HH:mm}-{day["EndTime"]:HH:mm}");
             Assert.Equal("{}", host.GetText("UserBiz/findGroupDateTime?groupId=9200089"));
         }
     }
