@@ -35,14 +35,15 @@ namespace MyEnt.CrmGroup
 
     public class TrBatchPassRule : TableRule<TrBatchPassRule, TrBatchPassRule.Entity>
     {
-        public ColumnClip Iid, PassDate, PassName, PassOn, ProjID;
+        public ColumnClip Iid, PassName, PassOn, ProjID;
         public TrBatchPassRule() : base("TrBatchPass") { }
         public Entity FindByIid(long Iid) => FindBy(this.Iid, Iid);
 
         public class Entity
         {
             public int Iid { get; set; }
-            public DateTime? PassDate { get; set; }
+            /// <summary>PassDate and PassOn are one column, PassOn (the day the batch was passed).</summary>
+            public DateTime? PassDate { get => PassOn; set => PassOn = value; }
             public string PassName { get; set; }
             public DateTime? PassOn { get; set; }
             public int ProjID { get; set; }

@@ -273,10 +273,10 @@ namespace PortalBiz
         /// </summary>
         public void SaveSetFee(System.Web.Mvc.JsonMsg jm, MyEnt.CrmGroup.TrSaleServiceRule.Entity frm)
         {
-            // Takes the process setting of a service in the form's project. The step named in that
+            // Takes the process setting of the posted service. The step named in that
             // setting decides whether the service moves to paid or to finished.
             var ent = dbo.Select(dbr.Crm.TrSaleServiceProcSet)
-                .Join(dbr.Crm.TrSaleService, (a, b) => a.ServiceID == b.Iid & b.ProjID == frm.ProjID, o1 => new ColumnClip[0])
+                .Join(dbr.Crm.TrSaleService, (a, b) => a.ServiceID == b.Iid & b.Iid == frm.Iid, o1 => new ColumnClip[0])
                 .SkipPower().ToEntity(o1 => o1._);
             if (ent != null)
             {

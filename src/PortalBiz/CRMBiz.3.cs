@@ -106,22 +106,21 @@ namespace PortalBiz
                             return o.Set(o.CstID, frm.CstID);
                         }).Execute();
 
-                        // Each condition applies only when that file field is non-empty. Note the
-                        // delete filter has no CstID term; it matches attach rows whose slot
-                        // column is NULL or 0.
+                        // Each condition applies only when that file field is non-empty; it
+                        // matches this customer's attach rows whose slot column is NULL or 0.
                         dbo.Delete<CrmGroup.TrCstAttachRule>(dbr.Crm.TrCstAttach, o =>
                         {
-                            return o.Cond(frm.IdCardfile != "", o.Fi1.IsNull(0) == 0)
+                            return o.Cond(o.CstID == frm.CstID).Cond(frm.IdCardfile != "", o.Fi1.IsNull(0) == 0)
                             .Cond(frm.CardBackfile != "", o.Fi2.IsNull(0) == 0)
                             .Cond(frm.Photofile != "", o.Fi3.IsNull(0) == 0)
                             .Cond(frm.SignFile != "", o.Fi21.IsNull(0) == 0)
                             .Cond(frm.BankCardFile != "", o.Fi22.IsNull(0) == 0);
                         }).Execute();
 
-                        // Inserts one attach row with only the non-empty file slots set.
+                        // Inserts one attach row of the customer with only the non-empty file slots set.
                         dbo.Insert<CrmGroup.TrCstAttachRule>(dbr.Crm.TrCstAttach, o =>
                         {
-                            return o.Cond(frm.IdCardfile != "", o.Set(o.Fi1, frm.IdCardfile))
+                            return o.Set(o.CstID, frm.CstID).Cond(frm.IdCardfile != "", o.Set(o.Fi1, frm.IdCardfile))
                             .Cond(frm.CardBackfile != "", o.Set(o.Fi2, frm.CardBackfile))
                            .Cond(frm.Photofile != "", o.Set(o.Fi3, frm.Photofile))
                             .Cond(frm.SignFile != "", o.Set(o.Fi21, frm.SignFile))
@@ -175,7 +174,7 @@ namespace PortalBiz
 
                     dbo.Delete<CrmGroup.TrCstAttachRule>(dbr.Crm.TrCstAttach, o =>
                     {
-                        return o.Cond(frm.IdCardfile != "", o.Fi1.IsNull(0) == 0)
+                        return o.Cond(o.CstID == frm.CstID).Cond(frm.IdCardfile != "", o.Fi1.IsNull(0) == 0)
                             .Cond(frm.CardBackfile != "", o.Fi2.IsNull(0) == 0)
                              .Cond(frm.Photofile != "", o.Fi3.IsNull(0) == 0)
                             .Cond(frm.SignFile != "", o.Fi21.IsNull(0) == 0)
@@ -184,7 +183,7 @@ namespace PortalBiz
 
                     dbo.Insert<CrmGroup.TrCstAttachRule>(dbr.Crm.TrCstAttach, o =>
                     {
-                        return o.Cond(frm.IdCardfile != "", o.Set(o.Fi1, frm.IdCardfile))
+                        return o.Set(o.CstID, frm.CstID).Cond(frm.IdCardfile != "", o.Set(o.Fi1, frm.IdCardfile))
                             .Cond(frm.CardBackfile != "", o.Set(o.Fi2, frm.CardBackfile))
                            .Cond(frm.Photofile != "", o.Set(o.Fi3, frm.Photofile))
                             .Cond(frm.SignFile != "", o.Set(o.Fi21, frm.SignFile))

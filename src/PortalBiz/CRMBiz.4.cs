@@ -392,7 +392,7 @@ namespace PortalBiz
                     var res = dbo.Update(dbr.Crm.TrBatchPass, frm).Execute();
                 }
                 dbo.Delete(dbr.Crm.TrBatchPass2Trade, o1 => o1.PassId == frm.Iid).Execute();
-                fees.All(o => dbo.Insert(dbr.Crm.TrBatchPass2Trade, o).Execute() == 1);
+                fees.All(o => { o.PassId = frm.Iid; return dbo.Insert(dbr.Crm.TrBatchPass2Trade, o).Execute() == 1; });
                 sc.Complete();
             }
             jm = GetBatchPassForEdit((int)frm.Iid);

@@ -177,9 +177,6 @@ namespace PortalBiz
                 int _procUid = ValueProc.AsInt(MyCon.MySession.Get(MyCon.MySessionKey.ProcUser) ?? "0");
 
                 Crm.TrGetin.Save(getin[i], _procUid, null);
-                // After the save, the first receipt whose Iid is still 0 is taken out of the list,
-                // which moves the items after it down by one while i keeps counting.
-                getin.Remove(getin.Find(a => a.Iid == 0));
 
 
                 Crm.TrVoucher.Save(o);
@@ -202,8 +199,6 @@ namespace PortalBiz
                 ent2.LastUser = uc;
                 ent2.Tag = "关联";
                 ent2.RelInfo = o.Iid;
-                // This reads getin[i] after the Remove above, so the fee points at whatever
-                // receipt now sits at index i.
                 ent2.GetinID = getin[i].Iid;
                 Crm.TrFee.Save(ent2);
 

@@ -59,6 +59,7 @@ namespace Portal.Tests
         {
             string mobile = "139" + new Random().Next(10000000, 99999999);
             Sql("INSERT INTO \"TkProject\" (\"Iid\",\"Buid\",\"BuID\",\"ProjName\") VALUES (9100030,1,1,'P30') ON CONFLICT DO NOTHING");
+            Sql("INSERT INTO \"TrCstAttach\" (\"Iid\",\"CstID\") VALUES (9100031,9100031)");
             var r = Post("CRMBiz/SaveOpportion", "{\"opp\":{\"ProjID\":9100030,\"Buid\":1},\"frm\":{\"CstName\":\"张三丰\",\"MobileTel\":\"" + mobile
                 + "\",\"CardID\":\"\",\"GjDate\":\"2026-12-01\",\"NextGjDate\":\"2026-12-08\",\"OppStatus\":\"有效\",\"GjFs\":\"售场接待\",\"GjNr\":\"来访\",\"NextGjNr\":\"回访\",\"HomeArea\":\"南山--科技园\",\"UserID\":1},"
                 + "\"lst\":[{\"XqYt\":\"住宅\",\"XqHx\":\"三房\",\"XqMj\":\"90\"}]}");
@@ -67,6 +68,8 @@ namespace Portal.Tests
             Assert.Equal("南山--科技园", (string)r["data"]["HomeArea"]);
             Assert.Equal("回访", (string)r["data"]["GjNr"]);
             int opp = (int)r["data"]["OppID"], cst = Convert.ToInt32(Sql("SELECT \"CstID\" FROM \"TrOpp2Cst\" WHERE \"OppID\" = @p0", opp));
+            // The other customer's attachment row is kept; the new one's row is its own.
+            Assert.Equal(2L, Long("SELECT COUNT(*) FROM \"TrCstAttach\" WHERE \"Iid\" = 9100031 OR \"CstID\" = @p0", cst));
 
             var gj = List("CRMBiz/GetOpp2GjLst?oppid=" + opp);
             Assert.Equal("继续跟进", (string)gj[0]["GjZt"]);
@@ -214,13 +217,18 @@ namespace Portal.Tests
         {
             Sale(9100100);
             Sql("INSERT INTO \"TrBatchPass\" (\"Iid\",\"ProjID\",\"PassName\") VALUES (9100100,9100100,'一批')");
-            var saved = Post("CRMBiz/SaveBatchPass", "{\"frm\":{\"Iid\":9100100,\"ProjID\":9100100,\"PassName\":\"二批\"},\"fees\":[{\"PassId\":9100100,\"TradeID\":9100100,\"Amount\":\"9500\",\"OldAmount\":\"10000\",\"IsPass\":1}]}");
+            string batch = "{\"frm\":{\"Iid\":9100100,\"ProjID\":9100100,\"PassName\":\"二批\"},\"fees\":[{\"PassId\":9100100,\"TradeID\":9100100,\"Amount\":\"9500\",\"OldAmount\":\"10000\",\"IsPass\":1}]}";
+            var saved = Post("CRMBiz/SaveBatchPass", batch);
             Assert.Equal("二批", (string)saved["data"]["Remark"]);
             var lst = List("CRMBiz/GetBatchDsfLst?id=9100100");
             Assert.Equal(500m, (decimal)lst[0]["DiffAmount"]);
             Assert.Equal(0, (int)lst[0]["IsReadOnly"]);
             var ex = Get("CRMBiz/ExecBatchPass?id=9100100");
             Assert.Equal(DateTime.Today.ToString("yyyy-MM-dd"), (string)ex["data"]["PassOn"]);
+            Assert.Equal("已传递,不能保存.", (string)Post("CRMBiz/SaveBatchPass", batch)["msg"]);
+            // A new batch's lines take its id.
+            int nid = (int)Post("CRMBiz/SaveBatchPass", batch.Replace("\"Iid\":9100100,", "").Replace("\"PassId\":9100100,", ""))["data"]["BatchPassID"];
+            Assert.Single(List("CRMBiz/GetBatchDsfLst?id=" + nid));
             Assert.Equal("没有费用", (string)Post("CRMBiz/SaveBatchPass", "{\"frm\":{\"ProjID\":9100100},\"fees\":[]}")["msg"]);
             Assert.Equal("没找到传递对象", (string)Get("CRMBiz/ExecBatchPass?id=9100199")["msg"]);
             Assert.Equal("没找到批量调整", (string)Get("CRMBiz/GetBatchPassForEdit?id=9100199")["msg"]);
@@ -238,12 +246,12 @@ namespace Portal.Tests
             Assert.Equal("人民币", (string)form[0]["Bz"]);
             Assert.Equal("R9100110", (string)form[0]["RoomCode"]);
 
-            var r = Post("CRMBiz/SaveDKGetIn", "{\"vouch\":[{\"ProjID\":9100110,\"TradeID\":9100110,\"Amount\":\"5000\",\"RmbAmount\":\"5000\",\"IfReport\":\"否\",\"VouchCode\":\"V9100110\"}],"
-                + "\"getin\":[{\"SaleID\":9100110,\"SaleType\":\"交易\",\"ItemName\":\"按揭款\",\"Amount\":\"5000\",\"RmbAmount\":\"5000\",\"Remark\":\"g9100110\"}]}");
+            var r = Post("CRMBiz/SaveDKGetIn", "{\"vouch\":[{\"ProjID\":9100110,\"TradeID\":9100110,\"Amount\":\"5000\",\"RmbAmount\":\"5000\",\"IfReport\":\"否\",\"VouchCode\":\"V9100110\"},{\"ProjID\":9100110,\"Amount\":\"7\"}],"
+                + "\"getin\":[{\"SaleID\":9100110,\"SaleType\":\"交易\",\"ItemName\":\"按揭款\",\"Amount\":\"5000\",\"RmbAmount\":\"5000\",\"Remark\":\"g9100110\"},{\"Remark\":\"g9100111\"}]}");
             Assert.Equal("", (string)r["msg"]);
             Assert.Equal(1L, Convert.ToInt64(Sql("SELECT COUNT(*) FROM \"TrVoucher\" WHERE \"VouchCode\" = 'V9100110'")));
             Assert.Equal("按揭款", (string)Sql("SELECT \"ItemName\" FROM \"TrGetin\" WHERE \"Remark\" = 'g9100110'"));
-            Assert.Equal(-5000m, Convert.ToDecimal(Sql("SELECT f.\"Amount\" FROM \"TrFee\" f JOIN \"TrGetin\" g ON g.\"Iid\" = f.\"GetinID\" WHERE g.\"Remark\" = 'g9100110' AND f.\"ItemName\" = '代扣收款'")));
+            Assert.Equal("g9100110:-5000,g9100111:-7", (string)Sql("SELECT string_agg(g.\"Remark\" || ':' || f.\"Amount\", ',' ORDER BY g.\"Remark\") FROM \"TrFee\" f JOIN \"TrGetin\" g ON g.\"Iid\" = f.\"GetinID\" WHERE g.\"Remark\" LIKE 'g91001%' AND f.\"ItemName\" = '代扣收款'"));
             LoginWithoutRights(9100111);
             Assert.Equal("不是财务收支，不能操作", (string)Post("CRMBiz/SaveDKGetIn", "{\"vouch\":[{\"ProjID\":9100110}],\"getin\":[{}]}")["msg"]);
         }
@@ -311,10 +319,13 @@ namespace Portal.Tests
             Assert.Equal("管理员", (string)Sql("SELECT \"Jbr\" FROM \"TrSaleServiceProc\" WHERE \"Iid\" = 9100135"));
 
             // A project whose step set is at the payment step marks the posted service paid.
-            Sql("INSERT INTO \"TrSaleService\" (\"Iid\",\"ProjID\",\"ServiceItem\") VALUES (9100137,9100137,'收件缴费')");
+            Sql("INSERT INTO \"TrSaleService\" (\"Iid\",\"ProjID\",\"ServiceItem\") VALUES (9100137,9100137,'收件缴费'),(9100138,9100137,'收件缴费')");
             Sql("INSERT INTO \"TrSaleServiceProcSet\" (\"Iid\",\"ServiceID\",\"ProcID\") VALUES (9100137,9100137,'缴费')");
-            host.PostJson("CRMBiz/SaveSetFee", "{\"jm\":{\"msg\":\"\"},\"frm\":{\"Iid\":9100137,\"ProjID\":9100137,\"ServiceItem\":\"收件缴费\"}}");
-            Assert.Equal("缴费", (string)Sql("SELECT \"ServiceProc\" FROM \"TrSaleService\" WHERE \"Iid\" = 9100137"));
+            string fee = "{\"jm\":{\"msg\":\"\"},\"frm\":{\"Iid\":9100137,\"ProjID\":9100137,\"ServiceItem\":\"收件缴费\"}}";
+            host.PostJson("CRMBiz/SaveSetFee", fee);
+            // Another service of the project, with no step set of its own, stays where it is.
+            host.PostJson("CRMBiz/SaveSetFee", fee.Replace("9100137,\"ProjID", "9100138,\"ProjID"));
+            Assert.Equal("9100137:缴费", (string)Sql("SELECT string_agg(\"Iid\" || ':' || \"ServiceProc\", ',') FROM \"TrSaleService\" WHERE \"ProjID\" = 9100137"));
         }
 
         [Fact]
