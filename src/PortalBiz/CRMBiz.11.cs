@@ -171,8 +171,9 @@ namespace PortalBiz
         public void GenAjLines(System.Web.Mvc.JsonMsg jm, MyCmn.XmlDictionary<string, object> ent)
         {
             var lst = new List<MyCmn.XmlDictionary<string, object>>();
-            // One receipt line is built per loan item, each from a fresh clone of the template, so
-            // the lines do not share values.
+            // One receipt line is built per loan item (an open loan fee of the template's sale),
+            // each from a fresh clone of the template, so the lines do not share values.
+            getin = LoanFees(ent);
             getin.All(o =>
             {
                 var ent1 = (MyCmn.XmlDictionary<string, object>)ent.Clone();

@@ -513,10 +513,14 @@ namespace Portal.Tests
         [Fact]
         public void Crm21_bank_loan_is_posted_with_voucher_receipt_and_service_step()
         {
-            Sql("INSERT INTO \"TrRoom\" (\"Iid\",\"ProjID\",\"No\") VALUES (9100210,9100210,'101')");
+            Sql("INSERT INTO \"TrRoom\" (\"Iid\",\"ProjID\",\"No\",\"RoomCode\") VALUES (9100210,9100210,'101','R9100210')");
+            Sql("INSERT INTO \"TrTrade\" (\"Iid\",\"RoomID\",\"CstAllName\") VALUES (9100210,9100210,'郑十')");
             Sql("INSERT INTO \"TrContract\" (\"Iid\",\"RoomID\",\"TradeID\",\"ProjID\",\"Status\") VALUES (9100210,9100210,9100210,9100210,'激活')");
             Sql("INSERT INTO \"TrSaleService\" (\"Iid\",\"ContractID\",\"ProjID\",\"ServiceItem\") VALUES (9100210,9100210,9100210,'按揭贷款')");
-            Sql("INSERT INTO \"TrFee\" (\"Iid\",\"TradeID\",\"ItemType\",\"ItemName\",\"RmbAmount\",\"RmbYe\") VALUES (9100210,9100210,'贷款类房款','按揭款',300000,300000)");
+            Sql("INSERT INTO \"TrFee\" (\"Iid\",\"TradeID\",\"ItemType\",\"ItemName\",\"RmbAmount\",\"RmbYe\",\"LastDate\") VALUES (9100210,9100210,'贷款类房款','按揭款',300000,300000,'2026-12-01')");
+            var lines = Post("CRMBiz/GenAjLines", "{\"ent\":[{\"Key\":\"SaleID\",\"Value\":9100210},{\"Key\":\"Tks\",\"Value\":\"T\"}]}")["data"];
+            Assert.Single(lines);
+            Assert.Equal("收郑十R9100210银行按揭", (string)lines[0]["Zy"]);
             Sql("INSERT INTO \"TrInvoiceDetail\" (\"Iid\",\"Status\") VALUES (9100210,'未开')");
             string post = "{\"jm\":{\"msg\":\"\"},\"transaction\":[{\"SaleID\":9100210,\"SaleType\":\"交易\",\"RoomID\":9100210,\"BuID\":1,\"ProjID\":9100210,\"InvoDetailID\":9100210,\"BatchNo\":\"B9100210\",\"InvoNO\":\"N9100210\",\"Kpr\":\"出纳\"}],"
                 + "\"getin\":[{\"ItemType\":\"贷款类房款\",\"ItemName\":\"按揭款\",\"Amount\":\"300000\",\"RmbAmount\":\"300000\"}],\"tks\":\"T9100210\"}";
