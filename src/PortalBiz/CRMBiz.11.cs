@@ -171,8 +171,9 @@ namespace PortalBiz
         public void GenAjLines(System.Web.Mvc.JsonMsg jm, MyCmn.XmlDictionary<string, object> ent)
         {
             var lst = new List<MyCmn.XmlDictionary<string, object>>();
-            // One receipt line is built per loan item, each from a fresh clone of the template, so
-            // the lines do not share values.
+            // One receipt line is built per loan item (an open loan fee of the template's sale),
+            // each from a fresh clone of the template, so the lines do not share values.
+            getin = LoanFees(ent);
             getin.All(o =>
             {
                 var ent1 = (MyCmn.XmlDictionary<string, object>)ent.Clone();
@@ -273,10 +274,10 @@ namespace PortalBiz
         /// </summary>
         public void SaveSetFee(System.Web.Mvc.JsonMsg jm, MyEnt.CrmGroup.TrSaleServiceRule.Entity frm)
         {
-            // Takes the process setting of a service in the form's project. The step named in that
+            // Takes the process setting of the posted service. The step named in that
             // setting decides whether the service moves to paid or to finished.
             var ent = dbo.Select(dbr.Crm.TrSaleServiceProcSet)
-                .Join(dbr.Crm.TrSaleService, (a, b) => a.ServiceID == b.Iid & b.ProjID == frm.ProjID, o1 => new ColumnClip[0])
+                .Join(dbr.Crm.TrSaleService, (a, b) => a.ServiceID == b.Iid & b.Iid == frm.Iid, o1 => new ColumnClip[0])
                 .SkipPower().ToEntity(o1 => o1._);
             if (ent != null)
             {
