@@ -9,3 +9,6 @@ global using KnGroup = MyEnt.KnGroup;
 global using SysGroup = MyEnt.SysGroup;
 global using ViewGroup = MyEnt.ViewGroup;
 global using WrGroup = MyEnt.WrGroup;
+// The rule types of the workflow and system groups, which ProcessBiz names without a using.
+global using MyEnt.WrGroup;
+global using MyEnt.SysGroup;

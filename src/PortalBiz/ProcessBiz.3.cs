@@ -3,8 +3,6 @@ using Activiti.RESTSevice.Form;
 using MyCmn;
 using MyCon;
 using MyEnt;
-using MyEnt.WrGroup;
-using MyEnt.SysGroup;
 using MyOql;
 using Newtonsoft.Json.Linq;
 using Portal.Areas.OA.Models;
@@ -279,14 +277,6 @@ namespace PortalBiz
                         properties.Add(new FormProperty2("step", "1"));
                         properties.Add(new FormProperty2("condition", "Started"));
                         properties.Add(new FormProperty2("tenantCode", TenantCode));
-                        //第一步的办理人：引擎为每个账号开一个UserTask
-                        string assignees = "";
-                        foreach (string code in dbo.Select(dbr.View.VWRInstStepFull, o => o.UserCode).Where(o => o.InstId == id & o.Seq == 1).SkipPower().ToEntityList<string>())
-                            if (code != null) assignees += (assignees == "" ? "" : ",") + code + (TenantCode != "FC" ? "@" + TenantCode : "");
-                        properties.Add(new FormProperty2("assignees", assignees));
-                        //待办显示的描述："描述|简述"，取表单的主题
-                        string subject = inst.FormData != null && inst.FormData.StartsWith("{") ? (string)JObject.Parse(inst.FormData)["Subject"] : inst.FormData;
-                        properties.Add(new FormProperty2("description", subject + "|" + subject));
                         //processInstance
                         Activiti.RESTSevice.Runtime.ProcessInstance processInstance = Activiti.RESTSevice.Form.Form.SubmitFormDataToStartProcess(ActivitiUrl, UserAccount, ActivitiDefaultPassword, processDefinition.id, properties, "");
                         if (processInstance.id != null && processInstance.id != "")

@@ -35,17 +35,22 @@ namespace ActivitiServer
     /// Process instances whose tasks are one "UserTask" per code in the variable assignees, described
     /// by the variable description. Completing a task writes it to history with delete reason
     /// "completed"; the instance ends when none of its tasks is left open.
+    /// A WorkRelation instance (the definition key ProcessDefinitionKey) runs the portal instance of
+    /// its variable processToken step by step instead: a "CancelTask" for the starter, and one
+    /// UserTask per assignee of the current step, read from the portal's database.
     /// </summary>
     class Engine
     {
         static readonly Dictionary<string, string> taskSorts = new Dictionary<string, string> { ["id"] = "cast(t.ID_ as bigint)", ["createTime"] = "t.CREATE_TIME_" };
         static readonly Dictionary<string, string> historicSorts = new Dictionary<string, string> { ["id"] = "cast(t.ID_ as bigint)", ["startTime"] = "t.START_TIME_", ["endTime"] = "t.END_TIME_" };
-        readonly string connectionString, root;
+        readonly string connectionString, portal, root, workKey;
 
-        public Engine(string connectionString, string root)
+        public Engine(string connectionString, string portal, string root, string workKey)
         {
             this.connectionString = connectionString;
+            this.portal = portal;
             this.root = root;
+            this.workKey = workKey;
         }
 
         NpgsqlConnection Open()
@@ -93,15 +98,17 @@ namespace ActivitiServer
                 Command(c, "insert into ACT_HI_PROCINST (ID_, PROC_INST_ID_, PROC_DEF_ID_, BUSINESS_KEY_, START_USER_ID_, START_TIME_) values (@p0, @p0, @p1, @p2, @p3, @p4)",
                     id, definitionId, businessKey, user, now).ExecuteNonQuery();
                 SetVariables(c, id, variables);
-                string description = variables.LastOrDefault(v => v.Key == "description").Value;
-                string assignees = variables.LastOrDefault(v => v.Key == "assignees").Value ?? "";
-                foreach (string code in assignees.Split(',').Select(a => a.Trim()).Where(a => a != ""))
+                if (IsWork(c, definitionId))
                 {
-                    Command(c, @"with t as (insert into ACT_RU_TASK (ID_, PROC_DEF_ID_, PROC_INST_ID_, NAME_, DESCRIPTION_, ASSIGNEE_, CREATE_TIME_)
-                        values (nextval('act_id_seq')::text, @p0, @p1, 'UserTask', @p2, @p3, @p4) returning *)
-                        insert into ACT_HI_TASKINST (ID_, PROC_DEF_ID_, PROC_INST_ID_, NAME_, DESCRIPTION_, ASSIGNEE_, START_TIME_)
-                        select ID_, PROC_DEF_ID_, PROC_INST_ID_, NAME_, DESCRIPTION_, ASSIGNEE_, CREATE_TIME_ from t",
-                        definitionId, id, description, code, now).ExecuteNonQuery();
+                    OpenTask(c, definitionId, id, "CancelTask", null, user, now);
+                    OpenStep(c, definitionId, id, 1, now);
+                }
+                else
+                {
+                    string description = variables.LastOrDefault(v => v.Key == "description").Value;
+                    string assignees = variables.LastOrDefault(v => v.Key == "assignees").Value ?? "";
+                    foreach (string code in assignees.Split(',').Select(a => a.Trim()).Where(a => a != ""))
+                        OpenTask(c, definitionId, id, "UserTask", description, code, now);
                 }
                 tx.Commit();
                 return new JObject
@@ -111,6 +118,47 @@ namespace ActivitiServer
                     ["processDefinitionUrl"] = root + "repository/process-definitions/" + definitionId, ["tenantId"] = "", ["variables"] = new JArray(),
                 };
             }
+        }
+
+        bool IsWork(NpgsqlConnection c, string definitionId) =>
+            Command(c, "select 1 from ACT_RE_PROCDEF where ID_ = @p0 and KEY_ = @p1", definitionId, workKey).ExecuteScalar() != null;
+
+        static void OpenTask(NpgsqlConnection c, string definitionId, string instance, string name, string description, string assignee, DateTime now)
+        {
+            Command(c, @"with t as (insert into ACT_RU_TASK (ID_, PROC_DEF_ID_, PROC_INST_ID_, NAME_, DESCRIPTION_, ASSIGNEE_, CREATE_TIME_)
+                values (nextval('act_id_seq')::text, @p0, @p1, @p2, @p3, @p4, @p5) returning *)
+                insert into ACT_HI_TASKINST (ID_, PROC_DEF_ID_, PROC_INST_ID_, NAME_, DESCRIPTION_, ASSIGNEE_, START_TIME_)
+                select ID_, PROC_DEF_ID_, PROC_INST_ID_, NAME_, DESCRIPTION_, ASSIGNEE_, CREATE_TIME_ from t",
+                definitionId, instance, name, description, assignee, now).ExecuteNonQuery();
+        }
+
+        static string Text(NpgsqlConnection c, string instance, string name) =>
+            Command(c, "select TEXT_ from ACT_RU_VARIABLE where PROC_INST_ID_ = @p0 and NAME_ = @p1", instance, name).ExecuteScalar() as string;
+
+        /// <summary>
+        /// Opens one UserTask per assignee of step seq of the portal instance (processToken), each code
+        /// with "@tenant" unless the tenant is FC, described "subject|subject" from its FormData, and
+        /// sets the variable step; false when the portal instance has no such step.
+        /// </summary>
+        bool OpenStep(NpgsqlConnection c, string definitionId, string instance, int seq, DateTime now)
+        {
+            long token = long.Parse(Text(c, instance, "processToken"));
+            string tenant = Text(c, instance, "tenantCode"), formData;
+            var codes = new List<string>();
+            using (var p = new NpgsqlConnection(portal))
+            {
+                p.Open();
+                if (Command(p, @"select 1 from ""TwrInstStep"" where ""InstId"" = @p0 and ""Seq"" = @p1", token, seq).ExecuteScalar() == null) return false;
+                using (var r = Command(p, @"select distinct ""UserCode"" from ""VWRInstStepFull"" where ""InstId"" = @p0 and ""Seq"" = @p1 and ""UserCode"" is not null", token, seq).ExecuteReader())
+                {
+                    while (r.Read()) codes.Add(r.GetString(0));
+                }
+                formData = Command(p, @"select ""FormData"" from ""TwrInst"" where ""Iid"" = @p0", token).ExecuteScalar() as string;
+            }
+            string subject = formData != null && formData.StartsWith("{") ? (string)JObject.Parse(formData)["Subject"] : formData;
+            foreach (string code in codes) OpenTask(c, definitionId, instance, "UserTask", subject + "|" + subject, tenant == "FC" ? code : code + "@" + tenant, now);
+            SetVariables(c, instance, new List<KeyValuePair<string, string>> { new KeyValuePair<string, string>("step", seq.ToString()) });
+            return true;
         }
 
         static void SetVariables(NpgsqlConnection c, string instance, List<KeyValuePair<string, string>> variables)
@@ -124,18 +172,36 @@ namespace ActivitiServer
             }
         }
 
-        /// <summary>Completes an open task after setting the given variables on its instance.</summary>
+        /// <summary>
+        /// Completes an open task after setting the given variables on its instance. In a WorkRelation
+        /// instance the CancelTask or the condition "Rejected" ends the instance and its open tasks, and
+        /// the last open UserTask completed with condition "OK" opens the next step, or ends the
+        /// instance after the last.
+        /// </summary>
         public void Complete(string taskId, List<KeyValuePair<string, string>> variables)
         {
             using (var c = Open())
             using (var tx = c.BeginTransaction())
             {
-                string instance = Command(c, "select PROC_INST_ID_ from ACT_RU_TASK where ID_ = @p0", taskId).ExecuteScalar() as string ?? throw new Status(404, "No task " + taskId);
+                string instance, name, definitionId;
+                using (var r = Command(c, "select PROC_INST_ID_, NAME_, PROC_DEF_ID_ from ACT_RU_TASK where ID_ = @p0", taskId).ExecuteReader())
+                {
+                    if (!r.Read()) throw new Status(404, "No task " + taskId);
+                    instance = r.GetString(0); name = r[1] as string; definitionId = r.GetString(2);
+                }
                 SetVariables(c, instance, variables);
                 DateTime now = DateTime.Now;
+                const string end = "update ACT_HI_TASKINST set END_TIME_ = @p1, DURATION_ = cast(extract(epoch from (@p1 - START_TIME_)) * 1000 as bigint), DELETE_REASON_ = ";
                 Command(c, @"delete from ACT_RU_TASK where ID_ = @p0;
-                    update ACT_HI_TASKINST set END_TIME_ = @p1, DURATION_ = cast(extract(epoch from (@p1 - START_TIME_)) * 1000 as bigint), DELETE_REASON_ = 'completed' where ID_ = @p0;",
-                    taskId, now).ExecuteNonQuery();
+                    " + end + "'completed' where ID_ = @p0;", taskId, now).ExecuteNonQuery();
+                string condition = variables.LastOrDefault(v => v.Key == "condition").Value;
+                if (IsWork(c, definitionId) && (name == "CancelTask" || condition == "Rejected" || (condition == "OK"
+                    && Command(c, "select 1 from ACT_RU_TASK where PROC_INST_ID_ = @p0 and NAME_ = 'UserTask'", instance).ExecuteScalar() == null
+                    && !OpenStep(c, definitionId, instance, int.Parse(Text(c, instance, "step")) + 1, now))))
+                {
+                    Command(c, end + @"'deleted' where ID_ in (select ID_ from ACT_RU_TASK where PROC_INST_ID_ = @p0);
+                        delete from ACT_RU_TASK where PROC_INST_ID_ = @p0;", instance, now).ExecuteNonQuery();
+                }
                 Command(c, @"update ACT_HI_PROCINST set END_TIME_ = @p1 where ID_ = @p0 and not exists (select 1 from ACT_RU_TASK where PROC_INST_ID_ = @p0);
                     delete from ACT_RU_VARIABLE where PROC_INST_ID_ = @p0 and not exists (select 1 from ACT_RU_TASK where PROC_INST_ID_ = @p0);",
                     instance, now).ExecuteNonQuery();

@@ -25,7 +25,7 @@ namespace ActivitiServer
         static string root, password;
         static Engine engine;
 
-        /// <summary>args[0]: the portal's Web.config (ActivitiUrl, ActivitiDefaultPassword, connection string rt).</summary>
+        /// <summary>args[0]: the portal's Web.config (ActivitiUrl, ActivitiDefaultPassword, ProcessDefinitionKey, connection string rt).</summary>
         static void Main(string[] args)
         {
             var config = XDocument.Load(args[0]);
@@ -33,7 +33,7 @@ namespace ActivitiServer
             string rt = config.Descendants("connectionStrings").Elements("add").First(e => (string)e.Attribute("name") == "rt").Attribute("connectionString").Value;
             root = Setting("ActivitiUrl");
             password = Setting("ActivitiDefaultPassword");
-            engine = new Engine(rt.Replace("RuntimeC", "Activiti"), root);
+            engine = new Engine(rt.Replace("RuntimeC", "Activiti"), rt, root, Setting("ProcessDefinitionKey"));
 
             var listener = new HttpListener();
             listener.Prefixes.Add(root);
@@ -91,7 +91,7 @@ namespace ActivitiServer
 
             if (call == "POST login")
             {
-                return new JObject { ["success"] = !string.IsNullOrEmpty((string)body["userId"]) && (string)body["password"] == password };
+                return new JObject { ["success"] = Account((string)body["userId"]) && (string)body["password"] == password };
             }
             string user = User(request);
             switch (call)
@@ -137,13 +137,16 @@ namespace ActivitiServer
             return JToken.ReadFrom(reader) as JObject ?? throw new Status(400, "A JSON object is expected");
         }
 
+        /// <summary>An account is a user code, with "@tenant" or without: "" and "@tenant" are none.</summary>
+        static bool Account(string userId) => !string.IsNullOrEmpty(userId) && !userId.StartsWith("@");
+
         /// <summary>The Basic credentials' user; every call but login needs the engine password.</summary>
         static string User(HttpListenerRequest request)
         {
             string header = request.Headers["Authorization"] ?? "";
             string[] credentials = header.StartsWith("Basic ")
                 ? Encoding.UTF8.GetString(Convert.FromBase64String(header.Substring(6))).Split(new[] { ':' }, 2) : new string[0];
-            if (credentials.Length != 2 || credentials[0] == "" || credentials[1] != password) throw new Status(401, "Unauthorized");
+            if (credentials.Length != 2 || !Account(credentials[0]) || credentials[1] != password) throw new Status(401, "Unauthorized");
             return credentials[0];
         }
 
