@@ -195,7 +195,9 @@ namespace MyEnt.WrGroup
 
     public class TwrInstRule : TableRule<TwrInstRule, TwrInstRule.Entity>
     {
-        public ColumnClip BusinessGUID, CreatedDate, Creator, DefId, FormData, Iid, InstId, IsEnabled, IsNewest, ModelId, ModifiedDate, OuId, PEId, SUId, SearchText, SearchTextLanguage, SeqPos, StationAndBUId, Status, Version;
+        public ColumnClip BusinessGUID, CreatedDate, Creator, DefId, FormData, Iid, InstId, IsEnabled, IsNewest, ModelId, ModifiedDate, OuId, PEId, SUId, SearchText, SearchTextLanguage, SeqPos, Status, Version;
+        /// <summary>The post (TsStationUser) the instance is filed under: SaveProcessSU's SUId by the name its readers use.</summary>
+        public ColumnClip StationAndBUId => SUId;
         public TwrInstRule() : base("TwrInst") { }
         public Entity FindByIid(long Iid) => FindBy(this.Iid, Iid);
 
@@ -218,7 +220,6 @@ namespace MyEnt.WrGroup
             public string SearchText { get; set; }
             public string SearchTextLanguage { get; set; }
             public int SeqPos { get; set; }
-            public int StationAndBUId { get; set; }
             public int Status { get; set; }
             public string Version { get; set; }
         }
