@@ -589,9 +589,9 @@ namespace PortalBiz
         public static int EndInformTasks(long id,long assigneeId)
         {
             var processInst = dbr.Wr.TwrInst.FindByIid(id);
-            // Reads the id of the first step row of the instance id. A null or non-positive result
-            // skips all closing.
-            var stepIds = dbr.Wr.TwrInstStep.Select(o => o.Iid).Join<TwrInstRule>(dbr.Wr.TwrInst, (a, b) => a.InstId == b.Iid).Where(o => dbr.Wr.TwrInst.Iid == id).Take(1).ToScalar();
+            // Reads the id of the current step row (Seq == SeqPos) of the instance id. A null or
+            // non-positive result skips all closing.
+            var stepIds = dbr.Wr.TwrInstStep.Select(o => o.Iid).Join<TwrInstRule>(dbr.Wr.TwrInst, (a, b) => a.InstId == b.Iid).Where(o => dbr.Wr.TwrInst.Iid == id & o.Seq == dbr.Wr.TwrInst.SeqPos).Take(1).ToScalar();
             if ((long)stepIds > 0)
             {
                 // Closes tasks assigned to assigneeId for this step, acting as that user so the

@@ -248,7 +248,7 @@ namespace PortalBiz
 
             if (isProofreadingAllowed || isNgPRAllowed)
             {
-                // A proofreading run counts as active only while the instance is in Status 4 and
+                // A proofreading run counts as active only while its record is open (Status 1) and
                 // the newest record belongs to the current step.
                 var objProofReader = dbo.Select<TwrProofReadRule>(dbr.Wr.TwrProofRead, 
                         o => new ColumnClip[] { 
@@ -260,7 +260,7 @@ namespace PortalBiz
                         ).LeftJoin<TsUserRule>(dbr.Sys.TsUser,
                             (a,b) => a.ProofReaderId == b.Iid, 
                             o => new ColumnClip[] { o.UserName, o.UserCode }
-                        ).Where(o => dbr.Wr.TwrInst.Status == 4 
+                        ).Where(o => o.Status == 1 
                         & o.InstId == id 
                         & o.InstStepId == processStepId
                         & o.IsNewest == 1

@@ -33,7 +33,7 @@ namespace PortalBiz
         {
             JsonMsg msg = new JsonMsg();
             long prid = dbo.SkipPower(dbo.Select<TwrProofReadRule>(dbr.Wr.TwrProofRead,
-            o => new ColumnClip(o.Iid.IsNull(0))).Where(o => o.InstId == id).Take(1)).ToScalar();
+            o => new ColumnClip(o.Iid.IsNull(0))).Where(o => o.InstId == id & o.IsNewest == 1).Take(1)).ToScalar();
             if (!(prid > 0))
             {
                 msg.msg = "未查找到校稿记录！";
@@ -76,7 +76,7 @@ namespace PortalBiz
         }
         public static string ExitProofreading(long id)
         {
-            int ret = dbo.Update<TwrProofReadRule>(dbr.Wr.TwrProofRead, o => o.Status == 2, o => o.Iid == id).Execute();
+            int ret = dbo.Update<TwrProofReadRule>(dbr.Wr.TwrProofRead, o => o.Status == 2, o => o.InstId == id & o.Status == 1).Execute();
             string msg = GetProofreadingInfo(id);
             return msg;
         }
