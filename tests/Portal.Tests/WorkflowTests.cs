@@ -10,32 +10,38 @@ namespace Portal.Tests
         readonly PortalHost host;
         public WorkflowTests(PortalHost host) { this.host = host; }
 
-        /// <summary>Users base+1..base+3 (codes wf{base}a..c) and a one-step definition base; returns its id.</summary>
-        static long Setup(long b)
+        /// <summary>Users base+1..base+3 (codes wf{base}a..c) and a definition base of the given steps; returns its id.</summary>
+        static long Setup(long b, int steps = 1)
         {
             PortalHost.Sql(@"INSERT INTO ""TsUser"" (""Iid"",""UserCode"",""UserName"",""DepartmentID"",""IsAdmin"",""IsDisabeld"")
                 VALUES (@p0+1,'wf'||@p0||'a','甲',1,0,0),(@p0+2,'wf'||@p0||'b','乙',1,0,0),(@p0+3,'wf'||@p0||'c','丙',1,0,0);
                 INSERT INTO ""TwrDef"" (""Iid"",""ClsId"",""Name"",""Version"") VALUES (@p0,@p0,'请假','1');
-                INSERT INTO ""TwrDefStep"" (""DefId"",""Step"",""Name"",""Description"") VALUES (@p0,1,'审核','部门审核')", b);
+                INSERT INTO ""TwrDefStep"" (""DefId"",""Step"",""Name"",""Description"") SELECT @p0,s,'审核','部门审核' FROM generate_series(1,@p1) s", b, steps);
             return b;
         }
 
-        long Draft(long def, string subject, string assignees, string type = "Leave")
+        /// <summary>Drafts an instance with the assignees added to step 1 (and to step 2 when given).</summary>
+        long Draft(long def, string subject, string assignees, string type = "Leave", string step2 = null)
         {
             long id = long.Parse(host.GetText($"ProcessBiz/CreateProcess?type={type}&businessId={def * 10 + new Random().Next(9)}&defId={def}"
                 + "&formData=" + Uri.EscapeDataString("{\"Subject\":\"" + subject + "\"}")));
-            Assert.Equal("1", host.GetText($"ProcessBiz/SaveProcessStepAssigneeAdded?id={id}&step=1&assigneeIds={assignees}"));
+            string[] steps = { assignees, step2 };
+            for (int i = 0; i < 2 && steps[i] != null; i++)
+                Assert.Equal("1", host.GetText($"ProcessBiz/SaveProcessStepAssigneeAdded?id={id}&step={i + 1}&assigneeIds={steps[i]}"));
             return id;
         }
+
+        int Approve(long id, long assignee, string condition = "OK", string opinion = "同意") =>
+            (int)J(host.GetText($"ProcessBiz/Approve?id={id}&assigneeId={assignee}&condition={condition}&opinion={opinion}"))["Code"];
 
         static JObject J(string s) => JObject.Parse(s);
 
         [Fact]
         public void Flow_draft_start_todo_reassign_approve_done_history()
         {
-            long def = Setup(79100);
+            long def = Setup(79100, 2);
             host.Login();
-            long id = Draft(def, "请假单79100", "79101,79102");
+            long id = Draft(def, "请假单79100", "79101,79102", "Leave", "79101,79102");
             Assert.Equal(0, (int)J(host.GetText($"ProcessBiz/Start?id={id}"))["Code"]);
             // Each assignee sees it: REST and SQL to-do lists
             var todo = J(host.GetText("ProcessBiz/TaskToDoQuery?page=1&rows=10&UserCode=wf79100a&needCount=1"));
@@ -50,10 +56,18 @@ namespace Portal.Tests
             // Reassign b's step to c before anyone approves, then a and c approve
             Assert.Equal(0, (int)J(host.GetText($"ProcessBiz/Reassign?id={id}&userId=79102&assigneeId=79103"))["Code"]);
             Assert.Empty(J(host.GetText("ProcessBiz/TaskToDoQuery?page=1&rows=10&UserCode=wf79100b"))["rows"]);
-            Assert.Equal(0, (int)J(host.GetText($"ProcessBiz/Approve?id={id}&assigneeId=79101&condition=OK&opinion=同意"))["Code"]);
+            Assert.Equal(0, Approve(id, 79101));
+            // an hour on, the half-approved step is still one step
+            PortalHost.Sql(@"UPDATE ""TwrInst"" SET ""ModifiedDate""=now()-interval '1 hour' WHERE ""Iid""=@p0", id);
+            Assert.Equal(0, (int)J(host.GetText($"ProcessBiz/CheckProcessSteps?Id={id}"))["Code"]);
             host.Login("wf79100c");  // c approves its own task
-            Assert.Equal(0, (int)J(host.GetText($"ProcessBiz/Approve?id={id}&assigneeId=79103&condition=OK&opinion=可以"))["Code"]);
+            Assert.Equal(0, Approve(id, 79103, "OK", "可以"));
             host.Login();
+            // step 2: both its assignees see the task (REST and SQL) and approve
+            Assert.Equal("请假单79100", (string)J(host.GetText("ProcessBiz/TaskToDoQuery?page=1&rows=10&UserCode=wf79100a"))["rows"][0]["Description"]);
+            Assert.Contains("请假单79100", host.GetText("ProcessBiz/TaskToDoQuery1?page=1&rows=10&UserCode=wf79100b"));
+            Assert.Equal(0, Approve(id, 79101));
+            Assert.Equal(0, Approve(id, 79102));
             // Done lists (REST and SQL), history and the header
             Assert.Equal("请假单79100", (string)J(host.GetText("ProcessBiz/TaskDoneQuery?page=1&rows=10&UserCode=wf79100c&Subject="))["rows"][0]["Description"]);
             Assert.Contains("请假单79100", host.GetText("ProcessBiz/TaskDoneQuery1?page=1&rows=10&UserCode=wf79100a"));
@@ -61,9 +75,9 @@ namespace Portal.Tests
             Assert.Contains("同意", history);
             Assert.Contains("可以", history);
             Assert.Contains("已通过", host.GetText($"ProcessBiz/GetProcess?processId={id}"));
-            Assert.Equal(2, (int)J(host.GetText($"ProcessBiz/GetProcessApprovals?Id={id}"))["total"]);
+            Assert.Equal(4, (int)J(host.GetText($"ProcessBiz/GetProcessApprovals?Id={id}"))["total"]);
             Assert.Contains("可以", host.GetText($"ProcessBiz/GetProcessStepAndApproval?Id={id}"));
-            Assert.Equal(1, (int)J(host.GetText($"ProcessBiz/GetProcessSteps?Id={id}"))["total"]);
+            Assert.Equal(2, (int)J(host.GetText($"ProcessBiz/GetProcessSteps?Id={id}"))["total"]);
         }
 
         [Fact]
@@ -74,11 +88,14 @@ namespace Portal.Tests
             Assert.Equal(4, (int)J(host.GetText("ProcessBiz/Start?id=99999999"))["Code"]);
             Assert.Equal(4, (int)J(host.GetText("ProcessBiz/Approve?id=99999999&assigneeId=79201&condition=OK&opinion=x"))["Code"]);
             long id = Draft(def, "单79200", "79201,79202");
+            host.GetText("Account/Logout");  // the engine takes no account without a user code
+            Assert.Equal("流程引擎登录失败", (string)J(host.GetText($"ProcessBiz/Start?id={id}"))["Message"]);
+            host.Login();
             Assert.Equal(0, (int)J(host.GetText($"ProcessBiz/Start?id={id}"))["Code"]);
             Assert.Equal(5, (int)J(host.GetText($"ProcessBiz/Start?id={id}"))["Code"]);
             // c has no task on this process
             Assert.Equal("没有需要您审批的任务", (string)J(host.GetText($"ProcessBiz/Approve?id={id}&assigneeId=79203&condition=OK&opinion=x"))["Message"]);
-            Assert.Equal(0, (int)J(host.GetText($"ProcessBiz/Approve?id={id}&assigneeId=79201&condition=OK&opinion=ok"))["Code"]);
+            Assert.Equal(0, Approve(id, 79201));
             // once a step has an approval its other assignees can no longer be reassigned
             Assert.Equal("不允许改派", (string)J(host.GetText($"ProcessBiz/Reassign?id={id}&userId=79202&assigneeId=79203"))["Message"]);
             Assert.Contains("\"text\":\"乙\"", host.GetText($"ProcessBiz/GetProcessActiveAssignee?id={id}"));
@@ -86,6 +103,14 @@ namespace Portal.Tests
             Assert.Equal("1", host.GetText("ProcessBiz/Abandon?id=99999999&opinion=x"));
             Assert.Equal("0", host.GetText($"ProcessBiz/Abandon?id={id}&opinion=撤回"));
             Assert.Contains("单79200", host.GetText("ProcessBiz/ProcessQuery?page=1&rows=10&UserId=1&Type=ProcessWithdrawed&QueryString=79200"));
+            Assert.Empty(J(host.GetText("ProcessBiz/TaskToDoQuery?page=1&rows=10&UserCode=wf79200b"))["rows"]);
+            // another is rejected at step 1: it ends with the other assignee's task
+            id = Draft(def, "驳回79200", "79201,79202", "Trip");
+            host.GetText($"ProcessBiz/Start?id={id}");
+            Assert.Equal(0, Approve(id, 79202, "Rejected"));
+            Assert.Contains("驳回79200", host.GetText("ProcessBiz/ProcessQuery?page=1&rows=10&UserId=1&Type=ProcessRejected&QueryString=79200"));
+            Assert.Contains("驳回流程(1)", host.GetText("ProcessBiz/Count"));
+            Assert.Empty(J(host.GetText("ProcessBiz/TaskToDoQuery?page=1&rows=10&UserCode=wf79200a"))["rows"]);
         }
 
         [Fact]
@@ -103,7 +128,6 @@ namespace Portal.Tests
             Assert.Contains("79301", added);
             Assert.DoesNotContain(":2}", added);
             Assert.Equal(0, (int)J(host.GetText($"ProcessBiz/CheckProcessSteps?Id={id}"))["Code"]);
-            Assert.Equal("1", host.GetText($"ProcessBiz/SaveProcessSU?id={id}&SUId=5"));
             // a finished instance is drafted again as a new version
             PortalHost.Sql(@"UPDATE ""TwrInst"" SET ""Status""=5 WHERE ""Iid""=@p0", id);
             long id2 = long.Parse(host.GetText(create));
@@ -115,9 +139,13 @@ namespace Portal.Tests
         public void Header_control_and_engine_id_of_a_started_process()
         {
             long def = Setup(79400);
+            // the definition's step goes to the post 经理, which user 1 holds
+            PortalHost.Sql(@"INSERT INTO ""TsStation"" (""Iid"",""StationName"") VALUES (79400,'经理');
+                INSERT INTO ""TsStationUser"" (""Iid"",""StationID"",""Buid"",""UserID"") VALUES (79400,79400,1,1);
+                INSERT INTO ""TwrDefStepCls"" (""Iid"",""DefId"",""Step"",""Name"") VALUES (79400,79400,1,'审核');
+                INSERT INTO ""TwrDefStepAssigneeCls"" (""DefStepId"",""StationId"",""BUId"") VALUES (79400,79400,1)");
             host.Login();
             long id = Draft(def, "单79400", "79401");
-            PortalHost.Sql(@"INSERT INTO ""TwrInstStepAssignee"" (""InstStepId"",""UserId"",""GroupId"") SELECT ""Iid"", 1, 1 FROM ""TwrInstStep"" WHERE ""InstId""=@p0", id);
             Assert.Equal("0", (string)J(host.GetText($"ProcessBiz/GetControlInfo?id={id}"))["IsApproveAllowed"]);
             host.GetText($"ProcessBiz/Start?id={id}");
             Assert.Equal(1, (int)J(host.GetText($"ProcessBiz/GetControlInfo?id={id}"))["IsApproveAllowed"]);
@@ -133,12 +161,13 @@ namespace Portal.Tests
             Assert.Equal("/portal/oa/process/process.aspx?id=" + id, host.GetText($"ProcessBiz/GetBusinessUrl?id={id}"));
             Assert.Contains("单79400", host.GetText("ProcessBiz/ProcessQuery?page=1&rows=10&UserId=1&Type=ProcessStarted&QueryString=79400"));
             Assert.Contains("单79400", host.GetText("ProcessBiz/ProcessQuery?page=1&rows=50&UserId=1&Type=ProcessAll&QueryString="));
-            PortalHost.Sql(@"INSERT INTO ""TsStation"" (""Iid"",""StationName"") VALUES (79400,'经理');
-                INSERT INTO ""TsStationUser"" (""Iid"",""StationID"",""Buid"",""UserID"") VALUES (79400,79400,1,1);
-                UPDATE ""TwrInst"" SET ""StationAndBUId""=79400 WHERE ""Iid""=@p0", id);
+            Assert.Equal("1", host.GetText($"ProcessBiz/SaveProcessSU?id={id}&SUId=79400"));
             Assert.Equal("经理---总公司", host.GetText($"ProcessBiz/GetSUInfo?processId={id}"));
             Assert.Equal("经理----总公司", host.GetText($"ProcessBiz/GetProcessStationAndBU?processId={id}"));
             Assert.Equal("经理----总公司", (string)J(host.GetText($"ProcessBiz/GetBasicInfo?id={id}"))["StationAndBU"]);
+            // the added assignee approves: the post's holder is passed over
+            Assert.Equal(0, Approve(id, 79401));
+            Assert.Contains("admin|管理员|Jumped|", host.GetText($"ProcessBiz/GetProcessStepsAndApprovals?Id={id}"));
         }
 
         [Fact]
@@ -163,11 +192,12 @@ namespace Portal.Tests
         [Fact]
         public void Negotiate_saves_and_sends_an_inform_task()
         {
-            long def = Setup(79600);
+            long def = Setup(79600, 2);
             host.Login();
-            long id = Draft(def, "单79600", "79601");
+            long id = Draft(def, "单79600", "79601", "Leave", "79601");
             host.GetText($"ProcessBiz/Start?id={id}");
-            var r = J(host.GetText($"ProcessBiz/Negotiate?id={id}&_step=1&assigneeId=79601&srcAssigneeId=79601&destAssigneeId=79602&opinion=请看看"));
+            Assert.Equal(0, Approve(id, 79601));  // negotiated at step 2
+            var r = J(host.GetText($"ProcessBiz/Negotiate?id={id}&_step=2&assigneeId=79601&srcAssigneeId=79601&destAssigneeId=79602&opinion=请看看"));
             Assert.Equal(0, (int)r["Code"]);
             Assert.Contains("收到甲的协商意见", host.GetText("ProcessBiz/TaskToDoQuery?page=1&rows=10&UserCode=wf79600b&Type=InformTask"));
             Assert.Contains("请看看", host.GetText($"ProcessBiz/GetProcessNegotiations?Id={id}"));
@@ -222,13 +252,20 @@ namespace Portal.Tests
             long id = Draft(def, "单79800", "79801", "HR79800");
             Assert.False((bool)J(host.GetText($"ProcessBiz/GetProofreadingInfo?id={id}"))["IsProofreadingAllowed"]);
             PortalHost.Sql(@"INSERT INTO ""TsLookup"" (""Channel"",""Value"",""Name"") VALUES ('BusinessType','HR79800','HR');
-                UPDATE ""TwrInstStep"" SET ""IsO2mTrans""=1, ""PassCount""=1 WHERE ""InstId""=@p0", id);
+                UPDATE ""TwrInstStep"" SET ""IsO2mTrans""=1, ""PassCount""=1 WHERE ""InstId""=@p0;
+                SELECT setval(pg_get_serial_sequence('""TwrProofRead""','Iid'), 79800)", id);  // run ids apart from instance ids
             Assert.True((bool)J(host.GetText($"ProcessBiz/GetProofreadingInfo?id={id}"))["IsProofreadingAllowed"]);
-            Assert.True((bool)J(host.GetText($"ProcessBiz/TryProofreading?id={id}"))["IsProofreading"]);
+            for (int i = 0; i < 2; i++)  // a second try joins the run under way
+                Assert.True((bool)J(host.GetText($"ProcessBiz/TryProofreading?id={id}"))["IsProofreading"]);
+            Assert.Equal(1L, PortalHost.Sql(@"SELECT count(*) FROM ""TwrProofRead"" WHERE ""InstId""=@p0", id));
+            // exiting ends the run; the next try opens version 2, where saving writes
+            Assert.False((bool)J(host.GetText($"ProcessBiz/ExitProofreading?id={id}"))["IsProofreading"]);
+            host.GetText($"ProcessBiz/TryProofreading?id={id}");
             Assert.Contains("\"msg\":\"\"", host.PostText("ProcessBiz/SaveProofreading", new System.Collections.Generic.Dictionary<string, string> { ["id"] = id.ToString(), ["data"] = "校后" }));
             Assert.Equal("校后", PortalHost.Sql(@"SELECT ""SearchText"" FROM ""TwrInst"" WHERE ""Iid""=@p0", id));
+            Assert.Equal("2", PortalHost.Sql(@"SELECT r.""Version"" FROM ""TwrProofReadDetail"" d JOIN ""TwrProofRead"" r ON r.""Iid""=d.""ProofReadId"" WHERE r.""InstId""=@p0 AND d.""Data""='校后'", id));
             host.GetText($"ProcessBiz/CancelProofreading?id={id}");
-            Assert.Equal(0, PortalHost.Sql(@"SELECT ""Status"" FROM ""TwrProofRead"" WHERE ""InstId""=@p0", id));
+            Assert.Equal(0, PortalHost.Sql(@"SELECT ""Status"" FROM ""TwrProofRead"" WHERE ""InstId""=@p0 AND ""IsNewest""=1", id));
             Assert.Contains("未查找到校稿记录", host.GetText("ProcessBiz/SaveProofreading?id=99999999&data=x"));
         }
 
