@@ -43,9 +43,9 @@ namespace Portal.Controllers
             var all = new Dictionary<string, object> { { "return", result } };
             for (int i = 0; i < parameters.Length; i++)
                 if (parameters[i].ParameterType.IsByRef) all[parameters[i].Name] = args[i];
-            object message = jm >= 0 ? args[jm] : instance == null ? null : type.GetFields(BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance)
+            object message = instance == null ? null : jm >= 0 ? args[jm] : type.GetFields(BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance)
                 .Where(f => f.FieldType == typeof(JsonMsg)).Select(f => f.GetValue(instance)).FirstOrDefault();
-            if (instance != null && message != null) all["jm"] = message;
+            if (message != null) all["jm"] = message;
             if (all.Count > 1) result = all;
             // A workbook or a stream (the Excel exports) is answered as its bytes.
             if (result is NPOI.SS.UserModel.IWorkbook) { var ms = new System.IO.MemoryStream(); ((NPOI.SS.UserModel.IWorkbook)result).Write(ms); result = ms; }
