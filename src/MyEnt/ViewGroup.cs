@@ -368,7 +368,7 @@ namespace MyEnt.ViewGroup
 
     public class VrClientOppRule : TableRule<VrClientOppRule, VrClientOppRule.Entity>
     {
-        public ColumnClip Address, BankCardFile, BirthDate, BizLicence, BuyHouseTimes, CStatus, CardBackfile, CardID, CognizeAve, Competitor, Corporation, Country, CstID, CstName, CstType, Description, EduLevel, Email, FailType, Family, Gender, GfYs, Gfyt, GivenName, GjDate, GjFs, GjNr, GjNrSub, Gjxw, GzJg, GzQs, HomeArea, HomeAreaDl, HomeAreaXl, HomeTel, IdCardfile, Iid, IntentRatio, IsBmTz, IsGfJcz, JzYt, MaritalStatus, Memo, MobileTel, MtZl, Nationality, NextGjDate, NextGjNr, OfficeTel, OfficeTelFj, OfficeTelQh, OppID, OppSort, OppSource, OppStatus, Photofile, PostCode, Preferred, Probability, Remark, SignFile, StartDatetimeActive, Status, StatusReason, SurName, UserID, VipType, Work, WorkArea, WorkAreaDl, WorkAreaXl, XmGz1, XmGz2, XmGz3, XqHx, XqMj, XqTs, XqYt, Znsl;
+        public ColumnClip Address, BankCardFile, BirthDate, BizLicence, BuyHouseTimes, CStatus, CardBackfile, CardID, CognizeAve, Competitor, Corporation, Country, CstID, CstName, CstType, Description, EduLevel, Email, FailType, Family, Gender, GfYs, Gfyt, GivenName, GjDate, GjFs, GjNr, GjNrSub, Gjxw, GzJg, GzQs, HomeArea, HomeAreaDl, HomeAreaXl, HomeTel, HomeTelQh, IdCardfile, Iid, IntentRatio, IsBmTz, IsGfJcz, JzYt, MaritalStatus, Memo, MobileTel, MtZl, Nationality, NextGjDate, NextGjNr, OfficeTel, OfficeTelFj, OfficeTelQh, OppID, OppSort, OppSource, OppStatus, Photofile, PostCode, Preferred, Probability, Remark, SignFile, StartDatetimeActive, Status, StatusReason, SurName, UserID, VipType, Work, WorkArea, WorkAreaDl, WorkAreaXl, XmGz1, XmGz2, XmGz3, XqHx, XqMj, XqTs, XqYt, Znsl;
         public VrClientOppRule() : base("VrClientOpp") { }
 
         public class Entity
@@ -408,6 +408,7 @@ namespace MyEnt.ViewGroup
             public string HomeAreaDl { get; set; }
             public string HomeAreaXl { get; set; }
             public string HomeTel { get; set; }
+            public string HomeTelQh { get; set; }
             public string IdCardfile { get; set; }
             public int Iid { get; set; }
             public string IntentRatio { get; set; }

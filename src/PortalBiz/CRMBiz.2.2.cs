@@ -92,7 +92,7 @@ namespace PortalBiz
                & a.OfficeTel == frm.OfficeTel
                & a.OfficeTelFj == frm.OfficeTelFj
                & a.HomeTel == frm.HomeTel
-               & a.HomeTelQh == frm.OfficeTel
+               & a.HomeTelQh == frm.HomeTelQh
                & a.Preferred == frm.Preferred
                & a.IsGfJcz == frm.IsGfJcz
                & a.BizLicence == frm.BizLicence

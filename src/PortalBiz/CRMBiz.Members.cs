@@ -21,7 +21,7 @@ namespace PortalBiz
 
         /// <summary>The open loan fees (贷款类房款 with a balance) of the sale the template names, with the columns GenAjLines reads.</summary>
         static List<XmlDictionary<string, object>> LoanFees(XmlDictionary<string, object> ent) => dbo.SkipPower(dbr.Crm.TrFee
-            .Select(a => new ColumnClip[] { a.ItemType, a.ItemName, a.LastDate, a.Amount, a.RmbAmount, a.TradeID })
+            .Select(a => new ColumnClip[] { a.ItemType, a.ItemName, a.LastDate.IsNull(System.DateTime.Now), a.Amount, a.RmbAmount, a.TradeID })
             .LeftJoin(dbr.Crm.TrTrade, (a, b) => a.TradeID == b.Iid, o => new ColumnClip[] { o.CstAllName.As("CstName"), o.RoomID })
             .LeftJoin(dbr.Crm.TrRoom, (a, b) => dbr.Crm.TrTrade.RoomID == b.Iid, o => new ColumnClip[] { o.RoomCode })
             .Where(dbr.Crm.TrFee.TradeID == ent["SaleID"].AsInt() & dbr.Crm.TrFee.ItemType == "贷款类房款" & dbr.Crm.TrFee.RmbYe > 0)).ToDictList();

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -449,10 +450,10 @@ namespace Portal.Tests
             Sql("INSERT INTO \"TrCustomer\" (\"Iid\",\"CstName\",\"MobileTel\") VALUES (9100035,'吴一','13900035000')");
             Sql("INSERT INTO \"TrOpportunity\" (\"Iid\",\"ProjID\",\"Buid\",\"UserID\",\"IsDj\") VALUES (9100035,9100035,1,1,0)");
             Sql("INSERT INTO \"TrCstAttach\" (\"Iid\",\"CstID\",\"ProjID\",\"UserID\") VALUES (9100035,9100035,9100035,1)");
-            string form = "{\"entdf\":[{\"Key\":\"DfNum\",\"Value\":2},{\"Key\":\"GjDate\",\"Value\":\"2026-12-02\"}],\"frm\":{\"CstID\":9100035,\"CstName\":\"吴一\",\"MobileTel\":\"13900035001\",\"Xq\":[{\"XqYt\":\"商铺\",\"XqMj\":\"50\"}]},"
+            string form = "{\"entdf\":[{\"Key\":\"DfNum\",\"Value\":2},{\"Key\":\"GjDate\",\"Value\":\"2026-12-02\"}],\"frm\":{\"CstID\":9100035,\"CstName\":\"吴一\",\"MobileTel\":\"13900035001\",\"OfficeTel\":\"88000001\",\"HomeTelQh\":\"0755\",\"Xq\":[{\"XqYt\":\"商铺\",\"XqMj\":\"50\"}]},"
                 + "\"opp\":{\"Iid\":9100035,\"ProjID\":9100035,\"Buid\":1}}";
             Assert.Equal("true", Ret("CRMBiz/UpdOppMrg", form));
-            Assert.Equal("13900035001", (string)Sql("SELECT \"MobileTel\" FROM \"TrCustomer\" WHERE \"Iid\" = 9100035"));
+            Assert.Equal("13900035001:0755", (string)Sql("SELECT \"MobileTel\" || ':' || \"HomeTelQh\" FROM \"TrCustomer\" WHERE \"Iid\" = 9100035"));
             Assert.Equal(2L, Long("SELECT \"LFCount\" FROM \"TrOpportunity\" WHERE \"Iid\" = 9100035"));
             Assert.Equal("商铺", (string)Sql("SELECT \"XqYt\" FROM \"TrOpp2Xq\" WHERE \"OppID\" = 9100035"));
             // The mobile now belongs to a customer, so the same edit is refused.
@@ -535,9 +536,13 @@ namespace Portal.Tests
             Sql("INSERT INTO \"TrContract\" (\"Iid\",\"RoomID\",\"TradeID\",\"ProjID\",\"Status\") VALUES (9100210,9100210,9100210,9100210,'激活')");
             Sql("INSERT INTO \"TrSaleService\" (\"Iid\",\"ContractID\",\"ProjID\",\"ServiceItem\") VALUES (9100210,9100210,9100210,'按揭贷款')");
             Sql("INSERT INTO \"TrFee\" (\"Iid\",\"TradeID\",\"ItemType\",\"ItemName\",\"RmbAmount\",\"RmbYe\",\"LastDate\") VALUES (9100210,9100210,'贷款类房款','按揭款',300000,300000,'2026-12-01')");
-            var lines = Post("CRMBiz/GenAjLines", "{\"ent\":[{\"Key\":\"SaleID\",\"Value\":9100210},{\"Key\":\"Tks\",\"Value\":\"T\"}]}")["data"];
-            Assert.Single(lines);
+            // A loan fee with no due date takes today's date.
+            Sql("INSERT INTO \"TrFee\" (\"Iid\",\"TradeID\",\"ItemType\",\"ItemName\",\"RmbAmount\",\"RmbYe\") VALUES (9100211,9100210,'贷款类房款','公积金',1000,1000)");
+            var lines = Post("CRMBiz/GenAjLines", "{\"ent\":{\"SaleID\":9100210,\"Tks\":\"T\"}}")["data"];
+            Assert.Equal(2, lines.Count());
             Assert.Equal("收郑十R9100210银行按揭", (string)lines[0]["Zy"]);
+            Assert.Equal(DateTime.Today.ToString("yyyy-MM-dd"), (string)lines.Single(l => (string)l["ItemName"] == "公积金")["GetDate"]);
+            Sql("DELETE FROM \"TrFee\" WHERE \"Iid\" = 9100211");
             Sql("INSERT INTO \"TrInvoiceDetail\" (\"Iid\",\"Status\") VALUES (9100210,'未开')");
             string post = "{\"jm\":{\"msg\":\"\"},\"transaction\":[{\"SaleID\":9100210,\"SaleType\":\"交易\",\"RoomID\":9100210,\"BuID\":1,\"ProjID\":9100210,\"InvoDetailID\":9100210,\"BatchNo\":\"B9100210\",\"InvoNO\":\"N9100210\",\"Kpr\":\"出纳\"}],"
                 + "\"getin\":[{\"ItemType\":\"贷款类房款\",\"ItemName\":\"按揭款\",\"Amount\":\"300000\",\"RmbAmount\":\"300000\"}],\"tks\":\"T9100210\"}";

@@ -21,8 +21,8 @@ namespace Portal.Tests
         [Fact]
         public void Last_page_holds_the_remainder_and_the_bar_marks_it_current()
         {
-            // Over HTTP the pager is made from its constructor's parameters, bound by name.
-            var page = JObject.Parse(host.GetText("Pager/GetCurrentIndexItems?PageSize=10&CurrentIndex=2&Source=" + Uri.EscapeDataString(JsonConvert.SerializeObject(Items(25)))));
+            // Over HTTP the pager is made from its constructor's parameters, bound by name from a JSON body.
+            var page = JObject.Parse(host.PostJson("Pager/GetCurrentIndexItems", "{\"Source\":" + JsonConvert.SerializeObject(Items(25)) + ",\"PageSize\":10,\"CurrentIndex\":2}"));
             Assert.Equal(new[] { 20, 21, 22, 23, 24 }, page["data"].Select(r => (int)r["Iid"]).ToArray());
             string msg = (string)page["msg"];
             Assert.StartsWith("共查询到 25 条记录,当前3/<span id='PageCount'>3</span>页", msg);

@@ -67,6 +67,10 @@ namespace Portal.Controllers
             Type t = p.ParameterType.IsByRef ? p.ParameterType.GetElementType() : p.ParameterType;
             // A field holding JSON text (a DataTable as an array of rows, a list, a dictionary) is read as JSON.
             string raw = t == typeof(string) ? null : ValueProvider.GetValue(p.Name)?.AttemptedValue;
+            // A dictionary (or a list or dictionary of them) posted in a JSON body as an object, or a list as
+            // an array, is read from that JSON; Key/Value pairs bind as before.
+            var json = (HttpContext.Items[typeof(JsonBodyValueProviderFactory)] as JObject)?.GetValue(p.Name, StringComparison.OrdinalIgnoreCase);
+            if (raw == null && HoldsDictionary(t) && json != null && json is JObject == typeof(System.Collections.IDictionary).IsAssignableFrom(t)) raw = json.ToString();
             if (raw != null && (raw.StartsWith("[") || raw.StartsWith("{"))) return JsonConvert.DeserializeObject(raw, t);
             var context = new ModelBindingContext
             {
@@ -80,6 +84,8 @@ namespace Portal.Controllers
             if (value == null && (t.IsValueType || t == typeof(JsonMsg))) return Activator.CreateInstance(t);
             return value;
         }
+
+        static bool HoldsDictionary(Type t) => typeof(System.Collections.IDictionary).IsAssignableFrom(t) || t.IsGenericType && t.GetGenericArguments().Any(HoldsDictionary);
     }
 
     /// <summary>
@@ -97,7 +103,9 @@ namespace Portal.Controllers
             if (body.Trim() == "") return null;
             var reader = new JsonTextReader(new StringReader(body)) { DateParseHandling = DateParseHandling.None, FloatParseHandling = FloatParseHandling.Decimal };
             var values = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
-            Add(values, "", JToken.ReadFrom(reader));
+            JToken json = JToken.ReadFrom(reader);
+            context.HttpContext.Items[typeof(JsonBodyValueProviderFactory)] = json;
+            Add(values, "", json);
             return new DictionaryValueProvider<object>(values, CultureInfo.InvariantCulture);
         }
 
