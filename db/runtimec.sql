@@ -3074,7 +3074,9 @@ CREATE VIEW "VWRInstStepFullSeq" AS
       CASE s."Status" WHEN 1 THEN '待指定' WHEN 2 THEN '待审批' WHEN 3 THEN '已审批' ELSE '未到达' END AS "StatusName",
       NULL::text AS "Type", NULL::text AS "TypeName", 0 AS "IsEmptyAllowed",
       to_char(coalesce((SELECT max(a."OperateDate") FROM "TwrInstStepApproval" a WHERE a."InstStepId" = s."Iid" AND s."Status" = 3), now())
-        - i."ModifiedDate", 'DD HH24:MI') AS "Duration",
+        - CASE WHEN s."Seq" = 1 THEN i."CreatedDate"
+            ELSE (SELECT max(a."OperateDate") FROM "TwrInstStepApproval" a WHERE a."InstId" = s."InstId" AND a."Seq" = s."Seq" - 1) END,
+        'DD HH24:MI') AS "Duration",
       u."UserId", su."UserCode", su."UserName", u."GroupId", u."JoinType", p."Condition"
     FROM "TwrInstStep" s JOIN "TwrInst" i ON i."Iid" = s."InstId"
     LEFT JOIN "VWRInstStepUser" u ON u."InstStepId" = s."Iid" LEFT JOIN "TsUser" su ON su."Iid" = u."UserId"

@@ -37,7 +37,8 @@ namespace ActivitiServer
     /// "completed"; the instance ends when none of its tasks is left open.
     /// A WorkRelation instance (the definition key ProcessDefinitionKey) runs the portal instance of
     /// its variable processToken step by step instead: a "CancelTask" for the starter, and one
-    /// UserTask per assignee of the current step, read from the portal's database.
+    /// UserTask per assignee of the current step, read from the portal's database; it moves on when
+    /// the portal has approved the step.
     /// </summary>
     class Engine
     {
@@ -172,11 +173,22 @@ namespace ActivitiServer
             }
         }
 
+        /// <summary>Whether the current step (the variable step) of the portal instance (processToken) is approved.</summary>
+        bool StepApproved(NpgsqlConnection c, string instance)
+        {
+            using (var p = new NpgsqlConnection(portal))
+            {
+                p.Open();
+                return Command(p, @"select 1 from ""TwrInstStep"" where ""InstId"" = @p0 and ""Seq"" = @p1 and ""Status"" = 3",
+                    long.Parse(Text(c, instance, "processToken")), int.Parse(Text(c, instance, "step"))).ExecuteScalar() != null;
+            }
+        }
+
         /// <summary>
         /// Completes an open task after setting the given variables on its instance. In a WorkRelation
         /// instance the CancelTask or the condition "Rejected" ends the instance and its open tasks, and
-        /// the last open UserTask completed with condition "OK" opens the next step, or ends the
-        /// instance after the last.
+        /// a UserTask completed with condition "OK" once the portal has approved the current step ends
+        /// the step's other UserTasks and opens the next step, or ends the instance after the last.
         /// </summary>
         public void Complete(string taskId, List<KeyValuePair<string, string>> variables)
         {
@@ -195,9 +207,12 @@ namespace ActivitiServer
                 Command(c, @"delete from ACT_RU_TASK where ID_ = @p0;
                     " + end + "'completed' where ID_ = @p0;", taskId, now).ExecuteNonQuery();
                 string condition = variables.LastOrDefault(v => v.Key == "condition").Value;
-                if (IsWork(c, definitionId) && (name == "CancelTask" || condition == "Rejected" || (condition == "OK"
-                    && Command(c, "select 1 from ACT_RU_TASK where PROC_INST_ID_ = @p0 and NAME_ = 'UserTask'", instance).ExecuteScalar() == null
-                    && !OpenStep(c, definitionId, instance, int.Parse(Text(c, instance, "step")) + 1, now))))
+                bool work = IsWork(c, definitionId), approved = work && condition == "OK" && StepApproved(c, instance);
+                if (approved)
+                    Command(c, end + @"'deleted' where ID_ in (select ID_ from ACT_RU_TASK where PROC_INST_ID_ = @p0 and NAME_ = 'UserTask');
+                        delete from ACT_RU_TASK where PROC_INST_ID_ = @p0 and NAME_ = 'UserTask';", instance, now).ExecuteNonQuery();
+                if (work && (name == "CancelTask" || condition == "Rejected"
+                    || approved && !OpenStep(c, definitionId, instance, int.Parse(Text(c, instance, "step")) + 1, now)))
                 {
                     Command(c, end + @"'deleted' where ID_ in (select ID_ from ACT_RU_TASK where PROC_INST_ID_ = @p0);
                         delete from ACT_RU_TASK where PROC_INST_ID_ = @p0;", instance, now).ExecuteNonQuery();

@@ -171,6 +171,39 @@ namespace Portal.Tests
         }
 
         [Fact]
+        public void One_approval_passes_a_step_for_its_post_holders_on_the_engine_too()
+        {
+            long def = Setup(79000, 2);
+            // step 1 goes to the post 组长 (a and b), step 2 to the posts 主管 (c) and 经理 (a)
+            PortalHost.Sql(@"INSERT INTO ""TsStation"" (""Iid"",""StationName"") VALUES (79000,'组长'),(79001,'主管'),(79002,'经理');
+                INSERT INTO ""TsStationUser"" (""Iid"",""StationID"",""Buid"",""UserID"") VALUES (79000,79000,1,79001),(79001,79000,1,79002),(79002,79001,1,79003),(79003,79002,1,79001);
+                INSERT INTO ""TwrDefStepCls"" (""Iid"",""DefId"",""Step"",""Name"") VALUES (79000,79000,1,'审核'),(79001,79000,2,'审批');
+                INSERT INTO ""TwrDefStepAssigneeCls"" (""DefStepId"",""StationId"",""BUId"") VALUES (79000,79000,1),(79001,79001,1),(79001,79002,1)");
+            host.Login();
+            long id = Draft(def, "组79000", null);
+            host.GetText($"ProcessBiz/Start?id={id}");
+            Assert.Equal(0, Approve(id, 79001));
+            // b was passed over with a: b's task is gone, the step-2 holders have theirs
+            Assert.Empty(J(host.GetText("ProcessBiz/TaskToDoQuery?page=1&rows=10&UserCode=wf79000b"))["rows"]);
+            Assert.Contains("组79000", host.GetText("ProcessBiz/TaskToDoQuery1?page=1&rows=10&UserCode=wf79000c"));
+            Assert.Equal(0, Approve(id, 79003));
+            Assert.Contains("已通过", host.GetText($"ProcessBiz/GetProcess?processId={id}"));
+            string bpm = System.Configuration.ConfigurationManager.ConnectionStrings["rt"].ConnectionString.Replace("RuntimeC", "Activiti");
+            using (var conn = new Npgsql.NpgsqlConnection(bpm))
+            using (var cmd = new Npgsql.NpgsqlCommand("SELECT count(*) FROM ACT_RU_TASK WHERE PROC_INST_ID_ = @p0", conn))
+            {
+                conn.Open();
+                cmd.Parameters.AddWithValue("p0", PortalHost.Sql(@"SELECT ""PEId"" FROM ""TwrInst"" WHERE ""Iid""=@p0", id));
+                Assert.Equal(0L, (long)cmd.ExecuteScalar());
+            }
+            // each step is timed from its own start: an hour each, once step 1 is moved an hour back
+            PortalHost.Sql(@"UPDATE ""TwrInstStepApproval"" SET ""OperateDate""=""OperateDate""-interval '1 hour' WHERE ""InstId""=@p0 AND ""Seq""=1;
+                UPDATE ""TwrInst"" SET ""CreatedDate""=""CreatedDate""-interval '2 hours 1 minute' WHERE ""Iid""=@p0", id);
+            var steps = J(host.GetText($"ProcessBiz/GetProcessSteps?Id={id}"))["rows"];
+            Assert.Equal(new[] { "00 01:00", "00 01:00" }, new[] { (string)steps[0]["Duration"], (string)steps[1]["Duration"] });
+        }
+
+        [Fact]
         public void Inform_reaches_the_to_do_list_and_closes()
         {
             Setup(79500);
