@@ -207,16 +207,14 @@ namespace ActivitiServer
                 Command(c, @"delete from ACT_RU_TASK where ID_ = @p0;
                     " + end + "'completed' where ID_ = @p0;", taskId, now).ExecuteNonQuery();
                 string condition = variables.LastOrDefault(v => v.Key == "condition").Value;
+                // Ends the instance's open tasks (those matching the extra condition) as "deleted".
+                void EndOpen(string only) => Command(c, end + @"'deleted' where ID_ in (select ID_ from ACT_RU_TASK where PROC_INST_ID_ = @p0" + only + @");
+                        delete from ACT_RU_TASK where PROC_INST_ID_ = @p0" + only + ";", instance, now).ExecuteNonQuery();
                 bool work = IsWork(c, definitionId), approved = work && condition == "OK" && StepApproved(c, instance);
-                if (approved)
-                    Command(c, end + @"'deleted' where ID_ in (select ID_ from ACT_RU_TASK where PROC_INST_ID_ = @p0 and NAME_ = 'UserTask');
-                        delete from ACT_RU_TASK where PROC_INST_ID_ = @p0 and NAME_ = 'UserTask';", instance, now).ExecuteNonQuery();
+                if (approved) EndOpen(" and NAME_ = 'UserTask'");
                 if (work && (name == "CancelTask" || condition == "Rejected"
                     || approved && !OpenStep(c, definitionId, instance, int.Parse(Text(c, instance, "step")) + 1, now)))
-                {
-                    Command(c, end + @"'deleted' where ID_ in (select ID_ from ACT_RU_TASK where PROC_INST_ID_ = @p0);
-                        delete from ACT_RU_TASK where PROC_INST_ID_ = @p0;", instance, now).ExecuteNonQuery();
-                }
+                    EndOpen("");
                 Command(c, @"update ACT_HI_PROCINST set END_TIME_ = @p1 where ID_ = @p0 and not exists (select 1 from ACT_RU_TASK where PROC_INST_ID_ = @p0);
                     delete from ACT_RU_VARIABLE where PROC_INST_ID_ = @p0 and not exists (select 1 from ACT_RU_TASK where PROC_INST_ID_ = @p0);",
                     instance, now).ExecuteNonQuery();
