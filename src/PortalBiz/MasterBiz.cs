@@ -150,7 +150,8 @@ namespace PortalBiz
                 //先清除旧的
                 dbo.Delete(dbr.Cls.TaObject, dbr.Cls.TaObject.Pid == obj.Iid).Execute();
 
-                JArray arr = (JArray)JsonConvert.DeserializeObject(content);
+                // The default content "{}" stands for an empty list.
+                JArray arr = (JArray)JsonConvert.DeserializeObject(content == "{}" ? "[]" : content);
                 arr.All(o =>
                 {
                     string json = JsonHelper.ToJson(o);

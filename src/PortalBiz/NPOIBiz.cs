@@ -90,18 +90,18 @@ namespace PortalBiz
 
             DataTable dt = new DataTable();
 
-            // The header row must exist and every cell from FirstCellNum to LastCellNum - 1 must
-            // be present, because GetCell and StringCellValue are called without a null check.
+            // The header row must exist; with a header, every cell from FirstCellNum to
+            // LastCellNum - 1 must be present, because GetCell and StringCellValue are called
+            // without a null check.
             XSSFRow headerRow = (XSSFRow)sheet.GetRow(headerRowIndex);
             // LastCellNum is one past the last cell index, so it serves as an exclusive upper
             // bound for every row.
             int cellCount = headerRow.LastCellNum;
 
-            // Columns are added from FirstCellNum, but data is written by absolute index j; a
-            // header starting at column 1 shifts every value one column left of its header.
+            // Columns are added from FirstCellNum, so cell j is written to column j - FirstCellNum.
             for (int i = headerRow.FirstCellNum; i < cellCount; i++)
             {
-                string name = headerRow.GetCell(i).StringCellValue;
+                string name = haveHeader ? headerRow.GetCell(i).StringCellValue : null;
                 // Without a header, columns are named by absolute index, e.g. "f0", "f1", "f2" for
                 // cells 0 to 2.
                 string colName = haveHeader ? name : "f" + i;
@@ -134,19 +134,19 @@ namespace PortalBiz
                 for (int j = row.FirstCellNum; j < cellCount; j++)
                 {   //读取每列 
 
-                    // FirstCellNum is -1 for a row with no cells; the negative check covers that
-                    // in this reader only.
-                    if (j < 0 || null == row.GetCell(j))
+                    // Cells left of the header are skipped, and so is a row with no cells, whose
+                    // FirstCellNum is -1.
+                    if (j < headerRow.FirstCellNum || null == row.GetCell(j))
                     {
                         continue;
                     }
                     NPOI.SS.UserModel.CellType type = row.GetCell(j).CellType;
                     string cellValue = "";
-                    // Formula cells are read as their cached numeric result, so a formula that
-                    // yields text or an error makes NumericCellValue throw.
+                    // Formula cells are read as their cached result, text or numeric; one that
+                    // yields a boolean or an error makes NumericCellValue throw.
                     if (CellType.Formula.Equals(type))
                     {
-                        cellValue = row.GetCell(j).NumericCellValue.ToString();
+                        cellValue = CellType.String.Equals(row.GetCell(j).CachedFormulaResultType) ? row.GetCell(j).StringCellValue : row.GetCell(j).NumericCellValue.ToString();
                     }
                     else
                     {
@@ -154,7 +154,7 @@ namespace PortalBiz
                         // spaces remain in the values.
                         cellValue = row.GetCell(j).ToString();
                     }
-                    dataRow[j] = cellValue;
+                    dataRow[j - headerRow.FirstCellNum] = cellValue;
                 }
                 dt.Rows.Add(dataRow);
             }
@@ -197,7 +197,7 @@ namespace PortalBiz
 
             for (int i = headerRow.FirstCellNum; i < cellCount; i++)
             {
-                string name = headerRow.GetCell(i).StringCellValue;
+                string name = haveHeader ? headerRow.GetCell(i).StringCellValue : null;
                 string colName = haveHeader ? name : "f" + i;
                 DataColumn dc = new DataColumn(colName);
                 dt.Columns.Add(dc);
@@ -223,7 +223,7 @@ namespace PortalBiz
                 {
                     //读取每列 
 
-                    if (null == row.GetCell(j))
+                    if (j < headerRow.FirstCellNum || null == row.GetCell(j))
                     {
                         continue;
                     }
@@ -234,7 +234,7 @@ namespace PortalBiz
 
                     if (CellType.Formula.Equals(type))
                     {
-                        cellValue = row.GetCell(j).NumericCellValue.ToString();
+                        cellValue = CellType.String.Equals(row.GetCell(j).CachedFormulaResultType) ? row.GetCell(j).StringCellValue : row.GetCell(j).NumericCellValue.ToString();
                     }
                     else
                     {
@@ -244,7 +244,7 @@ namespace PortalBiz
 
 
                     }
-                    dataRow[j] = cellValue;
+                    dataRow[j - headerRow.FirstCellNum] = cellValue;
                 }
                 dt.Rows.Add(dataRow);
             }
@@ -489,11 +489,10 @@ namespace PortalBiz
                 // Columns follow the dictionary's key order; no header row is written.
                 o.Keys.All(key =>
                 {
-                    // A null value throws at GetType, and only decimal values become numeric
-                    // cells.
-                    if (o[key].GetType() == typeof(decimal))
+                    // Only decimal values become numeric cells; a null value becomes an empty one.
+                    if (o[key] is decimal)
                     {
-                        row.CreateCell(i).SetCellValue((double)o[key].AsFloat());
+                        row.CreateCell(i).SetCellValue((double)o[key].AsDecimal());
                     }
                     else
                     {

@@ -212,8 +212,8 @@ namespace PortalBiz
         public static string GetQyTj(long projID, DateTime startTime, DateTime endTime)
         {
             //查询时间范围
-            DateTime inBgnDate = DateTime.Parse(startTime.ToString("yyyy-MM-dd HH:mm:ss"));
-            DateTime inEndDate = DateTime.Parse(endTime.ToString("yyyy-MM-dd HH:mm:ss"));
+            DateTime inBgnDate = DateTime.Parse(startTime.ToString("yyyy-MM-dd"));
+            DateTime inEndDate = DateTime.Parse(endTime.ToString("yyyy-MM-dd"));
             inEndDate = inEndDate.AddDays(1);
             inEndDate = inEndDate.AddSeconds(-1);
 
@@ -433,8 +433,8 @@ namespace PortalBiz
         public static string Get_CRM_RgTj(long projID, DateTime startTime, DateTime endTime)
         {
             //查询时间范围
-            DateTime inBgnDate = DateTime.Parse(startTime.ToString("yyyy-MM-dd HH:mm:ss"));
-            DateTime inEndDate = DateTime.Parse(endTime.ToString("yyyy-MM-dd HH:mm:ss"));
+            DateTime inBgnDate = DateTime.Parse(startTime.ToString("yyyy-MM-dd"));
+            DateTime inEndDate = DateTime.Parse(endTime.ToString("yyyy-MM-dd"));
             inEndDate = inEndDate.AddDays(1);
             inEndDate = inEndDate.AddSeconds(-1);
 
@@ -456,8 +456,8 @@ namespace PortalBiz
         public static string Get_CRM_QyTj(long projID, DateTime startTime, DateTime endTime)
         {
             //查询时间范围
-            DateTime inBgnDate = DateTime.Parse(startTime.ToString("yyyy-MM-dd HH:mm:ss"));
-            DateTime inEndDate = DateTime.Parse(endTime.ToString("yyyy-MM-dd HH:mm:ss"));
+            DateTime inBgnDate = DateTime.Parse(startTime.ToString("yyyy-MM-dd"));
+            DateTime inEndDate = DateTime.Parse(endTime.ToString("yyyy-MM-dd"));
             inEndDate = inEndDate.AddDays(1);
             inEndDate = inEndDate.AddSeconds(-1);
 
@@ -479,8 +479,8 @@ namespace PortalBiz
         public static string Get_CRM_FkSzrb(long projID, DateTime startTime, DateTime endTime)
         {
             //查询时间范围
-            DateTime inBgnDate = DateTime.Parse(startTime.ToString("yyyy-MM-dd HH:mm:ss"));
-            DateTime inEndDate = DateTime.Parse(endTime.ToString("yyyy-MM-dd HH:mm:ss"));
+            DateTime inBgnDate = DateTime.Parse(startTime.ToString("yyyy-MM-dd"));
+            DateTime inEndDate = DateTime.Parse(endTime.ToString("yyyy-MM-dd"));
             inEndDate = inEndDate.AddDays(1);
             inEndDate = inEndDate.AddSeconds(-1);
 

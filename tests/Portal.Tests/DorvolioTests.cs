@@ -51,9 +51,9 @@ INSERT INTO ""TaOperationResources"" (""OperationSequenceId"", ""ResourceId"") V
             var free = Obj("FixAssetBiz/findResourceList?fixAssetId=9200011")["rows"].Select(o => (string)o["Iid"]).ToList();
             Assert.Contains("r9200012", free);
             Assert.DoesNotContain("r9200011", free);
-            // Rows only where an asset is linked; the count takes every resource of the step.
+            // Rows and their count only where an asset is linked.
             var op = Obj("FixAssetBiz/findOperationFixAsset?operationId=9200011");
-            Assert.Equal(2, (int)op["total"]);
+            Assert.Equal(1, (int)op["total"]);
             Assert.Equal(9200011, (long)op["rows"].Single()["FixAssetIid"]);
         }
 

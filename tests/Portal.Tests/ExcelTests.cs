@@ -88,5 +88,40 @@ INSERT INTO ""TsExcelCell"" (""SheetId"", ""Name"", ""ObjProperty"", ""CellType"
             Assert.Equal("线别", new HSSFWorkbook(new MemoryStream(bytes)).GetSheet("plan").GetRow(2).GetCell(0).StringCellValue);
             Assert.Equal("null", host.GetText("NPOIBiz/createWorkbookByTemplate?name=&type="));
         }
+
+        [Fact]
+        public void Import_a_header_after_the_first_column_a_text_formula_and_no_header()
+        {
+            foreach (IWorkbook book in new IWorkbook[] { new XSSFWorkbook(), new HSSFWorkbook() })
+            {
+                ISheet sheet = book.CreateSheet("i35");
+                IRow head = sheet.CreateRow(0), data = sheet.CreateRow(1);
+                head.CreateCell(1).SetCellValue("日期");
+                head.CreateCell(2).SetCellValue("线别");
+                data.CreateCell(0).SetCellValue("备注");
+                data.CreateCell(1).SetCellValue("2026-03-01");
+                data.CreateCell(2).SetCellFormula("\"L\"&\"1\"");
+                IRow plain = sheet.CreateRow(2);
+                plain.CreateCell(1).SetCellValue(5);
+                plain.CreateCell(3).SetCellValue("x");
+                book.GetCreationHelper().CreateFormulaEvaluator().EvaluateAll();
+                string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + (book is HSSFWorkbook ? ".xls" : ".xlsx"));
+                using (var fs = File.Create(path)) book.Write(fs);
+                var rows = JArray.Parse(Read(path, "i35"));
+                Assert.Equal("2026-03-01|L1", rows[0]["日期"] + "|" + rows[0]["线别"]);
+                // Without a header, the first row may hold numbers and gaps.
+                var noHeader = JArray.Parse(host.GetText("NPOIBiz/RenderDataTableFromExcel?fileFullUrl=" + Uri.EscapeDataString(path) + "&sheetName=i35&headerRowIndex=2&haveHeader=false"));
+                Assert.Equal("5||x", noHeader[2]["f1"] + "|" + noHeader[2]["f2"] + "|" + noHeader[2]["f3"]);
+            }
+        }
+
+        [Fact]
+        public void Export_a_list_with_a_null_value()
+        {
+            var response = host.Client.PostAsync("NPOIBiz/RendeListXmlToExcelWorkBook", new System.Net.Http.FormUrlEncodedContent(new Dictionary<string, string>
+                { { "SourceTable", "[{\"a\":\"L1\",\"b\":null,\"c\":5}]" }, { "sheetName", "i35" } })).Result;
+            IRow row = new HSSFWorkbook(new MemoryStream(response.Content.ReadAsByteArrayAsync().Result)).GetSheet("i35").GetRow(1);
+            Assert.Equal("L1|5", row.GetCell(0).StringCellValue + "|" + row.GetCell(2).StringCellValue);
+        }
     }
 }

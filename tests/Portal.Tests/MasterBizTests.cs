@@ -137,5 +137,13 @@ namespace Portal.Tests
             Assert.Contains(others["rows"], o => (string)o["Iid"] == "r913072");
             Assert.DoesNotContain(others["rows"], o => (string)o["Iid"] == "r913071");
         }
+
+        [Fact]
+        public void List_class_saved_with_the_default_content_has_no_elements()
+        {
+            Classes(9735001);
+            long id = (long)Get("MasterBiz/SaveClsObject?clsid=9735002")["data"];
+            Assert.Equal("[]", (string)Get("MasterBiz/GetClsObject?clsid=9735002&objid=" + id)["data"]);
+        }
     }
 }

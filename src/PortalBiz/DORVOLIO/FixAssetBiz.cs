@@ -233,13 +233,12 @@ namespace PortalBiz.DORVOLIO
             var jarr = JArray.FromObject(dl);
             var result = new JObject();
 
-            // The count does not apply the FixAssetIid > 0 filter used for the rows, so total can
-            // exceed the number of rows that are returned.
+            // The count applies the same FixAssetIid > 0 filter as the rows.
             var total = dbo.Select<TaOperationResourcesRule>(dbr.Cls.TaOperationResources, o => o.Count())
                                 .LeftJoin<TaResourcesRule>(dbr.Cls.TaResources, (a, b) => a.ResourceId == b.Iid)
                                 .LeftJoin<TaFixAssetResourcesRule>(dbr.Cls.TaFixAssetResources, (a, b) => dbr.Cls.TaResources.Iid == b.ResourceId)
                                 .LeftJoin<TaFixAssetRule>(dbr.Cls.TaFixAsset, (a, b) => dbr.Cls.TaFixAssetResources.FaId == b.Iid)
-                        .Where(dbr.Cls.TaOperationResources.OperationSequenceId == operationId).ToScalar().AsInt();
+                        .Where(dbr.Cls.TaOperationResources.OperationSequenceId == operationId & dbr.Cls.TaFixAsset.Iid>0).ToScalar().AsInt();
             result.Add(new JProperty("total", total));
             result.Add(new JProperty("rows", jarr));
             return JsonHelper.ToJson(result);
