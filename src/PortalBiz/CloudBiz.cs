@@ -139,7 +139,7 @@ namespace PortalBiz
 
 					mm.Code = 0;
 					mm.Message = "创建共享群成功";
-					mm.Info.Add("DirId", cgReGroup.Iid.ToString());
+					mm.Info.Add("DirId", cReDir.Iid.ToString());
 				}
 			}
 			catch (Exception ex)
@@ -887,7 +887,7 @@ namespace PortalBiz
 						}
 						catch (Exception ex)
 						{
-							
+							throw;
 						}
 					}
 
@@ -1016,11 +1016,11 @@ namespace PortalBiz
 					{
 						string[] nameArr = name.Split('.');
 
-						string fileName = nameArr[0];
+						string fileName = nameArr.Length > 1 ? string.Join(".", nameArr, 0, nameArr.Length - 1) : nameArr[0];
 						string fileExt = "";
 						if (nameArr.Length > 1)
 						{
-							fileExt = "." + nameArr[1];
+							fileExt = "." + nameArr[nameArr.Length - 1];
 						}
 
 						i = dbo.Update<AnnexRule>(dbr.Annex,

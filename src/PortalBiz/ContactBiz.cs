@@ -232,11 +232,7 @@ namespace PortalBiz
             { retVal = true; }
             else
             {
-                if (Type == "read")
-                {
-                    retVal = true;
-                }
-                else if (Type == "modify")
+                if (Type == "read" || Type == "modify")
                 {
                     databaseCount = ValueProc.AsInt(MyOql.dbo
                     .Select(MyEnt.dbr.Wr.TwrContact, o => o.Count())

@@ -81,11 +81,11 @@ namespace PortalBiz
         /// <param name="annexes">附件ID串，逗号分割</param>
         public static void InsertBusinessAnnexes(string businessType, long businessId, string annexes)
         {
-            // Any failure, such as a non-numeric id or a failing insert, is swallowed; rows
-            // inserted before the failure stay in place.
+            // Any failure, such as a non-numeric id or a failing insert, is thrown on; rows
+            // inserted before the failure stay in place. No ids means nothing to insert.
             try
             {
-                string[] strList = annexes.Split(',');
+                string[] strList = (annexes ?? "").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
                 foreach (var str in strList)
                 {
                     long annexId = long.Parse(str);
@@ -100,6 +100,7 @@ namespace PortalBiz
             }
             catch (Exception)
             {
+                throw;
             }
         }
         /// <summary>

@@ -60,6 +60,7 @@ namespace PortalBiz
                 cookie.Domain = (string)MyOql.dbo.SkipPower(dbo.Select(Sys.TsConfig, o => new ColumnClip[] { o.Value }).Where(o => o.Key == "ForumDomain")).Take(1).ToScalar();
                 cookie["userid"] = user.Uid.ToString();
                 cookie["password"] = HttpUtility.UrlEncode(desPassword);
+                cookie.HttpOnly = true;
 
                 HttpContext.Current.Response.Cookies.Add(cookie);
                 return 0;

@@ -77,7 +77,7 @@ namespace PortalBiz
                     where &= dbr.Kn.TknKnowledge.Title.Like("%" + keyvalue + "%") | dbr.Sys.TsUser.UserName.Like("%" + keyvalue + "%") | dbr.Sys.TsUser.UserName.FromTable("u2").Like("%" + keyvalue + "%") | dbr.Kn.TknKnowledge.Flex1.Like("%" + keyvalue + "%");
                 }
             }
-            catch (Exception ex) { }
+            catch (Exception ex) { throw; }
 
 
             var list = dbo

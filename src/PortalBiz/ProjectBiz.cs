@@ -125,8 +125,9 @@ namespace PortalBiz
             else
             {
                 // Only name, code, address and status are changed on update; parent, level and
-                // leaf flag stay as stored.
+                // leaf flag stay as stored. The children follow a changed code.
                 var data = dbr.Fin.TkProject.FindByIid(project.Iid);
+                dbo.Update<TkProjectRule>(dbr.Fin.TkProject, o => o.ParentCode == project.ProjCode, o => o.ParentCode == data.ProjCode).Execute();
                 data.ProjName = project.ProjName;
                 data.ProjCode = project.ProjCode;
                 data.ProjAddress = project.ProjAddress;

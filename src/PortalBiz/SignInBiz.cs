@@ -44,7 +44,7 @@ namespace PortalBiz
                 }
                 catch (System.Exception ex)
                 {
-                    
+                    throw;
                 }
             }
             
@@ -75,7 +75,7 @@ namespace PortalBiz
             }
             catch (System.Exception ex)
             {
-
+                throw;
             }
             return result;
         }
@@ -167,7 +167,7 @@ namespace PortalBiz
                 }
                 catch (System.Exception ex)
                 {
-
+                    throw;
                 }
             }
 
@@ -190,7 +190,7 @@ namespace PortalBiz
                 //Where语句
                 MyOql.WhereClip where = new MyOql.WhereClip();
 
-                where &= MyEnt.dbr.TarPunchDetail.ActivityStatus == "Y";
+                where &= MyEnt.dbr.TarPunchDetail.ActivityStatus == "Y" & MyEnt.dbr.TarPunchDetail.UserId == userIid.ToString();
 
                 if (usercode != null && usercode != "")
                 {
@@ -231,7 +231,7 @@ namespace PortalBiz
             }
             catch (System.Exception ex)
             {
-
+                throw;
             }
 
             return result;

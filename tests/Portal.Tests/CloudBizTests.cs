@@ -24,9 +24,9 @@ namespace Portal.Tests
         /// <summary>Creates a group; returns its id and the id of its root directory.</summary>
         Tuple<long, long> Group(string name)
         {
-            long id = long.Parse((string)Call("CreateGroup?name=" + name)["Info"]["DirId"]);
-            var g = JArray.Parse(host.GetText("CloudBiz/GetGroupList")).Single(o => (long)o["id"] == id);
-            return Tuple.Create(id, (long)g["DirId"]);
+            Call("CreateGroup?name=" + name);
+            var g = JArray.Parse(host.GetText("CloudBiz/GetGroupList")).Single(o => (string)o["text"] == name);
+            return Tuple.Create((long)g["id"], (long)g["DirId"]);
         }
 
         [Fact]
@@ -153,6 +153,26 @@ namespace Portal.Tests
             Assert.Equal("[]", host.GetText("CloudBiz/Search?groupId=" + g.Item1 + "&str=" + n + "&dateStart=2030-01-01"));
             long other = Group(Guid.NewGuid().ToString("N")).Item1;
             Assert.Equal("[]", host.GetText("CloudBiz/Search?groupId=" + other + "&str=" + n));
+        }
+
+        [Fact]
+        public void CD6_a_new_group_answers_its_root_directory()
+        {
+            PortalHost.Sql(@"INSERT INTO ""TcdDir"" (""Name"") VALUES ('i32')"); // directory ids run ahead of group ids
+            string n = "i32" + Guid.NewGuid().ToString("N");
+            long dir = long.Parse((string)Call("CreateGroup?name=" + n)["Info"]["DirId"]);
+            Assert.Equal(dir, (long)JArray.Parse(host.GetText("CloudBiz/GetGroupList")).Single(o => (string)o["text"] == n)["DirId"]);
+        }
+
+        [Fact]
+        public void CD7_unknown_files_are_reported_and_renames_keep_inner_dots()
+        {
+            long root = Group("i32" + Guid.NewGuid().ToString("N")).Item2;
+            PortalHost.Sql(@"INSERT INTO ""Annex"" (""Id"", ""Name"", ""Ext"", ""Size"", ""UserID"", ""AddTime"") VALUES (9732011, '方案', '.txt', '3', 1, now())");
+            Assert.Equal(0, (int)Call("AddFile?dirId=" + root + "&annexIds=9732011")["Code"]);
+            Assert.Equal(-1, (int)Call("AddFile?dirId=" + root + "&annexIds=9732012")["Code"]);
+            Assert.Equal(0, (int)Call("ModifyFile?id=9732011&dirId=" + root + "&name=方案.v2.txt")["Code"]);
+            Assert.Equal("方案.v2|.txt", PortalHost.Sql(@"SELECT ""Name"" || '|' || ""Ext"" FROM ""Annex"" WHERE ""Id"" = 9732011"));
         }
     }
 }

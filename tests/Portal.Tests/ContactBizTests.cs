@@ -96,5 +96,18 @@ namespace Portal.Tests
             Assert.Equal(5L, (long)Assert.Single(types)["ProcessID"]);
             Assert.Equal("[]", host.GetText("ContactBiz/findFKSPTypeByClass?classType=XX&ouid=" + ou));
         }
+
+        [Fact]
+        public void CT6_non_admins_read_only_their_own_sheets()
+        {
+            PortalHost.Sql(@"INSERT INTO ""TsUser"" (""Iid"", ""UserCode"", ""UserName"", ""DepartmentID"", ""IsAdmin"", ""IsDisabeld"")
+                VALUES (9732001, 'i32u1', '联系员', 1, 0, 0) ON CONFLICT DO NOTHING");
+            long other = Save(9732002, "庚联系单");
+            host.Login("i32u1");
+            long own = Save(9732002, "辛联系单");
+            Assert.Equal(0, (int)JObject.Parse(host.GetText("ContactBiz/GetContact?ouid=9732002&Id=" + own))["return"]);
+            Assert.Equal(1, (int)JObject.Parse(host.GetText("ContactBiz/GetContact?ouid=9732002&Id=" + other))["return"]);
+            host.Login();
+        }
     }
 }

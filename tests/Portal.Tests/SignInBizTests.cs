@@ -57,10 +57,12 @@ namespace Portal.Tests
             Assert.Equal("公司打卡|sk" + id, rows[2]["PunchType"] + "|" + rows[2]["UserCode"]);
             Assert.StartsWith("2026-03-02", ((DateTime)rows[2]["RecordDate"]).ToString("yyyy-MM-dd"));
             Assert.Equal(3, JArray.Parse(host.GetText("SignInBiz/GetSignInDetail?keyvalue=" + Uri.EscapeDataString("公司") + "&startDate=2026-03-02&endDate=2026-03-02&ouId=0&deptId=" + dept)).Count);
+            host.Login("sk" + id);
             var mine = JArray.Parse(host.GetText("SignInBiz/GetSignInDetail_ByUser?usercode=sk" + id + "&startDate=2026-03-02&endDate=2026-03-02"));
             Assert.Equal("总部", (string)mine[0]["PunchPosition"]);
             Assert.True((DateTime)mine[0]["PunchTime"] > (DateTime)mine[2]["PunchTime"]);
             Assert.Empty(JArray.Parse(host.GetText("SignInBiz/GetSignInDetail_ByUser?usercode=sk" + id + "&startDate=2026-04-01&endDate=2026-04-01")));
+            host.Login();
         }
 
         [Fact]
@@ -81,6 +83,26 @@ namespace Portal.Tests
             Assert.Equal("公司打卡失败，未在指定范围内", (string)Punch(lat + 0.1, 0, "")["msg"]);
             Assert.Equal("外出签到成功", (string)Punch(lat + 0.1, 1, "拜访" + id)["msg"]);
             Assert.Equal("Company|Y|FC,Company|N|FC,Outside|Y|FC", PortalHost.Sql("SELECT string_agg(\"PunchType\" || '|' || \"PunchStatus\" || '|' || \"Tenant\", ',' ORDER BY \"PunchTime\") FROM \"TarPunchDetail\" WHERE \"PositionName\" = @p0 AND \"RecordDate\" = date_trunc('day', \"PunchTime\")", "地址" + id));
+        }
+
+        [Fact]
+        public void Personal_detail_shows_only_the_signed_in_users_punches()
+        {
+            User("i32a" + id); User("i32b" + id);
+            host.Login("i32b" + id);
+            Assert.Empty(JArray.Parse(host.GetText("SignInBiz/GetSignInDetail_ByUser?usercode=i32a" + id + "&startDate=2026-03-02&endDate=2026-03-02")));
+            Assert.Equal(3, JArray.Parse(host.GetText("SignInBiz/GetSignInDetail_ByUser?usercode=&startDate=2026-03-02&endDate=2026-03-02")).Count);
+            host.Login();
+        }
+
+        [Fact]
+        public void Failed_queries_answer_an_error_not_an_empty_list()
+        {
+            host.Login();
+            Assert.Equal(500, (int)host.Get("SignInBiz/GetSignInLst?keyValue=&startDate=2026-03-02&endDate=2026-03-02&ouId=&deptId=0").StatusCode);
+            Assert.Equal(500, (int)host.Get("SignInBiz/GetSignInLst_ByUser?usercode=admin&startDate=2026-03-02&endDate=2026-03-02&ouId=0&deptId=").StatusCode);
+            Assert.Equal(500, (int)host.Get("SignInBiz/GetSignInDetail?keyvalue=&startDate=2026-02-30&endDate=&ouId=0&deptId=0").StatusCode);
+            Assert.Equal(500, (int)host.Get("SignInBiz/GetSignInDetail_ByUser?usercode=&startDate=2026-02-30&endDate=").StatusCode);
         }
     }
 }

@@ -128,8 +128,8 @@ namespace Portal.Tests
             Assert.Equal(2L, Bound("K" + id));
             host.GetText("FMBiz/DeleteBusinessAnnexes?businessType=K" + id + "&businessId=7");
             Assert.Equal(0L, Bound("K" + id));
-            // A bad id stops the binding there; what was bound before stays.
-            host.GetText("FMBiz/InsertBusinessAnnexes?businessType=K" + id + "&businessId=7&annexes=13,x,14");
+            // A bad id stops the binding there and answers an error; what was bound before stays.
+            Assert.Equal(500, (int)host.Get("FMBiz/InsertBusinessAnnexes?businessType=K" + id + "&businessId=7&annexes=13,x,14").StatusCode);
             Assert.Equal(1L, Bound("K" + id));
         }
 
@@ -142,6 +142,23 @@ namespace Portal.Tests
             Assert.Equal("0", host.GetText("FMBiz/UpdateUserConfig?userId=1&key=k" + id + "&value=v2"));
             Assert.Equal("v2", host.GetText(key));
             Assert.Equal(1L, PortalHost.Sql("SELECT count(*) FROM \"TsUserConfig\" WHERE \"Key\" = @p0", "k" + id));
+        }
+
+        [Fact]
+        public void Forum_cookie_is_kept_from_page_scripts()
+        {
+            PortalHost.Sql("INSERT INTO \"dnt_users\" (\"username\", \"password\") VALUES ('i32fu', 'x')");
+            using (var client = new HttpClient(new HttpClientHandler { UseCookies = false }) { BaseAddress = new Uri(PortalHost.Address) })
+                Assert.Contains("HttpOnly", client.GetAsync("ForumBiz/AddCookie?usercode=i32fu").Result.Headers.GetValues("Set-Cookie").Single(c => c.StartsWith("dnt=")), StringComparison.OrdinalIgnoreCase);
+        }
+
+        [Fact]
+        public void Project_code_change_carries_its_children()
+        {
+            int parent = Project("i32P" + id, "", 0, 2);
+            int child = Project("i32P" + id + ".1", "i32P" + id, 1, 3);
+            SaveProject(parent, "i32Q" + id, "", "新名");
+            Assert.Equal(child, (int)JArray.Parse(host.GetText("ProjectBiz/findProjectByParentCode?parentCode=i32Q" + id)).Single()["Iid"]);
         }
     }
 }
