@@ -40,11 +40,10 @@ namespace PortalBiz
                 {
 
                     // Duplicate check for a new customer: any existing customer whose mobile or ID
-                    // number matches blocks creation. IsNull("") makes a NULL column compare as an
-                    // empty string, so an empty frm.MobileTel or frm.CardID matches every row
-                    // where that column is NULL or blank.
+                    // number matches blocks creation. A blank or NULL column matches nothing, so an
+                    // empty frm.MobileTel or frm.CardID finds no duplicate.
                     List<XmlDictionary<string, object>> l2 = dbo.SkipPower< SelectClip >(dbo.Select<CrmGroup.TrCustomerRule>(dbr.Crm.TrCustomer, o => new ColumnClip[] { o.CreatedBy,o.CreatedOn })
-                    .Where(dbr.Crm.TrCustomer.MobileTel.IsNull("") == frm.MobileTel | dbr.Crm.TrCustomer.CardID.IsNull("") == frm.CardID))
+                    .Where((dbr.Crm.TrCustomer.MobileTel.IsNull("") == frm.MobileTel & dbr.Crm.TrCustomer.MobileTel != "") | (dbr.Crm.TrCustomer.CardID.IsNull("") == frm.CardID & dbr.Crm.TrCustomer.CardID != "")))
                     .OrderBy(dbr.Crm.TrCustomer.CreatedBy.Asc & dbr.Crm.TrCustomer.CreatedOn.Desc).ToDictList();
 
                     if (l2.Count > 0)
@@ -103,7 +102,8 @@ namespace PortalBiz
 
                         dbo.Insert<CrmGroup.TrCstAttributeRule>(dbr.Crm.TrCstAttribute, o =>
                         {
-                            return o.Set(o.CstID, frm.CstID);
+                            return o.Set(o.CstID, frm.CstID).Set(o.JzYt, frm.JzYt).Set(o.Family, frm.Family).Set(o.Znsl, frm.Znsl)
+                                .Set(o.BuyHouseTimes, frm.BuyHouseTimes).Set(o.Work, frm.Work).Set(o.EduLevel, frm.EduLevel).Set(o.IsBmTz, frm.IsBmTz);
                         }).Execute();
 
                         // Each condition applies only when that file field is non-empty; it
@@ -313,7 +313,7 @@ namespace PortalBiz
                         .Set(l.GjFs, frm.GjFs)
                         .Set(l.GjNr, frm.GjNr)
                         .Set(l.GjNrSub, frm.GjNrSub)
-                        .Set(l.NextGjDate, ValueProc.AsDateTime(frm.NextGjDate).AddDays(3))
+                        .Set(l.NextGjDate, ValueProc.AsDateTime(frm.NextGjDate))
                         .Set(l.NextGjNr, frm.NextGjNr)
                         .Set(l.ModifyBy, m.ModifyBy)
                         .Set(l.ModifyOn, m.ModifyOn)
@@ -327,8 +327,8 @@ namespace PortalBiz
                 }
                 else
                 {
-                    // Updates by opp.Iid as supplied by the caller, not by the isexist id found
-                    // above.
+                    // Updates the active opportunity found above, whatever id the caller sent.
+                    opp.Iid = ValueProc.AsInt(isexist);
                     dbo.Update<CrmGroup.TrOpportunityRule>(dbr.Crm.TrOpportunity
                         ,o=>{
                             return o.Set(o.CognizeAve,frm.CognizeAve)
@@ -380,7 +380,7 @@ namespace PortalBiz
                         .Set(l.Probability, frm.Probability)
                         .Set(l.ProjID, opp.ProjID)
                         .Set(l.Buid, opp.Buid)
-                        .Set(l.GjDate, DateTime.Parse(frm.GjDate).AddDays(3))
+                        .Set(l.GjDate, DateTime.Parse(frm.GjDate))
                         .Set(l.GjZt, frm.OppStatus == "有效" ? "继续跟进" : "暂无成交")
                         .Set(l.Gjr, ValueProc.AsString(MySession.Get(MySessionKey.LOGIN_CODE, true)))
                         .Set(l.GjFs, frm.GjFs) //跟进方式

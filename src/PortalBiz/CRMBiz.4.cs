@@ -265,7 +265,7 @@ namespace PortalBiz
                             o.PostCode.IsNull<string>(""), //邮政编码
                             o.IsYZ.IsNull<int>(0).As("IsYz"), //是否业主
                             o.CardType.IsNull<string>("身份证"), //证件类型
-                            o.Iid.IsNull<int>(0).As(""), //id
+                            o.Iid.IsNull<int>(0).As("CstID"), //id
                             o.CstType.IsNull<string>("个人"), //客户类型
                             o.BizLicence.IsNull<string>(""), //营业执照号
                             o.Corporation.IsNull<string>(""), //法人代表
@@ -291,6 +291,7 @@ namespace PortalBiz
                 .LeftJoin(dbr.View.VrClientOpp, (a, b) => b.Iid == id, o => o.GetColumns())
                 .LeftJoin(dbr.Crm.TrOpportunity, (a, b) => b.Iid == id, o => o.GetColumns())
                 .SkipPower().ToDictionary();
+            foreach (var k in cst.Keys) rpt[k] = cst[k];
             if (cst["BirthDate"] != null && cst["BirthDate"].ToString() != "")
                 rpt["BirthDate"] = DateTime.Parse(cst["BirthDate"].ToString()).ToString("yyyy-MM-dd");
             if (rpt["CreatedOn"].ToString() != "")
@@ -336,8 +337,12 @@ namespace PortalBiz
             using (var sc = new System.Transactions.TransactionScope(System.Transactions.TransactionScopeOption.RequiresNew,
                             new System.Transactions.TransactionOptions() { Timeout = new TimeSpan(0, 10, 0) }))
             {
-                dbo.SelectWhere(dbr.Crm.TrBatchPass2Trade, o => o.PassId == id)
-                    .SkipPower().ToEntityList<TrBatchPass2TradeRule.Entity>(o1 => o1._).All(o => o.IsPass == 1);
+                if (!dbo.SelectWhere(dbr.Crm.TrBatchPass2Trade, o => o.PassId == id)
+                    .SkipPower().ToEntityList<TrBatchPass2TradeRule.Entity>(o1 => o1._).All(o => o.IsPass == 1))
+                {
+                    m.msg = "有费用未标记传递,不能传递.";
+                    return m;
+                }
                 dbo.Update(dbr.Crm.TrBatchPass, o1 => o1.PassOn == DateTime.Now.ToString("yyyy-MM-dd"),
                         o => o.Iid == id)
                     .Execute();

@@ -393,7 +393,7 @@ namespace PortalBiz
                 , o2.NextGjNr
                 })
                 .LeftJoin<CrmGroup.TrOpportunityRule>(dbr.Crm.TrOpportunity
-                , (a, b) => dbr.View.VrClientOpp.OppSort == dbr.Crm.TrOpportunity.Iid
+                , (a, b) => dbr.View.VrClientOpp.OppID == dbr.Crm.TrOpportunity.Iid
                 , o2 => new ColumnClip[] { 
                     o2.CstID
                     , o2.BuyerNum
@@ -473,9 +473,9 @@ namespace PortalBiz
                     , o => o.CstID == cstid
                     ).Execute();
                 // All() stops at the first contact whose Save() returns 0 or less, so later
-                // contacts in the list are not saved. The scope is still completed, which means
-                // the delete and any contacts saved before that point are committed together.
-                if(contacts!=null)
+                // contacts in the list are not saved. The scope is then left without Complete,
+                // which rolls the delete and the contacts saved before that point back.
+                if(contacts!=null && !
                     contacts.All(
                         o =>
                         {
@@ -486,7 +486,8 @@ namespace PortalBiz
                             o.DataID = 0;
                             return o.Save() > 0;
                         }
-                    );
+                    ))
+                { msg.msg = "保存联系人失败"; return msg; }
 
                 trans.Complete();
             }
@@ -513,10 +514,10 @@ namespace PortalBiz
             ))
             {
                 // Relations are fully replaced. A null or empty list leaves the customer with no
-                // relations after commit.
+                // relations after commit; a relation that fails to save rolls all of it back.
                 dbo.Delete(dbr.Crm.TrCstRelation , o => o.CstID == cstid)
                     .Execute();
-                if (rels != null)
+                if (rels != null && !
                     rels.All(
                         r =>
                         {
@@ -527,7 +528,8 @@ namespace PortalBiz
                             r.OldCstID = cstid;
                             return r.Save() > 0;
                         }
-                    );
+                    ))
+                { msg.msg = "保存关联关系失败"; return msg; }
 
                 trans.Complete();
             }

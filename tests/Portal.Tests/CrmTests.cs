@@ -34,6 +34,57 @@ namespace Portal.Tests
             Sql("INSERT INTO \"TrOrder\" (\"Iid\",\"RoomID\",\"TradeID\",\"Buid\",\"CalMode\",\"TnArea\",\"BldArea\",\"TnCjPrice\",\"BldCjPrice\") VALUES (@p0,@p0,@p0,1,@p1,90,100,10000,9000)", id, calMode);
         }
 
+        static void Proj(int id) => Sql("INSERT INTO \"TkProject\" (\"Iid\",\"Buid\",\"BuID\",\"ProjName\") VALUES (@p0,1,1,'i34') ON CONFLICT DO NOTHING", id);
+
+        [Fact]
+        public void Crm34_a_new_customer_keeps_its_attributes_and_its_next_follow_up_date()
+        {
+            Proj(9734065);
+            var r = Post("CRMBiz/SaveOpportion", "{\"opp\":{\"ProjID\":9734065,\"Buid\":1},\"frm\":{\"CstName\":\"周四\",\"MobileTel\":\"13973406500\",\"CardID\":\"\",\"Family\":\"三口之家\",\"Work\":\"教师\","
+                + "\"GjDate\":\"2026-12-01\",\"NextGjDate\":\"2026-12-08\",\"OppStatus\":\"有效\"}}");
+            Assert.Equal("", (string)r["msg"]);
+            int opp = (int)r["data"]["OppID"];
+            Assert.Equal("三口之家:教师", (string)Sql("SELECT \"Family\" || ':' || \"Work\" FROM \"TrCstAttribute\" a JOIN \"TrOpp2Cst\" c ON c.\"CstID\" = a.\"CstID\" WHERE c.\"OppID\" = @p0", opp));
+            Assert.Equal("2026-12-08", (string)Sql("SELECT to_char(\"NextGjDate\", 'YYYY-MM-DD') FROM \"TrOpp2Gj\" WHERE \"OppID\" = @p0", opp));
+        }
+
+        [Fact]
+        public void Crm34_saving_for_a_customer_with_an_active_opportunity_follows_that_one_up_on_the_day_entered()
+        {
+            Proj(9734055);
+            Sql("INSERT INTO \"TrCustomer\" (\"Iid\",\"CstName\",\"MobileTel\") VALUES (9734055,'钱二','13973405500')");
+            Sql("INSERT INTO \"TrOpportunity\" (\"Iid\",\"ProjID\",\"Buid\",\"Status\") VALUES (9734055,9734055,1,'激活')");
+            Sql("INSERT INTO \"TrOpp2Cst\" (\"OppID\",\"CstID\") VALUES (9734055,9734055)");
+            var r = Post("CRMBiz/SaveOpportion", "{\"opp\":{\"ProjID\":9734055,\"Buid\":1},\"frm\":{\"CstID\":9734055,\"CstName\":\"钱二\",\"MobileTel\":\"13973405500\",\"CardID\":\"\","
+                + "\"GjDate\":\"2026-12-01\",\"NextGjDate\":\"2026-12-08\",\"OppStatus\":\"有效\"}}");
+            Assert.Equal(9734055, (int)r["data"]["OppID"]);
+            Assert.Equal("2026-12-01", (string)Sql("SELECT to_char(\"GjDate\", 'YYYY-MM-DD') FROM \"TrOpp2Gj\" WHERE \"OppID\" = 9734055"));
+        }
+
+        [Fact]
+        public void Crm34_opportunity_forms_show_the_customer_and_the_opportunity_itself()
+        {
+            Proj(9734010);
+            Sql("INSERT INTO \"TrCustomer\" (\"Iid\",\"CstName\",\"MobileTel\",\"IsYZ\") VALUES (9734010,'吴十','13973401000',1)");
+            var n = Get("CRMBiz/GetOpportionForEdit?id=0&projid=9734010&cstid=9734010")["data"];
+            Assert.Equal("13973401000:业主:9734010", n["MobileTel"] + ":" + n["IsYz"] + ":" + n["CstID"]);
+
+            Sql("INSERT INTO \"TrOpportunity\" (\"Iid\",\"ProjID\",\"Buid\",\"BuyerNum\",\"CreatedOn\") VALUES (9734057,9734010,1,3,'2026-01-02')");
+            Sql("INSERT INTO \"TrOpp2Cst\" (\"OppID\",\"CstID\") VALUES (9734057,9734010)");
+            var b = Get("CRMBiz/GetBargainOpportunityForEdit?id=9734057")["data"];
+            Assert.Equal("3:2026-01-02", b["BuyerNum"] + ":" + b["CreatedOn"]);
+        }
+
+        [Fact]
+        public void Crm34_a_batch_pass_with_an_unmarked_fee_is_refused()
+        {
+            Proj(9734035);
+            Sql("INSERT INTO \"TrBatchPass\" (\"Iid\",\"ProjID\",\"PassName\") VALUES (9734035,9734035,'i34')");
+            Sql("INSERT INTO \"TrBatchPass2Trade\" (\"PassId\",\"PassID\",\"TradeID\",\"IsPass\") VALUES (9734035,9734035,9734035,0)");
+            Assert.Equal("有费用未标记传递,不能传递.", (string)Get("CRMBiz/ExecBatchPass?id=9734035")["msg"]);
+            Assert.Null(Sql("SELECT \"PassOn\" FROM \"TrBatchPass\" WHERE \"Iid\" = 9734035") as DateTime?);
+        }
+
         [Fact]
         public void Crm1_2_modification_applications_load_defaults_from_the_contract_or_order()
         {
