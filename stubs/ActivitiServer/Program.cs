@@ -89,7 +89,7 @@ namespace ActivitiServer
             // The call with its ids in braces, e.g. "GET runtime/process-instances/{id}/variables/{name}".
             string call = request.HttpMethod + " " + string.Join("/", path.Select((s, i) => i == 2 && path[0] == "runtime" ? "{id}" : i == 4 ? "{name}" : s));
 
-            if (call == "POST login")
+            if (call == "POST identity/login")
             {
                 return new JObject { ["success"] = Account((string)body["userId"]) && (string)body["password"] == password };
             }
@@ -208,9 +208,9 @@ namespace ActivitiServer
             return filter;
         }
 
-        /// <summary>A date as the client writes it: ISO or this machine's short date.</summary>
+        /// <summary>A date in ISO 8601 form, as the engine reads it: 2016-07-12 or 2016-07-12T08:00:00.000+08:00.</summary>
         static DateTime Date(string text) =>
-            DateTime.TryParse(text, CultureInfo.CurrentCulture, DateTimeStyles.None, out DateTime d) || DateTime.TryParse(text, CultureInfo.InvariantCulture, DateTimeStyles.None, out d)
+            DateTime.TryParseExact(text, new[] { "yyyy-MM-dd", "yyyy-MM-dd'T'HH:mm:ss.FFFK" }, CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime d)
                 ? d : throw new Status(400, "Not a date: " + text);
     }
 }

@@ -30,13 +30,12 @@ namespace Activiti.RESTSevice.Identity
         public static bool Login(string root_url, string userid, string password)
         {
             bool b = false;
-            string u = root_url + "/login";
+            string u = root_url + "/identity/login";
             LoginRequest o = new LoginRequest(userid, password);
             Json j_req = new Json(typeof(LoginRequest));
             string str_req = j_req.Serialize(o);
             // Login sends empty user and password with "Basic", so this request carries the
-            // credentials only in the JSON body. Note that the path here is root_url plus
-            // "/login", not "/identity/login".
+            // credentials only in the JSON body.
             HttpResponse response = Http.getResponse(u, "POST", str_req, "", "", "Basic");
             if (response.status == HttpStatusCode.OK)
             {
@@ -134,9 +133,9 @@ namespace Activiti.RESTSevice.Identity
         {
             bool b = false;
             string u = root_url + "/identity/users/" + destUserid;
-            // Every update overwrites lastName and email with empty strings and sends destPassword
-            // as the new password.
-            UpdateUserRequest o = new UpdateUserRequest(destUsername, "", "", destPassword);
+            // lastName and email are left out of the request, so the stored ones stay; destPassword
+            // is sent as the new password.
+            UpdateUserRequest o = new UpdateUserRequest(destUsername, null, null, destPassword);
             Json j_req = new Json(typeof(UpdateUserRequest));
             string str_req = j_req.Serialize(o);
             HttpResponse response = Http.getResponse(u, "PUT", str_req, userid, password, "Basic");
@@ -244,9 +243,9 @@ namespace Activiti.RESTSevice.Identity
         {
             [DataMemberAttribute]
             public string firstName { get; set;}
-            [DataMemberAttribute]
+            [DataMemberAttribute(EmitDefaultValue = false)]
             public string lastName{ get; set;}
-            [DataMemberAttribute]
+            [DataMemberAttribute(EmitDefaultValue = false)]
             public string email { get; set;}
             [DataMemberAttribute]
             public string password{ get; set;}
