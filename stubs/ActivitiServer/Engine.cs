@@ -115,7 +115,7 @@ namespace ActivitiServer
                 return new JObject
                 {
                     ["id"] = id, ["url"] = root + "runtime/process-instances/" + id, ["businessKey"] = businessKey, ["suspended"] = false,
-                    ["ended"] = false, ["completed"] = false, ["processDefinitionId"] = definitionId,
+                    ["ended"] = false, ["completed"] = false, ["processDefinitionId"] = definitionId, ["activityId"] = "UserTask",
                     ["processDefinitionUrl"] = root + "repository/process-definitions/" + definitionId, ["tenantId"] = "", ["variables"] = new JArray(),
                 };
             }

@@ -122,9 +122,9 @@ namespace Activiti.RESTSevice.Runtime {
         }
         
         /// <summary>
-        /// Kept under this exact spelling because the member name is the serialized key.
+        /// The current activity id, read from the engine's key "activityId".
         /// </summary>
-        [System.Runtime.Serialization.DataMemberAttribute()]
+        [System.Runtime.Serialization.DataMemberAttribute(Name = "activityId")]
         public string activitiId {
             get {
                 return this.activitiIdField;
