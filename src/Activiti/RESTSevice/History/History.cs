@@ -350,9 +350,8 @@ namespace Activiti.RESTSevice.History
                 // is included: "2016-07-11" becomes a bound of 2016-07-12.
                 DateTime endDay = DateTime.Parse(endTime);
                 endDay = endDay.AddDays(1);
-                // ToShortDateString also follows the current culture, so the date sent to the
-                // server is written in that culture's short pattern.
-                url += "&startBefore=" + endDay.ToShortDateString();
+                // The date is sent in the ISO form the server reads, whatever the culture.
+                url += "&startBefore=" + endDay.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
             }
             url += "&sort=" + sort + "&order=" + order + "&start=" + start + "&size=" + size;
 
