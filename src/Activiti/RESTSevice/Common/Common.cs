@@ -203,8 +203,7 @@ namespace Activiti.RESTSevice.Common
             {
                 url = originalUrl.Substring(0, index);
                 string parameter = originalUrl.Substring(index + 1);
-                // Values are not URL-decoded. Adding a repeated key throws an ArgumentException
-                // from Dictionary.Add.
+                // Values are not URL-decoded. A repeated key keeps its last value.
                 foreach (string str in parameter.Split('&'))
                 {
                     string[] arr;
@@ -212,14 +211,13 @@ namespace Activiti.RESTSevice.Common
                     if (arr.Length > 1)
                     {
                         // Split('=') cuts at every '=', so "a=b=c" keeps only "b" as the value.
-                        parameters.Add(arr[0], arr[1]);
+                        parameters[arr[0]] = arr[1];
                     }
                     else if (arr.Length == 1)
                     {
                         // A bare key such as "flag" maps to an empty string. An empty segment,
-                        // such as one from a trailing '&', adds the key "", and a second empty
-                        // segment throws.
-                        parameters.Add(arr[0], "");
+                        // such as one from a trailing '&', gives the key "".
+                        parameters[arr[0]] = "";
                     }
                 }
 
@@ -259,8 +257,8 @@ namespace Activiti.RESTSevice.Common
         public Properties(string jsonStr)
         {
             // The stored form uses single quotes, as produced by toStr, so they are turned back
-            // into double quotes before parsing. Any apostrophe inside a value is converted too.
-            // Newlines are stripped.
+            // into double quotes before parsing; an apostrophe inside a value is stored escaped
+            // (\u0027) by toStr, so it is read back as it was. Newlines are stripped.
             Properties o = (Properties)(new Json(typeof(Properties))).Deserialize((jsonStr.Replace("'", "\"").Replace("\n", "")));
             this.description = o.description;
             this.properties = o.properties;
@@ -269,9 +267,9 @@ namespace Activiti.RESTSevice.Common
         {
             Json j = new Json(typeof(Properties));
             string str = j.Serialize(this);
-            // Every double quote in the JSON, including any inside values, becomes a single quote.
-            // The constructor above reverses this.
-            return str.Replace("\"", "'");
+            // An apostrophe inside a value is escaped first, then every double quote in the JSON,
+            // including any inside values, becomes a single quote. The constructor above reverses this.
+            return str.Replace("'", "\\u0027").Replace("\"", "'");
         }
         /// <summary>
         /// "description" is read from its own field. Any other key is looked up in the list,
