@@ -59,5 +59,44 @@ namespace Portal.Tests
             History.GetHistoryTasksResponse done = History.GetHistoryTasksByAssigneeAndDeleteReasonAndTaskNameAndDescription(url, a, password, a, "completed", "UserTask", run, "endTime", 0, 10, "desc");
             Assert.Equal(task.id, Assert.Single(done.data).id);
         }
+
+        static ProcessInstance StartInform(string assignee) => Form.SubmitFormDataToStartProcess(url, assignee, password,
+            Repository.GetNewestProcessDefinitionByKey(url, assignee, password, config.AppSettings.Settings["InformProcessDefinitionKey"].Value).id,
+            new List<FormProperty2> { new FormProperty2("processToken", "KN.i33b"), new FormProperty2("description", "i33b"), new FormProperty2("assignees", assignee) });
+
+        [Fact]
+        public void A_started_instance_carries_its_current_activity()
+        {
+            Assert.Equal("UserTask", StartInform("i33b" + DateTime.Now.Ticks + "@T1").activitiId);
+        }
+
+        [Fact]
+        public void Done_tasks_up_to_an_end_day_are_found_where_the_short_date_is_not_ISO()
+        {
+            string a = "i33b" + DateTime.Now.Ticks + "@T1";
+            Task task = Assert.Single(Runtime.QueryTasksByInstanceAndAssignee(url, a, password, StartInform(a).id, a, "UserTask", "id", 0, 1000, "asc"));
+            Assert.True(Form.SubmitFormDataForTask(url, a, password, task.id, new List<FormProperty2> { new FormProperty2("condition", "OK") }));
+            var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            try
+            {
+                History.GetHistoryTasksResponse done = History.GetHistoryTasksByAssigneeAndDeleteReasonAndTaskNameAndDescription(url, a, password, a, "completed", "UserTask", "", "endTime", 0, 10, "desc", "", DateTime.Today.ToString("yyyy-MM-dd"));
+                Assert.Equal(task.id, Assert.Single(done.data).id);
+            }
+            finally
+            {
+                System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+            }
+        }
+
+        [Fact]
+        public void Properties_keep_an_apostrophe_through_their_stored_form()
+        {
+            var p = new Properties { description = "i33b's note" };
+            p.properties.Add(new KeyValue("i33b", "it's"));
+            var back = new Properties(p.toStr());
+            Assert.Equal("i33b's note", back.description);
+            Assert.Equal("it's", back.get("i33b"));
+        }
     }
 }
