@@ -366,7 +366,9 @@ namespace PortalBiz
 						o.StatusName.As("Status"),
                         o.IsEmptyAllowed.IsNull(0).As("IsEmptyAllowed"),
 						MyEnt_Extend.JoinStr(o.UserCode).As("Assignees"),
-						MyEnt_Extend.JoinStr(o.UserName).As("AssigneeNames")
+						MyEnt_Extend.JoinStr(o.UserName).As("AssigneeNames"),
+						o.UserId.Max().As("AssigneeId"),
+						o.UserId.Max().As("ReviewerId")
                     }
                 )
                 .Where(where)
@@ -399,9 +401,8 @@ namespace PortalBiz
                     || o["Status"].AsString() == "ExcutionOpen"
                     || o["Status"].AsString() == "ReviewOpen")
                     {
-                        // The select lists only the columns aliased above, so "AssigneeId" and
-                        // "ReviewerId" must be present in the returned dictionaries for these
-                        // checks to read anything.
+                        // "AssigneeId" and "ReviewerId" are the step's highest user id, null
+                        // (read as 0) when the step has no user.
                         if (o["AssigneeId"].AsLong() <= 0)
                         {
                             msg.Code = 1;

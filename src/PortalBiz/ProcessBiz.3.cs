@@ -212,7 +212,7 @@ namespace PortalBiz
                           .Where(dbr.Wr.TwrInst.Iid == id)
                           .SkipPower()
                           .Take(1).ToEntity<BusinessModel>();
-            result = (string)dbo.Select(dbr.Sys.TsLookup, o => new ColumnClip[] { o.Flex2 }).Where(a => a.LookupKind == "WrCate" && a.LookupCode == business.BusinessCate).Take(1).SkipPower().ToScalar();
+            result = business == null ? null : (string)dbo.Select(dbr.Sys.TsLookup, o => new ColumnClip[] { o.Flex2 }).Where(a => a.LookupKind == "WrCate" && a.LookupCode == business.BusinessCate).Take(1).SkipPower().ToScalar();
             if (result != null && result != "") {
                 result = result.Replace("$id$", business.BusinessId.ToString()).Replace("$ouid$", business.OuId.ToString()).Replace("$type$", business.Type);
             }
@@ -397,6 +397,7 @@ namespace PortalBiz
                     }
                     
                     int affectRows = 0;
+                    if (tasks.Count > 0)
                         affectRows = SaveApproval(id, step, assigneeId, condition, opinion);
                         msg.Code = 1;
                         msg.Message = "没有需要您审批的任务";
@@ -421,7 +422,7 @@ namespace PortalBiz
                                     DeleteApproval(id, step, assigneeId, condition, opinion);
                                 }
                             }
-                        }else{
+                        }else if (tasks.Count > 0){
                             msg.Code = 2;
                             msg.Message = "审批意见保存失败";
                         }
@@ -549,6 +550,11 @@ namespace PortalBiz
             int step = 0;
             long stepId = getInstStepId(id, seq, out step);
             affectRows = dbo.Delete(dbr.Wr.TwrInstStepApproval, a => a.InstStepId == stepId && a.AssigneeId == assigneeId && a.Condition == condition).Execute();
+            //正常审批时一并删除加签记录
+            if (condition.ToLower().Equals("ok"))
+            {
+                affectRows += dbo.Delete(dbr.Wr.TwrInstStepApproval, a => a.InstStepId == stepId && a.Condition == "Jumped").Execute();
+            }
             return affectRows;
         }
 

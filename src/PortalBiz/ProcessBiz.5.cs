@@ -170,6 +170,8 @@ order by END_TIME_ desc;";
                     }
                 ).Where(wc)
             .OrderBy(o => o.DoneTime.Desc)
+            .Skip((page - 1) * rows)
+            .Take(rows)
             .SkipPower()
             .ToDictList();
 

@@ -248,12 +248,12 @@ namespace PortalBiz
             else if (Type == "ProcessInvolved")//我参与
             {
                 // Joins to the current assignees and drops rows where the assignee is the creator,
-                // so one's own requests are excluded. The filter does not use UserId.
+                // so one's own requests are excluded. Only the rows of UserId are counted.
                 drProcess =dbr.Wr.TwrInst.Select(o => new ColumnClip[] {
                     dbo.CaseWhen(o.Status>0&o.Status<=5,new ConstColumn(1)).ElseEnd(new ConstColumn(0)).Sum().As("Total"),
                     dbo.CaseWhen(o.Status>0&o.Status<=4,new ConstColumn(1)).ElseEnd(new ConstColumn(0)).Sum().As("Uncompleted")
                 }).Join<VWRAssigneeByNowRule>(dbr.View.VWRAssigneeByNow, (a, b) => a.Iid == b.InstId & b.UserId != a.Creator)
-                .Where(o => o.ModelId == 0 && o.IsNewest == 1 && o.IsEnabled != 9).SkipPower().ToDictionary();
+                .Where(o => o.ModelId == 0 && o.IsNewest == 1 && o.IsEnabled != 9 && dbr.View.VWRAssigneeByNow.UserId == UserId).SkipPower().ToDictionary();
             }
             else if (Type == "ProcessAll")
             {

@@ -327,7 +327,7 @@ namespace PortalBiz
 
         private static long getInstStepId(long id, int seq, out int step)
         {
-            long stepId = 0;
+            long stepId = -1;
             step = 0;
             try
             {
@@ -339,7 +339,7 @@ namespace PortalBiz
                     step = (int)retpStep["Step"];
                 }
             }
-            catch (Exception) { }
+            catch (Exception) { stepId = -1; }
             return stepId;
         }
     }

@@ -337,5 +337,45 @@ namespace Portal.Tests
             Assert.Equal("-1", host.GetText("ProcessBiz/GetNoticeIdByTaskId?taskId=1"));
             Assert.Contains("99501", host.GetText("ProcessBiz/GetNotice?noticeId=79950"));
         }
+
+        [Fact]
+        public void Approval_kept_only_when_its_task_is_submitted()
+        {
+            // step 1 goes to the post 组长, held by a, b and c
+            PortalHost.Sql(@"INSERT INTO ""TsUser"" (""Iid"",""UserCode"",""UserName"",""DepartmentID"",""IsAdmin"",""IsDisabeld"")
+                SELECT 9733000+n,'i33'||n,'员'||n,1,0,0 FROM generate_series(1,3) n;
+                INSERT INTO ""TwrDef"" (""Iid"",""ClsId"",""Name"",""Version"") VALUES (9733000,9733000,'请假','1');
+                INSERT INTO ""TwrDefStep"" (""DefId"",""Step"",""Name"") VALUES (9733000,1,'审核');
+                INSERT INTO ""TsStation"" (""Iid"",""StationName"") VALUES (9733000,'组长');
+                INSERT INTO ""TsStationUser"" (""Iid"",""StationID"",""Buid"",""UserID"") SELECT 9733000+n,9733000,1,9733000+n FROM generate_series(1,3) n;
+                INSERT INTO ""TwrDefStepCls"" (""Iid"",""DefId"",""Step"",""Name"") VALUES (9733000,9733000,1,'审核');
+                INSERT INTO ""TwrDefStepAssigneeCls"" (""DefStepId"",""StationId"",""BUId"") VALUES (9733000,9733000,1)");
+            host.Login();
+            long id = Draft(9733000, "单i33", null);
+            Assert.Equal("", host.GetText($"ProcessBiz/GetProcessStationAndBU?processId={id}"));
+            host.GetText($"ProcessBiz/Start?id={id}");
+            // admin holds no task here: nothing is recorded
+            Assert.Equal(1, Approve(id, 1));
+            Assert.Equal(0, (int)J(host.GetText($"ProcessBiz/GetProcessApprovals?Id={id}"))["total"]);
+            // b's task goes to a, whose second submission fails: the co-signers' records go too
+            id = Draft(9733000, "单i33b", null, "Trip");
+            host.GetText($"ProcessBiz/Start?id={id}");
+            host.GetText($"ProcessBiz/Reassign?id={id}&userId=9733002&assigneeId=9733001");
+            Assert.Equal(3, Approve(id, 9733001));
+            Assert.Equal(0L, PortalHost.Sql(@"SELECT count(*) FROM ""TwrInstStepApproval"" WHERE ""InstId""=@p0", id));
+        }
+
+        [Fact]
+        public void Missing_rows_and_paged_done_list()
+        {
+            PortalHost.Sql(@"INSERT INTO ""TwrTask"" (""Iid"",""Type"",""Subject"",""Link"",""CreateTime"") SELECT 9733100+n,1,'已办i33','/x',now() FROM generate_series(1,2) n;
+                INSERT INTO ""TwrTaskAssignee"" (""TaskId"",""UserCode"",""IsDone"",""IsDeleted"",""DoneTime"") SELECT 9733100+n,'i33d',1,0,now() FROM generate_series(1,2) n");
+            host.Login();
+            var done = J(host.GetText("ProcessBiz/TaskDoneQuery_Other?page=2&rows=1&UserCode=i33d&Subject="));
+            Assert.Equal(2, (int)done["total"]);
+            Assert.Single(done["rows"]);
+            Assert.Equal("/portal/oa/process/process.aspx?id=9733199", host.GetText("ProcessBiz/GetBusinessUrl?id=9733199"));
+            Assert.Equal(4, (int)J(host.GetText("ProcessBiz/Reassign?id=9733199&userId=1&assigneeId=1"))["Code"]);
+        }
     }
 }
