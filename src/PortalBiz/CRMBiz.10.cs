@@ -43,7 +43,7 @@ namespace PortalBiz
             // default.
             TrBczlmxRule.Entity bczlmx = dbo.SelectWhere<TrBczlmxRule>(dbr.Crm.TrBczlmx, o => o.ContractID == w.ContractID & o.IsHistory == 0).ToEntity(o => o._);
             if (bczlmx == null) {
-                bczlmx = new TrBczlmxRule.Entity();
+                bczlmx = new TrBczlmxRule.Entity { ContractID = w.ContractID };
             }
             // Iid is reset to 0 so the insert creates a new row rather than reusing the template's
             // key.

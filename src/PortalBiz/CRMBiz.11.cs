@@ -308,7 +308,7 @@ namespace PortalBiz
             //判断此服务是否已全部流程都办结
             var ent1 = dbo.SelectWhere(dbr.Crm.TrSaleService, o1 => o1.Iid == ent.SaleServiceID).SkipPower().ToEntity(o1 => o1._);
             var save = dbo.Select<CrmGroup.TrSaleServiceProcSetRule>(dbr.Crm.TrSaleServiceProcSet).SkipPower().Where(dbr.Crm.TrSaleServiceProcSet.ServiceID == ent1.Iid).OrderBy(dbr.Crm.TrSaleServiceProcSet.ProcOrder.Desc).ToDictList();
-            if (save == null)
+            if (save == null || save.Count == 0)
             {
                 jm.msg = "没有在服务设置中设置服务";
                 return;

@@ -157,7 +157,7 @@ namespace PortalBiz
                 // Only null slots in getin are visited; when the voucher Iid equals the running
                 // counter k, the slot at index i is filled with the stored receipt found by the
                 // voucher's GetinID.
-                getin.Where(a => a == null).All(b =>
+                getin.Where(a => a == null).ToList().All(b =>
                 {
 
                     if (o.Iid == k)

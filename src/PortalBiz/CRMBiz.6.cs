@@ -67,36 +67,9 @@ namespace PortalBiz
 											ServiceName = "",
 											Jkfx = ""
      					 }, a => a.Iid == ent.SaleServiceID).Execute ();
-     				// The same contract fields can be shared with other services on that contract.
-     				// This branch resets the whole contract progress block, including loan, tax,
-     				// registration and handover fields, not only the mortgage fields.
+     				// The same contract row holds the progress fields of other services on that
+     				// contract, so only its loan fields (mortgage, provident fund, release) are reset.
      				ret2 = dbo.Update (dbr.Crm.TrContract, x => new {
-                    CunName = "",
-                    WzqRcvState = "",
-                    WzqRcvNextDate = (DateTime?)null,
-                    WzqRcvMemo = "",
-                    WzqRcvDate = (DateTime?)null,
-
-                    WzqBdcState = "",
-                    WzqBdcNextDate = (DateTime?)null,
-                    WzqBdcMemo = "",
-                    WzqBdcDate = (DateTime?)null,
-                    
-                    WzqBqState = "",
-                    WzqBqNextDate = (DateTime?)null,
-                    WzqBqMemo = "",
-                    WzqBqDate = (DateTime?)null,
-                    
-                    WzqZxdjState = "",
-                    WzqZxdjNextDate = (DateTime?)null,
-                    WzqZxdjMemo = "",
-                    WzqZxdjDate = (DateTime?)null,
-                    
-                    WzqSpeedState = "",
-                    WzqSpeedNextDate = (DateTime?)null,
-                    WzqSpeedMemo = "",
-                    WzqSpeedDate = (DateTime?)null,
-                    
                     GjjLoanNo = "",
                     GjjNextDate = (DateTime?)null,
                     GjjMemo = "",
@@ -109,39 +82,9 @@ namespace PortalBiz
                     AjState = "",
                     AjDate = (DateTime?)null,
                    
-                    SwzcState = "",
-                    SwzcNextDate = (DateTime?)null,
-                    SwzcMemo = "",
-                    SwzcDate = (DateTime?)null,
-                    
-                    HtdjLoandSend = "",
-                    HtdjreLoandSend = "",
-                    HtdjState = "",
-                    HtdjSpeedNextDate = (DateTime?)null,
-                    HtdjMemo = "",
-                    HtdjReceiveDate = (DateTime?)null,
-                    
-                    SjjfZczzState = "",
-                    SjjfZczzNextDate = (DateTime?)null,
-                    SjjfZczzMemo = "",
-                    SjjfZczzDate = (DateTime?)null,
-                    
-                    SjjfZqState = "",
-                    SjjfZqNextDate = (DateTime?)null,
-                    SjjfZqMemo = "",
-                    SjjfZqDate = (DateTime?)null,
-                    
                     GjjBorrowerState = "",
                     GjjFddbState = "",
-                    SjjfState = "",
-                    SjjfSpeedNextDate = (DateTime?)null,
-                    SjjfMemo = "",
-                    SjjfPaymentDate = (DateTime?)null,
                     
-                    SjjfXzState = "",
-                    SjjfXzStateNextDate = (DateTime?)null,
-                    SjjfXzStateMemo = "",
-                    SjjfXzStateDate = (DateTime?)null,
                     // 放款状态
                     FkXj = "",
                     FkDk =  "",
@@ -150,105 +93,8 @@ namespace PortalBiz
 
                     BankJbr = "",
               
-                    BgSwzcRqd = "",
-                    BgSwzcHdsj = (DateTime?)null,
-                    Bzyj = "",
-                    BgSwzcDjsj = (DateTime?)null,
-                    BgDzjyZt = "",
-                    BgDzjyHdsj = (DateTime?)null,
-                    BgDzjyHdrq = (DateTime?)null,
-                    Bzyj2 = "",
-              
-                    BgSwzc1 = "",
-                    BgSwzc2 = "",
-                    BgSwzc3 = "",
-              
-              
                     Bank = "",
-                    PublicFunds = (decimal?)null,
-                    Status = "",
-                    CreateTime = (DateTime?)null,
-                    Bg1fygrqd = "",
-                    Bg1fygrcjsj = (DateTime?)null,
-                    Bg1yxing = (DateTime?)null,
-              
-                    Bg2dkalr = "",
-                    Bg2lrgr = (DateTime?)null,
-                    BgHtdjZt = "",
-                    BgHtdjHdrq = (DateTime?)null,
-                    Ghm = "",
-                    Ghzh = "",
-                    Ghdw = "",
-                    Bg2zsdj = "",
-                    
-                    Bg3sjjfdk = "",
-                    Bg3lrqd = (DateTime?)null,
-                    Bg3budjh = "",
-                    BgSjjfZt = "",
-                    BgSjjfHdrq = (DateTime?)null,
-                    BgGjjdksqwszt = "",
-                    BgGjjdksqwsqd = "",
-              
-              
-                    Bg4sfghfsqd = "",
-                    Bg4sdbz = "",
-                    Bg4sfsjsk = "",
-                    
-                    BgDqydbhtZt = "",
-                    BgDjsjRqd = "",
-                    BgDjsjRcjsj = (DateTime?)null,
-                    BgDqrqd = "",
-                    BgDqrcjsj = (DateTime?)null,
-                    BgDjsjHdrq = (DateTime?)null,
-              
-                    Bg5zlsjph = "",
-                    Bg5fymp = "",
-                    Bg5rqd = (DateTime?)null,
-                    Bg5rcjsj = (DateTime?)null,
-                    Bg5lpqd = (DateTime?)null,
-                    Bg5lpcjsj = (DateTime?)null,
-                    Bg5stbh = "",
-                    BgCqztqrsqd = "",
-                    BgCqztqrckqd = "",
-              
-                    Bg6qzph = "",
-                    Bg6zlxsph = "",
-                    Bg6rqd = (DateTime?)null,
-                    Bg6rcjsj = (DateTime?)null,
-                    Bg6lrqd = (DateTime?)null,
-                    Bg6lrcjsj = (DateTime?)null,
-                    Bg6stbh = "",
-                    BgTdq1zph = "",
-                    BgTdq2zph = "",
-                    BgTdq3zph = "",
-                    BgTdq4zph = "",
-                    BgTdq5hzph = "",
-                    BgTdqfj = "",
-                    Bg6sjzbh = "",
-   
-                    Bg7kpysj = (DateTime?)null,
-                    Bg7kpskj = (DateTime?)null,
-                    BgKpZt = "",
-                    Bg7kphth = "",
-                    Bh7zlph = "",
-              
-                    BgSsjdcs = "",
-                    Yqfxgdtjqd = (DateTime?)null,
-                    Yqfxgdtjsj = (DateTime?)null,
-                    Dzhtbah = (DateTime?)null,
-                    NotesYqfxgdtj = "",
-                    Yqfgqsdywfllzl = "",
-                    Yqfgsfskqd = (DateTime?)null,
-                    Yqfgsfskcjsj = (DateTime?)null,
-                    Yqfddkqfsqd = (DateTime?)null,
-                    Yqfddkqfcjsj = (DateTime?)null,
-                    Yqfxhkqd = (DateTime?)null,
-                    Yqfxhkcjsj = (DateTime?)null,
-          
-                    Sjfst = "",
-                    Sjshk = "",
-                    Sfbcb = ""
-                    
+                    PublicFunds = (decimal?)null
      					 }, x => x.Iid == ent.ContractID).Execute ();
 
       	}
@@ -652,8 +498,8 @@ namespace PortalBiz
 					int ret2;
 					if (ent ==  null) {
 						string sp = dbo.Select(dbr.Crm.TrSaleServiceProcSet,x => new ColumnClip[] {x.ServiceProc})
-											   .Join(dbr.Crm.TrSaleService, (a,b) => a.ServiceID == b.Iid, x => new ColumnClip[0])
-											   .Where(dbr.Crm.TrSaleServiceProcSet.Sequence == 1).ToScalar().AsString();
+											   .Join(dbr.Crm.TrSaleServiceSet, (a,b) => a.ServiceID == b.Iid, x => new ColumnClip[0])
+											   .Where(dbr.Crm.TrSaleServiceProcSet.Sequence == 1 & dbr.Crm.TrSaleServiceSet.ProjID == frm.ProjID & dbr.Crm.TrSaleServiceSet.ServiceItem == frm.ServiceItem).ToScalar().AsString();
 						// The first step overrides any ServiceProc sent in the form.
 						frm.ServiceProc = sp;
 						ret2 = dbo.Insert (dbr.Crm.TrSaleService, frm).Execute ();

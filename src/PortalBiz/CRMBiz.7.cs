@@ -37,6 +37,11 @@ namespace PortalBiz
                 msg.msg = "no found TrSaleService";
                 return msg;
             }
+            if (AdminBiz.HasProjPower(ValueProc.AsInt(MySession.Get(MyBC.SERVICE_CONTACTID)), ValueProc.AsInt(con.ProjID), (int)EGrant.CrmSale) == false)
+            {
+                msg.msg = "不是销支，不能删除服务";
+                return msg;
+            }
 
             using (var scope = new TransactionScope(TransactionScopeOption.RequiresNew,
                new TransactionOptions { Timeout = new TimeSpan(0, 10, 0) }))
@@ -302,7 +307,7 @@ namespace PortalBiz
                         ServiceItem = (string)o["ServiceItem"],
                         ServiceProc = (string)o["ServiceProc"],
                         DataSource = "自动生成",
-                        BgnDate = ((string)o["Action"] == "BgnDate" ? fDate : (((string)o["Action"] == "Today") ? DateTime.Now : DateTime.MaxValue)).AddDays((int)o["BgnDay"]),
+                        BgnDate = (string)o["Action"] == "BgnDate" ? fDate.AddDays((int)o["BgnDay"]) : (((string)o["Action"] == "Today") ? DateTime.Now.AddDays((int)o["BgnDay"]) : DateTime.MaxValue),
                         EndDate = DateTime.MaxValue,
                         Remark = "",
                         CreateDate = DateTime.Now,

@@ -23,10 +23,10 @@ namespace PortalBiz
         /// <returns></returns>
         public static string GetDsQkdMxForExec(int qkdid)
         {
-            // A voucher of type "请款单" tied to this request decides where the lines come from.
+            // A voucher of type "付款单" tied to this request decides where the lines come from.
             // Without one, the lines are built from the request detail. With one, they come from
             // the receipts already written under that voucher.
-            var qkd = dbr.Crm.TrVoucher.SelectWhere(o => o.EntityType == "请款单" & o.RuleIid == qkdid).ToEntity(o => o._);
+            var qkd = dbr.Crm.TrVoucher.SelectWhere(o => o.EntityType == "付款单" & o.RuleIid == qkdid).ToEntity(o => o._);
             if (qkd == null) //未生成付款单
             {
                 // Rows that are not saved yet get Iid and VouchID of 0 and entity 0, so the client

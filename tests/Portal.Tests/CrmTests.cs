@@ -554,5 +554,58 @@ namespace Portal.Tests
             Assert.Equal("出纳", (string)Sql("SELECT \"Jbr\" FROM \"TrSaleServiceProc\" WHERE \"SaleServiceID\" = 9100210"));
             Assert.Equal("false", Ret("CRMBiz/GenSignFinance", post.Replace("\"SaleID\":9100210", "\"SaleID\":9100299"), "没找到合同."));
         }
+
+        [Fact]
+        public void I31_new_services_start_at_their_own_first_step_and_steps_need_sale_rights()
+        {
+            // A new service takes step 1 of its own item's set in its project.
+            Sale(9731012);
+            Sql("INSERT INTO \"TrSaleServiceSet\" (\"Iid\",\"ProjID\",\"ServiceItem\") VALUES (9731012,9731012,'按揭贷款')");
+            Sql("INSERT INTO \"TrSaleServiceProcSet\" (\"Iid\",\"ServiceID\",\"Sequence\",\"ServiceProc\") VALUES (9731012,9731012,1,'i31首步'),(9731013,9731013,1,'未办理')");
+            var add = Post("CRMBiz/SaveSaleService", "{\"frm\":{\"ProjID\":9731012,\"ContractID\":9731012,\"ServiceItem\":\"按揭贷款\"}}");
+            Assert.Equal("i31首步", (string)add["data"]["ServiceProc"]);
+            // A set whose action is neither date still generates the contract's services, with an open start.
+            Sale(9731013);
+            Sql("INSERT INTO \"TrSaleServiceSet\" (\"Iid\",\"ProjID\",\"ServiceItem\",\"Action\",\"BgnDay\") VALUES (9731013,9731013,'入伙服务','i31',5)");
+            Right(9731013, "销售支持", "管理");
+            Assert.Equal("", (string)Get("CRMBiz/GenSaleService?contractid=9731013")["msg"]);
+            Assert.Equal("9999-12-31", (string)List("CRMBiz/GetSaleServiceLst?contractid=9731013")[0]["BgnDate"]);
+            // Removing a step needs the same right as saving one.
+            Sql("INSERT INTO \"TrSaleService\" (\"Iid\",\"ContractID\",\"ProjID\",\"ServiceItem\") VALUES (9731001,9731012,9731012,'产权服务')");
+            Sql("INSERT INTO \"TrSaleServiceProc\" (\"Iid\",\"SaleServiceID\",\"ServiceProc\") VALUES (9731001,9731001,'i31')");
+            LoginWithoutRights(9731001);
+            Assert.Equal("不是销支，不能删除服务", (string)Get("CRMBiz/RemoveSaleServiceProc?saleserviceprocid=9731001")["msg"]);
+            Assert.Equal(1L, Long("SELECT COUNT(*) FROM \"TrSaleServiceProc\" WHERE \"Iid\" = 9731001"));
+        }
+
+        [Fact]
+        public void I31_clearing_a_loan_service_keeps_the_contract_fields_of_other_services()
+        {
+            Sale(9731036);
+            Sql("UPDATE \"TrContract\" SET \"Status\" = '激活', \"HtdjState\" = 'i31登记', \"SwzcState\" = 'i31完税', \"AjState\" = 'i31办理' WHERE \"Iid\" = 9731036");
+            Sql("INSERT INTO \"TrSaleService\" (\"Iid\",\"ContractID\",\"ProjID\",\"ServiceItem\") VALUES (9731036,9731036,9731036,'按揭贷款')");
+            Assert.Equal("", (string)Post("CRMBiz/SaveVesSaleService", "{\"frm\":{\"SaleServiceID\":9731036,\"ProjID\":9731036}}")["msg"]);
+            Assert.Equal("激活:i31登记:i31完税:", (string)Sql("SELECT \"Status\" || ':' || \"HtdjState\" || ':' || \"SwzcState\" || ':' || \"AjState\" FROM \"TrContract\" WHERE \"Iid\" = 9731036"));
+        }
+
+        [Fact]
+        public void I31_withheld_receipt_of_an_empty_slot_is_the_stored_receipt()
+        {
+            Sale(9731049);
+            Sql("INSERT INTO \"TrGetin\" (\"Iid\",\"SaleID\",\"Remark\") VALUES (9731049,9731049,'i31g')");
+            var r = Post("CRMBiz/SaveDKGetIn", "{\"vouch\":[{\"ProjID\":9731049,\"TradeID\":9731049,\"GetinID\":9731049,\"Amount\":\"9\",\"RmbAmount\":\"9\",\"VouchCode\":\"i31v\"}],\"getin\":[null]}");
+            Assert.Equal("", (string)r["msg"]);
+            Assert.Equal(-9m, Convert.ToDecimal(Sql("SELECT \"Amount\" FROM \"TrFee\" WHERE \"GetinID\" = 9731049 AND \"ItemName\" = '代扣收款'")));
+        }
+
+        [Fact]
+        public void I31_request_lines_come_from_its_saved_payment_voucher()
+        {
+            Sql("INSERT INTO \"TrDsfeeQkMx\" (\"DsfeeQkdID\",\"ItemName\",\"Amount\",\"RmbAmount\",\"RmbYe\") VALUES (9731058,'i31未存',500,500,0)");
+            Sql("INSERT INTO \"TrVoucher\" (\"Iid\",\"EntityType\",\"RuleIid\") VALUES (9731058,'付款单',9731058)");
+            Sql("INSERT INTO \"TrGetin\" (\"Iid\",\"VouchID\",\"ItemName\",\"Amount\",\"RmbAmount\") VALUES (9731058,9731058,'i31已存',-500,-500)");
+            var lines = List("CRMBiz/GetDsQkdMxForExec?qkdid=9731058");
+            Assert.Equal("i31已存:500", lines.Single()["ItemName"] + ":" + (decimal)lines[0]["Amount"]);
+        }
     }
 }
