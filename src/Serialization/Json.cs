@@ -36,12 +36,3 @@ namespace Serialization.Json
         }
     }
 }
-
-namespace Activiti.RESTSevice.Serialization.Json
-{
-    // The spelling the Activiti files use inside their namespace; it is Serialization.Json.Json.
-    class Json : global::Serialization.Json.Json
-    {
-        public Json(Type type) : base(type) { }
-    }
-}

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
-using Activiti.RESTSevice.Net.HTTP;
-using Activiti.RESTSevice.Serialization.Json;
+using Net.HTTP;
+using Serialization.Json;
 using System.Runtime.Serialization;
 using System.Net;
 using Activiti.RESTSevice.Runtime;
@@ -28,7 +28,7 @@ namespace Activiti.RESTSevice.Form
             // string.
             string url = root_url + "/form/form-data?taskId=" + taskId;
 
-            HttpResponse res = Activiti.RESTSevice.Net.HTTP.Http.getResponse(url, "GET", "", userid,password,"Basic");
+            HttpResponse res = Http.getResponse(url, "GET", "", userid,password,"Basic");
             // On any status other than 200 the caller gets an empty FormData whose formProperties
             // is null, not an error.
             if (res.status == HttpStatusCode.OK)
@@ -54,7 +54,7 @@ namespace Activiti.RESTSevice.Form
             // processDefinitionId is appended without URL encoding, like taskId in
             // GetFormByTaskId.
             string url = root_url + "/form/form-data?processDefinitionId=" + processDefinitionId;
-            HttpResponse res = Activiti.RESTSevice.Net.HTTP.Http.getResponse(url, "GET", "", userid, password, "Basic");
+            HttpResponse res = Http.getResponse(url, "GET", "", userid, password, "Basic");
 
             // Failure again yields an empty FormData, so callers cannot tell "no form" from
             // "request failed".
@@ -89,7 +89,7 @@ namespace Activiti.RESTSevice.Form
             // JSON field names the service reads.
             string requestStr = (new Json(typeof(SubmitFormDataForTaskRequest))).Serialize(req);
 
-            HttpResponse response = Activiti.RESTSevice.Net.HTTP.Http.getResponse(url, "POST", requestStr, userid, password, "Basic");
+            HttpResponse response = Http.getResponse(url, "POST", requestStr, userid, password, "Basic");
 
 
             // Only 204 No Content counts as success for a task submit; a 200 with a body returns
@@ -122,7 +122,7 @@ namespace Activiti.RESTSevice.Form
             string url = root_url+"/form/form-data";
             string requestStr = (new Json(typeof(SubmitFormDataToStartProcessRequest))).Serialize(req);
 
-            HttpResponse response = Activiti.RESTSevice.Net.HTTP.Http.getResponse(url, "POST", requestStr, userid, password, "Basic");
+            HttpResponse response = Http.getResponse(url, "POST", requestStr, userid, password, "Basic");
 
             // Starting a process expects 200 with the new instance in the body, unlike the task
             // submit, which expects 204.

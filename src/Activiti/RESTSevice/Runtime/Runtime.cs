@@ -5,7 +5,7 @@ using System.Drawing;
 using System.Runtime.Serialization;
 using Newtonsoft.Json;
 using Activiti.RESTSevice.Common;
-using Activiti.RESTSevice.Serialization.Json;
+using Serialization.Json;
 
 namespace Activiti.RESTSevice.Runtime
 {
