@@ -92,8 +92,7 @@ namespace Activiti.RESTSevice.Identity
             if (response.status == HttpStatusCode.OK)
             {
                 Json j = new Json(typeof(User));
-                User u1 = (User)j.Deserialize(response.data);
-                user = u1;
+                user = (User)j.Deserialize(response.data);
             }
             return user;
         }

@@ -76,7 +76,6 @@ namespace Activiti.RESTSevice.Runtime
             // so callers must check its id to tell failure from success.
             ProcessInstance ret = new ProcessInstance();
             StartProcessInstanceByProcessDefinitionIdRequest _request = new StartProcessInstanceByProcessDefinitionIdRequest(ProcessDefinitionId, businessKey, variables);
-            List<ProcessInstance> ret_instances = new List<ProcessInstance>();
             string url = root_url + "/runtime/process-instances";
             // The helper serializes only DataMember fields. A null businessKey or variables list
             // is sent as whatever the helper writes for null.
@@ -122,7 +121,6 @@ namespace Activiti.RESTSevice.Runtime
             // before using it.
             ProcessInstance ret = new ProcessInstance();
             StartProcessInstanceByProcessDefinitionKeyRequest _request = new StartProcessInstanceByProcessDefinitionKeyRequest(ProcessDefinitionKey, businessKey, variables);
-            List<ProcessInstance> ret_instances = new List<ProcessInstance>();
             string url = root_url + "/runtime/process-instances";
             string request_str = new Json(typeof(StartProcessInstanceByProcessDefinitionKeyRequest)).Serialize(_request);
             Net.HTTP.HttpResponse response = Net.HTTP.Http.getResponse(url, Net.HTTP.Http.POST, request_str, userid, password);
@@ -231,8 +229,7 @@ namespace Activiti.RESTSevice.Runtime
             Net.HTTP.HttpResponse response = Net.HTTP.Http.getResponse(url, Net.HTTP.Http.GET, "", userid, password);
             if (response.status == System.Net.HttpStatusCode.OK)
             {
-                Variable v = (Variable)new Json(typeof(Variable)).Deserialize(response.data);
-                ret = v;
+                ret = (Variable)new Json(typeof(Variable)).Deserialize(response.data);
             }
             return ret;
         }
@@ -436,8 +433,7 @@ namespace Activiti.RESTSevice.Runtime
             Net.HTTP.HttpResponse response = Net.HTTP.Http.getResponse(url, Net.HTTP.Http.GET, "", userid, password);
             if (response.status == HttpStatusCode.OK)
             {
-                GetTasksResponse gtr = (GetTasksResponse)new Json(typeof(GetTasksResponse)).Deserialize(response.data);
-                ret = gtr;
+                ret = (GetTasksResponse)new Json(typeof(GetTasksResponse)).Deserialize(response.data);
             }
             return ret;
         }
@@ -475,8 +471,7 @@ namespace Activiti.RESTSevice.Runtime
             Net.HTTP.HttpResponse response = Net.HTTP.Http.getResponse(url, Net.HTTP.Http.GET, "", userid, password);
             if (response.status == HttpStatusCode.OK)
             {
-                GetTasksResponse gtr = (GetTasksResponse)new Json(typeof(GetTasksResponse)).Deserialize(response.data);
-                ret = gtr;
+                ret = (GetTasksResponse)new Json(typeof(GetTasksResponse)).Deserialize(response.data);
             }
             return ret;
         }
