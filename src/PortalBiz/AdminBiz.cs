@@ -179,9 +179,9 @@ namespace PortalBiz
         {
             // The procedure signals admin by returning exactly "Y"; any other value, including
             // empty, means not admin.
-            string IsAdmin = "";
-            dbr.SpIsAdmin(userid, buid, out IsAdmin);
-            if (IsAdmin == "Y")
+            string isAdmin = "";
+            dbr.SpIsAdmin(userid, buid, out isAdmin);
+            if (isAdmin == "Y")
             {
                 return true;
             }
@@ -235,8 +235,7 @@ namespace PortalBiz
             // Descendant units have hierarchy codes of the form parent->child, so "code->%"
             // matches every level beneath this unit.
             var str = bu.HierarchyCode + "->%";
-            var lst = new List<RoleEntity>();
-            lst = dbo.Select<TsStationUserRule>(dbr.Sys.TsStationUser, o => new ColumnClip[0])
+            var lst = dbo.Select<TsStationUserRule>(dbr.Sys.TsStationUser, o => new ColumnClip[0])
                          .Join<TsUserRule>(dbr.Sys.TsUser, (a, b) => a.UserID == b.Iid)
                          .Join<TsBusinessUnitRule>(dbr.Sys.TsBusinessUnit, (a, b) => a.Buid == b.Iid & (b.HierarchyCode == bu.HierarchyCode | b.HierarchyCode.Like(str)))
                          .Join<TsStationRule>(dbr.Sys.TsStation, (a, b) => a.StationID == b.Iid, o => new ColumnClip[]{
@@ -451,8 +450,7 @@ namespace PortalBiz
             var set = new MyOqlSet().Load(ds.Tables[0]);
             IEnumerable<XmlDictionary<string, object>> lst = set.ToDictArray();
             JArray jArray = JArray.FromObject(lst);
-            var json = JsonHelper.ToJson(jArray);
-            return json;
+            return JsonHelper.ToJson(jArray);
         }
 
     }
