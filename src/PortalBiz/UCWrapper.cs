@@ -42,19 +42,17 @@ namespace PortalBiz
 					return true;
 				});
 			JArray jArr = JArray.FromObject(ret);
-			string strJson = JsonHelper.ToJson(jArr);
-			return strJson;
+			return JsonHelper.ToJson(jArr);
 		}
 
 		public static JsonMsg SaveBizAnnex(TsBusinessAnnexRule.Entity frm)
 		{
 			var jsonMsg = new JsonMsg();
 			var entBA = dbr.Sys.TsBusinessAnnex.FindByIid(frm.Iid);
-			int iRet;
 			if (entBA == null)
-				iRet = dbo.Insert(dbr.Sys.TsBusinessAnnex, frm).Execute();
+				dbo.Insert(dbr.Sys.TsBusinessAnnex, frm).Execute();
 			else
-				iRet = dbo.Update(dbr.Sys.TsBusinessAnnex, frm).Execute();
+				dbo.Update(dbr.Sys.TsBusinessAnnex, frm).Execute();
 
 			// data always holds the submitted entity. The insert or update count is not reported
 			// back.
@@ -252,7 +250,7 @@ namespace PortalBiz
 			List<XmlDictionary<string, object>> userProjects = UCWrapper.GetProjsByUsr(ValueProc.AsInt(MySession.Get(MySessionKey.UserID)));
 			// A top project appears in the result only when at least one child survives the filter
 			// in GetChildProjs. Top projects with no visible children are left out entirely.
-			var arr2 = arr.All(o =>
+			arr.All(o =>
 			{
 				// "attributes" is stored as a JSON string, not as an object. The IfEnd value is
 				// pasted in unquoted, so it has to be a number or boolean for the string to parse.
@@ -292,12 +290,11 @@ namespace PortalBiz
 			dbr.SpIsAdmin(ValueProc.AsLong(MySession.Get(MySessionKey.UserID)), ouid,ref isadmin);
 
 			var ent3 = new List<XmlDictionary<string, object>>();
-			var projs = userProjects;
 			project.All(o =>
 			{
 				if(isadmin == "N" && flg == 1)
 				{
-					if (ValueProc.AsString(o["ProjStatus"]) != "关闭" && projs.Exists(s => ValueProc.AsInt(s["ProjID"]) == ValueProc.AsInt(o["Id"])))
+					if (ValueProc.AsString(o["ProjStatus"]) != "关闭" && userProjects.Exists(s => ValueProc.AsInt(s["ProjID"]) == ValueProc.AsInt(o["Id"])))
 					{
 						ent3.Add(o);
 					}
@@ -347,8 +344,7 @@ namespace PortalBiz
 			o => new ColumnClip[]{ })
 			.Where(dbr.Sys.TsStationUser.UserID == userid).Distinct();
 
-			var project = rets.ToDictList();
-			return project;
+			return rets.ToDictList();
 		}
 
 		/// <summary>
@@ -517,7 +513,7 @@ namespace PortalBiz
 
 			JArray arr = JArray.FromObject(re);
 
-			var ret2 = arr.All(o =>
+			arr.All(o =>
 			{
 				if (ValueProc.AsString(o["NoteType"]) == "D")
 				{
@@ -838,7 +834,7 @@ public static string GetfullProviderTypeList(long ouid)
 
 			var arr = JArray.FromObject(C);
 
-			var arr2 = arr.All(o =>
+			arr.All(o =>
 			{
 				var pid = ValueProc.AsString(o["Id"]);
 				JArray ch = UCWrapper.GetChildSupTyps(ouid, pid);
@@ -1015,7 +1011,7 @@ public static string GetfullProviderTypeList(long ouid)
 			var arr = JArray.FromObject(C);
 
 
-		var nn=	arr.All(o =>
+			arr.All(o =>
 			{
 				long cid = ValueProc.AsLong(o["Id"]);
 				JArray ch = GetChildYsDepts(cid);
@@ -1034,7 +1030,6 @@ public static string GetfullProviderTypeList(long ouid)
 /// </summary>
 public static string GetfullUsrList(long id = 0)
 {
-	string retJsonStr;
 	var deptList = dbo.Select(dbr.Sys.TsBusinessUnit, o => new ColumnClip[]{o.Iid.As("Id"),o.BUName.As("Text"),o.ParentID.IsNull(0)
 	}).Where(dbr.Sys.TsBusinessUnit.BUType <= 3 & dbr.Sys.TsBusinessUnit.IsDisable.IsNull(0)==0).OrderBy(dbr.Sys.TsBusinessUnit.Iid.Asc).ToDictList();
 
@@ -1069,8 +1064,7 @@ public static string GetfullUsrList(long id = 0)
 
 
 	JArray arr = JArray.FromObject(topTrees);
-	retJsonStr = JsonHelper.ToJson(arr);
-	return retJsonStr;
+	return JsonHelper.ToJson(arr);
 }
 
 
@@ -1154,7 +1148,7 @@ public static string GetfullUsrList(long id = 0)
 
 			JArray arr = JArray.FromObject(C);
 
-			var arr2 = arr.All(o =>
+			arr.All(o =>
 			{
 				long cid = ValueProc.AsLong(o["Id"]);
 				JArray ch = UCWrapper.GetUsrList_R(cid);
@@ -1176,7 +1170,7 @@ public static string GetfullUsrList(long id = 0)
 			string json = UCWrapper.GetUsers(id);
 
 			JArray arr = JArray.Parse(json);
-			var arr2 = arr.All(o =>
+			arr.All(o =>
 			{
 				long cid = ValueProc.AsLong(o["id"]);
 				JArray ch = ValueProc.AsString(o["NoteType"]) == "D" ? UCWrapper.GetUsrList_R(cid) : new JArray(); // users have no children; a user id is no unit id
@@ -1279,7 +1273,7 @@ public static string GetfullUsrList(long id = 0)
 			});
 			
 			var arr = JArray.FromObject(C);
-			var arr2 = arr.All(o =>
+			arr.All(o =>
 			{
 				string pid = ValueProc.AsString(o["Code"]);
 				JArray ch = GetChildHTTypes(comid, pid);
@@ -1368,7 +1362,6 @@ public static string GetfullUsrList(long id = 0)
 						subTree = new List<EasyUITree>();
 						tree.children = subTree;
 					}
-					Dictionary<string,object> attributes = new Dictionary<string,object>();
 					EasyUITree subItem = new EasyUITree();
 					subItem.id = Convert.ToString(ent.Iid);
 					subItem.text = ent.CostShortName;
@@ -1668,7 +1661,7 @@ public static string GetUsrs(long id = 1)
 			fnObj["attributes"]="{\"NoteType\":\""+fnObj["NoteType"].ToString()+"\",\"Iid\":"+fnObj["Iid"].ToString()+"}";
 
 			var child = UCWrapper.GetChildDeptStationList(first["Iid"].AsLong(), isFyys);
-			((JToken)fnObj["Id"].Parent).AddAfterSelf(new JProperty("children", child));
+			fnObj["Id"].Parent.AddAfterSelf(new JProperty("children", child));
 
 			JArray arr = new JArray();
 			arr.Add(fnObj);
@@ -1873,8 +1866,7 @@ public static string GetUsrs(long id = 1)
 	/// own; doing it later would escape those too.
 	/// </summary>
 	public static string EncodeLikeStr(string str){
-		var strEncoded = str.Replace("[", "[[]").Replace("_", "[_]").Replace("%", "[%]");
-		return strEncoded;
+		return str.Replace("[", "[[]").Replace("_", "[_]").Replace("%", "[%]");
 	}
 
 	//id,code,name,旧汇率
