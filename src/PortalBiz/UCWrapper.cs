@@ -234,14 +234,14 @@ namespace PortalBiz
 			}).Where(dbr.Fin.TkProject.Buid == ouid).ToDictList(); //Project
 
 
-			var topProject = dbr.Sys.TsBusinessUnit.FindByIid(ouid);
+			var topUnit = dbr.Sys.TsBusinessUnit.FindByIid(ouid);
 
-			if (topProject == null)
+			if (topUnit == null)
 				return "[]";
 
 			// Top-level projects are the ones whose ParentCode equals the unit's BUCode. Passing 0
 			// as the unit id turns off the Buid filter at this level.
-			var project = getProjectByParentCode(allProject, topProject.BUCode, 0);
+			var project = getProjectByParentCode(allProject, topUnit.BUCode, 0);
 
 			var arr3 = new JArray();
 
