@@ -349,14 +349,14 @@ namespace PortalBiz
 
 							if (j == 0)
 							{
-								TcdGroupUserRule.Entity cgReGroup = new TcdGroupUserRule.Entity
+								TcdGroupUserRule.Entity cgReGroupUser = new TcdGroupUserRule.Entity
 								{
 									GroupId = groupId,
 									UserId = memberId,
 									Role = "member"
 								};
 
-								int k = dbo.Insert<TcdGroupUserRule>(dbr.Cd.TcdGroupUser, cgReGroup).Execute();
+								int k = dbo.Insert<TcdGroupUserRule>(dbr.Cd.TcdGroupUser, cgReGroupUser).Execute();
 
 								if (k == 1)
 								{
@@ -393,13 +393,13 @@ namespace PortalBiz
 
 			try
 			{
-				TcdGroupRoleRule.Entity cg1 = dbo.Select<TcdGroupRoleRule>(dbr.Cd.TcdGroupRole)
+				TcdGroupRoleRule.Entity gr1 = dbo.Select<TcdGroupRoleRule>(dbr.Cd.TcdGroupRole)
 					.Where(o => o.Code == role)
 					.Take(1)
 					.SkipPower()
 					.ToEntity<TcdGroupRoleRule.Entity>();
 
-				if (cg1 != null)
+				if (gr1 != null)
 				{
 					int i = dbo.Update<TcdGroupUserRule>(dbr.Cd.TcdGroupUser, o => o.Role == role,
 						o => o.GroupId == groupId & o.UserId == memberId

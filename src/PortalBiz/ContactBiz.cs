@@ -429,9 +429,8 @@ namespace PortalBiz
             if (UploadFileIds != null && UploadFileIds != "")
             {
                 string[] uploadFileIdText = UploadFileIds.Split(new char[] { ',' });
-                foreach (string userText in uploadFileIdText)
+                foreach (string item in uploadFileIdText)
                 {
-                    string item = userText;
                     long value = new long();
                     if (long.TryParse(item, out value))
                     {
@@ -453,9 +452,8 @@ namespace PortalBiz
                         .Join<WrGroup.TwrContactRule>(dbr.Wr.TwrContact, (a, b) => a.BusinessId == b.Iid & a.Type == "Contact")
                         .Where(dbr.Wr.TwrContact.Iid == ContactId)
                     ).ToEntityList("");
-            foreach (string userText in databaseFileIdText)
+            foreach (string item in databaseFileIdText)
             {
-                string item = userText;
                 long value = new long();
                 if (long.TryParse(item, out value))
                 {

@@ -22,7 +22,7 @@ namespace PortalBiz
             string forumBoardUrl = ConfigurationManager.AppSettings["ForumBoardUrl"];
             string forumTopicUrl = ConfigurationManager.AppSettings["ForumTopicUrl"];
             string forumEntry = ConfigurationManager.AppSettings["ForumEntry"];
-            var rulver = dbo.SkipPower(dbo.Select(View.VFRMTopic, o => new ColumnClip[]
+            var query = dbo.SkipPower(dbo.Select(View.VFRMTopic, o => new ColumnClip[]
                                    {
                                                 o.Title.As("Title")
                                                 , ((ColumnClip)new ConstColumn(forumEntry + "portal/OA/Forum/GoToForum.aspx?url=" + forumTopicUrl.Replace("{n}.aspx", "")) + o.Tid + ".aspx").As("Url")
@@ -34,7 +34,7 @@ namespace PortalBiz
                                                 , o.ForumName
                                                 , ((ColumnClip)new ConstColumn(forumEntry + "portal/OA/Forum/GoToForum.aspx?url=" + forumBoardUrl.Replace("{n}.aspx", "")) + o.ForumId + ".aspx").As("ForumUrl")
                                    }).OrderBy(o => o.Lastpost.Desc).Skip((page - 1) * rows).Take(rows));
-            var dictList = rulver.ToDictList();
+            var dictList = query.ToDictList();
             var jArr = Newtonsoft.Json.Linq.JArray.FromObject(dictList);
             var total = dbo.Select(View.VFRMTopic, o => o.Count()).ToScalar().AsInt();
 

@@ -33,8 +33,8 @@ namespace PortalBiz
         /// </summary>
         public static string findProjectById(long projectId)
         {
-            var projec = dbr.Fin.TkProject.FindByIid(projectId);
-            JObject json = JObject.FromObject(projec);
+            var project = dbr.Fin.TkProject.FindByIid(projectId);
+            JObject json = JObject.FromObject(project);
             return JsonHelper.ToJson(json);
         }
 

@@ -132,7 +132,7 @@ namespace PortalBiz
                             where &= MyEnt.dbr.TarPunchDetail.PunchTime < (new ConstColumn(endDate).DateAdd(DatePart.Hour, 6 + 24));
                         }
                     
-                        string bushValue = (string)MyOql.dbo.Select<MyEnt.SysGroup.TsBusinessUnitRule>(MyEnt.dbr.Sys.TsBusinessUnit, 
+                        string buHierarchy = (string)MyOql.dbo.Select<MyEnt.SysGroup.TsBusinessUnitRule>(MyEnt.dbr.Sys.TsBusinessUnit, 
                                                     o  => o.HierarchyCode).Where(o => o.Iid == DeptIid).SkipPower().ToScalar();
                         where &= MyEnt.dbr.TarPunchDetail.UserId.In(
                                         MyOql.dbo.Select<MyEnt.SysGroup.TsStationUserRule>(MyEnt.dbr.Sys.TsStationUser
@@ -140,7 +140,7 @@ namespace PortalBiz
                                     .Where(MyEnt.dbr.Sys.TsStationUser.Buid.In(
                                         MyOql.dbo.Select<MyEnt.SysGroup.TsBusinessUnitRule>(MyEnt.dbr.Sys.TsBusinessUnit
                                             , o => new ColumnClip[] { o.Iid })
-                                            .Where((MyEnt.dbr.Sys.TsBusinessUnit.HierarchyCode + "->").Like(bushValue + "->%")))
+                                            .Where((MyEnt.dbr.Sys.TsBusinessUnit.HierarchyCode + "->").Like(buHierarchy + "->%")))
                                     & MyEnt.dbr.Sys.TsStationUser.IsDisabled == 0));
 
                         DataSet ds = MyOql.dbo.Select<MyEnt.TarPunchDetailRule>(MyEnt.dbr.TarPunchDetail
