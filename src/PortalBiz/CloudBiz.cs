@@ -148,9 +148,7 @@ namespace PortalBiz
 				mm.Message = ex.Message;
 			}
 
-			string json = JsonHelper.ToJson(JObject.FromObject(mm));
-
-			return json;
+			return JsonHelper.ToJson(JObject.FromObject(mm));
 		}
 
 		public static string ModifyGroup(long id, string name)
@@ -205,9 +203,7 @@ namespace PortalBiz
 				mm.Message = ex.Message;
 			}
 
-			string json = JsonHelper.ToJson(JObject.FromObject(mm));
-
-			return json;
+			return JsonHelper.ToJson(JObject.FromObject(mm));
 		}
 
 		public static string DeleteGroup(long id)
@@ -239,9 +235,7 @@ namespace PortalBiz
 				mm.Message = ex.Message;
 			}
 
-			string json = JsonHelper.ToJson(JObject.FromObject(mm));
-
-			return json;
+			return JsonHelper.ToJson(JObject.FromObject(mm));
 		}
 
 		public static string GetGroupMemberTree(long id)
@@ -382,9 +376,7 @@ namespace PortalBiz
 				mm.Message = ex.Message;
 			}
 
-			string json = JsonHelper.ToJson(JObject.FromObject(mm));
-
-			return json;
+			return JsonHelper.ToJson(JObject.FromObject(mm));
 		}
 
 		public static string EditGroupMember(long groupId, long memberId, string role)
@@ -429,9 +421,7 @@ namespace PortalBiz
 				mm.Message = ex.Message;
 			}
 
-			string json = JsonHelper.ToJson(JObject.FromObject(mm));
-
-			return json;
+			return JsonHelper.ToJson(JObject.FromObject(mm));
 		}
 
 		public static string DeleteGroupMember(long groupId, long memberId)
@@ -467,9 +457,7 @@ namespace PortalBiz
 				mm.Message = ex.Message;
 			}
 
-			string json = JsonHelper.ToJson(JObject.FromObject(mm));
-
-			return json;
+			return JsonHelper.ToJson(JObject.FromObject(mm));
 		}
 
 		public static string GetDirInfo(long id)
@@ -502,9 +490,7 @@ namespace PortalBiz
 				mm.Message = ex.Message;
 			}
 
-			string json = JsonHelper.ToJson(JObject.FromObject(mm));
-
-			return json;
+			return JsonHelper.ToJson(JObject.FromObject(mm));
 		}
 
 		public static string GetFileList(long id, string sort, string order)
@@ -632,9 +618,7 @@ namespace PortalBiz
 
 			JArray ja2 = JArray.FromObject(files);
 
-			string json = JsonHelper.ToJson(ja1.Union(ja2));
-
-			return json;
+			return JsonHelper.ToJson(ja1.Union(ja2));
 		}
 
 		public static string CreateDir(long pid, string name)
@@ -711,9 +695,7 @@ namespace PortalBiz
 				mm.Message = ex.Message;
 			}
 
-			string json = JsonHelper.ToJson(JObject.FromObject(mm));
-
-			return json;
+			return JsonHelper.ToJson(JObject.FromObject(mm));
 		}
 
 		public static string DeleteDir(long id)
@@ -763,9 +745,7 @@ namespace PortalBiz
 				mm.Message = ex.Message;
 			}
 
-			string json = JsonHelper.ToJson(JObject.FromObject(mm));
-
-			return json;
+			return JsonHelper.ToJson(JObject.FromObject(mm));
 		}
 
 		public static string ModifyDir(long id, string name)
@@ -836,9 +816,7 @@ namespace PortalBiz
 				mm.Message = ex.Message;
 			}
 
-			string json = JsonHelper.ToJson(JObject.FromObject(mm));
-
-			return json;
+			return JsonHelper.ToJson(JObject.FromObject(mm));
 		}
 
 		public static string AddFile(long dirId, string annexIds)
@@ -906,9 +884,7 @@ namespace PortalBiz
 				mm.Message = ex.Message;
 			}
 
-			string json = JsonHelper.ToJson(JObject.FromObject(mm));
-
-			return json;
+			return JsonHelper.ToJson(JObject.FromObject(mm));
 		}
 
 		private static string getNewName(long dirId, long id, string name, string ext)
@@ -1061,9 +1037,7 @@ namespace PortalBiz
 				mm.Message = ex.Message;
 			}
 
-			string json = JsonHelper.ToJson(JObject.FromObject(mm));
-
-			return json;
+			return JsonHelper.ToJson(JObject.FromObject(mm));
 		}
 
 		public static string DeleteFile(long dirId, long id)
@@ -1096,9 +1070,7 @@ namespace PortalBiz
 				mm.Message = ex.Message;
 			}
 
-			string json = JsonHelper.ToJson(JObject.FromObject(mm));
-
-			return json;
+			return JsonHelper.ToJson(JObject.FromObject(mm));
 		}
 
 		public static string Search(string groupId, string str, string dateStart, string dateEnd)
@@ -1171,9 +1143,7 @@ namespace PortalBiz
 
 			JArray ja2 = JArray.FromObject(files);
 
-			string json = JsonHelper.ToJson(ja1.Union(ja2));
-
-			return json;
+			return JsonHelper.ToJson(ja1.Union(ja2));
 		}
 	}
 }
