@@ -125,8 +125,7 @@ namespace PortalBiz
             jo.Add(new JProperty("total", iTotalCount));
             jo.Add(new JProperty("rows", joArray));
 
-            string retVal = JsonHelper.ToJson(jo);
-            return retVal;
+            return JsonHelper.ToJson(jo);
         }
 		        /// <summary>
         /// 查询工作联系单
@@ -211,8 +210,7 @@ namespace PortalBiz
             jo.Add(new JProperty("total", iTotalCount));
             jo.Add(new JProperty("rows", joArray));
 
-            string retVal = JsonHelper.ToJson(jo);
-            return retVal;
+            return JsonHelper.ToJson(jo);
         }
 
         /// <summary>
@@ -539,8 +537,7 @@ namespace PortalBiz
                 .Select(dbr.Fin.TkFKSPType)
                 .Where(dbr.Fin.TkFKSPType.FKSPClass == classType & dbr.Fin.TkFKSPType.IsExpiry == 0 & dbr.Fin.TkFKSPType.Buid == ouid)).ToDictList();
             JArray jaArray = JArray.FromObject(dictList);
-            string retVal = JsonHelper.ToJson(jaArray);
-            return retVal;
+            return JsonHelper.ToJson(jaArray);
         }
 
    }

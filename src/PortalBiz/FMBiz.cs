@@ -28,7 +28,8 @@ namespace PortalBiz
                 var JList = Newtonsoft.Json.Linq.JArray.FromObject(list);
                 // Keys are renamed by plain text replacement, which also rewrites any value that
                 // happens to contain the quoted text "Id", "Name", "Size" or "Url".
-                var result = MyCmn.JsonHelper.ToJson(JList); result = result.Replace("\"Id\"", "\"id\"");
+                var result = MyCmn.JsonHelper.ToJson(JList);
+                result = result.Replace("\"Id\"", "\"id\"");
                 result = result.Replace("\"Name\"", "\"name\"");
                 result = result.Replace("\"Size\"", "\"size\"");
                 result = result.Replace("\"Url\"", "\"url\"");

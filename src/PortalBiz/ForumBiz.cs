@@ -41,8 +41,7 @@ namespace PortalBiz
             var jObject = new Newtonsoft.Json.Linq.JObject();
             jObject.Add(new Newtonsoft.Json.Linq.JProperty("total", total));
             jObject.Add(new Newtonsoft.Json.Linq.JProperty("rows", jArr));
-            var json = jObject.ToJson();
-            return json;
+            return jObject.ToJson();
         }
         /// <summary>
         /// 增加客户端cookie

@@ -135,8 +135,7 @@ namespace PortalBiz
             JObject oJson = new JObject();
             oJson.Add(new JProperty("total", ValueProc.AsInt(total)));
             oJson.Add(new JProperty("rows", jArr));
-            string ret = JsonHelper.ToJson(oJson);
-            return ret;
+            return JsonHelper.ToJson(oJson);
         }
 
         public static string GetKnowledgeDetailForEdit(long id)
@@ -232,8 +231,7 @@ namespace PortalBiz
                 .ToScalar();
             oJson.Add(new JProperty("Score", score));
 
-            string ret = JsonHelper.ToJson(oJson);
-            return ret;
+            return JsonHelper.ToJson(oJson);
         }
 
         public static JsonMsg Save(KnowledgeModel frm)
@@ -576,7 +574,7 @@ namespace PortalBiz
 
         private static long TagGroupCode2Id(string BusinessType, string TagGroupCode)
         {
-            long id = (long)-1;
+            long id = -1;
             try
             {
                 var tagId = dbo.Select(dbr.Kn.TtgTagGroup, o => o.Iid)
@@ -684,9 +682,7 @@ namespace PortalBiz
 
             ret.Add(new JProperty("rows", jArr));
             ret.Add(new JProperty("total", total));
-            string str = JsonHelper.ToJson(ret);
-
-            return str;
+            return JsonHelper.ToJson(ret);
         }
 
         public static JsonMsg GetRatingForEdit(string BusinessType, long BusinessId, string ClassCode, long UserId = -1)

@@ -32,7 +32,7 @@ namespace PortalBiz
                 var config = dbo.SkipPower(dbo.Select<TsConfigRule>(dbr.Sys.TsConfig, o => o.Value).Where(o => o.Key== "Aliyun_SMS_Config")).ToScalar();
                 if (config != null)
                 {
-                    var data = (JObject)JObject.Parse((string)config);
+                    var data = JObject.Parse((string)config);
                     _accessKeyId = (string)data["AccessKeyId"];
                     _accessKeySecret= (string)data["AccessKeySecret"];
 

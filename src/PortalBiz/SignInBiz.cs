@@ -249,9 +249,7 @@ namespace PortalBiz
             var list = MyOql.dbo.Select<MyEnt.TarPunchAnchorRule>(MyEnt.dbr.TarPunchAnchor)
                           .SkipPower().ToDictList();
             JArray jarray = JArray.FromObject(list);              
-            string json = MyCmn.JsonHelper.ToJson(jarray);
-
-            return json;
+            return MyCmn.JsonHelper.ToJson(jarray);
         }
 
         /// <summary>

@@ -136,7 +136,7 @@ namespace PortalBiz
         /// </summary>
         public static WeiXin.QY.UserInfo GetUserInfo(string code, string appId = "", string corpId = "")
         {
-            WeiXin.QY.UserInfo u = new WeiXin.QY.UserInfo(); ;
+            WeiXin.QY.UserInfo u = new WeiXin.QY.UserInfo();
             var wxh = GetWeiXinQYHandler();
             var t = wxh.GetAccessToken(appId, corpId);
             if (t.errcode == 0 && t.access_token != "")
@@ -332,7 +332,7 @@ namespace PortalBiz
 
         public static WeiXin.QY.UserInfo2 GetUserInfo2(string userId, string agentId = "", string corpId = "")
         {
-            WeiXin.QY.UserInfo2 u = new WeiXin.QY.UserInfo2(); ;
+            WeiXin.QY.UserInfo2 u = new WeiXin.QY.UserInfo2();
             var wxh = GetWeiXinQYHandler();
             var t = wxh.GetAccessToken(agentId, corpId);
             if (t.errcode == 0 && t.access_token != "")
@@ -343,7 +343,7 @@ namespace PortalBiz
         }
         public static WeiXin.QY.BaseResponse CreateUser(WeiXin.QY.UserInfo0 u, string agentId = "", string corpId = "")
         {
-            WeiXin.QY.BaseResponse r = new WeiXin.QY.BaseResponse(); ;
+            WeiXin.QY.BaseResponse r = new WeiXin.QY.BaseResponse();
             var wxh = GetWeiXinQYHandler();
             var t = wxh.GetAccessToken(agentId, corpId);
             if (t.errcode == 0 && t.access_token != "")
@@ -354,7 +354,7 @@ namespace PortalBiz
         }
         public static List<WeiXin.QY.UserInfo0> GetUserList(int departmentId, int fetchChild = 1, string agentId = "", string corpId = "")
         {
-            List<WeiXin.QY.UserInfo0> l = new List<WeiXin.QY.UserInfo0>(); ;
+            List<WeiXin.QY.UserInfo0> l = new List<WeiXin.QY.UserInfo0>();
             var wxh = GetWeiXinQYHandler();
             var t = wxh.GetAccessToken(agentId, corpId);
             if (t.errcode == 0 && t.access_token != "")
@@ -371,7 +371,6 @@ namespace PortalBiz
         /// </summary>
         public static string PayUnifiedOrder_JSAPI(string corpId, string account, string openid, string body, string detail, string out_trade_no, int total_fee, string spbill_create_ip, string notify_url, string nonce_str, string device_info = "", string sign_type = "MD5", string attach = "", string fee_type = "CNY", string time_start = "", string time_expire = "", string goods_tag = "", string trade_type = "JSAPI", string product_id = "", string limit_pay = "")
         {
-            string payJson = "";
             var wxh = GetWeiXinQYHandler();
             WxPayAPI.WxPayData response = wxh.PayUnifiedOrder(corpId, account, openid, body, detail, out_trade_no, total_fee, spbill_create_ip, notify_url, nonce_str, device_info, sign_type, attach, fee_type, time_start, time_expire, goods_tag, trade_type, product_id, limit_pay);
 
@@ -405,26 +404,22 @@ namespace PortalBiz
             // itself.
             r.SetValue("signType", "MD5");
             r.SetValue("paySign", r.MakeSign());
-            payJson = r.ToJson();
-            return payJson;
+            return r.ToJson();
         }
         public static string GetSignKey(string account, string nonce_str)
         {
             var wxh = GetWeiXinQYHandler();
-            var signKey = wxh.GetSignKey(account, nonce_str);
-            return signKey;
+            return wxh.GetSignKey(account, nonce_str);
         }
         public static WxPayAPI.WxPayData GetNotifyData(string s, string account)
         {
             var wxh = GetWeiXinQYHandler();
-            var data = wxh.GetNotifyData(s, account);
-            return data;
+            return wxh.GetNotifyData(s, account);
         }
         public static string CreateWxPayData(string code, string msg, string wxApp)
         {
             var wxh = GetWeiXinQYHandler();
-            var r = wxh.CreateWxPayData(code, msg, wxApp);
-            return r;
+            return wxh.CreateWxPayData(code, msg, wxApp);
         }
         #endregion
 
