@@ -125,8 +125,7 @@ namespace PortalBiz
             jo.Add(new JProperty("total", iTotalCount));
             jo.Add(new JProperty("rows", joArray));
 
-            string retVal = JsonHelper.ToJson(jo);
-            return retVal;
+            return JsonHelper.ToJson(jo);
         }
 		        /// <summary>
         /// 查询工作联系单
@@ -211,8 +210,7 @@ namespace PortalBiz
             jo.Add(new JProperty("total", iTotalCount));
             jo.Add(new JProperty("rows", joArray));
 
-            string retVal = JsonHelper.ToJson(jo);
-            return retVal;
+            return JsonHelper.ToJson(jo);
         }
 
         /// <summary>
@@ -429,9 +427,8 @@ namespace PortalBiz
             if (UploadFileIds != null && UploadFileIds != "")
             {
                 string[] uploadFileIdText = UploadFileIds.Split(new char[] { ',' });
-                foreach (string userText in uploadFileIdText)
+                foreach (string item in uploadFileIdText)
                 {
-                    string item = userText;
                     long value = new long();
                     if (long.TryParse(item, out value))
                     {
@@ -453,9 +450,8 @@ namespace PortalBiz
                         .Join<WrGroup.TwrContactRule>(dbr.Wr.TwrContact, (a, b) => a.BusinessId == b.Iid & a.Type == "Contact")
                         .Where(dbr.Wr.TwrContact.Iid == ContactId)
                     ).ToEntityList("");
-            foreach (string userText in databaseFileIdText)
+            foreach (string item in databaseFileIdText)
             {
-                string item = userText;
                 long value = new long();
                 if (long.TryParse(item, out value))
                 {
@@ -541,8 +537,7 @@ namespace PortalBiz
                 .Select(dbr.Fin.TkFKSPType)
                 .Where(dbr.Fin.TkFKSPType.FKSPClass == classType & dbr.Fin.TkFKSPType.IsExpiry == 0 & dbr.Fin.TkFKSPType.Buid == ouid)).ToDictList();
             JArray jaArray = JArray.FromObject(dictList);
-            string retVal = JsonHelper.ToJson(jaArray);
-            return retVal;
+            return JsonHelper.ToJson(jaArray);
         }
 
    }
