@@ -47,7 +47,7 @@ namespace Portal.Tests
             Assert.Equal("通知 " + run + "|短", task.description);
             Assert.Single(Runtime.QueryTasksByInstanceAndAssignee(url, b, password, pi.id, b, "UserTask", "id", 0, 1000, "asc"));
 
-            // The to-do counter of ProcessBiz.6 reads the engine's database.
+            // The to-do counter of ProcessBiz.CountsAndInforms reads the engine's database.
             var db = new DbHelperSQL(config.ConnectionStrings.ConnectionStrings["rt"].ConnectionString.Replace("RuntimeC", "Activiti"));
             DataSet ds = db.Query("select count(1) from ACT_RU_TASK where ASSIGNEE_=N'" + a + "' and NAME_='usertask'");
             Assert.Equal(1, (int)ds.Tables[0].Rows[0][0]);
