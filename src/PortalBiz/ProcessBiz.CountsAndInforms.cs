@@ -277,7 +277,7 @@ namespace PortalBiz
         public static MessageModel CloseTaskInfo(long id, long oprid = -1)
         {
             MessageModel retnMsg = new MessageModel();
-            string hasActitivity = ConfigurationManager.AppSettings["ActivitiUrl"];
+            string activitiUrl = ConfigurationManager.AppSettings["ActivitiUrl"];
             string userCode = "";
             // A positive oprid acts as that stored user. Otherwise the session user is used, and
             // the tenant suffix is applied to either.
@@ -301,10 +301,10 @@ namespace PortalBiz
                     
                 // The engine accepts calls only for an account that can log in with the shared
                 // default password.
-                if (Identity.Login(hasActitivity, userCode, pwd))
+                if (Identity.Login(activitiUrl, userCode, pwd))
                 {
                     Console.WriteLine("关闭通知任务");
-                    bool rst = Activiti.RESTSevice.Runtime.Runtime.CompleteTask(hasActitivity, userCode, pwd,id.ToString());
+                    bool rst = Activiti.RESTSevice.Runtime.Runtime.CompleteTask(activitiUrl, userCode, pwd,id.ToString());
                     // Result codes: 0 closed, 2 engine refused the completion, 1 login failed, -1
                     // exception with its message.
                     if (rst)
@@ -359,7 +359,7 @@ namespace PortalBiz
         public static string Inform(long processToken, string desc, string shortDesc, string userCodes,string BusinessType="")
         {
             MessageModel retnMsg = new MessageModel();
-            string hasActitivity = ConfigurationManager.AppSettings["ActivitiUrl"];
+            string activitiUrl = ConfigurationManager.AppSettings["ActivitiUrl"];
             string userCode = MyCmn.ValueProc.AsString(MyCon.MySession.Get(MyCon.MySessionKey.UserCode));
             //判断租户情况
             string tenant = MyCmn.ValueProc.AsString(MyCon.MySession.Get(MyCon.MySessionKey.tenantCode));
@@ -396,10 +396,10 @@ namespace PortalBiz
             //创建流程实例
             try
             {
-                if (Identity.Login(hasActitivity, userCode, pwd))
+                if (Identity.Login(activitiUrl, userCode, pwd))
                 {
 
-                    ProcessDefinition pd = Repository.GetNewestProcessDefinitionByKey(hasActitivity, userCode, pwd, PDKey);
+                    ProcessDefinition pd = Repository.GetNewestProcessDefinitionByKey(activitiUrl, userCode, pwd, PDKey);
                     // An empty id means no deployed definition exists for the configured key, so
                     // result code 3 is returned.
                     if (pd.id != null && pd.id != "")
@@ -420,7 +420,7 @@ namespace PortalBiz
                         lstFPs.Add(new Activiti.RESTSevice.Form.FormProperty2("description", desc+"|"+shortDesc));
                         lstFPs.Add(new Activiti.RESTSevice.Form.FormProperty2("assignees", strTasks));
                         lstFPs.Add(new Activiti.RESTSevice.Form.FormProperty2("tenantCode", tenant));
-                        ProcessInstance pi = Activiti.RESTSevice.Form.Form.SubmitFormDataToStartProcess(hasActitivity, userCode, pwd, pd.id, lstFPs);
+                        ProcessInstance pi = Activiti.RESTSevice.Form.Form.SubmitFormDataToStartProcess(activitiUrl, userCode, pwd, pd.id, lstFPs);
                         if (pi.id != null && pi.id != "")
                         {
                             Console.WriteLine("流程实例" + pi.id + "已启动！");
@@ -489,7 +489,7 @@ namespace PortalBiz
                 stepId = (long)dbr.Wr.TwrInstStep.Select(o => o.Iid).Where(o => o.InstId == processToken && o.Step == step).Take(1).ToScalar();
             }
             MessageModel retnMsg = new MessageModel();
-            string hasActitivity = ConfigurationManager.AppSettings["ActivitiUrl"];
+            string activitiUrl = ConfigurationManager.AppSettings["ActivitiUrl"];
             string userCode = MyCmn.ValueProc.AsString(MyCon.MySession.Get(MyCon.MySessionKey.UserCode));
             //判断租户情况
             string tenant = MyCmn.ValueProc.AsString(MyCon.MySession.Get(MyCon.MySessionKey.tenantCode));
@@ -523,10 +523,10 @@ namespace PortalBiz
             //创建流程实例
             try
             {
-                if (Identity.Login(hasActitivity, userCode, pwd))
+                if (Identity.Login(activitiUrl, userCode, pwd))
                 {
 
-                    ProcessDefinition pd = Repository.GetNewestProcessDefinitionByKey(hasActitivity, userCode, pwd, PDKey);
+                    ProcessDefinition pd = Repository.GetNewestProcessDefinitionByKey(activitiUrl, userCode, pwd, PDKey);
                     if (pd.id != null && pd.id != "")
                     {
                         Console.WriteLine("启动流程实例");
@@ -540,7 +540,7 @@ namespace PortalBiz
                         lstFPs.Add(new Activiti.RESTSevice.Form.FormProperty2("stepId", stepId.ToString()));
                         lstFPs.Add(new Activiti.RESTSevice.Form.FormProperty2("srcAssignee", srcAssigneeId.ToString()));
                         lstFPs.Add(new Activiti.RESTSevice.Form.FormProperty2("step", step.ToString()));
-                        ProcessInstance pi = Activiti.RESTSevice.Form.Form.SubmitFormDataToStartProcess(hasActitivity, userCode, pwd, pd.id, lstFPs);
+                        ProcessInstance pi = Activiti.RESTSevice.Form.Form.SubmitFormDataToStartProcess(activitiUrl, userCode, pwd, pd.id, lstFPs);
                         if (pi.id != null && pi.id != "")
                         {
                             Console.WriteLine("流程实例" + pi.id + "已启动！");
@@ -591,20 +591,20 @@ namespace PortalBiz
             var processInst = dbr.Wr.TwrInst.FindByIid(id);
             // Reads the id of the current step row (Seq == SeqPos) of the instance id. A null or
             // non-positive result skips all closing.
-            var stepIds = dbr.Wr.TwrInstStep.Select(o => o.Iid).Join<TwrInstRule>(dbr.Wr.TwrInst, (a, b) => a.InstId == b.Iid).Where(o => dbr.Wr.TwrInst.Iid == id & o.Seq == dbr.Wr.TwrInst.SeqPos).Take(1).ToScalar();
-            if ((long)stepIds > 0)
+            var stepId = dbr.Wr.TwrInstStep.Select(o => o.Iid).Join<TwrInstRule>(dbr.Wr.TwrInst, (a, b) => a.InstId == b.Iid).Where(o => dbr.Wr.TwrInst.Iid == id & o.Seq == dbr.Wr.TwrInst.SeqPos).Take(1).ToScalar();
+            if ((long)stepId > 0)
             {
                 // Closes tasks assigned to assigneeId for this step, acting as that user so the
                 // engine permits completion.
-                var lstUsers = QueryInformTaskByAssignee(id,  assigneeId, (long)stepIds);
-                foreach (var task in lstUsers)
+                var lstTasks = QueryInformTaskByAssignee(id,  assigneeId, (long)stepId);
+                foreach (var task in lstTasks)
                 {
                     Activiti.RESTSevice.Runtime.Task task0 = task;
                     // Each close result is ignored, and the method returns 0 whatever happened.
                     CloseTaskInfo(long.Parse(task0.id), assigneeId);
                 }
                 //会签
-                var lstCountersign = QueryInformTask(id, -1, assigneeId, (long)stepIds);
+                var lstCountersign = QueryInformTask(id, -1, assigneeId, (long)stepId);
                 foreach (var task in lstCountersign)
                 {
                     Activiti.RESTSevice.Runtime.Task task0 = task;
@@ -626,7 +626,7 @@ namespace PortalBiz
             List<Activiti.RESTSevice.Runtime.Task> list = new List<Activiti.RESTSevice.Runtime.Task>();
             try
             {
-                string hasActitivity = ConfigurationManager.AppSettings["ActivitiUrl"];
+                string activitiUrl = ConfigurationManager.AppSettings["ActivitiUrl"];
                 string userCode = MyCmn.ValueProc.AsString(MyCon.MySession.Get(MyCon.MySessionKey.UserCode));
                 string tenant = MyCmn.ValueProc.AsString(MyCon.MySession.Get(MyCon.MySessionKey.tenantCode));
                 if (tenant != "FC")
@@ -662,7 +662,7 @@ namespace PortalBiz
                 lstQVs.Add(new QueryVariable("stepId", stepId.ToString(), "equals", "string"));
 
                 // Any failure, including an unknown destination user, yields an empty list.
-                list = Activiti.RESTSevice.Runtime.Runtime.QueryTasksByProcessDefinitionKeyAndVariables(hasActitivity, userCode, pwd, PDKey, lstQVs);
+                list = Activiti.RESTSevice.Runtime.Runtime.QueryTasksByProcessDefinitionKeyAndVariables(activitiUrl, userCode, pwd, PDKey, lstQVs);
             }
             catch (Exception ex) { }
 
@@ -683,7 +683,7 @@ namespace PortalBiz
             List<Activiti.RESTSevice.Runtime.Task> list = new List<Activiti.RESTSevice.Runtime.Task>();
             try
             {
-                string hasActitivity = ConfigurationManager.AppSettings["ActivitiUrl"];
+                string activitiUrl = ConfigurationManager.AppSettings["ActivitiUrl"];
                 // Logs in as the assignee rather than the session user and filters tasks by that
                 // same account.
                 string userCode = dbr.Sys.TsUser.FindByIid(AssigneeId).UserCode;
@@ -705,7 +705,7 @@ namespace PortalBiz
 
                 // Unlike QueryInformTask, there is no srcAssignee filter here, so notifications
                 // from every initiator for this step are returned.
-                list = Activiti.RESTSevice.Runtime.Runtime.QueryTasksByProcessDefinitionKey_AssigneeAndVariables(hasActitivity, userCode, pwd, PDKey, userCode, lstQVs);
+                list = Activiti.RESTSevice.Runtime.Runtime.QueryTasksByProcessDefinitionKey_AssigneeAndVariables(activitiUrl, userCode, pwd, PDKey, userCode, lstQVs);
 
 
             }

@@ -249,11 +249,11 @@ namespace PortalBiz
                 object qpmsg = msg.data; 
                 string routerType = MyCmn.ValueProc.AsString(qpmsg);
 
-                JavaScriptSerializer p2 = new JavaScriptSerializer();
-                List<RouterType> rt = p2.Deserialize<List<RouterType>>(routerType);
-                if (rt != null)
+                JavaScriptSerializer serializer = new JavaScriptSerializer();
+                List<RouterType> routerTypes = serializer.Deserialize<List<RouterType>>(routerType);
+                if (routerTypes != null)
                 {
-                    foreach (RouterType router in rt)
+                    foreach (RouterType router in routerTypes)
                     {
                         TwrDefStepGotoClsRule.Entity newCls = new TwrDefStepGotoClsRule.Entity();
                         newCls.SourceDefStepId = sourceStepId;

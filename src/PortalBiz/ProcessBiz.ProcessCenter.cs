@@ -34,10 +34,10 @@ namespace PortalBiz
             {
                 UserCode = MySession.Get(MySessionKey.UserCode).AsString();
             }
-            string UserCode2 = MySession.Get(MySessionKey.CompanyCode).AsString();
-            if (UserCode2 != "FC")
+            string CompanyCode = MySession.Get(MySessionKey.CompanyCode).AsString();
+            if (CompanyCode != "FC")
             {
-                UserCode += "@" + UserCode2;
+                UserCode += "@" + CompanyCode;
             }
             try
             {
@@ -76,15 +76,15 @@ order by END_TIME_ desc;";
                     System.Data.DataRow dr = ds.Tables[0].Rows[i];
 
                     string[] parts = dr["description"].ToString().Split('|');
-                    string ShortDescription = "";
                     string Description = "";
+                    string ShortDescription = "";
                     if (parts.Length > 0)
                     {
-                        ShortDescription = parts[0];
+                        Description = parts[0];
                     }
                     if (parts.Length > 1)
                     {
-                        Description = parts[1];
+                        ShortDescription = parts[1];
                     }
                     DateTime startTime = (DateTime)dr["startTime"];
                     DateTime endTime = (DateTime)dr["endTime"];
@@ -116,17 +116,17 @@ order by END_TIME_ desc;";
                             OperationUrl.Add("NoticeByTaskId.aspx?taskid=" + (string)dr["id"]);
                         }
                         OperationTarget.Add("Main");
-                        ht.Add(new HistoricTaskModel(processType, ShortDescription, Description, startTime, endTime, OperationName, OperationUrl, OperationTarget));
+                        ht.Add(new HistoricTaskModel(processType, Description, ShortDescription, startTime, endTime, OperationName, OperationUrl, OperationTarget));
                     }
                 }
                 JArray aht = JArray.FromObject(ht);
                 JObject jo = new JObject();
-                int TodoCount = 0;
+                int DoneCount = 0;
                 if (needCount != 0)
                 {
-                    TodoCount = TaskDoneCount(UserCode, "userTask", Subject, StartTime, EndTime);
+                    DoneCount = TaskDoneCount(UserCode, "userTask", Subject, StartTime, EndTime);
                 }
-                jo.Add(new JProperty("total", TodoCount));
+                jo.Add(new JProperty("total", DoneCount));
                 jo.Add(new JProperty("rows", aht));
                 ret = JsonHelper.ToJson(jo);
             }
