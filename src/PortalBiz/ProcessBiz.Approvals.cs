@@ -623,8 +623,7 @@ namespace PortalBiz
                     }
                     content = content + "收到" + srcUser.UserName + "的协商意见，请处理。";
                     string refTitle = "流程【" + subject + "】收到协商。";
-                    string resultStr = InformTask(id, content, refTitle, destUser.UserCode, step.Iid, srcAssigneeId,_step);
-                    return resultStr;
+                    return InformTask(id, content, refTitle, destUser.UserCode, step.Iid, srcAssigneeId,_step);
                 }
                 else
                 {
@@ -733,8 +732,7 @@ namespace PortalBiz
                               .SkipPower()
                               .ToDictList();
             JArray jarr = JArray.FromObject(assignees);
-            string result = jarr.ToJson();
-            return result;
+            return jarr.ToJson();
         }
     }
 }

@@ -459,9 +459,7 @@ namespace PortalBiz
 
 
             // The result is returned as JSON text of the MessageModel, not the object.
-            string strRst = MyCmn.JsonHelper.ToJson(Newtonsoft.Json.Linq.JObject.FromObject(retnMsg));
-
-            return strRst;
+            return MyCmn.JsonHelper.ToJson(Newtonsoft.Json.Linq.JObject.FromObject(retnMsg));
         }
 
         /// <summary>
@@ -576,9 +574,7 @@ namespace PortalBiz
             }
 
 
-            string strRst = MyCmn.JsonHelper.ToJson(Newtonsoft.Json.Linq.JObject.FromObject(retnMsg));
-
-            return strRst;
+            return MyCmn.JsonHelper.ToJson(Newtonsoft.Json.Linq.JObject.FromObject(retnMsg));
         }
 
         /// <summary>
@@ -599,16 +595,14 @@ namespace PortalBiz
                 var lstTasks = QueryInformTaskByAssignee(id,  assigneeId, (long)stepId);
                 foreach (var task in lstTasks)
                 {
-                    Activiti.RESTSevice.Runtime.Task task0 = task;
                     // Each close result is ignored, and the method returns 0 whatever happened.
-                    CloseTaskInfo(long.Parse(task0.id), assigneeId);
+                    CloseTaskInfo(long.Parse(task.id), assigneeId);
                 }
                 //会签
                 var lstCountersign = QueryInformTask(id, -1, assigneeId, (long)stepId);
                 foreach (var task in lstCountersign)
                 {
-                    Activiti.RESTSevice.Runtime.Task task0 = task;
-                    CloseTaskInfo(long.Parse(task0.id), assigneeId);
+                    CloseTaskInfo(long.Parse(task.id), assigneeId);
 
                 }
             }

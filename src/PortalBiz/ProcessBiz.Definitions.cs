@@ -155,13 +155,11 @@ namespace PortalBiz
             {
                 w &= dbr.Wr.TwrDefCls.IsEnd == 0;
             }
-            List<TwrDefClsRule.Entity> list = dbo.SkipPower(dbo.Select<TwrDefClsRule>(dbr.Wr.TwrDefCls, o => new ColumnClip[] {
+            return dbo.SkipPower(dbo.Select<TwrDefClsRule>(dbr.Wr.TwrDefCls, o => new ColumnClip[] {
                 o.Iid,
                 o.Fid.IsNull(-1).As("Fid"),
                  o.Name , o.IsEnd}).Where(w))
                 .ToEntityList<TwrDefClsRule.Entity>();
-
-            return list;
         }
 
         public static string findProcessDefList(long fid=0, int page = 1, int rows = 20,bool hideLower=false,string keyValue="")
@@ -201,9 +199,7 @@ namespace PortalBiz
             JObject joj = new JObject();
             joj.Add(new JProperty("total", ValueProc.AsInt(total)));
             joj.Add(new JProperty("rows", j));
-            string s = JsonHelper.ToJson(joj);
-
-            return s;
+            return JsonHelper.ToJson(joj);
         }
 
         public static JsonMsg findProcessDefdetail(long processDefId)
@@ -246,8 +242,7 @@ namespace PortalBiz
                 TwrDefStepClsRule.Entity DestDefStep = dbo.Select<TwrDefStepClsRule>(dbr.Wr.TwrDefStepCls).Where(dbr.Wr.TwrDefStepCls.DefId == en.DefId & dbr.Wr.TwrDefStepCls.Step > en.Step).OrderBy(dbr.Wr.TwrDefStepCls.Step.Asc).Take(1).ToEntity<TwrDefStepClsRule.Entity>();
                 JsonMsg msg = MasterBiz.GetClsObject(ValueProc.AsLong(en.Type),"ProcessSetpTypeOut");
 
-                object qpmsg = msg.data; 
-                string routerType = MyCmn.ValueProc.AsString(qpmsg);
+                string routerType = MyCmn.ValueProc.AsString(msg.data);
 
                 JavaScriptSerializer serializer = new JavaScriptSerializer();
                 List<RouterType> routerTypes = serializer.Deserialize<List<RouterType>>(routerType);
@@ -282,9 +277,7 @@ namespace PortalBiz
                 j = JArray.FromObject(list);
             }
             
-            string s = MyCmn.JsonHelper.ToJson(j);
-
-            return s;
+            return MyCmn.JsonHelper.ToJson(j);
         }
 
         public static JsonMsg findProcessDefSteps(long processDefId)

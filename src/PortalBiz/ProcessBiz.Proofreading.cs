@@ -153,8 +153,7 @@ namespace PortalBiz
 
             var msg = new JObject();
             msg.Add(new JProperty("IsApproveAllowed", isApproveAllowed));
-            var jMsg = JsonHelper.ToJson(msg);
-            return jMsg;
+            return JsonHelper.ToJson(msg);
         }
 
         public static string GetBasicInfo(long id)
@@ -168,8 +167,7 @@ namespace PortalBiz
             msg.Add(new JProperty("Creator", JObject.Parse(creatorData)));
             var StationAndBU = GetProcessStationAndBU2(id);
             msg.Add(new JProperty("StationAndBU", StationAndBU));
-            var jMsg = JsonHelper.ToJson(msg);
-            return jMsg;
+            return JsonHelper.ToJson(msg);
         }
 
         public static string GetProofreadingInfo(long id)
@@ -275,8 +273,7 @@ namespace PortalBiz
                     msg.Add(new JProperty("IsProofreading", false));
                 }
             }
-            var jMsg = JsonHelper.ToJson(msg);
-            return jMsg;
+            return JsonHelper.ToJson(msg);
         }
         
         public static string TryProofreading(long id)
@@ -394,9 +391,7 @@ namespace PortalBiz
 
             // The result reflects the state after cancelling, built the same way as a plain info
             // request.
-            string ret = GetProofreadingInfo(id);
-
-            return ret;
+            return GetProofreadingInfo(id);
         }
 
 

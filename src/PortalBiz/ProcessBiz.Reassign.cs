@@ -77,8 +77,7 @@ namespace PortalBiz
         public static string ExitProofreading(long id)
         {
             int ret = dbo.Update<TwrProofReadRule>(dbr.Wr.TwrProofRead, o => o.Status == 2, o => o.InstId == id & o.Status == 1).Execute();
-            string msg = GetProofreadingInfo(id);
-            return msg;
+            return GetProofreadingInfo(id);
         }
 
         /// <summary>
@@ -184,8 +183,7 @@ namespace PortalBiz
                 msg.Code = -1;
                 msg.Message = err.Message;
             }
-            string retStr = JsonHelper.ToJson(JObject.FromObject(msg));
-            return retStr;
+            return JsonHelper.ToJson(JObject.FromObject(msg));
         }
 
         /// <summary>
@@ -308,8 +306,7 @@ namespace PortalBiz
                 msg.Code = -1;
                 msg.Message = err.Message;
             }
-            string retStr = JsonHelper.ToJson(JObject.FromObject(msg));
-            return retStr;
+            return JsonHelper.ToJson(JObject.FromObject(msg));
         }
         public static string GetNotice(long noticeId)
         {

@@ -74,14 +74,13 @@ namespace PortalBiz
         /// </summary>
         public static string GetProcessModule(long defId)
         {
-            string module = (string)dbo.From(dbr.Wr.TwrDefCls)
+            return (string)dbo.From(dbr.Wr.TwrDefCls)
              .Join(dbr.Sys.TsBusinessAnnex).On(dbr.Wr.TwrDefCls.Iid == dbr.Sys.TsBusinessAnnex.BusinessId & dbr.Sys.TsBusinessAnnex.Type == "WRDef")
              .Join(dbr.Annex).On(dbr.Sys.TsBusinessAnnex.AnnexId == dbr.Annex.Id)
              .Select(dbr.Annex.Id.JoinStr().As("AnnexIds"))
              .Where(dbr.Wr.TwrDefCls.Iid == defId)
              .SkipPower()
              .ToScalar();
-            return module;
         }
         
         public static string GetProcess(long processId)
@@ -137,13 +136,12 @@ namespace PortalBiz
         {
             // A missing department becomes -1 inside the query. When no row matches at all,
             // ToScalar gives no value, so the result can still be null.
-            string applyDeptId = (string)(dbo.From(dbr.View.VWRApplyDeptID)
+            return (string)(dbo.From(dbr.View.VWRApplyDeptID)
                       .Select(dbr.View.VWRApplyDeptID.ApplyDeptID.IsNull(-1).As("ApplyDeptID"))
                       .Where(e => e.InstId == processId)
                       .SkipPower()
                       .Take(1)
                       .ToScalar());
-            return applyDeptId;
         }
         public static string GetProcessCreator(long processId)
         {
@@ -251,10 +249,7 @@ namespace PortalBiz
             JObject json = new JObject();
             json.Add(new JProperty("total", total));
             json.Add(new JProperty("rows", jarr));
-            string result = json.ToJson();
-
-
-            return result;
+            return json.ToJson();
         }
         /// <summary>
         /// Each step row gathers its assignees into one Assignees string. Every assignee entry is
@@ -307,10 +302,7 @@ namespace PortalBiz
             JObject json = new JObject();
             json.Add(new JProperty("total", total));
             json.Add(new JProperty("rows", jarr));
-            string result = json.ToJson();
-
-
-            return result;
+            return json.ToJson();
         }
 
         /// <summary>
@@ -326,8 +318,7 @@ namespace PortalBiz
                  .ToDictList();
 
             JArray jarr = JArray.FromObject(records);
-            string result = jarr.ToJson();
-            return result;
+            return jarr.ToJson();
         }
 
         /// <summary>
@@ -345,8 +336,7 @@ namespace PortalBiz
                  .ToDictList();
 
             JArray jarr = JArray.FromObject(records);
-            string result = jarr.ToJson();
-            return result;
+            return jarr.ToJson();
         }
     }
 }
