@@ -240,9 +240,9 @@ namespace PortalBiz
                 drProcess =dbr.Wr.TwrInst.Select(o => new ColumnClip[] {
                     dbo.CaseWhen(o.Status>0&o.Status<=5,new ConstColumn(1)).ElseEnd(new ConstColumn(0)).Sum().As("Started"),
                     dbo.CaseWhen(o.Status>0&o.Status<=4,new ConstColumn(1)).ElseEnd(new ConstColumn(0)).Sum().As("Uncompleted"),
-                    dbo.CaseWhen(o.Status==7,new ConstColumn(1)).ElseEnd(new ConstColumn(0)).Sum().As("Rejected"),
-                    dbo.CaseWhen(o.Status==6,new ConstColumn(1)).ElseEnd(new ConstColumn(0)).Sum().As("Withdrawed"),
-                    dbo.CaseWhen(o.Status==0,new ConstColumn(1)).ElseEnd(new ConstColumn(0)).Sum().As("Draft")
+                    dbo.CaseWhen(o.Status==(int)StatusWithApproval.已驳回,new ConstColumn(1)).ElseEnd(new ConstColumn(0)).Sum().As("Rejected"),
+                    dbo.CaseWhen(o.Status==(int)StatusWithApproval.已撤回,new ConstColumn(1)).ElseEnd(new ConstColumn(0)).Sum().As("Withdrawed"),
+                    dbo.CaseWhen(o.Status==(int)StatusWithApproval.未发起,new ConstColumn(1)).ElseEnd(new ConstColumn(0)).Sum().As("Draft")
                 }).Where(o => o.Creator == UserId && o.IsNewest == 1).SkipPower().ToDictionary();
             }
             else if (Type == "ProcessInvolved")//我参与

@@ -8,6 +8,7 @@ using MyCon;
 using MyEnt;
 using MyEnt.WrGroup;
 using MyEnt.ViewGroup;
+using MyEnt.Enums.Wr;
 
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
@@ -161,8 +162,8 @@ order by END_TIME_ desc;";
                 o => new ColumnClip[] { o.DoneTime.As("EndTime") }
                 ).Join<TwrTaskRule>(dbr.Wr.TwrTask, (a, b) => a.TaskId == b.Iid, o =>
                     new ColumnClip[] {
-                        dbo.CaseWhen(o.Type == 1, new ConstColumn("已办"))
-            .WhenThen(o.Type == 2, new ConstColumn("通知"))
+                        dbo.CaseWhen(o.Type == (int)WrMessageType.待办, new ConstColumn("已办"))
+            .WhenThen(o.Type == (int)WrMessageType.消息, new ConstColumn("通知"))
             .ElseEnd(new ConstColumn(""))
             .As("Type"),
                         o.Subject.As("Description"), o.Subject.As("ShortDescription"), o.CreateTime.As("StartTime"),
@@ -259,7 +260,7 @@ order by END_TIME_ desc;";
                 }
                 else if (Type == "ProcessRejected")
                 {
-                    wc &= dbr.View.VWRInstFull.Creator == UserId & dbr.View.VWRInstFull.Status == 7;
+                    wc &= dbr.View.VWRInstFull.Creator == UserId & dbr.View.VWRInstFull.Status == (int)StatusWithApproval.已驳回;
                     result = dbo.Select<VWRInstFullRule>(dbr.View.VWRInstFull
                         , o => ColumnClip.List(o.FormData, o.StartTime, o.ModifiedDate, o.StepStartTime, o.Now, o.Iid
                             , o.Type, o.StatusName.As("Status"), o.CreatorName.As("Creator"), o.StepName, o.Assignees)
@@ -277,7 +278,7 @@ order by END_TIME_ desc;";
                 }
                 else if (Type == "ProcessWithdrawed")
                 {
-                    wc &= dbr.View.VWRInstFull.Creator == UserId & dbr.View.VWRInstFull.Status == 6;
+                    wc &= dbr.View.VWRInstFull.Creator == UserId & dbr.View.VWRInstFull.Status == (int)StatusWithApproval.已撤回;
                     result = dbo.Select<VWRInstFullRule>(dbr.View.VWRInstFull
                         , o => ColumnClip.List(o.FormData, o.StartTime, o.ModifiedDate, o.StepStartTime, o.Now, o.Iid
                             , o.Type, o.StatusName.As("Status"), o.CreatorName.As("Creator"), o.StepName, o.Assignees)
@@ -295,7 +296,7 @@ order by END_TIME_ desc;";
                 }
                 else if (Type == "ProcessDraft")
                 {
-                    wc &= dbr.View.VWRInstFull.Creator == UserId & dbr.View.VWRInstFull.Status == 0;
+                    wc &= dbr.View.VWRInstFull.Creator == UserId & dbr.View.VWRInstFull.Status == (int)StatusWithApproval.未发起;
                     result = dbo.Select<VWRInstFullRule>(dbr.View.VWRInstFull
                         , o => ColumnClip.List(o.FormData, o.StartTime, o.ModifiedDate, o.StepStartTime, o.Now, o.Iid
                             , o.Type, o.StatusName.As("Status"), o.CreatorName.As("Creator"), o.StepName, o.Assignees)

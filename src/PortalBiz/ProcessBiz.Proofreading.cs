@@ -45,7 +45,7 @@ namespace PortalBiz
             // Any such instance blocks the delete, so no definition rows are removed.
             var numberOfInstStarted = dbo.Select<TwrInstRule>(dbr.Wr.TwrInst, o => o.Count()).
                 Join<TwrDefRule>(dbr.Wr.TwrDef, (a, b) => a.DefId == b.Iid).
-                Where(dbr.Wr.TwrDef.ClsId == defId & dbr.Wr.TwrInst.Status != 0).ToScalar().AsInt();
+                Where(dbr.Wr.TwrDef.ClsId == defId & dbr.Wr.TwrInst.Status != (int)StatusWithApproval.未发起).ToScalar().AsInt();
 
             if (numberOfInstStarted > 0)
             {
@@ -204,7 +204,7 @@ namespace PortalBiz
                             & o.IsO2mTrans == 1
                         ) | (
                             isAdmin == 1
-                            & dbr.Wr.TwrInst.Status == 6
+                            & dbr.Wr.TwrInst.Status == (int)StatusWithApproval.已撤回
                         )
                     )
                 ).Take(1).ToDictionary();
