@@ -87,7 +87,7 @@ namespace PortalBiz
         {
             string result = "";
             // The definition name is suffixed with "v" and the version cast to text. For example,
-            // name "Leave" with version 3 gives DefName "Leave" + "v" + "3", i.e. "Levev3" style
+            // name "Leave" with version 3 gives DefName "Leave" + "v" + "3", i.e. "Leavev3" style
             // concatenation of name, "v" and version. The status code is also translated to its
             // display name.
             XmlDictionary<string, object> row = (XmlDictionary<string, object>)dbo.From<TwrInstRule>(dbr.Wr.TwrInst)
