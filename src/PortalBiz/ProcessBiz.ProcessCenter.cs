@@ -8,6 +8,7 @@ using MyCon;
 using MyEnt;
 using MyEnt.WrGroup;
 using MyEnt.ViewGroup;
+using MyEnt.Enums.Wr;
 
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
@@ -34,10 +35,10 @@ namespace PortalBiz
             {
                 UserCode = MySession.Get(MySessionKey.UserCode).AsString();
             }
-            string UserCode2 = MySession.Get(MySessionKey.CompanyCode).AsString();
-            if (UserCode2 != "FC")
+            string CompanyCode = MySession.Get(MySessionKey.CompanyCode).AsString();
+            if (CompanyCode != "FC")
             {
-                UserCode += "@" + UserCode2;
+                UserCode += "@" + CompanyCode;
             }
             try
             {
@@ -76,15 +77,15 @@ order by END_TIME_ desc;";
                     System.Data.DataRow dr = ds.Tables[0].Rows[i];
 
                     string[] parts = dr["description"].ToString().Split('|');
-                    string ShortDescription = "";
                     string Description = "";
+                    string ShortDescription = "";
                     if (parts.Length > 0)
                     {
-                        ShortDescription = parts[0];
+                        Description = parts[0];
                     }
                     if (parts.Length > 1)
                     {
-                        Description = parts[1];
+                        ShortDescription = parts[1];
                     }
                     DateTime startTime = (DateTime)dr["startTime"];
                     DateTime endTime = (DateTime)dr["endTime"];
@@ -116,17 +117,17 @@ order by END_TIME_ desc;";
                             OperationUrl.Add("NoticeByTaskId.aspx?taskid=" + (string)dr["id"]);
                         }
                         OperationTarget.Add("Main");
-                        ht.Add(new HistoricTaskModel(processType, ShortDescription, Description, startTime, endTime, OperationName, OperationUrl, OperationTarget));
+                        ht.Add(new HistoricTaskModel(processType, Description, ShortDescription, startTime, endTime, OperationName, OperationUrl, OperationTarget));
                     }
                 }
                 JArray aht = JArray.FromObject(ht);
                 JObject jo = new JObject();
-                int TodoCount = 0;
+                int DoneCount = 0;
                 if (needCount != 0)
                 {
-                    TodoCount = TaskDoneCount(UserCode, "userTask", Subject, StartTime, EndTime);
+                    DoneCount = TaskDoneCount(UserCode, "userTask", Subject, StartTime, EndTime);
                 }
-                jo.Add(new JProperty("total", TodoCount));
+                jo.Add(new JProperty("total", DoneCount));
                 jo.Add(new JProperty("rows", aht));
                 ret = JsonHelper.ToJson(jo);
             }
@@ -161,8 +162,8 @@ order by END_TIME_ desc;";
                 o => new ColumnClip[] { o.DoneTime.As("EndTime") }
                 ).Join<TwrTaskRule>(dbr.Wr.TwrTask, (a, b) => a.TaskId == b.Iid, o =>
                     new ColumnClip[] {
-                        dbo.CaseWhen(o.Type == 1, new ConstColumn("已办"))
-            .WhenThen(o.Type == 2, new ConstColumn("通知"))
+                        dbo.CaseWhen(o.Type == (int)WrMessageType.待办, new ConstColumn("已办"))
+            .WhenThen(o.Type == (int)WrMessageType.消息, new ConstColumn("通知"))
             .ElseEnd(new ConstColumn(""))
             .As("Type"),
                         o.Subject.As("Description"), o.Subject.As("ShortDescription"), o.CreateTime.As("StartTime"),
@@ -259,7 +260,7 @@ order by END_TIME_ desc;";
                 }
                 else if (Type == "ProcessRejected")
                 {
-                    wc &= dbr.View.VWRInstFull.Creator == UserId & dbr.View.VWRInstFull.Status == 7;
+                    wc &= dbr.View.VWRInstFull.Creator == UserId & dbr.View.VWRInstFull.Status == (int)StatusWithApproval.已驳回;
                     result = dbo.Select<VWRInstFullRule>(dbr.View.VWRInstFull
                         , o => ColumnClip.List(o.FormData, o.StartTime, o.ModifiedDate, o.StepStartTime, o.Now, o.Iid
                             , o.Type, o.StatusName.As("Status"), o.CreatorName.As("Creator"), o.StepName, o.Assignees)
@@ -277,7 +278,7 @@ order by END_TIME_ desc;";
                 }
                 else if (Type == "ProcessWithdrawed")
                 {
-                    wc &= dbr.View.VWRInstFull.Creator == UserId & dbr.View.VWRInstFull.Status == 6;
+                    wc &= dbr.View.VWRInstFull.Creator == UserId & dbr.View.VWRInstFull.Status == (int)StatusWithApproval.已撤回;
                     result = dbo.Select<VWRInstFullRule>(dbr.View.VWRInstFull
                         , o => ColumnClip.List(o.FormData, o.StartTime, o.ModifiedDate, o.StepStartTime, o.Now, o.Iid
                             , o.Type, o.StatusName.As("Status"), o.CreatorName.As("Creator"), o.StepName, o.Assignees)
@@ -295,7 +296,7 @@ order by END_TIME_ desc;";
                 }
                 else if (Type == "ProcessDraft")
                 {
-                    wc &= dbr.View.VWRInstFull.Creator == UserId & dbr.View.VWRInstFull.Status == 0;
+                    wc &= dbr.View.VWRInstFull.Creator == UserId & dbr.View.VWRInstFull.Status == (int)StatusWithApproval.未发起;
                     result = dbo.Select<VWRInstFullRule>(dbr.View.VWRInstFull
                         , o => ColumnClip.List(o.FormData, o.StartTime, o.ModifiedDate, o.StepStartTime, o.Now, o.Iid
                             , o.Type, o.StatusName.As("Status"), o.CreatorName.As("Creator"), o.StepName, o.Assignees)

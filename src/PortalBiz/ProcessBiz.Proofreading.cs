@@ -45,7 +45,7 @@ namespace PortalBiz
             // Any such instance blocks the delete, so no definition rows are removed.
             var numberOfInstStarted = dbo.Select<TwrInstRule>(dbr.Wr.TwrInst, o => o.Count()).
                 Join<TwrDefRule>(dbr.Wr.TwrDef, (a, b) => a.DefId == b.Iid).
-                Where(dbr.Wr.TwrDef.ClsId == defId & dbr.Wr.TwrInst.Status != 0).ToScalar().AsInt();
+                Where(dbr.Wr.TwrDef.ClsId == defId & dbr.Wr.TwrInst.Status != (int)StatusWithApproval.未发起).ToScalar().AsInt();
 
             if (numberOfInstStarted > 0)
             {
@@ -153,8 +153,7 @@ namespace PortalBiz
 
             var msg = new JObject();
             msg.Add(new JProperty("IsApproveAllowed", isApproveAllowed));
-            var jMsg = JsonHelper.ToJson(msg);
-            return jMsg;
+            return JsonHelper.ToJson(msg);
         }
 
         public static string GetBasicInfo(long id)
@@ -168,8 +167,7 @@ namespace PortalBiz
             msg.Add(new JProperty("Creator", JObject.Parse(creatorData)));
             var StationAndBU = GetProcessStationAndBU2(id);
             msg.Add(new JProperty("StationAndBU", StationAndBU));
-            var jMsg = JsonHelper.ToJson(msg);
-            return jMsg;
+            return JsonHelper.ToJson(msg);
         }
 
         public static string GetProofreadingInfo(long id)
@@ -206,7 +204,7 @@ namespace PortalBiz
                             & o.IsO2mTrans == 1
                         ) | (
                             isAdmin == 1
-                            & dbr.Wr.TwrInst.Status == 6
+                            & dbr.Wr.TwrInst.Status == (int)StatusWithApproval.已撤回
                         )
                     )
                 ).Take(1).ToDictionary();
@@ -275,8 +273,7 @@ namespace PortalBiz
                     msg.Add(new JProperty("IsProofreading", false));
                 }
             }
-            var jMsg = JsonHelper.ToJson(msg);
-            return jMsg;
+            return JsonHelper.ToJson(msg);
         }
         
         public static string TryProofreading(long id)
@@ -394,9 +391,7 @@ namespace PortalBiz
 
             // The result reflects the state after cancelling, built the same way as a plain info
             // request.
-            string ret = GetProofreadingInfo(id);
-
-            return ret;
+            return GetProofreadingInfo(id);
         }
 
 
