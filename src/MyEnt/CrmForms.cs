@@ -3,7 +3,7 @@ using MyOql;
 
 namespace MyEnt.CrmGroup
 {
-    /// <summary>Form shapes the settlement screens post (CRMBiz.10.cs); no table of their own.</summary>
+    /// <summary>Form shapes the settlement screens post (CRMBiz.Settlements.cs); no table of their own.</summary>
     public class SetRule
     {
         /// <summary>Contracts to give a settlement scheme.</summary>
