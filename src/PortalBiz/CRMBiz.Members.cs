@@ -30,7 +30,7 @@ namespace PortalBiz
         /// Re-inserts a fee row as a detail line of the request it names (DsfeeQkdID); rows that
         /// name none are passed over. Always true, so All visits every row.
         /// </summary>
-        static bool jtail(XmlDictionary<string, object> row)
+        static bool InsertQkMx(XmlDictionary<string, object> row)
         {
             if (row.ContainsKey("DsfeeQkdID"))
                 dbo.Insert(dbr.Crm.TrDsfeeQkMx, TrDsfeeQkMxRule.ToEntity(row)).Execute();

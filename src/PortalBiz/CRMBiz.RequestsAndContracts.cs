@@ -70,7 +70,7 @@ namespace PortalBiz
                 }
                 var qk = dbo.Select<TrDsfeeQkMxRule>(dbr.Crm.TrDsfeeQkMx,  o => new[] { o.LayOffFeeID })
                     .Where(dbr.Crm.TrDsfeeQkMx.DsfeeQkdID == qkd.Iid).ToDictList();
-                qk.All(jtail);
+                qk.All(InsertQkMx);
                 dbo.Delete<TrDsfeeQkMxRule>(dbr.Crm.TrDsfeeQkMx, o => dbr.Crm.TrDsfeeQkMx.DsfeeQkdID == qkd.Iid).Execute();
                 var arr = fees.Split(",");
                 var ids = arr.ToArray();
@@ -82,7 +82,7 @@ namespace PortalBiz
                     .Where(dbr.View.VrDsfeeQk.FeeID.In(ids))
                     .OrderBy(dbr.View.VrDsfeeQk.RoomInfo.Asc & dbr.View.VrDsfeeQk.ItemName.Asc))
                     .ToDictList();
-                fs.All(jtail);
+                fs.All(InsertQkMx);
                 scope.Complete();
             }
 
