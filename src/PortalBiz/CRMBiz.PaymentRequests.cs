@@ -423,7 +423,7 @@ namespace PortalBiz
             if (result == "NG" & qkd.QkSpStatus != "已审核") { jm.msg = "没找到可取消审核的请款单"; return jm; }
             // The caller must be an administrator of the request's BuID. The employee ID is read
             // from the session.
-            if (!AdminBiz.IsAdmin(ValueProc.AsInt(MySession.Get(MySessionKey.EmpID, true)), (int)qkd.BuID)) { jm.msg = "不是管理员，不能操作"; return jm; }
+            if (!AdminBiz.IsAdmin(ValueProc.AsInt(MySession.Get(MySessionKey.EmpID, true)), qkd.BuID)) { jm.msg = "不是管理员，不能操作"; return jm; }
             // RequiresNew gives this block its own transaction, apart from any surrounding one,
             // with a 10-minute timeout.
             using (var scope = new TransactionScope(TransactionScopeOption.RequiresNew, new TransactionOptions() { Timeout = new TimeSpan(0, 10, 00) }))
@@ -478,7 +478,7 @@ namespace PortalBiz
             if (qkd == null || (qkd.QkSpStatus != null & qkd.QkSpStatus != "")) { jm.msg = "没找到可以提交的请款单"; return jm; }
             // The caller needs project power on the request's project, taken from the session
             // employee ID.
-            if (!AdminBiz.HaveProjPower((int)qkd.ProjID, "收入管理", "收支管理", "权证管理", ValueProc.AsInt(MySession.Get(MySessionKey.EmpID, true)))) { jm.msg = "需要权证管理权限"; return jm; }
+            if (!AdminBiz.HaveProjPower(qkd.ProjID, "收入管理", "收支管理", "权证管理", ValueProc.AsInt(MySession.Get(MySessionKey.EmpID, true)))) { jm.msg = "需要权证管理权限"; return jm; }
             using (var scope = new TransactionScope(TransactionScopeOption.RequiresNew, new TransactionOptions() { Timeout = new TimeSpan(0, 10, 00) }))
             {
          

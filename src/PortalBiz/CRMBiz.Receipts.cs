@@ -86,11 +86,11 @@ namespace PortalBiz
                 MyEnt.CrmGroup.TrBatchPassRule.Entity ent1 = Crm.TrBatchPass.FindByIid(id);
 
                 if (ent1 == null) { jm.msg = "没找到批量调整"; return jm; }
-                projid = (int)ent1.ProjID;
+                projid = ent1.ProjID;
             }
             var ent = Fin.TkProject.FindByIid(projid);
             if (ent == null) { jm.msg = "没找到项目"; return jm; }
-            ouid = (int)ent.Buid;
+            ouid = ent.Buid;
 
             // The left join from Dual always returns one row; when no batch matches the id and the
             // project's business unit, the batch fields come back empty, which gives the form for
@@ -121,9 +121,9 @@ namespace PortalBiz
             int uc = MyCmn.ValueProc.AsInt(MyCon.MySession.Get(MyCon.MySessionKey.UserId, true));
 
 
-            // Every project named by the vouchers has to pass permission check 6 for the current
+            // Every project named by the vouchers needs the CrmFinance right for the current
             // user, otherwise nothing is saved.
-            if (vouch.Select(o => (int)o.ProjID).Distinct().Any(p => !AdminBiz.HasProjPower(uc, p, 6)))
+            if (vouch.Select(o => o.ProjID).Distinct().Any(p => !AdminBiz.HasProjPower(uc, p, (int)EGrant.CrmFinance)))
             {
                 jm.msg = "不是财务收支，不能操作"; return jm;
             }
@@ -162,7 +162,7 @@ namespace PortalBiz
 
                     if (o.Iid == k)
                     {
-                        MyEnt.CrmGroup.TrGetinRule.Entity ent = Crm.TrGetin.FindByIid((int)o.GetinID);
+                        MyEnt.CrmGroup.TrGetinRule.Entity ent = Crm.TrGetin.FindByIid(o.GetinID);
                         if (ent == null) { jm.msg = "找到收款交易"; return false; }
                         getin[i] = ent;
                     }

@@ -35,7 +35,7 @@ namespace PortalBiz
         public static ActionResult SaveDsQkd(TrDsfeeQkdRule.Entity qkd, string fees)
         {
             var json = new JsonMsg();
-            if (!AdminBiz.HaveProjPower((int)qkd.ProjID, "收入管理", "收支管理", "权证管理", ValueProc.AsInt(MySession.Get(MySessionKey.UserId, true))))
+            if (!AdminBiz.HaveProjPower(qkd.ProjID, "收入管理", "收支管理", "权证管理", ValueProc.AsInt(MySession.Get(MySessionKey.UserId, true))))
             {
                 json.msg = "需要权证管理权限";
                 return json;
@@ -86,7 +86,7 @@ namespace PortalBiz
                 scope.Complete();
             }
 
-            json.data = GetDsQkdForEdit((int)qkd.Iid).data;
+            json.data = GetDsQkdForEdit(qkd.Iid).data;
             return json;
         }
 
@@ -97,12 +97,12 @@ namespace PortalBiz
             {
                 var ent = dbr.Crm.TrDsfeeQkd.FindByIid(id);
                 if (ent == null) { json.msg = "没找到请款单"; return json; }
-                projid = (int)ent.ProjID;
+                projid = ent.ProjID;
             }
-            var proj = dbr.Fin.TkProject.FindByIid((long)projid);
+            var proj = dbr.Fin.TkProject.FindByIid(projid);
             if (proj == null) { json.msg = "没找到项目"; return json; }
             int ouid = 0;
-            if (proj != null) ouid = (int)proj.Buid;
+            if (proj != null) ouid = proj.Buid;
             var ret = dbo
                 .SkipPower(
                 dbo.Select<DualRule>(dbr.Dual,o=>new ColumnClip[] {})

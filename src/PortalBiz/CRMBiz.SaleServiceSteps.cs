@@ -123,7 +123,7 @@ namespace PortalBiz
                 scope.Complete();
             }
 
-            msg = GetSaleServiceProcForEdit((int)frm.Iid);
+            msg = GetSaleServiceProcForEdit(frm.Iid);
             return msg;
         }
 
@@ -185,7 +185,7 @@ namespace PortalBiz
                     msg.msg = "没找到服务";
                     return msg;
                 }
-                contractid = (int)ent.ContractID;
+                contractid = ent.ContractID;
             }
             var con = dbr.Crm.TrContract.FindByIid(contractid);
             if (con == null)
@@ -193,8 +193,8 @@ namespace PortalBiz
                 msg.msg = "没找到合同";
                 return msg;
             }
-            buid = (int)con.Buid;
-            var projID = (int)con.ProjID;
+            buid = con.Buid;
+            var projID = con.ProjID;
             XmlDictionary<string, Object> dr;
             dr = dbo.SkipPower(dbo.Select(dbr.Dual, o => new ColumnClip[0]).LeftJoin(dbr.Crm.TrSaleService,
                 (a, b) => dbr.Crm.TrSaleService.Iid == saleserviceid,
@@ -258,7 +258,7 @@ namespace PortalBiz
                 msg.msg = "没找到合同";
                 return msg;
             }
-            if (AdminBiz.HaveProjPower((int)con.ProjID, "收入管理", "销售支持", "管理", ValueProc.AsInt(MySession.Get(MyBC.SERVICE_CONTACTID))) == false)
+            if (AdminBiz.HaveProjPower(con.ProjID, "收入管理", "销售支持", "管理", ValueProc.AsInt(MySession.Get(MyBC.SERVICE_CONTACTID))) == false)
             {
                 msg.msg = "需要收入管理/销售支持/管理";
                 return msg;
@@ -418,7 +418,7 @@ namespace PortalBiz
                 scope.Complete();
             }
 
-            return GetDsQkdForExec((int)frm.DsfeeQkdID);
+            return GetDsQkdForExec(frm.DsfeeQkdID);
         }
     }
 }

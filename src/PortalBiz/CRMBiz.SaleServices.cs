@@ -304,7 +304,7 @@ namespace PortalBiz
       }
       
     	// The reload runs after the scope is disposed, so it reads the committed values.
-    	ret = GetVesSaleServiceForEdit((int)frm.SaleServiceID);
+    	ret = GetVesSaleServiceForEdit(frm.SaleServiceID);
       return ret;
    }
    // 获取出售服务，包括销售进度的信息
@@ -527,7 +527,7 @@ namespace PortalBiz
 			    scope.Complete();
 			}
 		  // Only the data part of the reloaded result is returned, and it is read after commit.
-		  ret.data = GetSaleServiceForEdit((int)frm.Iid).data;
+		  ret.data = GetSaleServiceForEdit(frm.Iid).data;
 			return ret;
     }
     

@@ -165,7 +165,7 @@ namespace PortalBiz
                            yjmx.SubmitYjChuan=frm3.Chuan;
                            // The IsTwo flag also records the sales-office commission, and its
                            // shared part reuses frm3.Chuan.
-                           if (frm1.IsTwo == (byte)1) {
+                           if (frm1.IsTwo == 1) {
                                yjmx.lpYj =frm1.Yj;
                                yjmx.lpYjChuan=frm3.Chuan;
                            }
