@@ -5,7 +5,7 @@ using MyCmn;
 using MyCon;
 using MyOql;
 using Newtonsoft.Json;
-using DbT = Newtonsoft.Json.Linq;
+using Newtonsoft.Json.Linq;
 using MyEnt;
 namespace PortalBiz
 {
@@ -385,7 +385,7 @@ namespace PortalBiz
 				return "[]";
 			// The list is serialised through JArray, so the keys keep the column names given
 			// above.
-			var rsl2 = DbT.JArray.FromObject(lst2) as DbT.JArray;
+			var rsl2 = JArray.FromObject(lst2);
 			return MyCmn.JsonHelper.ToJson(rsl2);
     }
 
@@ -408,7 +408,7 @@ namespace PortalBiz
 	
 			if (lst2.Count == 0)
 				return "[]";
-			var rsl2 = DbT.JArray.FromObject(lst2) as DbT.JArray;
+			var rsl2 = JArray.FromObject(lst2);
 			var rsl = MyCmn.JsonHelper.ToJson(rsl2);
 			// This is plain text replacement on the whole JSON. Any key or value spelled exactly
 			// "Id", "Text" or "State" with its quotes becomes lower case.
@@ -439,7 +439,7 @@ namespace PortalBiz
 			
 			if (lst2.Count == 0)
 				return "[]";
-			var rsl2 = DbT.JArray.FromObject(lst2) as DbT.JArray;
+			var rsl2 = JArray.FromObject(lst2);
 			var rsl = MyCmn.JsonHelper.ToJson(rsl2);
 			return rsl;
     }
@@ -453,7 +453,7 @@ namespace PortalBiz
 		                                     o.Iid,o.ServiceItem,o.Action
 		                                          }).Where(dbr.Crm.TrSaleServiceSet.ProjID == projid
 		                                                   ).OrderBy(dbr.Crm.TrSaleServiceSet.Iid.Asc))).ToDictList();
-			var rsl2 = DbT.JArray.FromObject(lst2) as DbT.JArray;
+			var rsl2 = JArray.FromObject(lst2);
 			var rsl = MyCmn.JsonHelper.ToJson(rsl2);
 			return rsl;
     }
