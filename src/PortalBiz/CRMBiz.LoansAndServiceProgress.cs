@@ -195,7 +195,7 @@ namespace PortalBiz
                 lst.Add(ent1);
                 return true;
             });
-            var jm1 = new MyCmn.TableConvert2(jm).AddRecs(lst);
+            new MyCmn.TableConvert2(jm).AddRecs(lst);
             tks = ent["Tks"].AsString();
         }
 

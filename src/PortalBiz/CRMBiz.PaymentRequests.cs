@@ -319,10 +319,9 @@ namespace PortalBiz
             // handled adds no filter.
             if (keyname != "" && keyvalue != "")
             {
-                var key = keyvalue;
-                if (keyname == "RoomInfo") { wc &= dbr.View.VrDsfeeQk.RoomInfo.Like("%" + key + "%"); }
-                if (keyname == "CstName") { wc &= dbr.View.VrDsfeeQk.CstName.Like("%" + key + "%"); }
-                if (keyname == "ContractNO") { wc &= dbr.View.VrDsfeeQk.ContractNO.Like("%" + key + "%"); }
+                if (keyname == "RoomInfo") { wc &= dbr.View.VrDsfeeQk.RoomInfo.Like("%" + keyvalue + "%"); }
+                if (keyname == "CstName") { wc &= dbr.View.VrDsfeeQk.CstName.Like("%" + keyvalue + "%"); }
+                if (keyname == "ContractNO") { wc &= dbr.View.VrDsfeeQk.ContractNO.Like("%" + keyvalue + "%"); }
             }
             var dst = dbr.View.VrDsfeeQk.Select(o => new[] {
               o.ContractID ,

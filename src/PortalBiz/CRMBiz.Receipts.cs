@@ -66,8 +66,7 @@ namespace PortalBiz
             });
 
             JArray jArr = JArray.FromObject(BatchDsfLst);
-            string strBatchDsfLst = JsonHelper.ToJson(jArr);
-            return strBatchDsfLst;
+            return JsonHelper.ToJson(jArr);
         }
 
         /// <summary>
@@ -272,8 +271,7 @@ namespace PortalBiz
             });
 
             JArray jArrInfo = JArray.FromObject(lst);
-            string strInfo = JsonHelper.ToJson(jArrInfo);
-            return strInfo;
+            return JsonHelper.ToJson(jArrInfo);
         }
 
         /// <summary>
@@ -301,8 +299,7 @@ namespace PortalBiz
 
 
             JArray jArr = JArray.FromObject(lst);
-            string info = JsonHelper.ToJson(jArr);
-            return info;
+            return JsonHelper.ToJson(jArr);
         }
 
         /// <summary>
@@ -332,8 +329,7 @@ namespace PortalBiz
             });
 
             JArray jArr = JArray.FromObject(lst);
-            string info = JsonHelper.ToJson(jArr);
-            return info;
+            return JsonHelper.ToJson(jArr);
         }
     }
 }

@@ -122,8 +122,7 @@ namespace PortalBiz
                 o => new[] { o.RoomCode ,o.Price,(o.BldArea.IsNull(0) +o.YardArea.IsNull(0)).As("SdArea") })
                 .Where(dbr.Crm.TrOrderTmp.Iid == id).Take(1)).ToDictionary();
             var jsonObject = Newtonsoft.Json.Linq.JObject.FromObject(ret); // 将 C#对象，先转换Json 类型,和数组不同
-            var str = MyCmn.JsonHelper.ToJson(jsonObject);
-            return str;
+            return MyCmn.JsonHelper.ToJson(jsonObject);
         }
 
         public static string GetOrderTmpFee(int id)
@@ -135,8 +134,7 @@ namespace PortalBiz
                  o => new[] { o.Amount.As("PayDetailAmount") , o.Rate.As("PayDetailRate"),o.CalMethod })
                  .Where(dbr.Crm.TrOrderFeeTmp.OrderID == id).OrderBy(dbr.Crm.TrOrderFeeTmp.Sequence.Desc)).ToDictList();
             var jsonObject = Newtonsoft.Json.Linq.JArray.FromObject(ret); // 将 C#对象，先转换Json 类型,和数组不同
-            var str = MyCmn.JsonHelper.ToJson(jsonObject);
-            return str;
+            return MyCmn.JsonHelper.ToJson(jsonObject);
         }
 
         public static string GetOrder(int id)
@@ -147,8 +145,7 @@ namespace PortalBiz
                 o => new[] { o.DiscntRemark ,o.ScFirstCstID.As(""),o.CstAllID,o.CjTotal})
                 .Where(dbr.Crm.TrRgsDetail.OrderID == id).Take(1)).ToDictionary();
             var jsonObject = Newtonsoft.Json.Linq.JObject.FromObject(ret); // 将 C#对象，先转换Json 类型,和数组不同
-            var str = MyCmn.JsonHelper.ToJson(jsonObject);
-            return str;
+            return MyCmn.JsonHelper.ToJson(jsonObject);
         }
         public static string GetContract(int id)
         {
@@ -184,8 +181,7 @@ namespace PortalBiz
             var j2obj = Newtonsoft.Json.Linq.JArray.FromObject(funds);
             j0obj.Add(new Newtonsoft.Json.Linq.JProperty("Csts", j1obj));
             j0obj.Add(new Newtonsoft.Json.Linq.JProperty("Pfms", j2obj));
-            var str = MyCmn.JsonHelper.ToJson(j0obj);
-            return str;
+            return MyCmn.JsonHelper.ToJson(j0obj);
         }
     }
 }

@@ -340,7 +340,7 @@ namespace PortalBiz
                 , o => new ColumnClip[] { o.Iid, o.ContractID, o.ServiceItem, o.BgnDate, o.EndDate, o.ServiceProc, o.CompleteDate }).Where(where)
                 .OrderBy(dbr.Crm.TrSaleService.Iid.Asc)).ToDictList();
 
-            var r = dr.All(o =>
+            dr.All(o =>
             {
                 if (o["BgnDate"].ToString() != "")
                     o["BgnDate"] = DateTime.Parse(o["BgnDate"].ToString()).ToString("yyyy-MM-dd");
@@ -352,8 +352,7 @@ namespace PortalBiz
             });
 
             JArray jr = JArray.FromObject(dr);
-            string json = JsonHelper.ToJson(jr);
-            return json;
+            return JsonHelper.ToJson(jr);
         }
 
         public static JsonMsg SaveDsQkdExec(TrVoucherRule.Entity frm, List<TrDsfeeQkMxRule.Entity> mx)

@@ -440,8 +440,7 @@ namespace PortalBiz
 			if (lst2.Count == 0)
 				return "[]";
 			var rsl2 = JArray.FromObject(lst2);
-			var rsl = MyCmn.JsonHelper.ToJson(rsl2);
-			return rsl;
+			return MyCmn.JsonHelper.ToJson(rsl2);
     }
     
     /// <summary>
@@ -454,8 +453,7 @@ namespace PortalBiz
 		                                          }).Where(dbr.Crm.TrSaleServiceSet.ProjID == projid
 		                                                   ).OrderBy(dbr.Crm.TrSaleServiceSet.Iid.Asc))).ToDictList();
 			var rsl2 = JArray.FromObject(lst2);
-			var rsl = MyCmn.JsonHelper.ToJson(rsl2);
-			return rsl;
+			return MyCmn.JsonHelper.ToJson(rsl2);
     }
     /// <summary>
     /// 保存服务进度
