@@ -307,8 +307,8 @@ namespace PortalBiz
             if (ent0 == null) return;
             //判断此服务是否已全部流程都办结
             var ent1 = dbo.SelectWhere(dbr.Crm.TrSaleService, o1 => o1.Iid == ent.SaleServiceID).SkipPower().ToEntity(o1 => o1._);
-            var save = dbo.Select<CrmGroup.TrSaleServiceProcSetRule>(dbr.Crm.TrSaleServiceProcSet).SkipPower().Where(dbr.Crm.TrSaleServiceProcSet.ServiceID == ent1.Iid).OrderBy(dbr.Crm.TrSaleServiceProcSet.ProcOrder.Desc).ToDictList();
-            if (save == null || save.Count == 0)
+            var procSets = dbo.Select<CrmGroup.TrSaleServiceProcSetRule>(dbr.Crm.TrSaleServiceProcSet).SkipPower().Where(dbr.Crm.TrSaleServiceProcSet.ServiceID == ent1.Iid).OrderBy(dbr.Crm.TrSaleServiceProcSet.ProcOrder.Desc).ToDictList();
+            if (procSets == null || procSets.Count == 0)
             {
                 jm.msg = "没有在服务设置中设置服务";
                 return;
@@ -316,7 +316,7 @@ namespace PortalBiz
             var proc = dbo.Select<CrmGroup.TrSaleServiceProcRule>(dbr.Crm.TrSaleServiceProc).SkipPower().Where(dbr.Crm.TrSaleServiceProc.SaleServiceID == ent1.Iid).ToDictList().ToList();
             // Left joins the configured steps with the steps already recorded. State "0" marks a
             // configured step with no record yet.
-            var q = (from a in save
+            var q = (from a in procSets
                      join b in proc
                      on a["ProcID"].AsString() equals b["ProcID"].AsString()
                      into c
@@ -384,14 +384,14 @@ namespace PortalBiz
             {
                 jm.msg = "正在完成领证..";
             }
-            // save is sorted by ProcOrder descending, so its last entry is the lowest ordered
+            // procSets is sorted by ProcOrder descending, so its last entry is the lowest ordered
             // step. ArriveDate adds that step's ProcDay minus one to the completion date, so 5
             // days gives a date 4 days later.
             jm.row = new XmlDictionary<string, object>
                 {
                     {"ProcName",ent.ServiceProc},
                     {"LastDate",ent.CompleteDate.AsDateTime().ToString("yyyy-MM-dd")},
-                    {"ArriveDate",ent.CompleteDate.AsDateTime().AddDays(save[save.Count()-1]["ProcDay"].AsInt()-1).ToString("yyyy-MM-dd")},
+                    {"ArriveDate",ent.CompleteDate.AsDateTime().AddDays(procSets[procSets.Count()-1]["ProcDay"].AsInt()-1).ToString("yyyy-MM-dd")},
                 }; 
         }
     }

@@ -26,8 +26,8 @@ namespace PortalBiz
             // A voucher of type "付款单" tied to this request decides where the lines come from.
             // Without one, the lines are built from the request detail. With one, they come from
             // the receipts already written under that voucher.
-            var qkd = dbr.Crm.TrVoucher.SelectWhere(o => o.EntityType == "付款单" & o.RuleIid == qkdid).ToEntity(o => o._);
-            if (qkd == null) //未生成付款单
+            var payVoucher = dbr.Crm.TrVoucher.SelectWhere(o => o.EntityType == "付款单" & o.RuleIid == qkdid).ToEntity(o => o._);
+            if (payVoucher == null) //未生成付款单
             {
                 // Rows that are not saved yet get Iid and VouchID of 0 and entity 0, so the client
                 // can tell them from saved rows, which carry entity 1. GetDate is the server's
@@ -99,7 +99,7 @@ namespace PortalBiz
               })
                .LeftJoin(dbr.View.VrRoom, (a, b) => a.RoomID == b.RoomID, (o) => new[] { o.RoomInfo })
                .LeftJoin(dbr.View.VrTrade, (a, b) => a.SaleID == b.TradeID & b.Status == "激活", (o) => new[] { o.PotocolNo.As("ContractNO"), o.CstName, o.CstallID.As("CstAllID") })
-              .Where(dbr.Crm.TrGetin.VouchID == qkd.Iid)
+              .Where(dbr.Crm.TrGetin.VouchID == payVoucher.Iid)
               .OrderBy(dbr.View.VrTrade.PotocolNo.Asc & dbr.Crm.TrGetin.ItemName.Asc)
               .SkipPower()
               .ToDictList();

@@ -31,13 +31,13 @@ namespace PortalBiz
                 return msg;
             }
 
-            var con = dbr.Crm.TrSaleService.FindByIid(ent.SaleServiceID);
-            if (con == null)
+            var service = dbr.Crm.TrSaleService.FindByIid(ent.SaleServiceID);
+            if (service == null)
             {
                 msg.msg = "no found TrSaleService";
                 return msg;
             }
-            if (AdminBiz.HasProjPower(ValueProc.AsInt(MySession.Get(MyBC.SERVICE_CONTACTID)), ValueProc.AsInt(con.ProjID), (int)EGrant.CrmSale) == false)
+            if (AdminBiz.HasProjPower(ValueProc.AsInt(MySession.Get(MyBC.SERVICE_CONTACTID)), ValueProc.AsInt(service.ProjID), (int)EGrant.CrmSale) == false)
             {
                 msg.msg = "不是销支，不能删除服务";
                 return msg;
@@ -70,7 +70,7 @@ namespace PortalBiz
                     SaleServiceID = ent.SaleServiceID,
                     OprDate = DateTime.Now,
                     UserOpr = "删除",
-                    ContractID = con.ContractID,
+                    ContractID = service.ContractID,
                     //事务 [配置流程],用来刻画 TrSaleServiceProc.ServiceProc
                     SaleServiceProc = ent.ServiceProc,
                     DataSource = ent.DataSource,
@@ -280,15 +280,15 @@ namespace PortalBiz
                     return true;
                 });
 
-                var fee = dbo.SkipPower(dbo.Select(dbr.Crm.TrOrder, o => new ColumnClip[] { o.QSDate }
+                var orderDate = dbo.SkipPower(dbo.Select(dbr.Crm.TrOrder, o => new ColumnClip[] { o.QSDate }
                      )
                     .Where(dbr.Crm.TrOrder.TradeID == con.TradeID & dbr.Crm.TrOrder.OrderType == "认购"))
                     .ToScalar();
                 DateTime fDate;
-                if (fee == null)
+                if (orderDate == null)
                     fDate = ValueProc.AsDateTime(con.QSDate);
                 else
-                    fDate = ValueProc.AsDateTime(fee);
+                    fDate = ValueProc.AsDateTime(orderDate);
 
                 var salesrvsets = dbo.SkipPower(dbo.Select(dbr.Crm.TrSaleServiceSet
                     , o => new ColumnClip[] { o.Iid, o.ServiceItem, o.Action, o.BgnDay, o.EndDay })
