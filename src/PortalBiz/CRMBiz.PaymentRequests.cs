@@ -26,8 +26,8 @@ namespace PortalBiz
             // A voucher of type "付款单" tied to this request decides where the lines come from.
             // Without one, the lines are built from the request detail. With one, they come from
             // the receipts already written under that voucher.
-            var qkd = dbr.Crm.TrVoucher.SelectWhere(o => o.EntityType == "付款单" & o.RuleIid == qkdid).ToEntity(o => o._);
-            if (qkd == null) //未生成付款单
+            var payVoucher = dbr.Crm.TrVoucher.SelectWhere(o => o.EntityType == "付款单" & o.RuleIid == qkdid).ToEntity(o => o._);
+            if (payVoucher == null) //未生成付款单
             {
                 // Rows that are not saved yet get Iid and VouchID of 0 and entity 0, so the client
                 // can tell them from saved rows, which carry entity 1. GetDate is the server's
@@ -99,7 +99,7 @@ namespace PortalBiz
               })
                .LeftJoin(dbr.View.VrRoom, (a, b) => a.RoomID == b.RoomID, (o) => new[] { o.RoomInfo })
                .LeftJoin(dbr.View.VrTrade, (a, b) => a.SaleID == b.TradeID & b.Status == "激活", (o) => new[] { o.PotocolNo.As("ContractNO"), o.CstName, o.CstallID.As("CstAllID") })
-              .Where(dbr.Crm.TrGetin.VouchID == qkd.Iid)
+              .Where(dbr.Crm.TrGetin.VouchID == payVoucher.Iid)
               .OrderBy(dbr.View.VrTrade.PotocolNo.Asc & dbr.Crm.TrGetin.ItemName.Asc)
               .SkipPower()
               .ToDictList();
@@ -319,10 +319,9 @@ namespace PortalBiz
             // handled adds no filter.
             if (keyname != "" && keyvalue != "")
             {
-                var key = keyvalue;
-                if (keyname == "RoomInfo") { wc &= dbr.View.VrDsfeeQk.RoomInfo.Like("%" + key + "%"); }
-                if (keyname == "CstName") { wc &= dbr.View.VrDsfeeQk.CstName.Like("%" + key + "%"); }
-                if (keyname == "ContractNO") { wc &= dbr.View.VrDsfeeQk.ContractNO.Like("%" + key + "%"); }
+                if (keyname == "RoomInfo") { wc &= dbr.View.VrDsfeeQk.RoomInfo.Like("%" + keyvalue + "%"); }
+                if (keyname == "CstName") { wc &= dbr.View.VrDsfeeQk.CstName.Like("%" + keyvalue + "%"); }
+                if (keyname == "ContractNO") { wc &= dbr.View.VrDsfeeQk.ContractNO.Like("%" + keyvalue + "%"); }
             }
             var dst = dbr.View.VrDsfeeQk.Select(o => new[] {
               o.ContractID ,
@@ -423,7 +422,7 @@ namespace PortalBiz
             if (result == "NG" & qkd.QkSpStatus != "已审核") { jm.msg = "没找到可取消审核的请款单"; return jm; }
             // The caller must be an administrator of the request's BuID. The employee ID is read
             // from the session.
-            if (!AdminBiz.IsAdmin(ValueProc.AsInt(MySession.Get(MySessionKey.EmpID, true)), (int)qkd.BuID)) { jm.msg = "不是管理员，不能操作"; return jm; }
+            if (!AdminBiz.IsAdmin(ValueProc.AsInt(MySession.Get(MySessionKey.EmpID, true)), qkd.BuID)) { jm.msg = "不是管理员，不能操作"; return jm; }
             // RequiresNew gives this block its own transaction, apart from any surrounding one,
             // with a 10-minute timeout.
             using (var scope = new TransactionScope(TransactionScopeOption.RequiresNew, new TransactionOptions() { Timeout = new TimeSpan(0, 10, 00) }))
@@ -478,7 +477,7 @@ namespace PortalBiz
             if (qkd == null || (qkd.QkSpStatus != null & qkd.QkSpStatus != "")) { jm.msg = "没找到可以提交的请款单"; return jm; }
             // The caller needs project power on the request's project, taken from the session
             // employee ID.
-            if (!AdminBiz.HaveProjPower((int)qkd.ProjID, "收入管理", "收支管理", "权证管理", ValueProc.AsInt(MySession.Get(MySessionKey.EmpID, true)))) { jm.msg = "需要权证管理权限"; return jm; }
+            if (!AdminBiz.HaveProjPower(qkd.ProjID, "收入管理", "收支管理", "权证管理", ValueProc.AsInt(MySession.Get(MySessionKey.EmpID, true)))) { jm.msg = "需要权证管理权限"; return jm; }
             using (var scope = new TransactionScope(TransactionScopeOption.RequiresNew, new TransactionOptions() { Timeout = new TimeSpan(0, 10, 00) }))
             {
          

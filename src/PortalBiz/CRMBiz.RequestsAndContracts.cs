@@ -35,7 +35,7 @@ namespace PortalBiz
         public static ActionResult SaveDsQkd(TrDsfeeQkdRule.Entity qkd, string fees)
         {
             var json = new JsonMsg();
-            if (!AdminBiz.HaveProjPower((int)qkd.ProjID, "收入管理", "收支管理", "权证管理", ValueProc.AsInt(MySession.Get(MySessionKey.UserId, true))))
+            if (!AdminBiz.HaveProjPower(qkd.ProjID, "收入管理", "收支管理", "权证管理", ValueProc.AsInt(MySession.Get(MySessionKey.UserId, true))))
             {
                 json.msg = "需要权证管理权限";
                 return json;
@@ -70,7 +70,7 @@ namespace PortalBiz
                 }
                 var qk = dbo.Select<TrDsfeeQkMxRule>(dbr.Crm.TrDsfeeQkMx,  o => new[] { o.LayOffFeeID })
                     .Where(dbr.Crm.TrDsfeeQkMx.DsfeeQkdID == qkd.Iid).ToDictList();
-                qk.All(jtail);
+                qk.All(InsertQkMx);
                 dbo.Delete<TrDsfeeQkMxRule>(dbr.Crm.TrDsfeeQkMx, o => dbr.Crm.TrDsfeeQkMx.DsfeeQkdID == qkd.Iid).Execute();
                 var arr = fees.Split(",");
                 var ids = arr.ToArray();
@@ -82,11 +82,11 @@ namespace PortalBiz
                     .Where(dbr.View.VrDsfeeQk.FeeID.In(ids))
                     .OrderBy(dbr.View.VrDsfeeQk.RoomInfo.Asc & dbr.View.VrDsfeeQk.ItemName.Asc))
                     .ToDictList();
-                fs.All(jtail);
+                fs.All(InsertQkMx);
                 scope.Complete();
             }
 
-            json.data = GetDsQkdForEdit((int)qkd.Iid).data;
+            json.data = GetDsQkdForEdit(qkd.Iid).data;
             return json;
         }
 
@@ -97,12 +97,12 @@ namespace PortalBiz
             {
                 var ent = dbr.Crm.TrDsfeeQkd.FindByIid(id);
                 if (ent == null) { json.msg = "没找到请款单"; return json; }
-                projid = (int)ent.ProjID;
+                projid = ent.ProjID;
             }
-            var proj = dbr.Fin.TkProject.FindByIid((long)projid);
+            var proj = dbr.Fin.TkProject.FindByIid(projid);
             if (proj == null) { json.msg = "没找到项目"; return json; }
             int ouid = 0;
-            if (proj != null) ouid = (int)proj.Buid;
+            if (proj != null) ouid = proj.Buid;
             var ret = dbo
                 .SkipPower(
                 dbo.Select<DualRule>(dbr.Dual,o=>new ColumnClip[] {})
@@ -122,8 +122,7 @@ namespace PortalBiz
                 o => new[] { o.RoomCode ,o.Price,(o.BldArea.IsNull(0) +o.YardArea.IsNull(0)).As("SdArea") })
                 .Where(dbr.Crm.TrOrderTmp.Iid == id).Take(1)).ToDictionary();
             var jsonObject = Newtonsoft.Json.Linq.JObject.FromObject(ret); // 将 C#对象，先转换Json 类型,和数组不同
-            var str = MyCmn.JsonHelper.ToJson(jsonObject);
-            return str;
+            return MyCmn.JsonHelper.ToJson(jsonObject);
         }
 
         public static string GetOrderTmpFee(int id)
@@ -135,8 +134,7 @@ namespace PortalBiz
                  o => new[] { o.Amount.As("PayDetailAmount") , o.Rate.As("PayDetailRate"),o.CalMethod })
                  .Where(dbr.Crm.TrOrderFeeTmp.OrderID == id).OrderBy(dbr.Crm.TrOrderFeeTmp.Sequence.Desc)).ToDictList();
             var jsonObject = Newtonsoft.Json.Linq.JArray.FromObject(ret); // 将 C#对象，先转换Json 类型,和数组不同
-            var str = MyCmn.JsonHelper.ToJson(jsonObject);
-            return str;
+            return MyCmn.JsonHelper.ToJson(jsonObject);
         }
 
         public static string GetOrder(int id)
@@ -147,8 +145,7 @@ namespace PortalBiz
                 o => new[] { o.DiscntRemark ,o.ScFirstCstID.As(""),o.CstAllID,o.CjTotal})
                 .Where(dbr.Crm.TrRgsDetail.OrderID == id).Take(1)).ToDictionary();
             var jsonObject = Newtonsoft.Json.Linq.JObject.FromObject(ret); // 将 C#对象，先转换Json 类型,和数组不同
-            var str = MyCmn.JsonHelper.ToJson(jsonObject);
-            return str;
+            return MyCmn.JsonHelper.ToJson(jsonObject);
         }
         public static string GetContract(int id)
         {
@@ -184,8 +181,7 @@ namespace PortalBiz
             var j2obj = Newtonsoft.Json.Linq.JArray.FromObject(funds);
             j0obj.Add(new Newtonsoft.Json.Linq.JProperty("Csts", j1obj));
             j0obj.Add(new Newtonsoft.Json.Linq.JProperty("Pfms", j2obj));
-            var str = MyCmn.JsonHelper.ToJson(j0obj);
-            return str;
+            return MyCmn.JsonHelper.ToJson(j0obj);
         }
     }
 }

@@ -5,7 +5,7 @@ using MyCmn;
 using MyCon;
 using MyOql;
 using Newtonsoft.Json;
-using DbT = Newtonsoft.Json.Linq;
+using Newtonsoft.Json.Linq;
 using MyEnt;
 namespace PortalBiz
 {
@@ -304,7 +304,7 @@ namespace PortalBiz
       }
       
     	// The reload runs after the scope is disposed, so it reads the committed values.
-    	ret = GetVesSaleServiceForEdit((int)frm.SaleServiceID);
+    	ret = GetVesSaleServiceForEdit(frm.SaleServiceID);
       return ret;
    }
    // 获取出售服务，包括销售进度的信息
@@ -385,7 +385,7 @@ namespace PortalBiz
 				return "[]";
 			// The list is serialised through JArray, so the keys keep the column names given
 			// above.
-			var rsl2 = DbT.JArray.FromObject(lst2) as DbT.JArray;
+			var rsl2 = JArray.FromObject(lst2);
 			return MyCmn.JsonHelper.ToJson(rsl2);
     }
 
@@ -408,7 +408,7 @@ namespace PortalBiz
 	
 			if (lst2.Count == 0)
 				return "[]";
-			var rsl2 = DbT.JArray.FromObject(lst2) as DbT.JArray;
+			var rsl2 = JArray.FromObject(lst2);
 			var rsl = MyCmn.JsonHelper.ToJson(rsl2);
 			// This is plain text replacement on the whole JSON. Any key or value spelled exactly
 			// "Id", "Text" or "State" with its quotes becomes lower case.
@@ -439,9 +439,8 @@ namespace PortalBiz
 			
 			if (lst2.Count == 0)
 				return "[]";
-			var rsl2 = DbT.JArray.FromObject(lst2) as DbT.JArray;
-			var rsl = MyCmn.JsonHelper.ToJson(rsl2);
-			return rsl;
+			var rsl2 = JArray.FromObject(lst2);
+			return MyCmn.JsonHelper.ToJson(rsl2);
     }
     
     /// <summary>
@@ -453,9 +452,8 @@ namespace PortalBiz
 		                                     o.Iid,o.ServiceItem,o.Action
 		                                          }).Where(dbr.Crm.TrSaleServiceSet.ProjID == projid
 		                                                   ).OrderBy(dbr.Crm.TrSaleServiceSet.Iid.Asc))).ToDictList();
-			var rsl2 = DbT.JArray.FromObject(lst2) as DbT.JArray;
-			var rsl = MyCmn.JsonHelper.ToJson(rsl2);
-			return rsl;
+			var rsl2 = JArray.FromObject(lst2);
+			return MyCmn.JsonHelper.ToJson(rsl2);
     }
     /// <summary>
     /// 保存服务进度
@@ -527,7 +525,7 @@ namespace PortalBiz
 			    scope.Complete();
 			}
 		  // Only the data part of the reloaded result is returned, and it is read after commit.
-		  ret.data = GetSaleServiceForEdit((int)frm.Iid).data;
+		  ret.data = GetSaleServiceForEdit(frm.Iid).data;
 			return ret;
     }
     

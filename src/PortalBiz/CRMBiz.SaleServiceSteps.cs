@@ -31,13 +31,13 @@ namespace PortalBiz
                 return msg;
             }
 
-            var con = dbr.Crm.TrSaleService.FindByIid(ent.SaleServiceID);
-            if (con == null)
+            var service = dbr.Crm.TrSaleService.FindByIid(ent.SaleServiceID);
+            if (service == null)
             {
                 msg.msg = "no found TrSaleService";
                 return msg;
             }
-            if (AdminBiz.HasProjPower(ValueProc.AsInt(MySession.Get(MyBC.SERVICE_CONTACTID)), ValueProc.AsInt(con.ProjID), (int)EGrant.CrmSale) == false)
+            if (AdminBiz.HasProjPower(ValueProc.AsInt(MySession.Get(MyBC.SERVICE_CONTACTID)), ValueProc.AsInt(service.ProjID), (int)EGrant.CrmSale) == false)
             {
                 msg.msg = "不是销支，不能删除服务";
                 return msg;
@@ -70,7 +70,7 @@ namespace PortalBiz
                     SaleServiceID = ent.SaleServiceID,
                     OprDate = DateTime.Now,
                     UserOpr = "删除",
-                    ContractID = con.ContractID,
+                    ContractID = service.ContractID,
                     //事务 [配置流程],用来刻画 TrSaleServiceProc.ServiceProc
                     SaleServiceProc = ent.ServiceProc,
                     DataSource = ent.DataSource,
@@ -123,7 +123,7 @@ namespace PortalBiz
                 scope.Complete();
             }
 
-            msg = GetSaleServiceProcForEdit((int)frm.Iid);
+            msg = GetSaleServiceProcForEdit(frm.Iid);
             return msg;
         }
 
@@ -185,7 +185,7 @@ namespace PortalBiz
                     msg.msg = "没找到服务";
                     return msg;
                 }
-                contractid = (int)ent.ContractID;
+                contractid = ent.ContractID;
             }
             var con = dbr.Crm.TrContract.FindByIid(contractid);
             if (con == null)
@@ -193,8 +193,8 @@ namespace PortalBiz
                 msg.msg = "没找到合同";
                 return msg;
             }
-            buid = (int)con.Buid;
-            var projID = (int)con.ProjID;
+            buid = con.Buid;
+            var projID = con.ProjID;
             XmlDictionary<string, Object> dr;
             dr = dbo.SkipPower(dbo.Select(dbr.Dual, o => new ColumnClip[0]).LeftJoin(dbr.Crm.TrSaleService,
                 (a, b) => dbr.Crm.TrSaleService.Iid == saleserviceid,
@@ -258,7 +258,7 @@ namespace PortalBiz
                 msg.msg = "没找到合同";
                 return msg;
             }
-            if (AdminBiz.HaveProjPower((int)con.ProjID, "收入管理", "销售支持", "管理", ValueProc.AsInt(MySession.Get(MyBC.SERVICE_CONTACTID))) == false)
+            if (AdminBiz.HaveProjPower(con.ProjID, "收入管理", "销售支持", "管理", ValueProc.AsInt(MySession.Get(MyBC.SERVICE_CONTACTID))) == false)
             {
                 msg.msg = "需要收入管理/销售支持/管理";
                 return msg;
@@ -280,15 +280,15 @@ namespace PortalBiz
                     return true;
                 });
 
-                var fee = dbo.SkipPower(dbo.Select(dbr.Crm.TrOrder, o => new ColumnClip[] { o.QSDate }
+                var orderDate = dbo.SkipPower(dbo.Select(dbr.Crm.TrOrder, o => new ColumnClip[] { o.QSDate }
                      )
                     .Where(dbr.Crm.TrOrder.TradeID == con.TradeID & dbr.Crm.TrOrder.OrderType == "认购"))
                     .ToScalar();
                 DateTime fDate;
-                if (fee == null)
+                if (orderDate == null)
                     fDate = ValueProc.AsDateTime(con.QSDate);
                 else
-                    fDate = ValueProc.AsDateTime(fee);
+                    fDate = ValueProc.AsDateTime(orderDate);
 
                 var salesrvsets = dbo.SkipPower(dbo.Select(dbr.Crm.TrSaleServiceSet
                     , o => new ColumnClip[] { o.Iid, o.ServiceItem, o.Action, o.BgnDay, o.EndDay })
@@ -340,7 +340,7 @@ namespace PortalBiz
                 , o => new ColumnClip[] { o.Iid, o.ContractID, o.ServiceItem, o.BgnDate, o.EndDate, o.ServiceProc, o.CompleteDate }).Where(where)
                 .OrderBy(dbr.Crm.TrSaleService.Iid.Asc)).ToDictList();
 
-            var r = dr.All(o =>
+            dr.All(o =>
             {
                 if (o["BgnDate"].ToString() != "")
                     o["BgnDate"] = DateTime.Parse(o["BgnDate"].ToString()).ToString("yyyy-MM-dd");
@@ -352,8 +352,7 @@ namespace PortalBiz
             });
 
             JArray jr = JArray.FromObject(dr);
-            string json = JsonHelper.ToJson(jr);
-            return json;
+            return JsonHelper.ToJson(jr);
         }
 
         public static JsonMsg SaveDsQkdExec(TrVoucherRule.Entity frm, List<TrDsfeeQkMxRule.Entity> mx)
@@ -418,7 +417,7 @@ namespace PortalBiz
                 scope.Complete();
             }
 
-            return GetDsQkdForExec((int)frm.DsfeeQkdID);
+            return GetDsQkdForExec(frm.DsfeeQkdID);
         }
     }
 }
