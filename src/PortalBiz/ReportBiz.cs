@@ -44,8 +44,7 @@ namespace PortalBiz
             IEnumerable<XmlDictionary<string, object>> dataList = new MyOqlSet().Load(ds.Tables[0]).ToDictArray();
 
             JArray jsonArray = JArray.FromObject(dataList);
-            string JsonData = JsonHelper.ToJson(jsonArray);
-            return JsonData;
+            return JsonHelper.ToJson(jsonArray);
         }
 
         /// <summary>
@@ -126,8 +125,7 @@ namespace PortalBiz
                 );
 
             JArray jsonArray = JArray.FromObject(res);
-            string JsonData = JsonHelper.ToJson(jsonArray);
-            return JsonData;
+            return JsonHelper.ToJson(jsonArray);
         }
 
 
@@ -151,8 +149,7 @@ namespace PortalBiz
             IEnumerable<XmlDictionary<string, object>> dataList = new MyOqlSet().Load(ds.Tables[0]).ToDictArray();
 
             JArray jsonArray = JArray.FromObject(dataList);
-            string JsonData = JsonHelper.ToJson(jsonArray);
-            return JsonData;
+            return JsonHelper.ToJson(jsonArray);
         }
 
         /// <summary>
@@ -198,8 +195,7 @@ namespace PortalBiz
             objMain.Add(new JProperty("total", resultList.Count));
             objMain.Add(new JProperty("rows", jsonArray));
 
-            string JsonData = JsonHelper.ToJson(objMain);
-            return JsonData;
+            return JsonHelper.ToJson(objMain);
         }
 
         /// <summary>
@@ -221,8 +217,7 @@ namespace PortalBiz
             IEnumerable<XmlDictionary<string, object>> dataList = new MyOqlSet().Load(ds.Tables[0]).ToDictArray();
 
             JArray jsonArray = JArray.FromObject(dataList);
-            string JsonData = JsonHelper.ToJson(jsonArray);
-            return JsonData;
+            return JsonHelper.ToJson(jsonArray);
         }
 
         /// <summary>
@@ -244,8 +239,7 @@ namespace PortalBiz
             IEnumerable<XmlDictionary<string, object>> dataList = new MyOqlSet().Load(ds.Tables[0]).ToDictArray();
 
             JArray jsonArray = JArray.FromObject(dataList);
-            string JsonData = JsonHelper.ToJson(jsonArray);
-            return JsonData;
+            return JsonHelper.ToJson(jsonArray);
         }
 
         /// <summary>
@@ -267,8 +261,7 @@ namespace PortalBiz
             IEnumerable<XmlDictionary<string, object>> dataList = new MyOqlSet().Load(ds.Tables[0]).ToDictArray();
 
             JArray jsonArray = JArray.FromObject(dataList);
-            string JsonData = JsonHelper.ToJson(jsonArray);
-            return JsonData;
+            return JsonHelper.ToJson(jsonArray);
         }
 
         /// <summary>
@@ -313,8 +306,7 @@ namespace PortalBiz
             objMain.Add(new JProperty("total", resultList.Count));
             objMain.Add(new JProperty("rows", jsonArray));
 
-            string JsonData = JsonHelper.ToJson(objMain);
-            return JsonData;
+            return JsonHelper.ToJson(objMain);
         }
 
         /// <summary>
@@ -359,8 +351,7 @@ namespace PortalBiz
             objMain.Add(new JProperty("total", resultList.Count));
             objMain.Add(new JProperty("rows", jsonArray));
 
-            string JsonData = JsonHelper.ToJson(objMain);
-            return JsonData;
+            return JsonHelper.ToJson(objMain);
         }
 
         /// <summary>
@@ -389,8 +380,7 @@ namespace PortalBiz
             objMain.Add(new JProperty("total", resultList.Count));
             objMain.Add(new JProperty("rows", jsonArray));
 
-            string JsonData = JsonHelper.ToJson(objMain);
-            return JsonData;
+            return JsonHelper.ToJson(objMain);
         }
 
         /// <summary>
@@ -419,8 +409,7 @@ namespace PortalBiz
             objMain.Add(new JProperty("total", resultList.Count));
             objMain.Add(new JProperty("rows", jsonArray));
 
-            string JsonData = JsonHelper.ToJson(objMain);
-            return JsonData;
+            return JsonHelper.ToJson(objMain);
         }
         #region CRM基础统计报表
         /// <summary>
@@ -442,8 +431,7 @@ namespace PortalBiz
             IEnumerable<XmlDictionary<string, object>> dataList = new MyOqlSet().Load(ds.Tables[0]).ToDictArray();
 
             JArray jsonArray = JArray.FromObject(dataList);
-            string JsonData = JsonHelper.ToJson(jsonArray);
-            return JsonData;
+            return JsonHelper.ToJson(jsonArray);
         }
 
         /// <summary>
@@ -465,8 +453,7 @@ namespace PortalBiz
             IEnumerable<XmlDictionary<string, object>> dataList = new MyOqlSet().Load(ds.Tables[0]).ToDictArray();
 
             JArray jsonArray = JArray.FromObject(dataList);
-            string JsonData = JsonHelper.ToJson(jsonArray);
-            return JsonData;
+            return JsonHelper.ToJson(jsonArray);
         }
 
         /// <summary>
@@ -488,8 +475,7 @@ namespace PortalBiz
             IEnumerable<XmlDictionary<string, object>> dataList = new MyOqlSet().Load(ds.Tables[0]).ToDictArray();
 
             JArray jsonArray = JArray.FromObject(dataList);
-            string JsonData = JsonHelper.ToJson(jsonArray);
-            return JsonData;
+            return JsonHelper.ToJson(jsonArray);
         }
         #endregion
     }
