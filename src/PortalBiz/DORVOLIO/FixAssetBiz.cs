@@ -52,8 +52,7 @@ namespace PortalBiz.DORVOLIO
                 return true;
             });
             var jarr = JArray.FromObject(dl);           
-            var json = JsonHelper.ToJson(jarr);
-            return json;
+            return JsonHelper.ToJson(jarr);
         }
 
         /// <summary>
@@ -118,8 +117,7 @@ namespace PortalBiz.DORVOLIO
             var result = new JObject();
             result.Add(new JProperty("total", total));
             result.Add(new JProperty("rows", jarr));
-            var json = JsonHelper.ToJson(result);
-            return json;
+            return JsonHelper.ToJson(result);
         }
 
         /// <summary>
@@ -164,8 +162,7 @@ namespace PortalBiz.DORVOLIO
             result.Add(new JProperty("total", total));
             result.Add(new JProperty("rows", jarr));
 
-            var json = JsonHelper.ToJson(result);
-            return json;
+            return JsonHelper.ToJson(result);
         }
 
         /// <summary>
@@ -339,8 +336,7 @@ namespace PortalBiz.DORVOLIO
             var mos = new MyOqlSet().Load(ds.Tables[0]);
             var dl = mos.ToDictArray();
             var jarr = JArray.FromObject(dl);
-            string json = JsonHelper.ToJson(jarr);
-            return json;          
+            return JsonHelper.ToJson(jarr);
         }
 
         /// <summary>

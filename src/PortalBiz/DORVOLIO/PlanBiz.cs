@@ -39,8 +39,7 @@ namespace PortalBiz.DORVOLIO
             JObject joRe = new JObject();
             joRe.Add(new JProperty("total", total));
             joRe.Add(new JProperty("rows", jarr));
-            string  rejson = JsonHelper.ToJson(joRe);
-            return rejson;
+            return JsonHelper.ToJson(joRe);
         }
 
         /// <summary>
@@ -56,8 +55,7 @@ namespace PortalBiz.DORVOLIO
                 .OrderBy(dbr.Ame.TamePlanDetail.ProductionTime.Asc))
                 .ToDictList();
             JArray jarr = JArray.FromObject(list);
-            string rejson = JsonHelper.ToJson(jarr);
-            return rejson;
+            return JsonHelper.ToJson(jarr);
         }
 
         /// <summary>
@@ -105,8 +103,7 @@ namespace PortalBiz.DORVOLIO
             JObject joRe = new JObject();
             joRe.Add(new JProperty("total", total));
             joRe.Add(new JProperty("rows", jarr));
-            string rejson = JsonHelper.ToJson(joRe);
-            return rejson;
+            return JsonHelper.ToJson(joRe);
         }
         /// <summary>
         /// 计划编辑
@@ -201,8 +198,7 @@ namespace PortalBiz.DORVOLIO
             JObject joRe = new JObject();
             joRe.Add(new JProperty("total", total));
             joRe.Add(new JProperty("rows", jarr));
-            string rejson = JsonHelper.ToJson(joRe);
-            return rejson;
+            return JsonHelper.ToJson(joRe);
         }
 
         /// <summary>
@@ -238,8 +234,7 @@ namespace PortalBiz.DORVOLIO
             
             
             joRe.Add(new JProperty("rows", jarr));
-            string rejson = JsonHelper.ToJson(joRe);
-            return rejson;
+            return JsonHelper.ToJson(joRe);
         }
 
         /// <summary>
@@ -250,8 +245,8 @@ namespace PortalBiz.DORVOLIO
         public static string findPlanProduce(long planDetailId)
         {
 
-            var model1 = findPlanProduceEntity(planDetailId);
-            JObject joRe = JObject.FromObject(model1);
+            var model = findPlanProduceEntity(planDetailId);
+            JObject joRe = JObject.FromObject(model);
             
             return joRe.ToString();
         }
@@ -267,9 +262,7 @@ namespace PortalBiz.DORVOLIO
             //加载为MyOqlSet，输出格式为列表json格式
             MyOqlSet myOqlSet = new MyOqlSet().Load(ds.Tables[0]);
             // Only the first row of the first table is returned as the detail record.
-            XmlDictionary<String, Object> model = myOqlSet.ToDictModel(0);
-            
-            return model;
+            return myOqlSet.ToDictModel(0);
         }
         
 
@@ -428,8 +421,7 @@ namespace PortalBiz.DORVOLIO
             JObject joRe = new JObject();
             joRe.Add(new JProperty("total", total));
             joRe.Add(new JProperty("rows", jarr));
-            string rejson = JsonHelper.ToJson(joRe);
-            return rejson;
+            return JsonHelper.ToJson(joRe);
         }
 
         /// <summary>
@@ -463,8 +455,7 @@ namespace PortalBiz.DORVOLIO
             JObject joRe = new JObject();
             joRe.Add(new JProperty("total", total));
             joRe.Add(new JProperty("rows", jarr));
-            string rejson = JsonHelper.ToJson(joRe);
-            return rejson;
+            return JsonHelper.ToJson(joRe);
         }
 
         /// <summary>
@@ -516,8 +507,7 @@ namespace PortalBiz.DORVOLIO
             JObject joRe = new JObject();
             joRe.Add(new JProperty("total", total));
             joRe.Add(new JProperty("rows", jarr));
-            string rejson = JsonHelper.ToJson(joRe);
-            return rejson;
+            return JsonHelper.ToJson(joRe);
         }
     }
 }
