@@ -372,8 +372,7 @@ namespace PortalBiz
             obj.Add(new JProperty("total", rsCount));
             obj.Add(new JProperty("rows", result));
 
-            string resultJson = JsonHelper.ToJson(obj);
-            json_msg.data = resultJson;
+            json_msg.data = JsonHelper.ToJson(obj);
             return json_msg;
         }
 
@@ -407,9 +406,7 @@ namespace PortalBiz
             obj.Add(new JProperty("total", rsCount));
             obj.Add(new JProperty("rows", result));
 
-            string resultJson = JsonHelper.ToJson(obj);
-
-            json_msg.data = resultJson;
+            json_msg.data = JsonHelper.ToJson(obj);
             return json_msg;
 
         }
@@ -418,8 +415,6 @@ namespace PortalBiz
         //参考场景B：直接取所有infos中的所有字段
         public static string findItemRoutingSteps(long itemId, string routingDes, int page = 1, int rows = 200)
         {
-            string resultJson = "";
-
             WhereClip CW = new WhereClip();
 
             CW &= dbr.Cls.TaOperationalRoutings.AssemblyItemId == itemId;
@@ -442,9 +437,7 @@ namespace PortalBiz
             obj.Add(new JProperty("total", rsCount));
             obj.Add(new JProperty("rows", result));
 
-            resultJson = JsonHelper.ToJson(obj);
-
-            return resultJson;
+            return JsonHelper.ToJson(obj);
         }
 
         public static string findItemRoutingStepsList(long itemId)
@@ -463,9 +456,7 @@ namespace PortalBiz
             JArray result = JArray.FromObject(rs);
 
 
-            string resultJson = JsonHelper.ToJson(result);
-
-            return resultJson;
+            return JsonHelper.ToJson(result);
         }
 
         public static string findItemRoutingStepsListContainStart(long planDetailId, bool hasStrartAndEnd = true)
@@ -507,9 +498,7 @@ namespace PortalBiz
 
             JArray result = JArray.FromObject(arry);
 
-            string resultJson = JsonHelper.ToJson(result);
-
-            return resultJson;
+            return JsonHelper.ToJson(result);
         }
 
         public static string findStepSurplus(long planDetailId)
@@ -522,17 +511,12 @@ namespace PortalBiz
 
             JArray result = JArray.FromObject(dr);
 
-            string resultJson = JsonHelper.ToJson(result);
-
-            return resultJson;
+            return JsonHelper.ToJson(result);
         }
 
         //参考场景B：直接取所有infos中的所有字段
         public static string findPlanDetailOperationSequence(long planDetailId, int page = 1, int rows = 200)
         {
-            string resultJson = "";
-
-
             WhereClip CW = new WhereClip();
 
             CW &= dbr.Ame.TameOperationSequence.PlanDetailId == planDetailId;
@@ -548,15 +532,11 @@ namespace PortalBiz
             obj.Add(new JProperty("total", rsCount));
             obj.Add(new JProperty("rows", result));
 
-            resultJson = JsonHelper.ToJson(obj);
-
-            return resultJson;
+            return JsonHelper.ToJson(obj);
         }
 
         public static string findAmeFixAsset(long operSeqId, int page = 1, int rows = 200)
         {
-            string resultJson = "";
-
             WhereClip CW = new WhereClip();
 
             CW &= dbr.Ame.TameFixAsset.AmeOperSeqId == operSeqId;
@@ -571,15 +551,11 @@ namespace PortalBiz
             obj.Add(new JProperty("total", rsCount));
             obj.Add(new JProperty("rows", result));
 
-            resultJson = JsonHelper.ToJson(obj);
-
-            return resultJson;
+            return JsonHelper.ToJson(obj);
         }
 
         public static string findOperationResource(long operationSeqId, int page = 1, int rows = 200)
         {
-            string resultJson = "";
-
             WhereClip CW = new WhereClip();
 
             CW &= dbr.Cls.TaOperationResources.OperationSequenceId == operationSeqId;
@@ -596,9 +572,7 @@ namespace PortalBiz
             obj.Add(new JProperty("total", rsCount));
             obj.Add(new JProperty("rows", result));
 
-            resultJson = JsonHelper.ToJson(obj);
-
-            return resultJson;
+            return JsonHelper.ToJson(obj);
         }
 
         public static string findOperationResourceList(long operationSeqId, int page = 1, int rows = 200)

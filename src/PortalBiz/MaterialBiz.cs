@@ -85,9 +85,7 @@ namespace PortalBiz
             JObject data = new JObject();
             data.Add(new JProperty("total", ValueProc.AsInt(total)));
             data.Add(new JProperty("rows", itemArray));    
-            string str_data_list = data.ToJson();
-
-            return str_data_list;
+            return data.ToJson();
         }
 
         
@@ -141,9 +139,7 @@ namespace PortalBiz
             JObject data = new JObject();
             data.Add(new JProperty("total", ValueProc.AsInt(total)));
             data.Add(new JProperty("rows", jarr_itemArray));
-            string str_data_list = data.ToJson();
-
-            return str_data_list;
+            return data.ToJson();
         }
 
         public static string findMaterialSubRelationLst(long materiaId, string type)
@@ -277,8 +273,7 @@ namespace PortalBiz
             // Only the first structure of the item is used, so the component is removed only when
             // it belongs to that structure.
             TaStructuresBRule.Entity structure = dbo.Select(dbr.Cls.TaStructuresB).Where(dbr.Cls.TaStructuresB.AssemblyItemId == materialId).ToEntity<TaStructuresBRule.Entity>();
-            int rt = dbo.Delete(dbr.Cls.TaComponentsB, o => o.BillSequenceId == structure.BillSequenceId & o.Iid == componentId).Execute();
-            return rt;
+            return dbo.Delete(dbr.Cls.TaComponentsB, o => o.BillSequenceId == structure.BillSequenceId & o.Iid == componentId).Execute();
         }
 
         public static JsonMsg deleteMeterial(long materialId)
@@ -611,8 +606,7 @@ namespace PortalBiz
             JObject data = new JObject();
             data.Add(new JProperty("total", ValueProc.AsInt(total)));
             data.Add(new JProperty("rows", itemArray));
-            string str_data_list = data.ToJson();
-            return str_data_list;
+            return data.ToJson();
         }
 
         public static string getBusinessUnit() {

@@ -22,7 +22,6 @@ namespace PortalBiz
         /// <returns></returns>
         public static string findTemplateByBusinessIDAndType(string className, int businessID, string businesType, int isDefault = 1)
         {
-            string TemplateStr = "";
             WhereClip wc = new WhereClip();
 
             // A businessID of 0 means the filter on business ID is skipped, and objects from every
@@ -53,8 +52,7 @@ namespace PortalBiz
                 findEntity = findTAClassByTClassName(className);
             }
             JArray jo = JArray.FromObject(findEntity);
-            TemplateStr = JsonHelper.ToJson(jo);
-            return TemplateStr;
+            return JsonHelper.ToJson(jo);
         }
 
         /// <summary>
@@ -86,10 +84,9 @@ namespace PortalBiz
         {
             // Content is filled from Constructor here so the fallback rows have the same keys as
             // the TaObject query. At most one row is returned.
-            List<XmlDictionary<string, Object>> findEntity = dbo.SkipPower(dbo.Select<TaClassRule>(dbr.Cls.TaClass, o => new ColumnClip[] { o.Iid, o.ClassName, o.Constructor, o.Constructor.As("Content") })
+            return dbo.SkipPower(dbo.Select<TaClassRule>(dbr.Cls.TaClass, o => new ColumnClip[] { o.Iid, o.ClassName, o.Constructor, o.Constructor.As("Content") })
                .LeftJoin(dbr.Cls.TaView, (a, b) => a.Iid == b.Clsid, o => new ColumnClip[] { o.Content.As("Template") })
                .Where(dbr.Cls.TaClass.ClassName == className)).Take(1).ToDictList();
-            return findEntity;
         }
 
 
@@ -240,9 +237,8 @@ namespace PortalBiz
         /// <returns></returns>
         public static List<TaClassRule.Entity> findClasByType(string classType)
         {
-            List<TaClassRule.Entity> entity = dbo.SkipPower(dbo.Select<TaClassRule>(dbr.Cls.TaClass)
+            return dbo.SkipPower(dbo.Select<TaClassRule>(dbr.Cls.TaClass)
                 .Where(dbr.Cls.TaClass.ClassType == classType & dbr.Cls.TaClass.EnableFlag == "Y")).ToEntityList<TaClassRule.Entity>();
-            return entity;
         }
 
         /// <summary>
@@ -322,8 +318,7 @@ namespace PortalBiz
             JObject results = new JObject();
             results.Add(new JProperty("total", ValueProc.AsInt(total)));
             results.Add(new JProperty("rows", json));
-            string jsonStr = JsonHelper.ToJson(results);
-            return jsonStr;
+            return JsonHelper.ToJson(results);
         }
 
         /// <summary>
@@ -338,8 +333,7 @@ namespace PortalBiz
             // list.
             if (null == list) return "[]";
             JArray json = JArray.FromObject(list);
-            string jsonStr = JsonHelper.ToJson(json);
-            return jsonStr;
+            return JsonHelper.ToJson(json);
         }
 
 
@@ -355,8 +349,7 @@ namespace PortalBiz
                 .ToDictList();
             if (null == list) return "[]";
             JArray json = JArray.FromObject(list);
-            string jsonStr = JsonHelper.ToJson(json);
-            return jsonStr;
+            return JsonHelper.ToJson(json);
         }
 
         /// <summary>
@@ -402,8 +395,7 @@ namespace PortalBiz
             JObject results = new JObject();
             results.Add(new JProperty("total", ValueProc.AsInt(total)));
             results.Add(new JProperty("rows", json));
-            string jsonStr = JsonHelper.ToJson(results);
-            return jsonStr;
+            return JsonHelper.ToJson(results);
         }
 
 
