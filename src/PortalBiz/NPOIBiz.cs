@@ -269,8 +269,7 @@ namespace PortalBiz
             {
                 // The caller owns this open stream and must close it; the readers close it only on
                 // success paths.
-                FileStream fs = new FileStream(FileName, FileMode.Open, FileAccess.Read);
-                return fs;
+                return new FileStream(FileName, FileMode.Open, FileAccess.Read);
             }
             else
             {
@@ -381,12 +380,9 @@ namespace PortalBiz
         /// <returns></returns>
         public static MemoryStream RendeXmlDictionaryToExcel(Dictionary<string, List<XmlDictionary<string, object>>> SourceTable, string templeteName)
         {
-            MemoryStream ms = new MemoryStream();
             IWorkbook workbook = RendeXmlDictionaryToExcelWorkBook(SourceTable, templeteName);
 
-            // The stream created above is replaced by this one, so it goes unused.
-            ms = RendeXmlDictionaryToExcelStream(workbook);
-            return ms;
+            return RendeXmlDictionaryToExcelStream(workbook);
         }
         /// <summary>
         /// xmldictionary转excel的workbook类
