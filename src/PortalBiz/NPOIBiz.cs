@@ -110,7 +110,6 @@ namespace PortalBiz
             }
 
 
-            int rowCount = sheet.LastRowNum;//总行数 
             // With a header, data starts on the row after it; without one, it starts at the
             // sheet's first row, so the header row is read as data too.
             int startRowIndex = haveHeader ? headerRowIndex + 1 : sheet.FirstRowNum ;
@@ -185,10 +184,6 @@ namespace PortalBiz
                 return null;
             }
 
-            // This evaluator is created but never used; formula cells are read from their cached
-            // value below.
-            HSSFFormulaEvaluator e = new HSSFFormulaEvaluator(workbook);
-
             DataTable dt = new DataTable();
 
             HSSFRow headerRow = (HSSFRow)sheet.GetRow(headerRowIndex);
@@ -204,8 +199,6 @@ namespace PortalBiz
             }
 
 
-            int rowCount = sheet.LastRowNum;//总行数 
-            
             int startRowIndex = haveHeader ? headerRowIndex + 1 : sheet.FirstRowNum;
 
             for (int i = startRowIndex; i <= sheet.LastRowNum; i++)

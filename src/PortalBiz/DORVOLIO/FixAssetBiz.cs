@@ -273,7 +273,6 @@ namespace PortalBiz.DORVOLIO
                 dl.All(o =>
                 {
                     XmlDictionary<string, object> entity = new XmlDictionary<string, object>();
-                    TameManuFixAssetRule.Entity ent = new TameManuFixAssetRule.Entity();
                     entity["ManuId"] = manuId;                    
                     entity["FixAssetId"] = o["FixAssetId"].AsLong();
                     entity["ResourceType"] = o["ResourceType"].AsInt();
