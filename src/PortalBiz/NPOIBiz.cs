@@ -110,7 +110,6 @@ namespace PortalBiz
             }
 
 
-            int rowCount = sheet.LastRowNum;//总行数 
             // With a header, data starts on the row after it; without one, it starts at the
             // sheet's first row, so the header row is read as data too.
             int startRowIndex = haveHeader ? headerRowIndex + 1 : sheet.FirstRowNum ;
@@ -185,10 +184,6 @@ namespace PortalBiz
                 return null;
             }
 
-            // This evaluator is created but never used; formula cells are read from their cached
-            // value below.
-            HSSFFormulaEvaluator e = new HSSFFormulaEvaluator(workbook);
-
             DataTable dt = new DataTable();
 
             HSSFRow headerRow = (HSSFRow)sheet.GetRow(headerRowIndex);
@@ -204,8 +199,6 @@ namespace PortalBiz
             }
 
 
-            int rowCount = sheet.LastRowNum;//总行数 
-            
             int startRowIndex = haveHeader ? headerRowIndex + 1 : sheet.FirstRowNum;
 
             for (int i = startRowIndex; i <= sheet.LastRowNum; i++)
@@ -269,8 +262,7 @@ namespace PortalBiz
             {
                 // The caller owns this open stream and must close it; the readers close it only on
                 // success paths.
-                FileStream fs = new FileStream(FileName, FileMode.Open, FileAccess.Read);
-                return fs;
+                return new FileStream(FileName, FileMode.Open, FileAccess.Read);
             }
             else
             {
@@ -381,12 +373,9 @@ namespace PortalBiz
         /// <returns></returns>
         public static MemoryStream RendeXmlDictionaryToExcel(Dictionary<string, List<XmlDictionary<string, object>>> SourceTable, string templeteName)
         {
-            MemoryStream ms = new MemoryStream();
             IWorkbook workbook = RendeXmlDictionaryToExcelWorkBook(SourceTable, templeteName);
 
-            // The stream created above is replaced by this one, so it goes unused.
-            ms = RendeXmlDictionaryToExcelStream(workbook);
-            return ms;
+            return RendeXmlDictionaryToExcelStream(workbook);
         }
         /// <summary>
         /// xmldictionary转excel的workbook类
