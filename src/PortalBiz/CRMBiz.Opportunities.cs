@@ -472,9 +472,8 @@ namespace PortalBiz
             }
 
 
-            // Runs after the scope is disposed, so it reads committed data. opp.Iid must be
-            // non-null here or the cast throws.
-            jm.data = GetOpportionForEdit((int)opp.Iid, 0, 0).data;
+            // Runs after the scope is disposed, so it reads committed data.
+            jm.data = GetOpportionForEdit(opp.Iid, 0, 0).data;
             return jm;
         }
 

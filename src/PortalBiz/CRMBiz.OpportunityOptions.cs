@@ -237,7 +237,7 @@ namespace PortalBiz
                 m.msg = "没找到项目";
                 return m;
             }
-            ouid = (int)pj.Buid;//把项目的楼层id找出来                  
+            ouid = pj.Buid;//把项目的组织id找出来                  
 
             #region 当客户信息
             var cst = dbo.Select(dbr.Dual, o => new ColumnClip[0])
@@ -329,7 +329,7 @@ namespace PortalBiz
                 m.msg = "没找到传递对象";
                 return m;
             }
-            if (!AdminBiz.HasProjPower(ValueProc.AsInt(MySession.Get(MySessionKey.me, true)), bp.ProjID.AsInt(), 6))
+            if (!AdminBiz.HasProjPower(ValueProc.AsInt(MySession.Get(MySessionKey.me, true)), bp.ProjID.AsInt(), (int)EGrant.CrmFinance))
             {
                 m.msg = "不是财务收支，不能操作";
                 return m;
@@ -361,7 +361,7 @@ namespace PortalBiz
         public static ActionResult SaveBatchPass(TrBatchPassRule.Entity frm, List<TrBatchPass2TradeRule.Entity> fees)
         {
             var jm = new JsonMsg();
-            if (!AdminBiz.HasProjPower(ValueProc.AsInt(MySession.Get(MySessionKey.me, true)), frm.ProjID.AsInt(), 6))
+            if (!AdminBiz.HasProjPower(ValueProc.AsInt(MySession.Get(MySessionKey.me, true)), frm.ProjID.AsInt(), (int)EGrant.CrmFinance))
             {
                 jm.msg = "不是财务收支，不能操作";
                 return jm;
@@ -374,7 +374,7 @@ namespace PortalBiz
             var bp = dbr.Crm.TrBatchPass.FindByIid(frm.Iid);
             if (bp != null)
             {
-                if (!AdminBiz.HasProjPower(ValueProc.AsInt(MySession.Get(MySessionKey.me, true)), bp.ProjID.AsInt(), 6))
+                if (!AdminBiz.HasProjPower(ValueProc.AsInt(MySession.Get(MySessionKey.me, true)), bp.ProjID.AsInt(), (int)EGrant.CrmFinance))
                 {
                     jm.msg = "不是财务收支，不能操作";
                     return jm;
@@ -400,7 +400,7 @@ namespace PortalBiz
                 fees.All(o => { o.PassId = frm.Iid; return dbo.Insert(dbr.Crm.TrBatchPass2Trade, o).Execute() == 1; });
                 sc.Complete();
             }
-            jm = GetBatchPassForEdit((int)frm.Iid);
+            jm = GetBatchPassForEdit(frm.Iid);
             return jm;
         }
         #endregion

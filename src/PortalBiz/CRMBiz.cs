@@ -337,7 +337,7 @@ namespace PortalBiz
             int ouid = 0;
             var prj = dbr.Fin.TkProject.FindByIid(projid);
             if (prj == null) { msg.msg = "没找到项目"; return msg; }
-            ouid = (int)prj.Buid;
+            ouid = prj.Buid;
 
             string khh = "";
             // A customer number is generated only for a new opportunity, scoped to the project's
