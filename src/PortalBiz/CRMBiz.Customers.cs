@@ -41,8 +41,7 @@ namespace PortalBiz
                 return true;
             });
             var jq = JArray.FromObject(data);
-            var s = JsonHelper.ToJson(jq);
-            return s;
+            return JsonHelper.ToJson(jq);
         }
 
         /*
@@ -68,8 +67,7 @@ namespace PortalBiz
                 return true;
             });
             var jq = JArray.FromObject(data);
-            var s = JsonHelper.ToJson(jq);
-            return s;
+            return JsonHelper.ToJson(jq);
         }
 
         /*
@@ -100,8 +98,7 @@ namespace PortalBiz
             if (data.Count == 0) return "[]";
 
             var jq = JArray.FromObject(data);
-            var s = JsonHelper.ToJson(jq);
-            return s;
+            return JsonHelper.ToJson(jq);
         }
  
  
@@ -138,8 +135,7 @@ namespace PortalBiz
 
 
             var jq = JArray.FromObject(data);
-            var s = JsonHelper.ToJson(jq);
-            return s;
+            return JsonHelper.ToJson(jq);
         }
 
         /*
@@ -175,8 +171,7 @@ namespace PortalBiz
 
 
             var jq = JArray.FromObject(data);
-            var s = JsonHelper.ToJson(jq);
-            return s;
+            return JsonHelper.ToJson(jq);
         }
 
 
@@ -251,8 +246,7 @@ namespace PortalBiz
                 var t = dbr.Fw.TrBcWork.NewEntity();
                 // WithKey copies the incoming values. A true result means the row already has a
                 // key and is updated; otherwise it is inserted as new.
-                var d = t.WithKey(o);
-                if (d)
+                if (t.WithKey(o))
                     dbr.Fw.TrBcWork.Update(t);
                 else
                     dbo.InsertEx(dbr.Fw.TrBcWork, t).Execute();
@@ -334,9 +328,9 @@ namespace PortalBiz
             // RequiresNew runs these writes in their own transaction with a ten minute timeout. If
             // any Execute throws, Complete is never reached and all three writes roll back
             // together.
-            TransactionOptions listenerOptions = new TransactionOptions();
-            listenerOptions.Timeout = new TimeSpan(0, 10, 0);
-            using (var scope = new System.Transactions.TransactionScope(TransactionScopeOption.RequiresNew, listenerOptions))
+            TransactionOptions options = new TransactionOptions();
+            options.Timeout = new TimeSpan(0, 10, 0);
+            using (var scope = new System.Transactions.TransactionScope(TransactionScopeOption.RequiresNew, options))
             {
                 r = dbo.Update(dbr.Crm.TrOpportunity, o => new { UserID = nsaler.Iid, Ysy = nsaler.UserName, o.OppZt, ValidDate = dt }, 
                         o => o.Iid == oppid
@@ -389,9 +383,7 @@ namespace PortalBiz
             });
 
             var jq = JArray.FromObject(data);
-            var s = JsonHelper.ToJson(jq);
-
-            return s;
+            return JsonHelper.ToJson(jq);
         }
 
         /*
@@ -432,8 +424,7 @@ namespace PortalBiz
                 return true;
             });
             var jq = JArray.FromObject(data);
-            var s = JsonHelper.ToJson(jq);
-            return s;
+            return JsonHelper.ToJson(jq);
         }
 
 

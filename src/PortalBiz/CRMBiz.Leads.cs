@@ -118,12 +118,6 @@ namespace PortalBiz
                 dbr.Crm.TrCstAttach.Ins(o => o.Buid == opp.Buid & o.ProjID == opp.ProjID & o.CstID == cst.Iid &
                     o.UserID == MyCmn.ValueProc.AsInt(MySession.Get(MySessionKey.UserID, true)) & o.CreatedOn == DateTime.Now);
             }
-            string wd1 = frm.WorkAreaDl;
-            string wx1 = frm.WorkAreaXl;
-
-            string hd1 = frm.HomeAreaDl;
-            string hx1 = frm.HomeAreaXl;
-        
             // Referral, import and attribute fields are copied from the stored lead, so the form
             // cannot change them. The closed date is stamped with the current time on every edit.
             res = dbo.Update<TrOpportunityRule>(dbr.Crm.TrOpportunity, o1 => o1.CognizeAve == frm.CognizeAve
@@ -150,10 +144,10 @@ namespace PortalBiz
                & o1.Probability == frm.Probability
                & o1.Gjxw == frm.Gjxw
                & o1.UserID == frm.UserID
-               & o1.WorkAreaDl == wd1
-               & o1.WorkAreaXl == wx1
-               & o1.HomeAreaDl == hd1
-               & o1.HomeAreaXl == hx1
+               & o1.WorkAreaDl == frm.WorkAreaDl
+               & o1.WorkAreaXl == frm.WorkAreaXl
+               & o1.HomeAreaDl == frm.HomeAreaDl
+               & o1.HomeAreaXl == frm.HomeAreaXl
                & o1.FailType == frm.FailType
                & o1.StatusReason == frm.StatusReason
                & o1.Description == frm.Description

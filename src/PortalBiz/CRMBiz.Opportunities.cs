@@ -198,8 +198,7 @@ namespace PortalBiz
                 // part.
                 if (frm.WorkArea != null && frm.WorkArea != "" && frm.WorkArea.IndexOf("--") >= 0)
                 {
-                    IEnumerable<string> ret1 = MyCmn.ValueProc.Split(frm.WorkArea, "--");
-                    string[] ay1 = ret1.ToArray();
+                    string[] ay1 = MyCmn.ValueProc.Split(frm.WorkArea, "--").ToArray();
                     wd1 = ay1[0];
                     wx1 = ay1[1];
                 }
@@ -209,8 +208,7 @@ namespace PortalBiz
                 // Same "big--small" split for the home area.
                 if (frm.HomeArea != null && frm.HomeArea != "" && frm.HomeArea.IndexOf("--") >= 0)
                 {
-                    IEnumerable<string> ret1 = MyCmn.ValueProc.Split(frm.HomeArea, "--");
-                    string[] ay1 = ret1.ToArray();
+                    string[] ay1 = MyCmn.ValueProc.Split(frm.HomeArea, "--").ToArray();
                     hd1 = ay1[0];
                     hx1 = ay1[1];
                 }

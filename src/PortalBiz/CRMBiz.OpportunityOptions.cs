@@ -38,9 +38,7 @@ namespace PortalBiz
             if (dts.Count == 0)
                 return "[]";
             var js1 = JArray.FromObject(dts);
-            var json = js1.ToJson();
-
-            return json;
+            return js1.ToJson();
         }
 
         public static string GetMtZlLst(int ouid, string parentname = "")
@@ -63,9 +61,7 @@ namespace PortalBiz
             if (dts.Count == 0)
                 return "[]";
             var js1 = JArray.FromObject(dts);
-            var json = js1.ToJson();
-
-            return json;
+            return js1.ToJson();
         }
 
         public static string GetProjMtZlLst(int projid, string parentname = "")
@@ -88,9 +84,7 @@ namespace PortalBiz
             if (dts.Count == 0)
                 return "[]";
             var js1 = JArray.FromObject(dts);
-            var json = js1.ToJson();
-
-            return json;
+            return js1.ToJson();
         }
 
         /// <summary>
@@ -116,9 +110,7 @@ namespace PortalBiz
             if (dts.Count == 0)
                 return "[]";
             var js1 = JArray.FromObject(dts);
-            var json = js1.ToJson();
-
-            return json;
+            return js1.ToJson();
         }
 
         /// <summary>
@@ -145,9 +137,7 @@ namespace PortalBiz
             if (dts.Count == 0)
                 return "[]";
             var js1 = JArray.FromObject(dts);
-            var json = js1.ToJson();
-
-            return json;
+            return js1.ToJson();
         }
 
         /// <summary>
@@ -172,9 +162,7 @@ namespace PortalBiz
             if (dts.Count == 0)
                 return "[]";
             var js1 = JArray.FromObject(dts);
-            var json = js1.ToJson();
-
-            return json;
+            return js1.ToJson();
         }
 
         public static string GetHomeAreaLst(int projid)
@@ -196,9 +184,7 @@ namespace PortalBiz
             if (dts.Count == 0)
                 return "[]";
             var js1 = JArray.FromObject(dts);
-            var json = js1.ToJson();
-
-            return json;
+            return js1.ToJson();
         }
 
         #region 销售机会
@@ -306,8 +292,7 @@ namespace PortalBiz
                 rpt["HomeArea"] = "";
             rpt["GjNr"] = rpt["NextGjNr"];
             rpt["NextGjNr"] = "";
-            var dayaddonesevnday = DateTime.Now.AddDays(7);
-            rpt["NextGjDate"] = dayaddonesevnday.ToString("yyyy-MM-dd");
+            rpt["NextGjDate"] = DateTime.Now.AddDays(7).ToString("yyyy-MM-dd");
             m.data = rpt;
             #endregion
             return m;
@@ -351,8 +336,7 @@ namespace PortalBiz
                     .Execute();
                 sc.Complete();
             }
-            m = GetBatchPassForEdit(id);
-            return m;
+            return GetBatchPassForEdit(id);
         }
 
         /// <summary>
@@ -400,8 +384,7 @@ namespace PortalBiz
                 fees.All(o => { o.PassId = frm.Iid; return dbo.Insert(dbr.Crm.TrBatchPass2Trade, o).Execute() == 1; });
                 sc.Complete();
             }
-            jm = GetBatchPassForEdit(frm.Iid);
-            return jm;
+            return GetBatchPassForEdit(frm.Iid);
         }
         #endregion
     }
