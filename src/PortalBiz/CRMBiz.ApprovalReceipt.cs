@@ -41,7 +41,7 @@ namespace PortalBiz
         /// <returns></returns>
         public static string GetRecept(int id)
         {
-            var Pay = dbo.Select<TrVoucherRule>(
+            var voucher = dbo.Select<TrVoucherRule>(
                 dbr.Crm.TrVoucher,
                 o => new ColumnClip[] 
                 { 
@@ -66,20 +66,20 @@ namespace PortalBiz
                 .Take(1)
                 .ToDictionary();
 
-            if (Pay == null) return "[]";
+            if (voucher == null) return "[]";
 
-            var Json = JObject.FromObject(Pay);
+            var json = JObject.FromObject(voucher);
 
-            var GetIns = dbo.Select<TrGetinRule>(
+            var getins = dbo.Select<TrGetinRule>(
                 dbr.Crm.TrGetin,
                 o => new ColumnClip[] { o.BeforeRmbYe.As("Je"), o.FsettlCode, o.ItemName })
                 .SkipPower()
                 .Where(o => o.AppID == id)
                 .ToDictList();
 
-            Json.Add(new JProperty("GetIns", JArray.FromObject(GetIns)));
+            json.Add(new JProperty("GetIns", JArray.FromObject(getins)));
 
-            return Json.ToJson();
+            return json.ToJson();
         }
 
 

@@ -187,7 +187,7 @@ namespace PortalBiz
             var room = dbr.View.VrRoom.FindByRoomID(c.RoomID);
             if (room == null) { msg.msg = "没找到房间"; return msg; }
 
-            object beforeRmbYe = dbo.Select<CrmGroup.TrGetinRule>(dbr.Crm.TrGetin
+            object getinCount = dbo.Select<CrmGroup.TrGetinRule>(dbr.Crm.TrGetin
                 , o => new ColumnClip[] { 
                     o.Count()
                 }
@@ -200,7 +200,7 @@ namespace PortalBiz
             // This counts receipts of every status, including voided ones. An order with no
             // receipts at all is rejected, and the message sends the user to the void function
             // instead.
-            if (beforeRmbYe == null || ValueProc.AsInt(beforeRmbYe)==0)
+            if (getinCount == null || ValueProc.AsInt(getinCount)==0)
             {
                 msg.msg = "没找到实收记录，请用作废功能"; return msg;
             }
@@ -211,7 +211,7 @@ namespace PortalBiz
             ).Where(dbr.View.VrMyStationToNewMode.UserID == ValueProc.AsInt(MySession.Get(MySessionKey.CurrentUserID, true))
                 & dbr.View.VrMyStationToNewMode.CompanyID == c.Buid).SkipPower().ToScalar();
 
-            object Pay = dbo.Select<CrmGroup.TrGetinRule>(dbr.Crm.TrGetin
+            object beforeRmbYe = dbo.Select<CrmGroup.TrGetinRule>(dbr.Crm.TrGetin
                 , o => new ColumnClip[] { 
                     o.BeforeRmbYe.Sum()
                 }
