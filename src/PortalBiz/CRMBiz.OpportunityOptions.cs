@@ -38,9 +38,7 @@ namespace PortalBiz
             if (dts.Count == 0)
                 return "[]";
             var js1 = JArray.FromObject(dts);
-            var json = js1.ToJson();
-
-            return json;
+            return js1.ToJson();
         }
 
         public static string GetMtZlLst(int ouid, string parentname = "")
@@ -63,9 +61,7 @@ namespace PortalBiz
             if (dts.Count == 0)
                 return "[]";
             var js1 = JArray.FromObject(dts);
-            var json = js1.ToJson();
-
-            return json;
+            return js1.ToJson();
         }
 
         public static string GetProjMtZlLst(int projid, string parentname = "")
@@ -88,9 +84,7 @@ namespace PortalBiz
             if (dts.Count == 0)
                 return "[]";
             var js1 = JArray.FromObject(dts);
-            var json = js1.ToJson();
-
-            return json;
+            return js1.ToJson();
         }
 
         /// <summary>
@@ -116,9 +110,7 @@ namespace PortalBiz
             if (dts.Count == 0)
                 return "[]";
             var js1 = JArray.FromObject(dts);
-            var json = js1.ToJson();
-
-            return json;
+            return js1.ToJson();
         }
 
         /// <summary>
@@ -145,9 +137,7 @@ namespace PortalBiz
             if (dts.Count == 0)
                 return "[]";
             var js1 = JArray.FromObject(dts);
-            var json = js1.ToJson();
-
-            return json;
+            return js1.ToJson();
         }
 
         /// <summary>
@@ -172,9 +162,7 @@ namespace PortalBiz
             if (dts.Count == 0)
                 return "[]";
             var js1 = JArray.FromObject(dts);
-            var json = js1.ToJson();
-
-            return json;
+            return js1.ToJson();
         }
 
         public static string GetHomeAreaLst(int projid)
@@ -196,9 +184,7 @@ namespace PortalBiz
             if (dts.Count == 0)
                 return "[]";
             var js1 = JArray.FromObject(dts);
-            var json = js1.ToJson();
-
-            return json;
+            return js1.ToJson();
         }
 
         #region 销售机会
@@ -237,7 +223,7 @@ namespace PortalBiz
                 m.msg = "没找到项目";
                 return m;
             }
-            ouid = (int)pj.Buid;//把项目的楼层id找出来                  
+            ouid = pj.Buid;//把项目的组织id找出来                  
 
             #region 当客户信息
             var cst = dbo.Select(dbr.Dual, o => new ColumnClip[0])
@@ -306,8 +292,7 @@ namespace PortalBiz
                 rpt["HomeArea"] = "";
             rpt["GjNr"] = rpt["NextGjNr"];
             rpt["NextGjNr"] = "";
-            var dayaddonesevnday = DateTime.Now.AddDays(7);
-            rpt["NextGjDate"] = dayaddonesevnday.ToString("yyyy-MM-dd");
+            rpt["NextGjDate"] = DateTime.Now.AddDays(7).ToString("yyyy-MM-dd");
             m.data = rpt;
             #endregion
             return m;
@@ -329,7 +314,7 @@ namespace PortalBiz
                 m.msg = "没找到传递对象";
                 return m;
             }
-            if (!AdminBiz.HasProjPower(ValueProc.AsInt(MySession.Get(MySessionKey.me, true)), bp.ProjID.AsInt(), 6))
+            if (!AdminBiz.HasProjPower(ValueProc.AsInt(MySession.Get(MySessionKey.me, true)), bp.ProjID.AsInt(), (int)EGrant.CrmFinance))
             {
                 m.msg = "不是财务收支，不能操作";
                 return m;
@@ -351,8 +336,7 @@ namespace PortalBiz
                     .Execute();
                 sc.Complete();
             }
-            m = GetBatchPassForEdit(id);
-            return m;
+            return GetBatchPassForEdit(id);
         }
 
         /// <summary>
@@ -361,7 +345,7 @@ namespace PortalBiz
         public static ActionResult SaveBatchPass(TrBatchPassRule.Entity frm, List<TrBatchPass2TradeRule.Entity> fees)
         {
             var jm = new JsonMsg();
-            if (!AdminBiz.HasProjPower(ValueProc.AsInt(MySession.Get(MySessionKey.me, true)), frm.ProjID.AsInt(), 6))
+            if (!AdminBiz.HasProjPower(ValueProc.AsInt(MySession.Get(MySessionKey.me, true)), frm.ProjID.AsInt(), (int)EGrant.CrmFinance))
             {
                 jm.msg = "不是财务收支，不能操作";
                 return jm;
@@ -374,7 +358,7 @@ namespace PortalBiz
             var bp = dbr.Crm.TrBatchPass.FindByIid(frm.Iid);
             if (bp != null)
             {
-                if (!AdminBiz.HasProjPower(ValueProc.AsInt(MySession.Get(MySessionKey.me, true)), bp.ProjID.AsInt(), 6))
+                if (!AdminBiz.HasProjPower(ValueProc.AsInt(MySession.Get(MySessionKey.me, true)), bp.ProjID.AsInt(), (int)EGrant.CrmFinance))
                 {
                     jm.msg = "不是财务收支，不能操作";
                     return jm;
@@ -400,8 +384,7 @@ namespace PortalBiz
                 fees.All(o => { o.PassId = frm.Iid; return dbo.Insert(dbr.Crm.TrBatchPass2Trade, o).Execute() == 1; });
                 sc.Complete();
             }
-            jm = GetBatchPassForEdit((int)frm.Iid);
-            return jm;
+            return GetBatchPassForEdit(frm.Iid);
         }
         #endregion
     }
